@@ -1,0 +1,41 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+
+#region TypeExtensions2
+
+internal static class TypeExtensions2 {
+    public static Type[] GetImplementedInterfaces(this Type @this) {
+        return @this.GetInterfaces();
+    }
+
+    public static TypeCode GetTypeCodeOf(this Type @this) {
+        return Type.GetTypeCode(@this);
+    }
+}
+
+#endregion
+
+#region AssemblyTypeLoader2
+
+internal static class AssemblyTypeLoader2 {
+    public static List<Type> LoadTypes(IEnumerable<Assembly> assemblies) {
+        var types = new List<Type>();
+
+        // Assemblies are read in order and their types added without removing duplicates.
+        foreach(var assembly in assemblies) {
+            try {
+                types.AddRange(assembly.GetTypes().ToList());
+            }
+            catch(ReflectionTypeLoadException ex) {
+                types.AddRange(ex.Types.Where(it => it != null).ToList());
+            }
+        }
+
+        return types;
+    }
+}
+
+#endregion

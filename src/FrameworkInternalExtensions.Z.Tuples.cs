@@ -1,0 +1,59 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+
+#region MemberParameterPair
+
+internal sealed class MemberParameterPair<T0, T1> {
+    [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+    private readonly T0 mem0;
+    [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+    private readonly T1 mem1;
+
+    [DebuggerHidden]
+    public MemberParameterPair(T0 item1, T1 item2) {
+        this.mem0 = item1;
+        this.mem1 = item2;
+    }
+
+    public T0 Member {
+        get { return this.mem0; }
+    }
+
+    public T1 Parameter {
+        get { return this.mem1; }
+    }
+
+    /// <summary>
+    /// Two pairs are equal when both parts are equal under the default comparers; any object that
+    /// is not such a pair is unequal.
+    /// </summary>
+    [DebuggerHidden]
+    public override bool Equals(object obj) {
+        var item = obj as MemberParameterPair<T0, T1>;
+        // This operator is reference comparison because the class defines no operator overload, so
+        // the same instance returns true at once.
+        if(this != item) {
+            if(item != null && EqualityComparer<T0>.Default.Equals(this.mem0, item.mem0) && EqualityComparer<T1>.Default.Equals(this.mem1, item.mem1))
+                return true;
+            return false;
+        }
+        return true;
+    }
+
+    [DebuggerHidden]
+    public override int GetHashCode() {
+        // Hash combining with a fixed seed and multiplier; unchecked lets the products wrap on
+        // overflow and never throw. Null parts hash through the default comparer.
+        int hash = unchecked((-8220683) * -1521134295 + EqualityComparer<T0>.Default.GetHashCode(this.mem0));
+        return unchecked(hash * -1521134295 + EqualityComparer<T1>.Default.GetHashCode(this.mem1));
+    }
+
+    [DebuggerHidden]
+    public override string ToString() {
+        // Null parts are printed as empty, e.g. "{ member = , parameter = x }".
+        return string.Format(null, "{{ member = {0}, parameter = {1} }}", new object[2] { this.mem0 == null ? null : this.mem0.ToString(), this.mem1 == null ? null : this.mem1.ToString() });
+    }
+}
+
+#endregion

@@ -1,0 +1,40 @@
+using System;
+using System.Collections.Generic;
+using System.Linq.Expressions;
+using System.Reflection;
+using Z.Expressions.CodeCompiler.CSharp;
+using Type = System.Type;
+
+/// <summary>
+/// Per-call state for resolving one member call; BuildArgumentList reads it and, for stages 3 and
+/// 4, prepends Target.
+/// </summary>
+internal class MemberCallContext {
+    internal ParameterInfo[] Parameters;
+    internal int ArgumentCount;
+    internal List<Expression> Arguments;
+    internal bool HasTarget, IsVariadic;
+    internal int Position, Stage;
+    internal MethodInfo GetMethod, SetMethod;
+    internal PropertyInfo IndexerProperty;
+    internal Type[] TypeArguments;
+    internal Dictionary<int, int> CodeMap = new Dictionary<int, int>();
+    internal PropertyInfo CountProperty, ItemProperty;
+    internal ExpressionScope Scope;
+    internal Type ElementType;
+    internal Expression Target;
+
+    public List<Expression> BuildArgumentList() {
+        var os = OverloadResolver.BuildArgumentList(this);
+        // Only stages 3 and 4 put Target at index 0; every other stage returns the resolver's list
+        // unchanged.
+        if (this.Stage == 3) {
+            os.Insert(0, this.Target);
+        }
+        else if (this.Stage == 4) {
+            os.Insert(0, this.Target);
+        }
+
+        return os;
+    }
+}

@@ -1,0 +1,120 @@
+using System;
+using System.Linq.Expressions;
+using Z.Expressions.CodeAnalysis;
+
+internal static partial class OverloadResolver {
+    internal static bool CanApplyArguments(MemberCallContext self) {
+        bool result = true;
+        var parameters = self.Parameters;
+        var argTypes = self.TypeArguments;
+
+        for (int i = 0; i < parameters.Length; i++) {
+            var methodParam = parameters[i];
+            var isLast = i == parameters.Length - 1;
+
+            if (methodParam.IsOptional ||
+                TypeExtensions3.IsAttributeDefined(methodParam, typeof(ParamArrayAttribute), false)) {
+                // An optional or params parameter with no matching argument is skipped. An empty
+                // params parameter still marks the candidate as Position 2.
+                if (i >= argTypes.Length) {
+                    if (TypeExtensions3.IsAttributeDefined(methodParam, typeof(ParamArrayAttribute), false)) {
+                        self.Position = 2;
+                    }
+
+                    continue;
+                }
+            }
+
+            if (i >= argTypes.Length) {
+                result = false;
+                break;
+            }
+
+            var arg = self.Arguments[i] as ConstantExpression;
+            Type argType = argTypes[i];
+            if (isLast && TypeExtensions3.IsAttributeDefined(methodParam, typeof(ParamArrayAttribute), false)) {
+                int resultValue = 0;
+                // A single argument in the params slot is first tried as the whole array; a null
+                // constant is accepted with rank 1.
+                if (i == argTypes.Length - 1) {
+                    // the argument may already be the array itself
+                    if (arg != null && arg.Value == null &&
+                        TypeExtensions3.GetTypeCodeOf(methodParam.ParameterType) ==
+                        TypeCode.Object) {
+                        resultValue = 1;
+                    }
+                    else {
+                        resultValue = GetConversionRank(argType, methodParam.ParameterType);
+                    }
+
+                    if (resultValue != -1) {
+                        self.CodeMap.Add(i, resultValue);
+                        return result;
+                    }
+                }
+
+                var elementType = methodParam.ParameterType.GetElementType();
+                for (int j = i; j < argTypes.Length; j++) {
+                    var methodParamArrayType = argTypes[j];
+                    // In expanded form, the rank is the worst rank over all trailing arguments.
+                    // Since the maximum is kept, a -1 (no conversion) after a valid rank is not
+                    // caught here.
+                    resultValue = Math.Max(resultValue, GetConversionRank(methodParamArrayType, elementType));
+                    if (resultValue != -1) {
+                        continue;
+                    }
+
+                    result = false;
+                    break;
+                }
+
+                self.Position = 2;
+                self.CodeMap.Add(i, resultValue);
+                continue;
+            }
+
+            // Extra arguments with no params parameter to absorb them make the candidate
+            // inapplicable.
+            if (isLast && i < argTypes.Length - 1) {
+                // last one not param array
+                result = false;
+                break;
+            }
+
+            // We lost the value so we cannot validate it below
+            if (argType == typeof(SyntaxNode)) {
+                var node = (SyntaxNode) ((ConstantExpression)self.Arguments[i]).Value;
+                var expression = ConstantFolder.BuildParameterLambda(self.Scope, node, self.GetMethod, methodParam);
+                if (expression == null) {
+                    result = false;
+                    break;
+                }
+                else   
+                {
+                    self.Arguments[i] = expression;
+                    argType = expression.Type;
+                }
+            }
+
+            int value = -1;
+            // A null constant fits any Object-coded parameter with rank 1.
+            if (arg != null && arg.Value == null &&
+                TypeExtensions3.GetTypeCodeOf(methodParam.ParameterType) ==
+                TypeCode.Object) {
+                value = 1;
+            }
+            else {
+                value = GetConversionRank(argType, methodParam.ParameterType);
+            }
+
+            if (value == -1) {
+                result = false;
+                break;
+            }
+
+            self.CodeMap.Add(i, value);
+        }
+
+        return result;
+    }
+}
