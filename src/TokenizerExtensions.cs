@@ -112,14 +112,14 @@ internal static class TokenizerExtensions
             // The opening line may hold nothing but the quotes, apart from trailing whitespace.
             if (lines[0].TrimEnd().Length != quoteCount)
             {
-                throw ErrorFactory.CreateSyntaxErrorWithValue("A text cannot follow the openining quote for an raw string literal. The error happened at position {1} near \"{2}\".", source, source.ToString(start, end - start + 1), start, null);
+                throw ErrorFactory.CreateEvalException("A text cannot follow the openining quote for an raw string literal. The error happened at position {1} near \"{2}\".", source, source.ToString(start, end - start + 1), start, null);
             }
 
             // The closing line may hold only whitespace before the quotes. That whitespace becomes
             // the indentation each content line must start with.
             if (lines[lines.Length - 1].TrimStart().Length != quoteCount)
             {
-                throw ErrorFactory.CreateSyntaxErrorWithValue("Raw string literal delimiter must be on its own line. The error happened at position {1} near \"{2}\".", source, source.ToString(start, end - start + 1), end - 5, null);
+                throw ErrorFactory.CreateEvalException("Raw string literal delimiter must be on its own line. The error happened at position {1} near \"{2}\".", source, source.ToString(start, end - start + 1), end - 5, null);
             }
 
             var builder = new StringBuilder();
@@ -137,7 +137,7 @@ internal static class TokenizerExtensions
 
                 if (!line.StartsWith(indentation))
                 {
-                    throw ErrorFactory.CreateSyntaxErrorWithValue("Line does not start with the same whitespace as the closing line of the raw string literal. The error happened at position {1} near \"{2}\".", source, source.ToString(start, end - start + 1), position, null);
+                    throw ErrorFactory.CreateEvalException("Line does not start with the same whitespace as the closing line of the raw string literal. The error happened at position {1} near \"{2}\".", source, source.ToString(start, end - start + 1), position, null);
                 }
 
                 // The last content line gets no line break, so the break before the closing
@@ -279,7 +279,7 @@ internal static class TokenizerExtensions
 
                 if (!lineEnd && source[position] != ' ')
                 {
-                    throw ErrorFactory.CreateSyntaxError("Unexpected text after '#region' or '#endregion' at position {1} near \"{2}\".", source, index);
+                    throw ErrorFactory.CreatePositionException("Unexpected text after '#region' or '#endregion' at position {1} near \"{2}\".", source, index);
                 }
             }
 
@@ -452,7 +452,7 @@ internal static class TokenizerExtensions
 
     /// <summary>
     /// Reads an integer or a real number with an optional exponent and a letter suffix. A period or
-    /// an exponent makes the kind Double.
+    /// an exponent makes the kind Real.
     /// </summary>
     internal static TokenInfo ReadNumericLiteral(this StringBuilder source, int index)
     {
@@ -510,7 +510,7 @@ internal static class TokenizerExtensions
 
         if (hasDigits)
         {
-            token = new TokenInfo(hasPeriod || hasExponent ? SyntaxKind.Double : SyntaxKind.Integer, digits.ToString(), source, index, position)
+            token = new TokenInfo(hasPeriod || hasExponent ? SyntaxKind.Real : SyntaxKind.Number, digits.ToString(), source, index, position)
             {
                 TriviaKind = suffix != null ? Tokenizer.KeywordKinds["{#" + suffix.ToString() + "}"] : SyntaxKind.None
             };
@@ -644,7 +644,7 @@ internal static class TokenizerExtensions
 
             if (token == null)
             {
-                throw ErrorFactory.CreateSyntaxError("Unexpected end of string with unclosed string at position {1} near \"{2}\".", source, index);
+                throw ErrorFactory.CreatePositionException("Unexpected end of string with unclosed string at position {1} near \"{2}\".", source, index);
             }
         }
 
@@ -686,7 +686,7 @@ internal static class TokenizerExtensions
 
             if (token == null)
             {
-                throw ErrorFactory.CreateSyntaxError("Unexpected end of string with unclosed string at position {1} near \"{2}\".", source, index);
+                throw ErrorFactory.CreatePositionException("Unexpected end of string with unclosed string at position {1} near \"{2}\".", source, index);
             }
         }
 
@@ -796,7 +796,7 @@ internal static class TokenizerExtensions
 
             if (isRaw && quoteCount == 1)
             {
-                throw ErrorFactory.CreateSyntaxErrorWithValue("Not enough quotes for raw string literal. The error happened at position {1} near \"{2}\".", source, source.ToString(position, source.Length - position), position, null);
+                throw ErrorFactory.CreateEvalException("Not enough quotes for raw string literal. The error happened at position {1} near \"{2}\".", source, source.ToString(position, source.Length - position), position, null);
             }
 
             for (; position < source.Length; position++)
@@ -833,7 +833,7 @@ internal static class TokenizerExtensions
                     {
                         if (position + 5 >= source.Length)
                         {
-                            throw ErrorFactory.CreateSyntaxErrorWithValue("Unrecognized escape sequence \"{0}\" at position {1} near \"{2}\".", source, source.ToString(position, source.Length - position), position, null);
+                            throw ErrorFactory.CreateEvalException("Unrecognized escape sequence \"{0}\" at position {1} near \"{2}\".", source, source.ToString(position, source.Length - position), position, null);
                         }
 
                         string escape = source.ToString(position, 6);
@@ -905,7 +905,7 @@ internal static class TokenizerExtensions
 
             if (token == null)
             {
-                throw ErrorFactory.CreateSyntaxError("Unexpected end of string with unclosed string at position {1} near \"{2}\".", source, index);
+                throw ErrorFactory.CreatePositionException("Unexpected end of string with unclosed string at position {1} near \"{2}\".", source, index);
             }
         }
 
@@ -940,7 +940,7 @@ internal static class TokenizerExtensions
 
             if (isRaw && quoteCount == 1)
             {
-                throw ErrorFactory.CreateSyntaxErrorWithValue("Not enough quotes for raw string literal. The error happened at position {1} near \"{2}\".", source, source.ToString(position, source.Length - position), position, null);
+                throw ErrorFactory.CreateEvalException("Not enough quotes for raw string literal. The error happened at position {1} near \"{2}\".", source, source.ToString(position, source.Length - position), position, null);
             }
 
             for (; position < source.Length; position++)
@@ -965,7 +965,7 @@ internal static class TokenizerExtensions
                     {
                         if (position + 5 >= source.Length)
                         {
-                            throw ErrorFactory.CreateSyntaxErrorWithValue("Unrecognized escape sequence \"{0}\" at position {1} near \"{2}\".", source, source.ToString(position, source.Length - position), position, null);
+                            throw ErrorFactory.CreateEvalException("Unrecognized escape sequence \"{0}\" at position {1} near \"{2}\".", source, source.ToString(position, source.Length - position), position, null);
                         }
 
                         string escape = source.ToString(position, 6);
@@ -996,7 +996,7 @@ internal static class TokenizerExtensions
 
             if (token == null)
             {
-                throw ErrorFactory.CreateSyntaxError("Unexpected end of string with unclosed string at position {1} near \"{2}\".", source, index);
+                throw ErrorFactory.CreatePositionException("Unexpected end of string with unclosed string at position {1} near \"{2}\".", source, index);
             }
         }
 
@@ -1347,7 +1347,7 @@ internal static class TokenizerExtensions
         }
         else
         {
-            throw ErrorFactory.CreateSyntaxErrorWithValue("Unsupported character '{0}' at position {1} near \"{2}\".", source, character.ToString(), currentIndex, null);
+            throw ErrorFactory.CreateEvalException("Unsupported character '{0}' at position {1} near \"{2}\".", source, character.ToString(), currentIndex, null);
         }
 
         return token;
