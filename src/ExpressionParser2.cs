@@ -1449,7 +1449,7 @@ internal static class ExpressionParser2
     }
 
     /// <summary>
-    /// Builds or extends a BinaryContainer. In the container, abs holds the root operator and Right
+    /// Builds or extends a BinaryContainer. In the container, Operand holds the root operator and Right
     /// holds the most recently added operator. Each operator's Alternative points to its parent
     /// operator, or, on an operand, to the operator that owns it. Because rewriters run right to
     /// left, the new operator is inserted into an existing chain by walking up Alternative links
@@ -1474,7 +1474,7 @@ internal static class ExpressionParser2
         // operator are both this operator.
         if (right.Kind != SyntaxKind.BinaryContainer)
         {
-            container = new SyntaxNode(SyntaxKind.BinaryContainer) { abs = operatorNode, Right = operatorNode };
+            container = new SyntaxNode(SyntaxKind.BinaryContainer) { Operand = operatorNode, Right = operatorNode };
             operatorNode.Left = container;
             operatorNode.Body = right;
             right.Alternative = operatorNode;
@@ -1497,8 +1497,8 @@ internal static class ExpressionParser2
         // and takes the old root as its right side.
         if (current == null)
         {
-            operatorNode.Body = container.abs;
-            container.abs = operatorNode;
+            operatorNode.Body = container.Operand;
+            container.Operand = operatorNode;
             operatorNode.Body.Alternative = operatorNode;
         }
         else
@@ -1548,7 +1548,7 @@ internal static class ExpressionParser2
         SyntaxNode container;
         if (right.Kind != SyntaxKind.BinaryContainer)
         {
-            container = new SyntaxNode(SyntaxKind.BinaryContainer) { abs = operatorNode, Right = operatorNode };
+            container = new SyntaxNode(SyntaxKind.BinaryContainer) { Operand = operatorNode, Right = operatorNode };
             operatorNode.Left = container;
             operatorNode.Body = right;
             return container;
@@ -1572,8 +1572,8 @@ internal static class ExpressionParser2
             current = current.Alternative;
             if (current == null)
             {
-                operatorNode.Body = container.abs;
-                container.abs = operatorNode;
+                operatorNode.Body = container.Operand;
+                container.Operand = operatorNode;
                 return container;
             }
         }
