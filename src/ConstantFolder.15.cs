@@ -24,7 +24,7 @@ internal static partial class ConstantFolder
         // guard: with no parameters and no extension instance, an empty list is returned.
         while (parameters.Any() || isExtension)
         {
-            var expressions = parameters.Select(parameter => parameter.ExpressionInternal).ToList();
+            var expressions = parameters.Select(parameter => parameter.Value).ToList();
             {
                 methodParameters = method.GetParameters().ToList();
                 {

@@ -373,9 +373,9 @@ internal static partial class ConstantFolder
                     // A foreach over a literal range such as 1..5 is special-cased. If every
                     // element of the range block is a constant, the range becomes a List<T> filled
                     // by ListInit.
-                    if (node.Condition.Arguments[0].Inner.Body != null && node.Condition.Arguments[0].Inner.Body.Kind == Z.Expressions.CodeAnalysis.SyntaxKind.RangeArrayExpression)
+                    if (node.Condition.Arguments[0].Operand.Body != null && node.Condition.Arguments[0].Operand.Body.Kind == Z.Expressions.CodeAnalysis.SyntaxKind.RangeArrayExpression)
                     {
-                        var range = BuildExpression(foreachScope, node.Condition.Arguments[0].Inner.Body, null, false);
+                        var range = BuildExpression(foreachScope, node.Condition.Arguments[0].Operand.Body, null, false);
 
                         if (range is BlockExpression && ((BlockExpression)range).Expressions != null
                             && ((BlockExpression)range).Expressions.All(x => x.NodeType == ExpressionType.Constant))
@@ -390,7 +390,7 @@ internal static partial class ConstantFolder
                             collection = range;
                     }
                     else
-                        collection = BuildExpression(foreachScope, node.Condition.Arguments[0].Inner.Body, null, false);
+                        collection = BuildExpression(foreachScope, node.Condition.Arguments[0].Operand.Body, null, false);
 
                     ErrorMessages.RequireExpression(collection, node);
                     // GetEnumerator is looked up by name first, as C# does for pattern-based
@@ -423,8 +423,8 @@ internal static partial class ConstantFolder
                     var current = Expression.Property(enumerator, currentProperty);
                     // With "var", the loop variable takes the static type of Current. With an
                     // explicit type, Current is converted to that type, as in C# foreach.
-                    var itemType = node.Condition.Arguments[0].Inner.Expression.Expression.Token.Value == "var" ? current.Type : ResolveTypeNode(foreachScope, node.Condition.Arguments[0].Inner.Expression.Expression, false);
-                    var item = foreachScope.CreateVariable(itemType, node.Condition.Arguments[0].Inner.Expression.Token.Value);
+                    var itemType = node.Condition.Arguments[0].Operand.Expression.Expression.Token.Value == "var" ? current.Type : ResolveTypeNode(foreachScope, node.Condition.Arguments[0].Operand.Expression.Expression, false);
+                    var item = foreachScope.CreateVariable(itemType, node.Condition.Arguments[0].Operand.Expression.Token.Value);
                     // Only the body scope carries the break and continue labels, so break and
                     // continue inside the body bind to this loop.
                     var bodyScope = foreachScope.CreateChildScope(true, true);
@@ -1471,7 +1471,7 @@ internal static partial class ConstantFolder
                     var pending = new List<BinaryOperand>();
                     var resolved = new Dictionary<Z.Expressions.CodeAnalysis.SyntaxNode, Z.Expressions.CodeAnalysis.SyntaxNode>();
                     var expanded = new HashSet<Z.Expressions.CodeAnalysis.SyntaxNode>();
-                    CollectNodeChain(pending, node.Inner);
+                    CollectNodeChain(pending, node.Operand);
 
                     while (pending.Count > 0)
                     {
@@ -1524,18 +1524,18 @@ internal static partial class ConstantFolder
                     // collected, the inner node is lowered directly.
                     if (resolved.Count > 0)
                     {
-                        var rootClone = node.Inner.Clone();
+                        var rootClone = node.Operand.Clone();
 
-                        rootClone.Expression = resolved[node.Inner.Expression];
+                        rootClone.Expression = resolved[node.Operand.Expression];
 
-                        if (resolved.TryGetValue(node.Inner.Body, out var resolvedRootRight))
+                        if (resolved.TryGetValue(node.Operand.Body, out var resolvedRootRight))
                         {
                             rootClone.Body = resolvedRootRight;
                         }
                         result = BuildExpression(scope, rootClone, null, false);
                         break;
                     }
-                    result = BuildExpression(scope, node.Inner, null, false);
+                    result = BuildExpression(scope, node.Operand, null, false);
                     break;
                 }
             case Z.Expressions.CodeAnalysis.SyntaxKind.CommaContainer:
@@ -1554,7 +1554,7 @@ internal static partial class ConstantFolder
                         // a", its type becomes expectedType for the bare names that follow it.
                         if (i == 0)
                             if ((item.Kind == Z.Expressions.CodeAnalysis.SyntaxKind.Literal && item.Expression != null)
-                                || (item.Kind == Z.Expressions.CodeAnalysis.SyntaxKind.BinaryContainer && item.Inner.Kind == Z.Expressions.CodeAnalysis.SyntaxKind.SimpleAssignmentExpression && item.Inner.Expression.Expression != null))
+                                || (item.Kind == Z.Expressions.CodeAnalysis.SyntaxKind.BinaryContainer && item.Operand.Kind == Z.Expressions.CodeAnalysis.SyntaxKind.SimpleAssignmentExpression && item.Operand.Expression.Expression != null))
                                 scope.expectedType = expressions[0].Type;
                     }
 

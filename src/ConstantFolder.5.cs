@@ -61,7 +61,7 @@ internal static partial class ConstantFolder {
                         System.Collections.Generic.List<Z.Expressions.CodeAnalysis.SyntaxNode> assignments = anonymousInitializer.Arguments[0].Kind == Z.Expressions.CodeAnalysis.SyntaxKind.CommaContainer ? anonymousInitializer.Arguments[0].Arguments : anonymousInitializer.Arguments;
                         System.Collections.Generic.Dictionary<string, System.Linq.Expressions.Expression> valuesByName = new System.Collections.Generic.Dictionary<string, System.Linq.Expressions.Expression>();
                         foreach (Z.Expressions.CodeAnalysis.SyntaxNode assignment in assignments) {
-                            Z.Expressions.CodeAnalysis.SyntaxNode nameNode = assignment.Inner.Expression; Z.Expressions.CodeAnalysis.SyntaxNode valueNode = assignment.Inner.Body;
+                            Z.Expressions.CodeAnalysis.SyntaxNode nameNode = assignment.Operand.Expression; Z.Expressions.CodeAnalysis.SyntaxNode valueNode = assignment.Operand.Body;
                             System.Linq.Expressions.Expression value = BuildExpression(context.Scope, valueNode, null, false);
                             // Dictionary.Add throws on a repeated member name, so the same name
                             // assigned twice is rejected here.
@@ -88,10 +88,10 @@ internal static partial class ConstantFolder {
                         if (initializerNode.Arguments[0].Kind == Z.Expressions.CodeAnalysis.SyntaxKind.EqualsExpression || (initializerNode.Arguments[0].Kind == Z.Expressions.CodeAnalysis.SyntaxKind.CommaContainer && initializerNode.Arguments[0].Arguments[0].Kind == Z.Expressions.CodeAnalysis.SyntaxKind.BinaryContainer)) {
                             System.Collections.Generic.List<Z.Expressions.CodeAnalysis.SyntaxNode> assignmentNodes = initializerNode.Arguments[0].Kind == Z.Expressions.CodeAnalysis.SyntaxKind.CommaContainer ? initializerNode.Arguments[0].Arguments : initializerNode.Arguments; System.Collections.Generic.List<System.Linq.Expressions.MemberAssignment> bindings = new System.Collections.Generic.List<System.Linq.Expressions.MemberAssignment>();
                             foreach (Z.Expressions.CodeAnalysis.SyntaxNode assignment in assignmentNodes) {
-                                if ((assignment == null ? null : assignment.Inner == null ? null : assignment.Inner.Expression) == null || assignment.Inner.Body == null) {
+                                if ((assignment == null ? null : assignment.Operand == null ? null : assignment.Operand.Expression) == null || assignment.Operand.Body == null) {
                                     throw ErrorMessages.CreateErrorWithContext("The error occurred for expression \"{0}\" at position {1} near \"{2}\".", node);
                                 }
-                                Z.Expressions.CodeAnalysis.SyntaxNode memberNode = assignment.Inner.Expression; Z.Expressions.CodeAnalysis.SyntaxNode valueNode = assignment.Inner.Body;
+                                Z.Expressions.CodeAnalysis.SyntaxNode memberNode = assignment.Operand.Expression; Z.Expressions.CodeAnalysis.SyntaxNode valueNode = assignment.Operand.Body;
                                 // A property with the written name is looked up first and a field
                                 // second, so a property hides a field of the same name.
                                 System.Reflection.MemberInfo member = newExpression.Type.GetProperty(memberNode.Token.Value); if (member == null) { member = newExpression.Type.GetField(memberNode.Token.Value); }
@@ -107,13 +107,13 @@ internal static partial class ConstantFolder {
                         }
                         // A single assignment without a comma list is bound the same way as one
                         // element of the list above.
-                        if (initializerNode.Arguments[0].Kind == Z.Expressions.CodeAnalysis.SyntaxKind.BinaryContainer && initializerNode.Arguments[0].Inner.Kind == Z.Expressions.CodeAnalysis.SyntaxKind.SimpleAssignmentExpression) {
+                        if (initializerNode.Arguments[0].Kind == Z.Expressions.CodeAnalysis.SyntaxKind.BinaryContainer && initializerNode.Arguments[0].Operand.Kind == Z.Expressions.CodeAnalysis.SyntaxKind.SimpleAssignmentExpression) {
                             System.Collections.Generic.List<Z.Expressions.CodeAnalysis.SyntaxNode> singleAssignment = new System.Collections.Generic.List<Z.Expressions.CodeAnalysis.SyntaxNode>(); singleAssignment.Add(initializerNode.Arguments[0]); System.Collections.Generic.List<System.Linq.Expressions.MemberAssignment> singleBindings = new System.Collections.Generic.List<System.Linq.Expressions.MemberAssignment>();
                             foreach (Z.Expressions.CodeAnalysis.SyntaxNode assignment in singleAssignment) {
-                                if ((assignment == null ? null : assignment.Inner == null ? null : assignment.Inner.Expression) == null || assignment.Inner.Body == null) {
+                                if ((assignment == null ? null : assignment.Operand == null ? null : assignment.Operand.Expression) == null || assignment.Operand.Body == null) {
                                     throw ErrorMessages.CreateErrorWithContext("The error occurred for expression \"{0}\" at position {1} near \"{2}\".", node);
                                 }
-                                Z.Expressions.CodeAnalysis.SyntaxNode memberNode = assignment.Inner.Expression; Z.Expressions.CodeAnalysis.SyntaxNode valueNode = assignment.Inner.Body;
+                                Z.Expressions.CodeAnalysis.SyntaxNode memberNode = assignment.Operand.Expression; Z.Expressions.CodeAnalysis.SyntaxNode valueNode = assignment.Operand.Body;
                                 System.Reflection.MemberInfo member = newExpression.Type.GetProperty(memberNode.Token.Value); if (member == null) { member = newExpression.Type.GetField(memberNode.Token.Value); }
                                 System.Linq.Expressions.Expression value = BuildExpression(context.Scope, valueNode, null, false); ErrorMessages.RequireExpression(value, valueNode);
                                 if (TypeReflectionExtensions.GetMemberType(member) != value.Type) { value = System.Linq.Expressions.Expression.Convert(value, TypeReflectionExtensions.GetMemberType(member)); }
@@ -261,11 +261,11 @@ internal static partial class ConstantFolder {
                     foreach (Z.Expressions.CodeAnalysis.SyntaxNode elementNode in elementNodes) {
                         if (elementNode.Kind == Z.Expressions.CodeAnalysis.SyntaxKind.BinaryContainer) {
                             // A lambda element is built as a delegate of the array's element type.
-                            if (elementNode.Inner.Kind == Z.Expressions.CodeAnalysis.SyntaxKind.SimpleLambdaExpression) {
-                                System.Linq.Expressions.Expression lambda = BuildDelegateLambda(context.Scope, type, elementNode.Inner, ConversionKind.None, false); elements.Add(lambda);
-                            } else if (elementNode.Inner.Expression.Kind == Z.Expressions.CodeAnalysis.SyntaxKind.Number && elementNode.Inner.Body.Kind == Z.Expressions.CodeAnalysis.SyntaxKind.Number && elementNode.Inner.Kind == Z.Expressions.CodeAnalysis.SyntaxKind.RangeArrayExpression) {
+                            if (elementNode.Operand.Kind == Z.Expressions.CodeAnalysis.SyntaxKind.SimpleLambdaExpression) {
+                                System.Linq.Expressions.Expression lambda = BuildDelegateLambda(context.Scope, type, elementNode.Operand, ConversionKind.None, false); elements.Add(lambda);
+                            } else if (elementNode.Operand.Expression.Kind == Z.Expressions.CodeAnalysis.SyntaxKind.Number && elementNode.Operand.Body.Kind == Z.Expressions.CodeAnalysis.SyntaxKind.Number && elementNode.Operand.Kind == Z.Expressions.CodeAnalysis.SyntaxKind.RangeArrayExpression) {
                                 // The casts assume both number literals build to int constants.
-                                int start = (int)((System.Linq.Expressions.ConstantExpression)BuildExpression(context.Scope, elementNode.Inner.Expression, null, false)).Value; int end = (int)((System.Linq.Expressions.ConstantExpression)BuildExpression(context.Scope, elementNode.Inner.Body, null, false)).Value;
+                                int start = (int)((System.Linq.Expressions.ConstantExpression)BuildExpression(context.Scope, elementNode.Operand.Expression, null, false)).Value; int end = (int)((System.Linq.Expressions.ConstantExpression)BuildExpression(context.Scope, elementNode.Operand.Body, null, false)).Value;
                                 for (int value = start; value <= end; value++) {
                                     elements.Add(System.Linq.Expressions.Expression.Constant(value));
                                 }
@@ -306,11 +306,11 @@ internal static partial class ConstantFolder {
             if (initializer.Arguments.Count == 0) {
                 isEmpty = true;
             } else if (initializer.Arguments[0].Arguments == null) {
-                if (initializer.Arguments[0].Inner != null) {
+                if (initializer.Arguments[0].Operand != null) {
                     // When the name itself is a member access, its built expression's text is used
                     // as the name; otherwise the token text is.
-                    string name = initializer.Arguments[0].Inner.Expression.Expression != null ? BuildExpression(context.Scope, initializer.Arguments[0].Inner.Expression, null, false).ToString() : initializer.Arguments[0].Inner.Expression.Token.Value;
-                    members.Add(new System.Tuple<string, System.Linq.Expressions.Expression>(name, BuildExpression(context.Scope, initializer.Arguments[0].Inner.Body, null, false)));
+                    string name = initializer.Arguments[0].Operand.Expression.Expression != null ? BuildExpression(context.Scope, initializer.Arguments[0].Operand.Expression, null, false).ToString() : initializer.Arguments[0].Operand.Expression.Token.Value;
+                    members.Add(new System.Tuple<string, System.Linq.Expressions.Expression>(name, BuildExpression(context.Scope, initializer.Arguments[0].Operand.Body, null, false)));
                 } else if (initializer.Arguments[0].Body != null) {
                     // A member written without a name takes the name of the last part of its
                     // target, as with a projected member access.
@@ -319,9 +319,9 @@ internal static partial class ConstantFolder {
                     members.Add(new System.Tuple<string, System.Linq.Expressions.Expression>(initializer.Arguments[0].Token.Value, BuildExpression(context.Scope, initializer.Arguments[0], null, false)));
                 }} else {
                 foreach (Z.Expressions.CodeAnalysis.SyntaxNode memberNode in initializer.Arguments[0].Arguments) {
-                    if (memberNode.Inner != null) {
-                        string name = memberNode.Inner.Expression.Expression != null ? BuildExpression(context.Scope, memberNode.Inner.Expression, null, false).ToString() : memberNode.Inner.Expression.Token.Value;
-                        members.Add(new System.Tuple<string, System.Linq.Expressions.Expression>(name, BuildExpression(context.Scope, memberNode.Inner.Body, null, false)));
+                    if (memberNode.Operand != null) {
+                        string name = memberNode.Operand.Expression.Expression != null ? BuildExpression(context.Scope, memberNode.Operand.Expression, null, false).ToString() : memberNode.Operand.Expression.Token.Value;
+                        members.Add(new System.Tuple<string, System.Linq.Expressions.Expression>(name, BuildExpression(context.Scope, memberNode.Operand.Body, null, false)));
                     } else if (memberNode.Body != null) {
                         members.Add(new System.Tuple<string, System.Linq.Expressions.Expression>(memberNode.Body.Arguments.Last().Target.Token.Value, BuildExpression(context.Scope, memberNode, null, false)));
                     } else {
@@ -341,7 +341,7 @@ internal static partial class ConstantFolder {
                 if (expandoInitializer.Arguments.Count > 0 && expandoInitializer.Arguments[0].Kind == Z.Expressions.CodeAnalysis.SyntaxKind.CommaContainer) {
                     expandoInitializer = expandoInitializer.Arguments[0];}
                 foreach (Z.Expressions.CodeAnalysis.SyntaxNode assignment in expandoInitializer.Arguments) {
-                    string memberName = assignment.Inner.Expression.Token.Value; System.Linq.Expressions.Expression memberValue = BuildExpression(context.Scope, assignment.Inner.Body, null, false);
+                    string memberName = assignment.Operand.Expression.Token.Value; System.Linq.Expressions.Expression memberValue = BuildExpression(context.Scope, assignment.Operand.Body, null, false);
                 }
                 return ex;
             }
@@ -361,7 +361,7 @@ internal static partial class ConstantFolder {
                         System.Collections.Generic.List<Z.Expressions.CodeAnalysis.SyntaxNode> assignments = anonymousInitializer.Arguments[0].Kind == Z.Expressions.CodeAnalysis.SyntaxKind.CommaContainer ? anonymousInitializer.Arguments[0].Arguments : anonymousInitializer.Arguments;
                         System.Collections.Generic.Dictionary<string, System.Linq.Expressions.Expression> valuesByName = new System.Collections.Generic.Dictionary<string, System.Linq.Expressions.Expression>();
                         foreach (Z.Expressions.CodeAnalysis.SyntaxNode assignment in assignments) {
-                            Z.Expressions.CodeAnalysis.SyntaxNode nameNode = assignment.Inner.Expression; Z.Expressions.CodeAnalysis.SyntaxNode valueNode = assignment.Inner.Body;
+                            Z.Expressions.CodeAnalysis.SyntaxNode nameNode = assignment.Operand.Expression; Z.Expressions.CodeAnalysis.SyntaxNode valueNode = assignment.Operand.Body;
                             System.Linq.Expressions.Expression value = BuildExpression(context.Scope, valueNode, null, false);
                             // A repeated member name makes Dictionary.Add throw.
                             valuesByName.Add(nameNode.ToString(), value);
@@ -384,7 +384,7 @@ internal static partial class ConstantFolder {
                         System.Linq.Expressions.NewExpression newExpression = System.Linq.Expressions.Expression.New(defaultConstructor);
                         System.Collections.Generic.List<Z.Expressions.CodeAnalysis.SyntaxNode> assignmentNodes = initializerNode.Arguments[0].Kind == Z.Expressions.CodeAnalysis.SyntaxKind.CommaContainer ? initializerNode.Arguments[0].Arguments : initializerNode.Arguments; System.Collections.Generic.List<System.Linq.Expressions.MemberAssignment> bindings = new System.Collections.Generic.List<System.Linq.Expressions.MemberAssignment>();
                         foreach (Z.Expressions.CodeAnalysis.SyntaxNode assignment in assignmentNodes) {
-                            Z.Expressions.CodeAnalysis.SyntaxNode memberNode = assignment.Inner.Expression; Z.Expressions.CodeAnalysis.SyntaxNode valueNode = assignment.Inner.Body;
+                            Z.Expressions.CodeAnalysis.SyntaxNode memberNode = assignment.Operand.Expression; Z.Expressions.CodeAnalysis.SyntaxNode valueNode = assignment.Operand.Body;
                             // Property first, then field, by the written name.
                             System.Reflection.MemberInfo member = newExpression.Type.GetProperty(memberNode.Token.Value); if (member == null) { member = newExpression.Type.GetField(memberNode.Token.Value); }
                             System.Linq.Expressions.Expression value = BuildExpression(context.Scope, valueNode, null, false);

@@ -153,22 +153,8 @@ internal static partial class ConstantFolder
 		        leftExpression = System.Linq.Expressions.Expression.Convert(leftExpression, variable.Type);
 		}
 
-		// A DynamicIndex call can only read. Assigning through it is rewritten as a
-		// DynamicIndexSet call with the same target and index, and the value boxed to object.
-		if (!scope.outermostScope.DisableDynamicResolution && variable.NodeType == System.Linq.Expressions.ExpressionType.Call && ((MethodCallExpression)variable).Method.Name == "DynamicIndex")
-		{
-			leftExpression = leftExpression.Type == typeof(object) ? leftExpression : System.Linq.Expressions.Expression.Convert(leftExpression, typeof(object));
-			var argumentList = ((MethodCallExpression)variable).Arguments.ToList();
-			x = System.Linq.Expressions.Expression.Call(typeof(ConstantFolder).GetMethod("DynamicIndexSet", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic), argumentList[0], argumentList[1], leftExpression);
-		}
-		else if (IsDynamicOrObject(variable))
-		{
-			x = BuildSetMember(scope, node, variable, leftExpression);
-		}
-		else
-		{
-			x = System.Linq.Expressions.Expression.Assign(variable, leftExpression);
-		}
+		// A DynamicIndex call can only read, and a late-bound member read is written late-bound.
+		x = AssignOrFallback(scope, node, variable, leftExpression);
 	}
 
 		return x;

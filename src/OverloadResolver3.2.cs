@@ -6,6 +6,7 @@ using System.Reflection;
 
 using Z.Expressions.CodeAnalysis;
 using Z.Expressions.CodeCompiler.CSharp;
+using OverloadResolution = Z.Expressions.CodeCompiler.CSharp.OverloadResolution;
 
 internal partial class OverloadResolver3
 {

@@ -31,7 +31,7 @@ internal partial class OverloadResolver3
                             var types =
                                 allParameterTypes
                                     .Where(v => v.P.Count > level)
-                                    .Select(v => v.P[level].Type)
+                                    .Select(v => DelegateCache.CachedDelegates.ResolveValueType(v.P[level]))
                                     .Distinct()
                                     .ToList();
 
@@ -41,7 +41,7 @@ internal partial class OverloadResolver3
                                 var type1 = type;
                                 var methodsByType =
                                     allParameterTypes
-                                        .Where(v => v.P.Count > level && v.P[level].Type == type1)
+                                        .Where(v => v.P.Count > level && DelegateCache.CachedDelegates.ResolveValueType(v.P[level]) == type1)
                                         .Select(v => v.M).ToList();
 
                                 // Add them to the list that we'll check shortly

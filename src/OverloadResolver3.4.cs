@@ -54,11 +54,11 @@ internal partial class OverloadResolver3
         // Extension methods take priority over generic methods when picking the kind; a generic
         // extension method gets its own kind.
         member.Kind = isExtensionMethod && isGenericMethod
-                          ? OverloadResolution.ApplicableMemberKind.GenericExtensionMethod
+                          ? OverloadResolution.ApplicableMemberKind.ExtensionGeneric
                           : isExtensionMethod
-                          ? OverloadResolution.ApplicableMemberKind.ExtensionMethod :
-                              isGenericMethod ? OverloadResolution.ApplicableMemberKind.GenericMethod :
-                              OverloadResolution.ApplicableMemberKind.NonGenericMethod;
+                          ? OverloadResolution.ApplicableMemberKind.Extension :
+                              isGenericMethod ? OverloadResolution.ApplicableMemberKind.Generic :
+                              OverloadResolution.ApplicableMemberKind.Normal;
 
         if (isExtensionMethod)
         {
@@ -72,7 +72,7 @@ internal partial class OverloadResolver3
         if (!MatchArguments(member, typeInfoList)) return null;
 
         // check argument type
-        if (member.Kind == OverloadResolution.ApplicableMemberKind.GenericMethod || member.Kind == OverloadResolution.ApplicableMemberKind.GenericExtensionMethod)
+        if (member.Kind == OverloadResolution.ApplicableMemberKind.Generic || member.Kind == OverloadResolution.ApplicableMemberKind.ExtensionGeneric)
             if (!InferGenericArguments(member, false)) return null;
 
         if (!TryBindArguments(member, false)) return null;
@@ -84,12 +84,12 @@ internal partial class OverloadResolver3
     {
         var typeArguments = member.Method.GetGenericArguments();
         var typeArgumentList = typeArguments
-                           .Select(arg => new OverloadResolution.ApplicableMemberGenericArgument { Name = arg.Name })
+                           .Select(arg => new OverloadResolution.ApplicableMemberGenericArgument(arg.Name))
                            .ToList();
 
         var methodParameterTypes = member.Method.GetParameters().Select(parameter => parameter.ParameterType)
                                    .ToArray();
-        var argumentTypes = member.Parameters.Select(parameter => parameter.Type).ToArray();
+        var argumentTypes = member.Parameters.Select(DelegateCache.CachedDelegates.ResolveValueType).ToArray();
 
         UnifyParameterTypes(member, methodParameterTypes, argumentTypes, typeArgumentList);
         if (!member.IsValid) return false;
@@ -253,7 +253,7 @@ internal partial class OverloadResolver3
                     var typeInfo =
                         typeInfoList.Find(
                             ti =>
-                            ti.Name == methodParameterType.Name && ti.IsMethodGenericArguments || ti.Name == methodParameterType.Name);
+                            ti.Name == methodParameterType.Name);
                     if (typeInfo != null)
                     {
                         // The first argument to mention a type parameter fixes it. Later arguments

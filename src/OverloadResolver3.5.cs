@@ -11,7 +11,7 @@ using Z.Expressions.CodeCompiler.CSharp.OverloadResolution;
 using Z.Expressions.CodeCompiler.CSharp;
 
 
-internal class OverloadResolver3
+internal partial class OverloadResolver3
 {
     /// <summary>
     /// Fills in missing method type arguments from lambda arguments: each Func parameter whose

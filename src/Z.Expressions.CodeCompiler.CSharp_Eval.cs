@@ -49,12 +49,12 @@ internal static partial class ConstantFolder
             // only when the target is object or every index is object.
             if (member == null && indexes.Count > 0)
             {
-                if (exp.Type == typeof(object) || indexes.All(f => f.Expression.Type == typeof(object)))
+                if (exp.Type == typeof(object) || indexes.All(f => f.Value.Type == typeof(object)))
                 {
                     var exp2 = typeof(ConstantFolder).GetMethod("DynamicIndex", SystemReflection.BindingFlags.Static | SystemReflection.BindingFlags.Public | SystemReflection.BindingFlags.NonPublic);
                     // Indexes are boxed into an object array so the runtime helper accepts any
                     // index types.
-                    var callArgs = indexes.Select(f => f.Expression).ToList().Select(f => Expr.Convert(f, typeof(object))).ToList();
+                    var callArgs = indexes.Select(f => f.Value).ToList().Select(f => Expr.Convert(f, typeof(object))).ToList();
                     var callArgsExp = Expr.NewArrayInit(typeof(object), callArgs);
                     return Expr.Call(exp2, exp, callArgsExp);
                 }
@@ -88,7 +88,7 @@ internal static partial class ConstantFolder
         // supplied by the caller.
         if (genericTypeArguments == null && node.Token == null && node.Body != null && node.Body.Arguments != null && node.Body.Arguments.Count == 1 && node.Body.Arguments[0].Kind == SyntaxKind.GenericTypeExpression)
         {
-            genericTypeArguments = node.Body.Arguments[0].Condition.Arguments.Select(x => x.ToType(scope)).ToList();
+            genericTypeArguments = node.Body.Arguments[0].Condition.Arguments.Select(x => ResolveTypeNode(scope, x, true)).ToList();
         }
 
         // An operator token other than "." or "?." is itself the member name; otherwise the name
@@ -130,7 +130,7 @@ internal static partial class ConstantFolder
                 var exp3 = typeof(ConstantFolder).GetMethod("DynamicMethod", SystemReflection.BindingFlags.Static | SystemReflection.BindingFlags.Public | SystemReflection.BindingFlags.NonPublic);
 
                 // Arguments for the method call
-                var callArgs = args.Select(f => f.Expression).ToList().Select(f => Expr.Convert(f, typeof(object))).ToList();
+                var callArgs = args.Select(f => f.Value).ToList().Select(f => Expr.Convert(f, typeof(object))).ToList();
                 var callArgsExp = Expr.NewArrayInit(typeof(object), callArgs);
 
                 var methodInfo = new List<SystemReflection.MethodInfo>();
@@ -174,7 +174,7 @@ internal static partial class ConstantFolder
                     var exp3 = typeof(ConstantFolder).GetMethod("DynamicStaticMethod", SystemReflection.BindingFlags.Static | SystemReflection.BindingFlags.Public | SystemReflection.BindingFlags.NonPublic);
 
                     // Arguments for the method call
-                    var callArgs = args.Select(f => f.Expression).ToList().Select(f => Expr.Convert(f, typeof(object))).ToList();
+                    var callArgs = args.Select(f => f.Value).ToList().Select(f => Expr.Convert(f, typeof(object))).ToList();
                     var callArgsExp = Expr.NewArrayInit(typeof(object), callArgs);
 
                     return Expr.Call(exp3, Expr.Constant(applicableMember.Method), callArgsExp);

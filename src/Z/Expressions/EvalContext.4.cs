@@ -137,7 +137,7 @@ namespace Z.Expressions
                 // set unchanged.
                 AliasMembers.AddOrUpdate(
                     member.Name
-                    , new ConcurrentDictionary<MemberInfo, byte> {{member, 0}}
+                    , new ConcurrentDictionary<MemberInfo, byte> { [member] = 0 }
                     , (s, bag) =>
                     {
                         if (!bag.ContainsKey(member))

@@ -151,7 +151,7 @@ namespace Z.Expressions
             foreach (var item in DefaultInstance.InternalAddMethods)
             {
                 concurrentDictionary.TryAdd(item.Key, new Tuple<Type, string, bool, List<ZedParameterInfo>>(
-                                                          item.Value.Item1, item.Value.Item2, item.Value.Item3, item.Value.Item4.Select(zedParameterInfo => new ZedParameterInfo(zedParameterInfo)).ToList()));
+                                                          item.Value.Item1, item.Value.Item2, item.Value.Item3, item.Value.Item4.Select(zedParameterInfo => new ZedParameterInfo(zedParameterInfo.ParameterType, zedParameterInfo.Name)).ToList()));
             }
 
             return concurrentDictionary;

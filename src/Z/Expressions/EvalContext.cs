@@ -237,13 +237,10 @@ namespace Z.Expressions
             RegisterType(typeof(System.Diagnostics.Debug));
 
             RegisterType(typeof(System.Diagnostics.EventLog));
-            RegisterType(typeof(System.Diagnostics.EventSchemaTraceListener));
             RegisterType(typeof(System.Diagnostics.Process));
             RegisterType(typeof(System.Diagnostics.Trace));
             RegisterType(typeof(System.ComponentModel.EventDescriptor));
-            RegisterType(typeof(System.Diagnostics.Eventing.EventProvider));
 
-            RegisterType(typeof(System.Diagnostics.Eventing.EventProviderTraceListener));
             RegisterType(typeof(System.Diagnostics.Eventing.Reader.EventLogInformation));
             RegisterType(typeof(System.Diagnostics.Eventing.Reader.EventLogReader));
             RegisterType(typeof(System.Diagnostics.Eventing.Reader.EventLogRecord));

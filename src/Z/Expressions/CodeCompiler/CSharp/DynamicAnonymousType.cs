@@ -205,7 +205,7 @@ namespace Z.Expressions.CodeCompiler.CSharp {
 
         static DynamicAnonymousType() {
             // Run-only access: the assembly cannot be saved and lives for the app domain.
-            ModuleBuilder = Thread.GetDomain().DefineDynamicAssembly(DynamicAnonymousType.AssemblyName, AssemblyBuilderAccess.Run).DefineDynamicModule(AssemblyName.Name);
+            ModuleBuilder = AssemblyBuilder.DefineDynamicAssembly(DynamicAnonymousType.AssemblyName, AssemblyBuilderAccess.Run).DefineDynamicModule(AssemblyName.Name);
             DynamicAnonymousType.DynamicTypes = new Dictionary<string, Tuple<string, System.Type>>();
         }
     }

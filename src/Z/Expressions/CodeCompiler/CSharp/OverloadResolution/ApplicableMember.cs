@@ -40,6 +40,15 @@ namespace Z.Expressions.CodeCompiler.CSharp.OverloadResolution
 
         #endregion
 
+        /// <summary>
+        /// Clears what an earlier comparison decided, so that the candidate is compared afresh.
+        /// </summary>
+        internal void RefreshGeneric()
+        {
+            IsBetter = false;
+            IsAmbiguous = false;
+        }
+
         /// <summary>(Experimental) Creates an out assignment variable for each out parameter.</summary>
         public void CreateOutAssignmentVariable()
         {

@@ -48,5 +48,11 @@ namespace Z.Expressions.CodeCompiler.CSharp.OverloadResolution
         /// The is nullable parameter
         /// </summary>
         public bool IsNullableParameter;
+
+        /// <summary>
+        /// True when the method parameter is generic, so that the most specific candidate is
+        /// resolved again.
+        /// </summary>
+        public bool Generic;
     }
 }
