@@ -133,19 +133,22 @@ internal static partial class ConstantFolder
     {
         internal ExpressionScope Scope;
 
+        /// <summary>
+        /// A dictionary entry "{ k, v }" gives the block of its values, in order.
+        /// </summary>
         internal Expression BuildEntry(SyntaxNode node)
         {
-            return BuildExpression(Scope, node, null, false);
+            return BuildItem(node.Target != null && node.Target.Arguments.Count == 1 ? node.Target.Arguments[0] : node);
         }
 
         internal Expression BuildItem(SyntaxNode node)
         {
-            return BuildEntry(node);
+            return BuildExpression(Scope, node, null, false);
         }
 
         internal Expression BuildElement(SyntaxNode node)
         {
-            return BuildEntry(node);
+            return BuildItem(node);
         }
     }
 
