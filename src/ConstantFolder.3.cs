@@ -630,7 +630,7 @@ internal static partial class ConstantFolder
                         // Each case body and its test values are lowered in the switch scope.
                         // Several test values share one body, for example "case 1: case 2:".
                         var caseBody = BuildExpression(switchScope, caseNode.Target, null, false);
-                        var testValues = caseNode.Arguments.Select(x => BuildExpression(switchScope, x, null, false));
+                        var testValues = caseNode.Arguments.Select(x => BuildExpression(switchScope, x.Target, null, false));
                         var switchCase = Expression.SwitchCase(caseBody, testValues);
                         cases.Add(switchCase);
                     }

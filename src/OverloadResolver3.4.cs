@@ -95,10 +95,10 @@ internal partial class OverloadResolver3
         if (!member.IsValid) return false;
 
         // Further inference runs only when at least one type argument is already known and some
-        // argument is still unbound, such as a lambda whose parameter types depend on those known
-        // type arguments.
+        // type argument is still unbound, such as the return type of a lambda whose parameter
+        // types depend on those known type arguments.
         if (typeArgumentList.Any(typeArgument => typeArgument.Type != null)
-            && member.Parameters.Any(parameter => parameter.MethodParameter == null))
+            && typeArgumentList.Any(typeArgument => typeArgument.Type == null))
         {
             InferGenericParameterTypes(member, methodParameterTypes, member.Parameters, typeArgumentList, secondProcess);
             if (!member.IsValid) return false;
