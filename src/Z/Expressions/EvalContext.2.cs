@@ -176,6 +176,9 @@ namespace Z.Expressions
                             throw new Exception("Oops! The following type '" + resultType + "' is not yet supported for the UseSmartExecuteParameterResolution option.");
                         }
 
+                        foreach (var property in result.GetType().GetProperties())
+                            propertyAdd(eval, new KeyValuePair<string, object>(property.Name, property.GetValue(result)));
+
                     } while (false);
 
                     // i advances once per argument, in step with j.
