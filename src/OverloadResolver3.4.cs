@@ -94,11 +94,10 @@ internal partial class OverloadResolver3
         UnifyParameterTypes(member, methodParameterTypes, argumentTypes, typeArgumentList);
         if (!member.IsValid) return false;
 
-        // Further inference runs only when at least one type argument is already known and some
-        // argument is still unbound, such as a lambda whose parameter types depend on those known
-        // type arguments.
-        if (typeArgumentList.Any(typeArgument => typeArgument.Type != null)
-            && member.Parameters.Any(parameter => parameter.MethodParameter == null))
+        // Further inference runs only when some type argument is still unbound and some parameter
+        // is a Func or Expression, whose lambda can give that type argument as its return type.
+        if (typeArgumentList.Any(DelegateCache.CachedDelegates.IsUnboundArgument)
+            && member.Parameters.Any(DelegateCache.CachedDelegates.IsDelegateOrExpressionParameter))
         {
             InferGenericParameterTypes(member, methodParameterTypes, member.Parameters, typeArgumentList, secondProcess);
             if (!member.IsValid) return false;
