@@ -1,14 +1,174 @@
+using System;
+using System.Collections.Generic;
+using System.Dynamic;
+using System.Linq;
 using Xunit;
+using Z.Expressions.Compiler.Shared;
 
 namespace Z.Expressions.Tests
 {
     public class ExecuteTests
     {
+        public class Box
+        {
+            public int A;
+            public string B { get; set; }
+        }
+
         [Fact]
         public void Execute_GivesTheValueOfCode()
         {
             Assert.Equal(7, new EvalContext().Execute("1 + 2 * 3"));
             Assert.Equal(3, "x + y".Execute(new { x = 1, y = 2 }));
+            Assert.Equal(4L, Eval.Execute<long>("2 + 2"));
+        }
+
+        [Fact]
+        public void Execute_ReadsTheMembersOfAnyObject()
+        {
+            Assert.Equal(8, new EvalContext().Execute("A * 2 + B.Length", new Box { A = 3, B = "xy" }));
+        }
+
+        [Fact]
+        public void Execute_ReadsDictionaryValuesByName()
+        {
+            Assert.Equal(5, new EvalContext().Execute("a + b", new Dictionary<string, object> { ["a"] = 2, ["b"] = 3 }));
+        }
+
+        [Fact]
+        public void Execute_ReadsExpandoMembers()
+        {
+            dynamic expando = new ExpandoObject();
+            expando.a = 4;
+            expando.n = new ExpandoObject();
+            expando.n.b = 5;
+
+            Assert.Equal(9, new EvalContext().Execute("a + n.b", (object)expando));
+        }
+
+        [Fact]
+        public void Execute_ReadsValuesByPosition()
+        {
+            Assert.Equal("ab", new EvalContext().Execute<string>("{0} + {1}", "a", "b"));
+            Assert.Equal(42, "{0} * 2".Execute<int>(21));
+        }
+
+        [Fact]
+        public void Execute_SmartResolutionMergesParameters_AndRefusesANameGivenTwice()
+        {
+            dynamic expando = new ExpandoObject();
+            expando.c = 3;
+            var context = new EvalContext { UseSmartExecuteParameterResolution = true };
+
+            Assert.Equal(6, context.Execute("a + b + c", new { a = 1 }, new Dictionary<string, object> { ["b"] = 2 }, (object)expando));
+            var error = Assert.Throws<Exception>(() => context.Execute("a", new { a = 1 }, new { a = 2 }));
+            Assert.Equal("Oops! Some variable names have been found more than once with the option 'UseSmartExecuteParameterResolution': 'a'", error.Message);
+        }
+
+        [Fact]
+        public void Literals_TakeTheirTypeFromSuffixAndDefaultNumberType()
+        {
+            var context = new EvalContext();
+            Assert.Equal(new object[] { 1, 1L, 3u, 10UL, 1.5f, 1.5d, 1.5m, 255, 16L, 1000d, 0.5d, 'c' },
+                new[] { "1", "1L", "3u", "10UL", "1.5f", "1.5", "1.5m", "0xFF", "0x10L", "1e3", ".5", "'c'" }.Select(code => context.Execute(code)));
+            Assert.Equal(new DateTime(2024, 1, 31), context.Execute("#2024-01-31#"));
+
+            Assert.Equal(2.5m, new EvalContext { DefaultNumberType = DefaultNumberType.Decimal }.Execute("1.5 + 1"));
+            Assert.Equal(2L, new EvalContext { DefaultNumberType = DefaultNumberType.Long }.Execute("2"));
+        }
+
+        [Fact]
+        public void Operators_FollowPrecedence_CheckedWhenFoldedUncheckedAtRunTime()
+        {
+            var context = new EvalContext();
+            Assert.Equal(10, context.Execute("2 + 3 * 4 - 8 / 2"));
+            Assert.Equal(2, context.Execute("5 / 2"));
+            Assert.Equal(2.5, context.Execute("5 / 2.0"));
+            Assert.Equal(1, context.Execute("2 ^ 3"));
+            Assert.Equal(8, context.Execute("1 << 3 & 15 | 0"));
+            Assert.Equal("a", context.Execute("x > 0 ? y > 1 ? \"a\" : \"b\" : \"c\"", new { x = 1, y = 2 }));
+            Assert.Equal(5, context.Execute("(object)null ?? 5"));
+            Assert.Equal(-2, context.Execute("-x + ~0 * +1", new { x = 1 }));
+
+            Assert.Throws<OverflowException>(() => context.Execute("2147483647 + 1"));
+            Assert.Equal(int.MinValue, context.Execute("int.MaxValue + x", new { x = 1 }));
+            Assert.Throws<OverflowException>(() => context.Execute("checked(int.MaxValue + x)", new { x = 1 }));
+
+            Assert.Equal(1024d, new EvalContext { UseCaretForExponent = true }.Execute("2 ^ 10"));
+        }
+
+        [Fact]
+        public void Strings_EscapesVerbatimRawAndInterpolated()
+        {
+            var context = new EvalContext();
+            Assert.Equal("a\tbA", context.Execute("\"a\\tb\\u0041\""));
+            Assert.Equal("a\\b\"", context.Execute("@\"a\\b\"\"\""));
+            Assert.Equal("r\"q", context.Execute("\"\"\"r\"q\"\"\""));
+            Assert.Equal("  1|02|1.50", context.Execute("$\"{x,3}|{y:D2}|{z:F2}\"", new { x = 1, y = 2, z = 1.5 }));
+            Assert.Equal("ab1{", context.Execute("$\"a{$\"b{x}\"}{{\"", new { x = 1 }));
+            Assert.Equal("ab", context.Execute("\"a\" + 'b'"));
+        }
+
+        [Fact]
+        public void Statements_AndLoops()
+        {
+            var context = new EvalContext();
+            Assert.Equal(10, context.Execute("int s=0; for(int i=0;i<5;i++) s+=i; return s;"));
+            Assert.Equal(3, context.Execute("var s=0;foreach(var i in new List<int>{1,2})s+=i;s"));
+            Assert.Equal(4, context.Execute("var i=0; do { i++; } while(i<4); return i;"));
+            Assert.Equal(3, context.Execute("int i=0; while(true){if(++i>2)break;} i"));
+            Assert.Equal(2, context.Execute("int s=0;for(int i=0;i<5;){if(i++>1)continue;s++;}s"));
+            Assert.Equal(5, context.Execute("var r=0; switch(x){case 2: case 1: r=5; break;} r", new { x = 1 }));
+            Assert.Equal(2, context.Execute("switch(x){case 1: return 1; default: return 2;}", new { x = 7 }));
+            Assert.Equal(7, context.Execute("try{int.Parse(\"q\");}catch(Exception e){return 7;}"));
+            Assert.Equal(1, context.Execute("if (x > 0) return 1; else return 2;", new { x = 1 }));
+            Assert.Equal("boom", Assert.Throws<Exception>(() => context.Execute("throw new Exception(\"boom\");")).Message);
+        }
+
+        [Fact]
+        public void Lambdas_AndLinq()
+        {
+            var context = new EvalContext();
+            Assert.Equal(10, context.Execute("new[]{1,2,3}.Where(i=>i>1).Select(i=>i*2).Sum()"));
+            Assert.Equal(2, context.Execute("new[]{1,2}.Select((i,n)=>i*n).Sum()"));
+            Assert.Equal(1, context.Execute("new[]{3,1}.OrderBy(i=>i).First()"));
+            Assert.Equal(4, context.Execute("new[]{1,2}.ToDictionary(i=>i,i=>i*2)[2]"));
+            Assert.Equal(3, context.Execute("Func<int,int> f = a => a + 1; return f(2);"));
+            Assert.Equal(6, context.Execute("Enumerable.Range(1,3).Aggregate((a,b)=>a*b)"));
+        }
+
+        [Fact]
+        public void New_ObjectsArraysCollectionsAndAnonymousTypes()
+        {
+            var context = new EvalContext();
+            context.RegisterType(typeof(Box));
+            Assert.Equal(5, context.Execute("new Box { A = 5, B = \"b\" }.A"));
+            Assert.Equal(3, context.Execute("new List<int> { 1, 2, 3 }.Count"));
+            Assert.Equal(6, context.Execute("new Dictionary<int,int>(){{1,5},{2,6}}[2]"));
+            Assert.Equal(6, context.Execute("new int[2, 3].Length"));
+            Assert.Equal(5, context.Execute("new int[] { 1..5 }.Length"));
+            Assert.Equal(3, context.Execute("new[] { 1, 2 }.Sum()"));
+            Assert.Equal("b", context.Execute("new { A = 1, B = \"b\" }.B"));
+            Assert.Equal(typeof(List<int>), context.Execute("typeof(List<int>)"));
+            Assert.Equal(new object[] { true, "s", 0, "x" }, new[] { "x is int", "\"s\" as string", "default(int)", "nameof(x)" }.Select(code => context.Execute(code, new { x = 1 })));
+        }
+
+        [Fact]
+        public void Methods_DefinedInTheCode_AreCalledLater()
+        {
+            var context = new EvalContext();
+            Assert.Equal(6, context.Execute("public int F(int a){return a*2;} return F(3);"));
+            Assert.Equal(4, context.Execute("public int D(this int a){return a*2;} x.D()", new { x = 2 }));
+        }
+
+        [Fact]
+        public void BadCode_GivesTheLibraryErrorWithPosition()
+        {
+            var context = new EvalContext();
+            Assert.Equal("Missing right expression for binary keyword or operator \"+\" at position 2 near \"+\".", Assert.Throws<EvalException>(() => context.Execute("1 +")).Message);
+            Assert.StartsWith("Oops! The current expression is null. The error occurred for expression \"unknown\" at position 4", Assert.Throws<EvalException>(() => context.Execute("1 + unknown")).Message);
+            Assert.Equal("A token is missing \")\" at position 5 near \"2\".", Assert.Throws<EvalException>(() => context.Execute("(1 + 2")).Message);
+            Assert.Equal("Unexpected end of string with unclosed string at position 4 near \"\\\"abc\".", Assert.Throws<EvalException>(() => context.Execute("1 + \"abc")).Message);
         }
     }
 }
