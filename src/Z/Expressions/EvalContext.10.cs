@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using Z.Expressions.Compiler.Shared;
 
 namespace Z.Expressions
 {
@@ -100,7 +101,7 @@ namespace Z.Expressions
 
             if (names.Count != parameters.Length)
             {
-                throw new Exception(string.Format("The delegate takes {0} parameter(s), but {1} parameter name(s) were given.", parameters.Length, names.Count));
+                throw new EvalException(string.Format("Oops! The delegate takes {0} parameter(s), but {1} parameter name(s) were given.", parameters.Length, names.Count));
             }
 
             var parameterTypes = new Dictionary<string, Type>();
