@@ -457,8 +457,8 @@ static internal class ExpressionCompiler
 
         string cacheKey;
 
-        // The full key includes every entry. The short key differs: it leaves out parameterKind,
-        // filters entries through IsKeyRelevant and adds ForceIncludeInstanceMethodFromParameter.
+        // The full key includes every entry. The short key differs: it leaves out parameterKind
+        // and filters entries through IsKeyRelevant.
         if (context.UseShortCacheKey == false)
         {
             // Entries are sorted by key, so the same settings added in a different order give the
@@ -478,6 +478,10 @@ static internal class ExpressionCompiler
                        ";AllowAddSubtractOperatorToCollection:" + context.AllowAddSubtractOperatorToCollection +
 
                        ";SafeMode:" + context.SafeMode + (context.DynamicGetMemberMissingValueFactory == null ? "" : (context.DynamicGetMemberMissingValueFactory.Method == null ? "" : ";" + context.DynamicGetMemberMissingValueFactory.Method.ToString())) + (context.VariableFactory == null ? "" : (context.VariableFactory.Method == null ? "" : ";" + context.VariableFactory.Method.ToString())) + ";UseCaretForExponent:" + context.UseCaretForExponent + ";ForceObjectAsDynamic:" + context.ForceObjectAsDynamic +
+
+                       ";ForceIncludeInstanceMethodFromParameter:" + context.ForceIncludeInstanceMethodFromParameter +
+
+                       ";ForceCharAsString:" + context.ForceCharAsString + ";UseEqualsAssignmentAsEqualsOperator:" + context.UseEqualsAssignmentAsEqualsOperator +
 
                        ";isLinq:" + isLinq +
 
@@ -499,6 +503,8 @@ static internal class ExpressionCompiler
                        ";AllowAddSubtractOperatorToCollection:" + context.AllowAddSubtractOperatorToCollection +
 
                        ";SafeMode:" + context.SafeMode + (context.DynamicGetMemberMissingValueFactory == null ? "" : (context.DynamicGetMemberMissingValueFactory.Method == null ? "" : ";" + context.DynamicGetMemberMissingValueFactory.Method.ToString())) + (context.VariableFactory == null ? "" : (context.VariableFactory.Method == null ? "" : ";" + context.VariableFactory.Method.ToString())) + ";UseCaretForExponent:" + context.UseCaretForExponent + ";ForceObjectAsDynamic:" + context.ForceObjectAsDynamic +
+
+                       ";ForceCharAsString:" + context.ForceCharAsString + ";UseEqualsAssignmentAsEqualsOperator:" + context.UseEqualsAssignmentAsEqualsOperator +
 
                        ";ForceIncludeInstanceMethodFromParameter:" + context.ForceIncludeInstanceMethodFromParameter +
 

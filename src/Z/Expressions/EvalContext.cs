@@ -41,7 +41,10 @@ namespace Z.Expressions
             // ConstantExpression instances are shared. They cannot be changed after creation, so
             // only the map itself needs copying.
             evalContext.AliasGlobalConstants = new ConcurrentDictionary<string, ConstantExpression>(AliasGlobalConstants);
+            evalContext.AliasGlobalExpressionVariables = new ConcurrentDictionary<string, Expression>(AliasGlobalExpressionVariables);
+            evalContext.AliasGlobalMethodVariables = new ConcurrentDictionary<string, Tuple<List<MethodInfo>, Expression>>(AliasGlobalMethodVariables);
             evalContext.AliasGlobalVariables = new ConcurrentDictionary<string, object>(AliasGlobalVariables);
+            evalContext.AliasKeywords = new ConcurrentDictionary<string, string>(AliasKeywords);
             evalContext.AliasLocalVariables = new ConcurrentDictionary<string, object>(AliasLocalVariables);
 
             // Same per-key copy as for the extension methods, so member registrations stay
