@@ -309,7 +309,8 @@ namespace Z.Expressions.Tests
         [Fact]
         public void Options_ChangeTheCompiledCode_EvenAfterTheSameCodeRanWithoutThem()
         {
-            var context = new EvalContext();
+            // A prefix of its own keeps the shared cache from answering with another test's compile.
+            var context = new EvalContext { CacheKeyPrefix = nameof(Options_ChangeTheCompiledCode_EvenAfterTheSameCodeRanWithoutThem) };
             Assert.Equal(3, context.Execute("1 + 2"));
             Assert.Equal("Convert(3, Object)", context.LastCompiledExpression.ToString());
             context.DisableConstantFolding = true;
