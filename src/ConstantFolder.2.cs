@@ -106,8 +106,9 @@ internal static partial class ConstantFolder
 					if (left.Type != resultExpression.Type)
 						resultExpression = Expression.Convert(resultExpression, left.Type);
 
-					// must equal Linq.Expression to avoid issue in EF
-					resultExpression = Expression.Assign(left, resultExpression);
+					// must equal Linq.Expression to avoid issue in EF; a late-bound member or
+					// indexer read is written back late-bound
+					resultExpression = AssignOrFallback(s, n, left, resultExpression);
 				}
 				else if (expressionMethod == Expression.Equal || expressionMethod == Expression.GreaterThan ||
 						 expressionMethod == Expression.GreaterThanOrEqual ||

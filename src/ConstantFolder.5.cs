@@ -229,12 +229,13 @@ internal static partial class ConstantFolder {
                         return System.Linq.Expressions.Expression.ListInit(newExpression, convertedItems);
                     }
                 } else if (!context.Scope.outermostScope.DisableDynamicResolution) {
-                    if (constructor == null) {
-                        // The dynamic path needs no constructor to exist at compile time; it is
-                        // taken only when some argument passes ValueIsObject. Every argument is
-                        // boxed to object and passed as one object array to the generic
-                        // DynamicConstructor closed over the target type, so the choice of
-                        // constructor happens at run time.
+                    if (constructor == null || bestMember.IsAmbiguous) {
+                        // The dynamic path needs no constructor to exist at compile time, and is
+                        // also used when the constructor was only picked by casting an object
+                        // argument; it is taken only when some argument passes ValueIsObject.
+                        // Every argument is boxed to object and passed as one object array to the
+                        // generic DynamicConstructor closed over the target type, so the choice
+                        // of constructor happens at run time.
                         if (parameters.Any(ConstantFolder.DelegateCache2.Instance.ValueIsObject)) {
                             System.Reflection.MethodInfo dynamicConstructor = typeof(ConstantFolder).GetMethod("DynamicConstructor", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static).MakeGenericMethod(type);
                             System.Collections.Generic.List<System.Linq.Expressions.Expression> argumentValues = parameters.Select(ConstantFolder.DelegateCache2.Instance.GetValue).ToList();
