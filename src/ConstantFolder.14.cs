@@ -436,7 +436,9 @@ internal static partial class ConstantFolder
 
             newScope.labelType = returnType;
             newScope.isLabelPending = true;
-            newScope.needsNewLabel = false;
+            // A void return type may stand for one not known yet (GetVariableNameExpression), so
+            // the first "return value;" gives the label its type.
+            newScope.needsNewLabel = returnType == typeof(void);
 
             // In a body-defined lambda on the right side, the first parameter becomes the scope
             // parameter. Unqualified member names in the body are then resolved lazily against it.
@@ -451,7 +453,7 @@ internal static partial class ConstantFolder
 
             BuildExpression(newScope, conversionKind == ConversionKind.Right ? node : node.Body, null, true);
 
-            Expression expressionBody = newScope.CreateBody(false);
+            Expression expressionBody = newScope.CreateBody(true);
 
             // An object-typed body is converted to the declared return type, and so is any body
             // whose declared return type is object. This happens only for Func delegates; others

@@ -1144,7 +1144,6 @@ internal static class ExpressionParser2
                 // open brace.
                 parser.Current.Kind = SyntaxKind.OpenBraceToken;
                 ParseBlockBody(parser, rule, result);
-                ConsumeSemicolon(parser, result);
                 break;
 
             case SyntaxKind.SimpleAssignmentExpression:

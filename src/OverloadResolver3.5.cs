@@ -125,9 +125,11 @@ internal partial class OverloadResolver3
                     {
                         var newArg = ConstantFolder.GetVariableNameExpression(applicableMember.Scope, applicableMemberParameter, (SyntaxNode)value, methodParameterGenericArgumentTypeList);
                         // When the lambda's return slot was matched through a generic instance
-                        // (flagEnumerable), the inferred type is the first type argument of the
-                        // compiled lambda's return type, not the return type itself.
-                        genericArgument.Type = flagEnumerable ? TypeExtensions3.GetGenericArgumentsOf(TypeExtensions3.GetGenericArgumentsOf(newArg.Type).Last())[0] : TypeExtensions3.GetGenericArgumentsOf(newArg.Type).Last();
+                        // (flagEnumerable), such as IEnumerable<TResult>, the inferred type is the
+                        // type argument of that instance as the compiled lambda's return type
+                        // implements it: int for an int[] as for a List<int>.
+                        var returnType = TypeExtensions3.GetGenericArgumentsOf(newArg.Type).Last();
+                        genericArgument.Type = flagEnumerable ? TypeExtensions3.GetGenericArgumentsOf(new[] { returnType }.Concat(TypeExtensions3.GetDirectInterfaces(returnType)).First(x => TypeExtensions3.IsGenericInstance(x) && x.GetGenericTypeDefinition() == last.GetGenericTypeDefinition()))[0] : returnType;
                         applicableMemberParameter.FormNormalValueExpression = newArg;
                     }
                     catch (Exception) { applicableMember.IsValid = false; return; }

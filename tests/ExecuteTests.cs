@@ -135,6 +135,13 @@ namespace Z.Expressions.Tests
             Assert.Equal(4, context.Execute("new[]{1,2}.ToDictionary(i=>i,i=>i*2)[2]"));
             Assert.Equal(3, context.Execute("Func<int,int> f = a => a + 1; return f(2);"));
             Assert.Equal(6, context.Execute("Enumerable.Range(1,3).Aggregate((a,b)=>a*b)"));
+            var l = new { l = new List<int> { 1, 2, 3, 4 } };
+            Assert.Equal(2, context.Execute("Func<int,int> f = v => {return v;}; return f(2);"));
+            Assert.Equal(5, context.Execute("Func<int,int> f = v => { return v; }; f(5)"));
+            Assert.Equal(1, context.Execute("Action<int> f = v => { }; f(5); 1"));
+            Assert.Equal(20, context.Execute("l.Select(v => { return v * 2; }).Sum()", l));
+            Assert.Equal(2, context.Execute("l.Where(v => { return v > 2; }).Count()", l));
+            Assert.Equal(8, context.Execute("l.SelectMany(v => new[]{v,v}).Count()", l));
         }
 
         [Fact]
