@@ -69,20 +69,21 @@ internal static partial class ConstantFolder
             if (int.TryParse(value, out var _5))
                 return true;
         }
-        // From uint on, the source type is not checked, so any constant whose text parses is
-        // accepted, e.g. -1 fails uint but passes long.
-        if (type == typeof(uint))
+        // uint and long also accept only int constants, e.g. -1 fails uint but passes long, and a
+        // long 2 or a double 2.0 passes neither.
+        if (type == typeof(uint) && objectValue.Type == typeof(int))
         {
             if (uint.TryParse(value, out var _6))
                 return true;
         }
-        if (type == typeof(long))
+        if (type == typeof(long) && objectValue.Type == typeof(int))
         {
             if (long.TryParse(value, out var _7))
                 return true;
         }
-        // ulong is the last range check, so its parse result is returned directly.
-        if (type == typeof(ulong))
+        // ulong is the last range check, so its parse result is returned directly; it accepts int
+        // and long constants.
+        if (type == typeof(ulong) && (objectValue.Type == typeof(int) || objectValue.Type == typeof(long)))
         {
             return ulong.TryParse(value, out var _8);
         }

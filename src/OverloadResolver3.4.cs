@@ -34,9 +34,9 @@ internal partial class OverloadResolver3
         if (TypeExtensions3.IsEnumType(parameterType) != TypeExtensions3.IsEnumType(argumentType)) return 100;
 
         // Here both types are primitive, so the score is the gap between their TypeCode values,
-        // and it can be negative. For example, parameter Int64 (11) and argument Int32 (9) give
-        // -2.
-        return (int)argumentTC - (int)parameterTC;
+        // and a narrower parameter scores lower. For example, parameter Int64 (11) and argument
+        // Int32 (9) give 2, parameter Double (14) gives 5.
+        return (int)parameterTC - (int)argumentTC;
     }
     #endregion method
 

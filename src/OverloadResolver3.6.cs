@@ -234,7 +234,6 @@ internal partial class OverloadResolver3
 								if (valueConstant != null && valueConstant.Type == typeof(char))
 								{
 									parameter.FormNormalValueExpression = Expression.Constant(valueConstant.Value.ToString());
-									parameter.Power = CompareTypeDistance(parameter.MethodParameter.ParameterType, parameter.FormNormalValueExpression.Type);
 									continue;
 								}
 								member.IsValid = false;

@@ -64,15 +64,18 @@ internal partial class OverloadResolver3
 			if (parameterA.Power == 100 && parameterB.Power == 100)
 			{
 				bool ignoreUsualAndUserDefined = false;
+				// An expanded params parameter takes each value as its element type.
+				Type typeA = parameterA.FormExpandableValueExpressions != null ? parameterA.MethodParameter.ParameterType.GetElementType() : parameterA.MethodParameter.ParameterType;
+				Type typeB = parameterB.FormExpandableValueExpressions != null ? parameterB.MethodParameter.ParameterType.GetElementType() : parameterB.MethodParameter.ParameterType;
 				// The assignability test counts only when B is not in expanded params form or A
 				// has no normal-form value.
 				if (parameterB.FormExpandableValueExpressions == null || parameterA.FormNormalValueExpression == null)
 				{
-					if (parameterA.MethodParameter.ParameterType.IsAssignableFrom(parameterB.MethodParameter.ParameterType))
+					if (typeA.IsAssignableFrom(typeB))
 					{
 						if (parameterA.FormExpandableValueExpressions == null || parameterB.FormNormalValueExpression == null)
 						{
-							if (parameterB.MethodParameter.ParameterType.IsAssignableFrom(parameterA.MethodParameter.ParameterType))
+							if (typeB.IsAssignableFrom(typeA))
 							{
 								if (A.Method != null)
 								{
@@ -102,7 +105,7 @@ internal partial class OverloadResolver3
 				{
 					if (parameterB.FormExpandableValueExpressions == null || parameterA.FormNormalValueExpression == null)
 					{
-						aIsBetterViaStandardConversion = parameterA.MethodParameter.ParameterType.IsAssignableFrom(parameterB.MethodParameter.ParameterType);
+						aIsBetterViaStandardConversion = typeA.IsAssignableFrom(typeB);
 					}
 					else
 						aIsBetterViaStandardConversion = false;
@@ -110,7 +113,7 @@ internal partial class OverloadResolver3
 				bool bIsBetterViaStandardConversion;
 				if (parameterA.FormExpandableValueExpressions == null || parameterB.FormNormalValueExpression == null)
 				{
-					bIsBetterViaStandardConversion = parameterB.MethodParameter.ParameterType.IsAssignableFrom(parameterA.MethodParameter.ParameterType);
+					bIsBetterViaStandardConversion = typeB.IsAssignableFrom(typeA);
 				}
 				else
 					bIsBetterViaStandardConversion = false;

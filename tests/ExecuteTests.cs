@@ -154,6 +154,27 @@ namespace Z.Expressions.Tests
         }
 
         [Fact]
+        public void Overloads_ChosenAsCSharpChooses()
+        {
+            var context = new EvalContext();
+            var p = new { l = new List<int> { 1, 2, 3, 4 } };
+            Assert.Equal("axc", context.Execute("\"abc\".Replace('b', 'x')"));
+            Assert.Equal(2, context.Execute("\"abc\".IndexOf('c')"));
+            Assert.Equal(3, context.Execute("\"abca\".LastIndexOf('a')"));
+            Assert.Equal(2, context.Execute("\"a,b\".Split(',').Length"));
+            Assert.Equal("a", context.Execute("new System.Text.StringBuilder().Append('a')").ToString());
+            Assert.Equal("1,2,3,4", context.Execute("string.Join(\",\", l)", p));
+            Assert.Equal(2L, context.Execute("Math.Max(1, 2L)"));
+            Assert.Equal(1.5f, context.Execute("Math.Min(1.5f, 2)"));
+            Assert.Equal("axbc", context.Execute("\"abc\".Insert(1, 'x')"));
+            Assert.Equal(2.5, context.Execute("Math.Max(1, 2.5)"));
+            Assert.Equal(2.0, context.Execute("Math.Max(1, 2.0)"));
+            Assert.Equal("a,b", context.Execute("string.Join(\",\", new[]{\"a\",\"b\"})"));
+            Assert.Equal("1-c", context.Execute("string.Format(\"{0}-{1}\", 1, 'c')"));
+            Assert.Equal(true, context.Execute("l.Contains(2)", p));
+        }
+
+        [Fact]
         public void Methods_DefinedInTheCode_AreCalledLater()
         {
             var context = new EvalContext();
