@@ -46,10 +46,12 @@ internal static partial class ConstantFolder
                     break;
                 }
                 // isCompiled is set only by the UnaryContainer retry further down. In that pass a
-                // bare name is taken as a type and becomes a Type constant, not a variable lookup.
+                // bare name is taken as a type and becomes a Type constant, not a variable lookup;
+                // a name that is no type gives null, so the UnaryContainer reports it.
                 if (scope.isCompiled)
                 {
-                    result = Expression.Constant(ResolveTypeNode(scope, node, true));
+                    var compiledType = ResolveTypeNode(scope, node, true);
+                    result = compiledType == null ? null : Expression.Constant(compiledType);
                     break;
                 }
                 // This is a plain identifier. The lookup may return null; callers such as

@@ -10,6 +10,9 @@ internal static partial class ConstantFolder {
         // used only for error positions and applicable parameters.
         System.Type type = node.Body == null ? null : ResolveTypeNode(context.Scope, node.Body, true);
         Z.Expressions.CodeAnalysis.SyntaxNode initializer = node.Target; Z.Expressions.CodeAnalysis.SyntaxNode argumentList = node.Condition;
+        // "new T { ... }" with a known type is "new T() { ... }": an empty argument list sends it
+        // through the constructor path below, which handles every initializer shape.
+        if (argumentList == null && type != null && initializer != null) { argumentList = new Z.Expressions.CodeAnalysis.SyntaxNode(Z.Expressions.CodeAnalysis.SyntaxKind.GroupContainer, new System.Collections.Generic.List<Z.Expressions.CodeAnalysis.SyntaxNode>()); }
         if (node.Body != null) {
             // Later errors and parameter lookups use the parent of the type node, so positions
             // point at the whole creation expression.
@@ -123,10 +126,11 @@ internal static partial class ConstantFolder {
                             return System.Linq.Expressions.Expression.MemberInit(newExpression, singleBindings);
                         }
                         // Entered for one initializer argument that is either a list whose
-                        // children all pass HasCommaContainerChild, or a body expression with at
-                        // least one comma container among its target arguments; this is the shape
-                        // of { { k, v }, { k, v } }.
-                        if (initializerNode.Arguments.Count == 1 && (initializerNode.Arguments[0].Arguments != null && initializerNode.Arguments[0].Arguments.All(ConstantFolder.DelegateCache2.Instance.HasCommaContainerChild) || (initializerNode.Arguments[0].Kind == Z.Expressions.CodeAnalysis.SyntaxKind.BodyExpression && initializerNode.Arguments[0].Target != null && initializerNode.Arguments[0].Target.Arguments != null && initializerNode.Arguments[0].Target.Arguments.Any(ConstantFolder.DelegateCache2.Instance.IsCommaContainerNode)))) {
+                        // children all pass HasCommaContainerChild, or a body (a body expression,
+                        // or the anonymous body the parser makes of a brace in an initializer)
+                        // with at least one comma container among its target arguments; this is
+                        // the shape of { { k, v }, { k, v } } and of a lone { { k, v } }.
+                        if (initializerNode.Arguments.Count == 1 && (initializerNode.Arguments[0].Arguments != null && initializerNode.Arguments[0].Arguments.All(ConstantFolder.DelegateCache2.Instance.HasCommaContainerChild) || ((initializerNode.Arguments[0].Kind == Z.Expressions.CodeAnalysis.SyntaxKind.BodyExpression || initializerNode.Arguments[0].Kind == Z.Expressions.CodeAnalysis.SyntaxKind.AnonymousBodyContainer) && initializerNode.Arguments[0].Target != null && initializerNode.Arguments[0].Target.Arguments != null && initializerNode.Arguments[0].Target.Arguments.Any(ConstantFolder.DelegateCache2.Instance.IsCommaContainerNode)))) {
                             // Treated as a dictionary only when the type has exactly two generic
                             // arguments and is an ICollection of KeyValuePair of those two.
                             // Dictionary<int, string> qualifies; a List<T> or a custom
@@ -140,7 +144,7 @@ internal static partial class ConstantFolder {
                                 // With no child list the single initializer argument is itself the
                                 // only entry.
                                 if (initializerNode.Arguments[0].Arguments == null) {
-                                    entries.Add(BuildExpression(context.Scope, initializerNode.Arguments[0], null, false));
+                                    entries.Add(context.BuildEntry(initializerNode.Arguments[0]));
                                 } else {
                                     entries = initializerNode.Arguments[0].Arguments.Select(context.BuildEntry).ToList();
                                 }

@@ -2005,7 +2005,7 @@ internal static class ExpressionParser2
             }
             else if (previous != null && !previous.IsNegated)
             {
-                throw SyntaxErrors.CreateUnexpectedTokenError("Unexpected unhandled expression \"{0}\" at position {1} near \"{2}\".", previous.Token);
+                throw SyntaxErrors.CreateUnexpectedTokenError("Unexpected unhandled expression \"{0}\" at position {1} near \"{2}\".", previous.Token ?? current.Token);
             }
 
             if (!isPending)

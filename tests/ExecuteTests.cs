@@ -145,6 +145,9 @@ namespace Z.Expressions.Tests
             Assert.Equal(5, context.Execute("new Box { A = 5, B = \"b\" }.A"));
             Assert.Equal(3, context.Execute("new List<int> { 1, 2, 3 }.Count"));
             Assert.Equal(6, context.Execute("new Dictionary<int,int>(){{1,5},{2,6}}[2]"));
+            Assert.Equal(1, context.Execute("new Dictionary<string,int>(){{\"a\",1}}.Count"));
+            Assert.Equal(2, context.Execute("new Dictionary<string,int>{{\"a\",1},{\"b\",2}}.Count"));
+            Assert.Equal(2, context.Execute("new List<long>{1,2}.Count"));
             Assert.Equal(6, context.Execute("new int[2, 3].Length"));
             Assert.Equal(5, context.Execute("new int[] { 1..5 }.Length"));
             Assert.Equal(3, context.Execute("new[] { 1, 2 }.Sum()"));
@@ -169,6 +172,8 @@ namespace Z.Expressions.Tests
             Assert.StartsWith("Oops! The current expression is null. The error occurred for expression \"unknown\" at position 4", Assert.Throws<EvalException>(() => context.Execute("1 + unknown")).Message);
             Assert.Equal("A token is missing \")\" at position 5 near \"2\".", Assert.Throws<EvalException>(() => context.Execute("(1 + 2")).Message);
             Assert.Equal("Unexpected end of string with unclosed string at position 4 near \"\\\"abc\".", Assert.Throws<EvalException>(() => context.Execute("1 + \"abc")).Message);
+            Assert.EndsWith("The error occurred for expression \".\" at position 1 near \".Nope\".", Assert.Throws<EvalException>(() => context.Execute("x.Nope", new { x = 3 })).Message);
+            Assert.Equal("Unexpected unhandled expression \"{\" at position 11 near \"{new[]{1},new[]{2,3}}.Len\".", Assert.Throws<EvalException>(() => context.Execute("new int[][]{new[]{1},new[]{2,3}}.Length")).Message);
         }
     }
 }
