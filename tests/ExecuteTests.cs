@@ -98,6 +98,18 @@ namespace Z.Expressions.Tests
         }
 
         [Fact]
+        public void Casts_BeforeKeywordsBoolsAndInterpolation()
+        {
+            var context = new EvalContext();
+            Assert.Equal(2147483648L, context.Execute("(long)int.MaxValue + 1"));
+            Assert.Equal(2, context.Execute("(int)double.Parse(\"2.5\")"));
+            Assert.Equal("String", context.Execute("((object)string.Empty).GetType().Name"));
+            Assert.Equal("a3", context.Execute("(object)$\"a{x}\"", new { x = 3 }));
+            Assert.Equal(true, context.Execute("(bool)true"));
+            Assert.Equal(-2147483647L, context.Execute("(long)-int.MaxValue"));
+        }
+
+        [Fact]
         public void Strings_EscapesVerbatimRawAndInterpolated()
         {
             var context = new EvalContext();
