@@ -84,7 +84,7 @@ internal static partial class ConstantFolder {
                     }
                 } else if (initializer != null) {
                     Z.Expressions.CodeAnalysis.SyntaxNode initializerNode = initializer; if (initializerNode.Arguments.Count > 0) {
-                        System.Linq.Expressions.NewExpression newExpression = System.Linq.Expressions.Expression.New(constructor);
+                        System.Linq.Expressions.NewExpression newExpression = System.Linq.Expressions.Expression.New(constructor, bestMember.GetApplicableParameters(node));
                         // An initializer made of assignments, either a single equals expression or
                         // a comma list starting with a binary container, becomes a member
                         // initializer on the chosen constructor.

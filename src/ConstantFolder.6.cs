@@ -15,7 +15,8 @@ internal static partial class ConstantFolder
     {
 	System.Linq.Expressions.Expression x;
 
-	if (node.Body.Kind == Z.Expressions.CodeAnalysis.SyntaxKind.AnonymousBodyContainer)
+	// After "=" in a statement braces are a body expression; for a declared array they initialize it.
+	if (node.Body.Kind == Z.Expressions.CodeAnalysis.SyntaxKind.AnonymousBodyContainer || (node.Body.Kind == Z.Expressions.CodeAnalysis.SyntaxKind.BodyExpression && node.Expression.Expression != null && ResolveTypeNode(scope, node.Expression.Expression, true)?.IsArray == true))
 	{
 		System.Linq.Expressions.Expression newExpr = null;
 		if (node.Expression.Expression != null)
@@ -29,7 +30,8 @@ internal static partial class ConstantFolder
 		}
 
 		var list = new List<System.Linq.Expressions.Expression>();
-	    foreach (var exprNode in node.Body.Target.Arguments[0].Arguments)
+		// The elements are one comma container, a single element or none.
+	    foreach (var exprNode in node.Body.Target.Arguments.Count > 0 && node.Body.Target.Arguments[0].Kind == Z.Expressions.CodeAnalysis.SyntaxKind.CommaContainer ? node.Body.Target.Arguments[0].Arguments : node.Body.Target.Arguments)
 	        list.Add(BuildExpression(scope, exprNode, null, false));
 
 		// The element type comes from the target, so the target must have an array type. For any

@@ -161,6 +161,15 @@ namespace Z.Expressions.Tests
             Assert.Equal("b", context.Execute("new { A = 1, B = \"b\" }.B"));
             Assert.Equal(typeof(List<int>), context.Execute("typeof(List<int>)"));
             Assert.Equal(new object[] { true, "s", 0, "x" }, new[] { "x is int", "\"s\" as string", "default(int)", "nameof(x)" }.Select(code => context.Execute(code, new { x = 1 })));
+            var p = new { x = 3, l = new List<int> { 1, 2, 3, 4 } };
+            Assert.Equal(2, context.Execute("int[] a = {1, 2}; return a.Length;"));
+            Assert.Equal("y", context.Execute("string[] a = {\"x\", \"y\"}; return a[1];"));
+            Assert.Equal(3, context.Execute("int[] a = {x}; return a[0];", p));
+            Assert.Equal(0, context.Execute("int[] a = {}; return a.Length;"));
+            Assert.Equal(5, context.Execute("new List<int>(l) { 5 }.Count", p));
+            Assert.Equal(3, context.Execute("new List<int>(8) { x }[0]", p));
+            Assert.Equal(2, context.Execute("new Dictionary<int, int>(4) { { 1, 2 } }[1]"));
+            Assert.Equal("m", context.Execute("new Exception(\"m\") { Source = \"s\" }.Message"));
         }
 
         [Fact]
