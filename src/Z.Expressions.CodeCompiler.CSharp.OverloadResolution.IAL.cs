@@ -16,17 +16,21 @@ internal partial class OverloadResolver3
 	{
 		ApplicableMember result = null;
 		bool oppositePowers = false;
-		int end = Math.Min(A.NormalParameters.Count, B.NormalParameters.Count);
+		// Arguments are compared in turn; each value expanded into the last (params) parameter is
+		// an argument of its own, scored against the element type.
+		int end = Math.Min(A.NormalParameters.Sum(x => x.FormExpandableValueExpressions != null ? x.FormExpandableValueExpressions.Length : 1), B.NormalParameters.Sum(x => x.FormExpandableValueExpressions != null ? x.FormExpandableValueExpressions.Length : 1));
 		for (int i = 0; i < end; ++i)
 		{
-			ApplicableMemberParameter parameterA = A.NormalParameters[i];
-			ApplicableMemberParameter parameterB = B.NormalParameters[i];
-			if (parameterA.Power != parameterB.Power && !parameterA.IsNullableParameter && !parameterB.IsNullableParameter)
+			ApplicableMemberParameter parameterA = A.NormalParameters[Math.Min(i, A.NormalParameters.Count - 1)];
+			ApplicableMemberParameter parameterB = B.NormalParameters[Math.Min(i, B.NormalParameters.Count - 1)];
+			int powerA = parameterA.FormExpandableValueExpressions != null ? CompareTypeDistance(parameterA.MethodParameter.ParameterType.GetElementType(), parameterA.FormExpandableValueExpressions[i - A.NormalParameters.Count + 1].Type) : parameterA.Power;
+			int powerB = parameterB.FormExpandableValueExpressions != null ? CompareTypeDistance(parameterB.MethodParameter.ParameterType.GetElementType(), parameterB.FormExpandableValueExpressions[i - B.NormalParameters.Count + 1].Type) : parameterB.Power;
+			if (powerA != powerB && !parameterA.IsNullableParameter && !parameterB.IsNullableParameter)
 			{
-				oppositePowers = parameterA.Power == 0 && parameterB.Power == 100 || parameterA.Power == 100 && parameterB.Power == 0;
+				oppositePowers = powerA == 0 && powerB == 100 || powerA == 100 && powerB == 0;
 				// A power of 0 always wins over any other power; otherwise the lower power wins.
 				// Example: powers 3 and 7 pick A, powers 5 and 0 pick B.
-				ApplicableMember applicableMember = parameterA.Power == 0 ? A : parameterB.Power == 0 ? B : parameterA.Power < parameterB.Power ? A : B;
+				ApplicableMember applicableMember = powerA == 0 ? A : powerB == 0 ? B : powerA < powerB ? A : B;
 				// Once one candidate has won a parameter, a later parameter favoring the other
 				// candidate ends the comparison with the earlier winner flagged as ambiguous.
 				if (result != null)
@@ -61,7 +65,7 @@ internal partial class OverloadResolver3
 				}
 				continue;
 			}
-			if (parameterA.Power == 100 && parameterB.Power == 100)
+			if (powerA == 100 && powerB == 100)
 			{
 				bool ignoreUsualAndUserDefined = false;
 				// An expanded params parameter takes each value as its element type.

@@ -182,6 +182,8 @@ namespace Z.Expressions.Tests
             Assert.Equal("a,b", context.Execute("string.Join(\",\", new[]{\"a\",\"b\"})"));
             Assert.Equal("1-c", context.Execute("string.Format(\"{0}-{1}\", 1, 'c')"));
             Assert.Equal(true, context.Execute("l.Contains(2)", p));
+            Assert.Equal(3, context.Execute("\"a,b;c\".Split(',', ';').Length"));
+            Assert.Equal("c", context.Execute("\"a,b;c\".Split(',', ';')[2]"));
         }
 
         [Fact]
