@@ -125,6 +125,9 @@ internal static partial class ConstantFolder
                 break;
         }
 
+        // No operator is looked up for the other kinds; the caller's Expression factory is used.
+        if (methods1 == null) return null;
+
         var arguments = new List<Expression> { leftExpression, rightExpression };
         // Candidates come from both operand types, as in C#. Union drops the duplicates that
         // appear when both operands share a type and the same op_ method is found twice.

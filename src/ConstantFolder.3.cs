@@ -830,12 +830,15 @@ internal static partial class ConstantFolder
                     var right = BuildExpression(scope, node.Body, null, false);
                     ErrorMessages.RequireExpression(left, node.Expression);
                     // string += : a constant right side is turned into its string form at build
-                    // time, and the result is joined through ConvertValueMethod.
+                    // time, any other side that is not a string is passed through ToStringSafe,
+                    // and the result is joined through ConvertValueMethod.
                     if (left.Type == typeof(string))
                     {
                         if (right is ConstantExpression)
                             right = Expression.Constant((right as ConstantExpression).Value.ToString());
                         ErrorMessages.RequireExpression(right, node.Body);
+                        if (right.Type != typeof(string))
+                            right = Expression.Call(Z.Expressions.CodeCompiler.CSharp.Helper.InternalPublicMethod.ToStringSafeMethod2, Expression.Convert(right, typeof(object)));
 
                         result = Expression.AddAssign(left, right, ConvertValueMethod);
                         break;

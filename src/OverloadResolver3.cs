@@ -120,9 +120,9 @@ internal partial class OverloadResolver3
                     .ToList());
         }
 
-        // Overrides are mapped to their base definition, so a method and its override give one
-        // MethodInfo rather than two candidates.
-        methodsInfos = methodsInfos.Select(x => x.IsVirtual ? x.GetBaseDefinition() : x).ToList();
+        // Overrides are mapped to their base definition and repeats are dropped, so a method and
+        // its override, or a static method also registered as an extension, give one candidate.
+        methodsInfos = methodsInfos.Select(x => x.IsVirtual ? x.GetBaseDefinition() : x).Distinct().ToList();
 
         // With explicit type arguments, only generic definitions with exactly that many type
         // parameters are kept, each closed over them; all other methods are dropped.

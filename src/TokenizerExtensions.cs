@@ -1113,13 +1113,14 @@ internal static class TokenizerExtensions
 
                         if (expressionTokens.Count > 2)
                         {
-                            // A trailing ",n" or ":x" pair (alignment or format) is moved from the
+                            // A trailing ",n", ",-n" or ":x" (alignment or format) is moved from the
                             // expression into the format item.
-                            if (expressionTokens[expressionTokens.Count - 2].Kind == SyntaxKind.CommaToken || expressionTokens[expressionTokens.Count - 2].Kind == SyntaxKind.ColonToken)
+                            var size = expressionTokens.Count > 3 && expressionTokens[expressionTokens.Count - 3].Kind == SyntaxKind.CommaToken && expressionTokens[expressionTokens.Count - 2].Kind == SyntaxKind.MinusToken ? 3 : 2;
+                            if (expressionTokens[expressionTokens.Count - size].Kind == SyntaxKind.CommaToken || expressionTokens[expressionTokens.Count - size].Kind == SyntaxKind.ColonToken)
                             {
-                                format.Append(expressionTokens[expressionTokens.Count - 2]);
-                                format.Append(expressionTokens[expressionTokens.Count - 1]);
-                                expressionTokens.RemoveRange(expressionTokens.Count - 2, 2);
+                                foreach (var item in expressionTokens.Skip(expressionTokens.Count - size))
+                                    format.Append(item);
+                                expressionTokens.RemoveRange(expressionTokens.Count - size, size);
                             }
                         }
 

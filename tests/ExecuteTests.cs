@@ -119,6 +119,18 @@ namespace Z.Expressions.Tests
             Assert.Equal("  1|02|1.50", context.Execute("$\"{x,3}|{y:D2}|{z:F2}\"", new { x = 1, y = 2, z = 1.5 }));
             Assert.Equal("ab1{", context.Execute("$\"a{$\"b{x}\"}{{\"", new { x = 1 }));
             Assert.Equal("ab", context.Execute("\"a\" + 'b'"));
+            Assert.Equal("03  |1 |", context.Execute("$\"{x,-4:D2}|{y,-2}|\"", new { x = 3, y = 1 }));
+        }
+
+        [Fact]
+        public void CompoundAssignments_UseTheTypesOwnOperatorOrJoinStrings()
+        {
+            var context = new EvalContext();
+            var p = new { x = 3, dt = new DateTime(2020, 1, 1), t = TimeSpan.FromDays(2) };
+            Assert.Equal(3, context.Execute("var d = dt; d += t; return d.Day;", p));
+            Assert.Equal(2, context.Execute("var a = t; a -= dt - dt; return a.Days;", p));
+            Assert.Equal("ab3", context.Execute("var c = \"ab\"; c += x; return c;", p));
+            Assert.Equal("x2c", context.Execute("var a = \"x\"; a += 2; a += 'c'; return a;"));
         }
 
         [Fact]
@@ -205,6 +217,7 @@ namespace Z.Expressions.Tests
             Assert.Equal(true, context.Execute("l.Contains(2)", p));
             Assert.Equal(3, context.Execute("\"a,b;c\".Split(',', ';').Length"));
             Assert.Equal("c", context.Execute("\"a,b;c\".Split(',', ';')[2]"));
+            Assert.Equal(10, context.Execute("Enumerable.Sum(l)", p));
         }
 
         [Fact]
