@@ -1157,10 +1157,10 @@ internal static class ExpressionParser2
             case SyntaxKind.OrAssignmentExpression:
             case SyntaxKind.LeftShiftAssignmentExpression:
             case SyntaxKind.RightShiftAssignmentExpression:
+            case SyntaxKind.SimpleLambdaExpression:
                 result = ParseRightAssociativeBinary(parser, rule, left, 1);
                 break;
 
-            case SyntaxKind.SimpleLambdaExpression:
             case SyntaxKind.CoalesceExpression:
                 result = ParseRightAssociativeBinary(parser, rule, left, 2);
                 break;
@@ -1514,8 +1514,8 @@ internal static class ExpressionParser2
     }
 
     /// <summary>
-    /// Unlike ParseBinaryExpression, the right operand is parsed immediately. Assignments (1),
-    /// lambdas, coalesce, in and ternary (2), and exponent (13) therefore group to the right.
+    /// Unlike ParseBinaryExpression, the right operand is parsed immediately. Assignments and lambdas (1),
+    /// coalesce, in and ternary (2), and exponent (13) therefore group to the right.
     /// </summary>
     internal static SyntaxNode ParseRightAssociativeBinary(SyntaxParser parser, ParseRule rule, SyntaxNode left, int precedence)
     {

@@ -166,6 +166,10 @@ namespace Z.Expressions.Tests
             Assert.Equal(20, context.Execute("l.Select(v => { return v * 2; }).Sum()", l));
             Assert.Equal(2, context.Execute("l.Where(v => { return v > 2; }).Count()", l));
             Assert.Equal(8, context.Execute("l.SelectMany(v => new[]{v,v}).Count()", l));
+            Assert.Equal(10, context.Execute("var k = 0; l.ForEach(v => k += v); return k;", l));
+            Assert.Equal(7, context.Execute("var k=0;Action<int> f=v=>k=v;f(7);return k;"));
+            Assert.Equal(6, context.Execute("var k=0;Action a=()=>k+=3;a();a();return k;"));
+            Assert.Equal(14, context.Execute("l.Select(v => v = v + 1).Sum()", l));
         }
 
         [Fact]
