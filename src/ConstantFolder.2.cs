@@ -148,11 +148,20 @@ internal static partial class ConstantFolder
 		if (toType != null && commonType.IsEnum)
 			typeEnum = commonType.GetEnumUnderlyingType();
 
+		// A Nullable<> operand lifts the operator as in C#: both sides take the nullable form of
+		// the common type of the underlying types, e.g. int? and decimal give decimal?.
+		if (commonType == typeof(object) && (Nullable.GetUnderlyingType(left.Type) != null || Nullable.GetUnderlyingType(right.Type) != null))
+		{
+			Type liftedType = GetCommonNumericType(Nullable.GetUnderlyingType(left.Type) ?? left.Type, Nullable.GetUnderlyingType(right.Type) ?? right.Type);
+			if (liftedType != null && liftedType.IsValueType)
+				commonType = typeof(Nullable<>).MakeGenericType(liftedType);
+		}
+
 		if (commonType == typeof(object))
 		{
-			// When only one side is Nullable<>, the other side is converted to that nullable type.
-			// When both are Nullable<>, no result is built here and the generic path below handles
-			// them.
+			// A Nullable<> operand with no common value type, such as beside null, converts the
+			// other side to its nullable type. When both are Nullable<>, no result is built here
+			// and the generic path below handles them.
 			if (TypeExtensions3.IsGenericInstance(left.Type) && left.Type.GetGenericTypeDefinition() == typeof(Nullable<>))
 			{
 				if (!TypeExtensions3.IsGenericInstance(right.Type) ||

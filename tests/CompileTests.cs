@@ -78,6 +78,7 @@ namespace Z.Expressions.Tests
             Assert.Equal(12, byName(3, 4));
             Assert.Equal(15, byName(3, 5));
             Assert.Equal(2, list.Count);
+            Assert.Equal(7.5m, "p * q".Compile<Func<decimal, int?, decimal?>>("p", "q")(2.5m, 3));
         }
 
         [Fact]

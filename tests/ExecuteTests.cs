@@ -90,6 +90,13 @@ namespace Z.Expressions.Tests
             Assert.Equal(5, context.Execute("(object)null ?? 5"));
             Assert.Equal(-2, context.Execute("-x + ~0 * +1", new { x = 1 }));
 
+            var nullables = new { d = 2.5m, n = (int?)3, dn = (decimal?)2.5m, b = (byte?)2 };
+            Assert.Equal(7.5m, context.Execute("d * n", nullables));
+            Assert.Equal(true, context.Execute("n < 3.5", nullables));
+            Assert.Equal(7.5m, context.Execute("dn * n", nullables));
+            Assert.Equal(3, context.Execute("b + 1", nullables));
+            Assert.Equal(5.5m, context.Execute("var k = dn; k += n; return k;", nullables));
+
             Assert.Throws<OverflowException>(() => context.Execute("2147483647 + 1"));
             Assert.Equal(int.MinValue, context.Execute("int.MaxValue + x", new { x = 1 }));
             Assert.Throws<OverflowException>(() => context.Execute("checked(int.MaxValue + x)", new { x = 1 }));
