@@ -72,7 +72,7 @@ internal class ErrorMessages
                 if (tempSyntaxNode.Expression != null) tempSyntaxNode = tempSyntaxNode.Expression;
                 else if (tempSyntaxNode.Body != null) tempSyntaxNode = tempSyntaxNode.Body;
                 else if (tempSyntaxNode.Arguments != null && tempSyntaxNode.Arguments.Count > 0) tempSyntaxNode = tempSyntaxNode.Arguments[0];
-                else if (syntaxNode.Right != null && !ReferenceEquals(syntaxNode.Right, syntaxNode)) tempSyntaxNode = syntaxNode.Right;
+                else if (tempSyntaxNode.Right != null && !ReferenceEquals(tempSyntaxNode.Right, tempSyntaxNode)) tempSyntaxNode = tempSyntaxNode.Right;
                 else found = true;
             }
         }

@@ -789,7 +789,7 @@ internal static class ExpressionParser2
             case SyntaxKind.GreaterThanToken:
                 // The lexer emits '>' tokens one at a time so that "List<List<int>>" closes
                 // correctly. Two in a row outside a generic context are joined into '>>'.
-                if (parser.PeekNext().Kind == SyntaxKind.GreaterThanToken)
+                if (parser.IsNextKind(SyntaxKind.GreaterThanToken))
                 {
                     parser.Advance();
                     parser.Current.Value = ">>";

@@ -404,7 +404,7 @@ internal static class TokenizerExtensions
                 hasLetter = true;
                 builder.Append(character);
             }
-            else if (character == '\\' && source[position + 1] == 'u')
+            else if (character == '\\' && position + 5 < source.Length && source[position + 1] == 'u')
             {
                 if (!isVerbatim)
                 {
@@ -817,7 +817,7 @@ internal static class TokenizerExtensions
                             if (isInterpolated && inQuote)
                             {
                                 value.Append(character);
-                                value.Append(EscapeSequences[new string(new[] { '\\', next })]);
+                                value.Append(next);
                             }
                             else
                             {

@@ -33,6 +33,7 @@ namespace Z.Expressions.Tests
         public void Execute_ReadsDictionaryValuesByName()
         {
             Assert.Equal(5, new EvalContext().Execute("a + b", new Dictionary<string, object> { ["a"] = 2, ["b"] = 3 }));
+            Assert.Equal("4a-b", new EvalContext().Execute("a-b + a-b + \"a-b\"", new Dictionary<string, object> { ["a-b"] = 2 }));
         }
 
         [Fact]
@@ -125,6 +126,7 @@ namespace Z.Expressions.Tests
             Assert.Equal("r\"q", context.Execute("\"\"\"r\"q\"\"\""));
             Assert.Equal("  1|02|1.50", context.Execute("$\"{x,3}|{y:D2}|{z:F2}\"", new { x = 1, y = 2, z = 1.5 }));
             Assert.Equal("ab1{", context.Execute("$\"a{$\"b{x}\"}{{\"", new { x = 1 }));
+            Assert.Equal("a\tb", context.Execute("$\"{\"a\\tb\"}\""));
             Assert.Equal("ab", context.Execute("\"a\" + 'b'"));
             Assert.Equal("03  |1 |", context.Execute("$\"{x,-4:D2}|{y,-2}|\"", new { x = 3, y = 1 }));
         }

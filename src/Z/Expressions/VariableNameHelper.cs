@@ -111,9 +111,8 @@ namespace Z.Expressions {
 
                             if (isStringExist.Value && tokens == null && !tokenizeFailed) {
                                 try {
-                                    // Offsets from this token list stay fixed after replacements,
-                                    // while the code grows with each alias inserted. Later matches
-                                    // may be looked up against stale positions.
+                                    // Each replacement clears this list, so the code is tokenized
+                                    // again and the offsets match its current text.
                                     tokens = SyntaxParser.Tokenize(syntaxParserOptions, code, true);
                                 }
                                 catch (Exception) {
@@ -138,6 +137,7 @@ namespace Z.Expressions {
                             }
 
                             code = code.Substring(0, i) + aliasName + code.Substring(i + name.Length);
+                            tokens = null;
                             // Skipping past the inserted alias stops the search from matching
                             // inside the text it just added.
                             i = i + aliasName.Length;

@@ -13,11 +13,10 @@ namespace Z.Expressions.CodeCompiler.CSharp {
         /// Parses on an inline copy of the scope, then builds the body typed to resultType.
         /// </summary>
         public static System.Linq.Expressions.Expression ParseSyntax(ExpressionScope scope, SyntaxNode node, System.Type resultType) {
-            // Set on the original scope before cloning so the clone carries the expected type.
-            scope.labelType = resultType;
-
             // Clone scope to keep the expected type for recursive call
             var opScope = scope.CreateInlineScope();
+            // Set on the clone only, so the caller's scope keeps its own expected type.
+            opScope.labelType = resultType;
 
             // Parse lambda to expression
             ConstantFolder.BuildExpression(opScope, node, null, true);
