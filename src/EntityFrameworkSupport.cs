@@ -122,7 +122,9 @@ internal class EntityFrameworkSupport
 			relationalFactoryType = providerAssembly.GetType(("Microsoft.EntityFrameworkCore.Query.RelationalQueryContextFactory"));
 		}
 		
-		Type relationalType = relationalFactoryType;
+		// A provider that is not relational has no relational factory type; its own factory type
+		// is searched instead.
+		Type relationalType = relationalFactoryType ?? factory.GetType();
 		PropertyInfo dependenciesProperty = null;
 		FieldInfo dependenciesField = null;
 		// Both lookups always run because the locals start as null; the property form is tried
@@ -349,6 +351,7 @@ internal class EntityFrameworkSupport
 		bool isPostgreSql = command.GetType().Name == ("PgSqlCommand") || command.GetType().Name == ("NpgsqlCommand");
 		bool isHana = command.GetType().Namespace.Contains(("Hana"));
 		bool isEffort = command.GetType().FullName.Contains(("Effort"));
+		command.Dispose();
 		Assembly providerAssembly = GetStoreProviderAssembly(objectContext);
 		// The SQL functions type is registered only for providers not matched by these command
 		// type tests; detection goes by name or namespace text, so a type containing MySql,
@@ -377,8 +380,8 @@ internal class EntityFrameworkSupport
 	internal static object GetInnerObjectQuery(System.Linq.IQueryable query, Assembly assembly)
 	{
 		Type objectQueryType = assembly.GetType(("System.Data.Entity.Core.Objects.ObjectQuery"));
-		// An exact ObjectQuery is returned as is; subclasses fall through to the lookups below.
-		if (query.GetType() == objectQueryType)
+		// An ObjectQuery, such as a typed ObjectQuery<T> or ObjectSet<T>, is returned as is.
+		if (objectQueryType.IsAssignableFrom(query.GetType()))
 		{
 			return query;
 		}

@@ -606,13 +606,13 @@ static internal class ExpressionCompiler
             }
         }
 
-        // Both ignore lists are removed from Item3, the method names; property sets in Item2 are
-        // left unchanged.
+        // Shared property and field names leave the property sets in Item2; shared method names
+        // leave the method sets in Item3.
         foreach (Tuple<Type, HashSet<string>, HashSet<string>> item in categorizedTypeMembers)
         {
             foreach (string property in ignorePropertyList)
             {
-                item.Item3.Remove(property);
+                item.Item2.Remove(property);
             }
 
             foreach (string method in ignoreMethodList)

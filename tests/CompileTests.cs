@@ -82,6 +82,16 @@ namespace Z.Expressions.Tests
         }
 
         [Fact]
+        public void Compile_ObjectTypes_ExposeTheMembersNoOtherParameterHas()
+        {
+            // Item1 belongs to both parameters, so neither exposes it and the global variable answers.
+            var context = new EvalContext().RegisterGlobalVariable("Item1", 7);
+            var compiled = context.Compile("Item1 + Item2", typeof(Tuple<int>), typeof(Tuple<int, int>));
+
+            Assert.Equal(9, compiled(Tuple.Create(1), Tuple.Create(1, 2)));
+        }
+
+        [Fact]
         public void Compile_SameCodeAgain_GivesTheCachedDelegate()
         {
             var context = new EvalContext();

@@ -77,14 +77,17 @@ namespace Z.Expressions.Tests
         [Fact]
         public void Execute_FillsExpressionFromLambda()
         {
-            // A constant body, a body that needs no lambda parameter, and a plain string constant.
+            // A constant body, a body that needs no lambda parameter, a plain string constant, and
+            // a lambda that is not a string, whose text is used as it is.
             var limit = "3";
             Expression<Func<int, string>> constant = x => "x > 3";
             Expression<Func<int, string>> closure = x => "x > " + limit;
+            Expression<Func<int, bool>> predicate = x => x > 3;
 
             Assert.Equal(new[] { 5, 4 }, (IEnumerable<int>)EvalLinq.Execute("{1}.Where({expression})", false, constant, list));
             Assert.Equal(new[] { 5, 4 }, (IEnumerable<int>)EvalLinq.Execute("{1}.Where({expression})", false, closure, list));
             Assert.Equal(new[] { 5, 4 }, (IEnumerable<int>)EvalLinq.Execute("{1}.Where({expression})", false, Expression.Constant("x => x > 3"), list));
+            Assert.Equal(new[] { 5, 4 }, (IEnumerable<int>)EvalLinq.Execute("{1}.Where({expression})", false, predicate, list));
         }
 
         [Fact]

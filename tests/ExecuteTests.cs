@@ -194,6 +194,7 @@ namespace Z.Expressions.Tests
             Assert.Equal(5, context.Execute("new int[] { 1..5 }.Length"));
             Assert.Equal(3, context.Execute("new[] { 1, 2 }.Sum()"));
             Assert.Equal("b", context.Execute("new { A = 1, B = \"b\" }.B"));
+            Assert.Equal(false, context.Execute("new{A=1,B=\"x\"}.Equals(new{A=1,B=\"y\"})"));
             Assert.Equal(typeof(List<int>), context.Execute("typeof(List<int>)"));
             Assert.Equal(new object[] { true, "s", 0, "x" }, new[] { "x is int", "\"s\" as string", "default(int)", "nameof(x)" }.Select(code => context.Execute(code, new { x = 1 })));
             var p = new { x = 3, l = new List<int> { 1, 2, 3, 4 } };
@@ -203,6 +204,7 @@ namespace Z.Expressions.Tests
             Assert.Equal(0, context.Execute("int[] a = {}; return a.Length;"));
             Assert.Equal(5, context.Execute("new List<int>(l) { 5 }.Count", p));
             Assert.Equal(3, context.Execute("new List<int>(8) { x }[0]", p));
+            Assert.Equal(2, context.Execute("l.Select(i=>new{A=i%2,B=\"s\"}).Distinct().Count()", p));
             Assert.Equal(2, context.Execute("new Dictionary<int, int>(4) { { 1, 2 } }[1]"));
             Assert.Equal("m", context.Execute("new Exception(\"m\") { Source = \"s\" }.Message"));
         }

@@ -70,14 +70,15 @@ namespace Z.Expressions
             var result = false;
 
             // The short name is tried first. If it maps to a different type, the full name is
-            // never checked and the result is false.
+            // checked next.
             if (AliasTypes.TryGetValue(type.Name, out var found))
             {
                 // Compares the stored type with this one, so a different type registered under the
                 // same name does not count.
                 result = found == type;
             }
-            else if (AliasTypes.TryGetValue(type.FullName, out found))
+
+            if (!result && AliasTypes.TryGetValue(type.FullName, out found))
             {
                 result = found == type;
             }

@@ -317,8 +317,8 @@ namespace Z.Expressions
             var methodInfos = members.OfType<MethodInfo>();
 
             UnregisterStaticField(fieldInfos.ToArray());
-            UnregisterStaticField(propertyInfos.ToArray());
-            UnregisterStaticField(methodInfos.ToArray());
+            UnregisterStaticProperty(propertyInfos.ToArray());
+            UnregisterStaticMethod(methodInfos.ToArray());
 
             return this;
         }

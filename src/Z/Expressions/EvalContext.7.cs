@@ -360,10 +360,10 @@ namespace Z.Expressions
         /// <summary>Releases the data held by this context.</summary>
         public void Dispose()
         {
-            // Dispose calls Clear on localCache before nulling it, so a second Dispose call throws
-            // NullReferenceException; after disposal the alias and cache members are null and any
+            // Dispose clears localCache, when there is one, before nulling it, so a second Dispose
+            // call does nothing more; after disposal the alias and cache members are null and any
             // later read or evaluation through this context will fail.
-            localCache.Clear();
+            localCache?.Clear();
             localCache = null;
             AliasExtensionMethods = null;
             AliasGlobalConstants = null;

@@ -57,13 +57,17 @@ namespace Z.Expressions
                     }
                 }
 
-                // Fallback: strips only the first and last double quote from the expression text.
+                // Fallback: strips only the first and last double quote from the expression text; a
+                // text with no double quote is used as it is.
                 if (string.IsNullOrEmpty(expression))
                 {
                     // remove constant from lambda
                     expression = exp.ToString();
-                    expression = expression.Remove(expression.IndexOf('"'), 1);
-                    expression = expression.Remove(expression.LastIndexOf('"'), 1);
+                    if (expression.IndexOf('"') != -1)
+                    {
+                        expression = expression.Remove(expression.IndexOf('"'), 1);
+                        expression = expression.Remove(expression.LastIndexOf('"'), 1);
+                    }
                 }
 
                 code = code.Replace("{expression}", expression);

@@ -163,13 +163,16 @@ namespace Z.Expressions.CodeCompiler.CSharp {
 
             foreach (FieldInfo fieldInfo in fields) {
                 Label nextLabel = ilgen.DefineLabel();
-                MethodInfo getDefaultEqualityComparer = typeof(EqualityComparer<>).GetMethod("get_Default");
+                // The comparer is closed over the field's own type, so each field uses its own
+                // EqualityComparer<T>.
+                Type comparerType = typeof(EqualityComparer<>).MakeGenericType(fieldInfo.FieldType);
+                MethodInfo getDefaultEqualityComparer = TypeBuilder.GetMethod(comparerType, typeof(EqualityComparer<>).GetMethod("get_Default"));
                 ilgen.EmitCall(OpCodes.Call, getDefaultEqualityComparer, null);
                 ilgen.Emit(OpCodes.Ldarg_0);
                 ilgen.Emit(OpCodes.Ldfld, fieldInfo);
                 ilgen.Emit(OpCodes.Ldloc, other);
                 ilgen.Emit(OpCodes.Ldfld, fieldInfo);
-                MethodInfo equalsMethod = typeof(EqualityComparer<>).GetMethods().First(p => p.Name == "Equals");
+                MethodInfo equalsMethod = TypeBuilder.GetMethod(comparerType, typeof(EqualityComparer<>).GetMethods().First(p => p.Name == "Equals"));
                 ilgen.EmitCall(OpCodes.Callvirt, equalsMethod, null);
                 // The first unequal field returns false; falling through all fields returns true.
                 ilgen.Emit(OpCodes.Brtrue_S, nextLabel);
@@ -191,11 +194,12 @@ namespace Z.Expressions.CodeCompiler.CSharp {
             ilgen.Emit(OpCodes.Ldc_I4_0);
 
             foreach (FieldInfo field in fields) {
-                MethodInfo getDefaultEqualityComparer = typeof(EqualityComparer<>).GetMethod("get_Default");
+                Type comparerType = typeof(EqualityComparer<>).MakeGenericType(field.FieldType);
+                MethodInfo getDefaultEqualityComparer = TypeBuilder.GetMethod(comparerType, typeof(EqualityComparer<>).GetMethod("get_Default"));
                 ilgen.EmitCall(OpCodes.Call, getDefaultEqualityComparer, null);
                 ilgen.Emit(OpCodes.Ldarg_0);
                 ilgen.Emit(OpCodes.Ldfld, field);
-                MethodInfo hashCodeMethod = typeof(EqualityComparer<>).GetMethods().First(p => p.Name == "GetHashCode");
+                MethodInfo hashCodeMethod = TypeBuilder.GetMethod(comparerType, typeof(EqualityComparer<>).GetMethods().First(p => p.Name == "GetHashCode"));
                 ilgen.EmitCall(OpCodes.Callvirt, hashCodeMethod, null);
                 ilgen.Emit(OpCodes.Xor);
             }
