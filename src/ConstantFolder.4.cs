@@ -150,7 +150,6 @@ internal static partial class ConstantFolder {
                             break;
                         case Z.Expressions.CodeAnalysis.SyntaxKind.NullableTypeExpression:
                             type = typeof(System.Nullable<>).MakeGenericType(new System.Type[]{type});
-                            index = index + 1;
                             break;
                         case Z.Expressions.CodeAnalysis.SyntaxKind.MethodGenericAccessExpression:
                             {

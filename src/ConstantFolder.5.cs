@@ -345,10 +345,14 @@ internal static partial class ConstantFolder {
                 ex = System.Linq.Expressions.Expression.New(expandoConstructor);
                 if (expandoInitializer.Arguments.Count > 0 && expandoInitializer.Arguments[0].Kind == Z.Expressions.CodeAnalysis.SyntaxKind.CommaContainer) {
                     expandoInitializer = expandoInitializer.Arguments[0];}
+                // Each assignment becomes an Add of its name and boxed value on the expando's
+                // IDictionary<string, object>.
+                System.Reflection.MethodInfo expandoAdd = typeof(System.Collections.Generic.IDictionary<string, object>).GetMethod("Add"); System.Collections.Generic.List<System.Linq.Expressions.ElementInit> expandoMembers = new System.Collections.Generic.List<System.Linq.Expressions.ElementInit>();
                 foreach (Z.Expressions.CodeAnalysis.SyntaxNode assignment in expandoInitializer.Arguments) {
                     string memberName = assignment.Operand.Expression.Token.Value; System.Linq.Expressions.Expression memberValue = BuildExpression(context.Scope, assignment.Operand.Body, null, false);
+                    expandoMembers.Add(System.Linq.Expressions.Expression.ElementInit(expandoAdd, System.Linq.Expressions.Expression.Constant(memberName), System.Linq.Expressions.Expression.Convert(memberValue, typeof(object))));
                 }
-                return ex;
+                return System.Linq.Expressions.Expression.ListInit((System.Linq.Expressions.NewExpression)ex, expandoMembers);
             }
             ex = System.Linq.Expressions.Expression.New(expandoConstructor);
         } else {
@@ -393,6 +397,8 @@ internal static partial class ConstantFolder {
                             // Property first, then field, by the written name.
                             System.Reflection.MemberInfo member = newExpression.Type.GetProperty(memberNode.Token.Value); if (member == null) { member = newExpression.Type.GetField(memberNode.Token.Value); }
                             System.Linq.Expressions.Expression value = BuildExpression(context.Scope, valueNode, null, false);
+                            // As above, the value is converted to the member's type when the types differ.
+                            if (TypeReflectionExtensions.GetMemberType(member) != value.Type) { value = System.Linq.Expressions.Expression.Convert(value, TypeReflectionExtensions.GetMemberType(member)); }
                             System.Linq.Expressions.MemberAssignment binding = System.Linq.Expressions.Expression.Bind(member, value);
                             bindings.Add(binding);
                         }

@@ -59,7 +59,12 @@ internal static partial class ConstantFolder
 	}
 	else
 	{
+		// The expected type declares this target only. Names and assignments inside the value
+		// are read and written as they are, so it is set aside while the value is built.
+		var expectedType = scope.expectedType;
+		scope.expectedType = null;
 		var leftExpression = BuildExpression(scope, node.Body, null, false);
+		scope.expectedType = expectedType;
 		System.Linq.Expressions.Expression variable = null;
 
 
@@ -309,8 +314,8 @@ internal static partial class ConstantFolder
 				return System.Linq.Expressions.Expression.Constant(!scope.IsNotSpecialKind && left == int.MinValue && right == -1 ? int.MinValue : left / right);
 			case Z.Expressions.CodeAnalysis.SyntaxKind.ModuloExpression:
 				// Any value modulo -1 is 0. Returning 0 directly avoids the OverflowException that
-				// int.MinValue % -1 raises at run time.
-				return System.Linq.Expressions.Expression.Constant(right == -1 ? 0 : left % right);
+				// int.MinValue % -1 raises at run time. A null left still gives null.
+				return System.Linq.Expressions.Expression.Constant(left != null && right == -1 ? 0 : left % right);
 			case Z.Expressions.CodeAnalysis.SyntaxKind.LeftShiftExpression:
 				return System.Linq.Expressions.Expression.Constant(left << right);
 			case Z.Expressions.CodeAnalysis.SyntaxKind.RightShiftExpression:

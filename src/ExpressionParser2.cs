@@ -1099,6 +1099,13 @@ internal static class ExpressionParser2
                     parser.Current.Kind = SyntaxKind.ConditionalMemberAccessExpression;
                     result = ParseExpression(parser, rule, left, false);
                 }
+                // "?[]" and "?[,]" index nothing, so the '?' is a nullable type suffix before an
+                // array suffix, as in "int?[]".
+                else if (next != null && next.Kind == SyntaxKind.OpenBracketToken && parser.PeekAt(1) != null && (parser.PeekAt(1).Kind == SyntaxKind.CloseBracketToken || parser.PeekAt(1).Kind == SyntaxKind.CommaToken))
+                {
+                    parser.Current.Kind = SyntaxKind.NullableTypeExpression;
+                    result = ParseExpression(parser, rule, left, false);
+                }
                 else if (next != null && next.Kind == SyntaxKind.OpenBracketToken)
                 {
                     parser.MoveNext();

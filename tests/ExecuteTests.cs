@@ -152,7 +152,10 @@ namespace Z.Expressions.Tests
             Assert.Equal(5, context.Execute("var r=0; switch(x){case 2: case 1: r=5; break;} r", new { x = 1 }));
             Assert.Equal(2, context.Execute("switch(x){case 1: return 1; default: return 2;}", new { x = 7 }));
             Assert.Equal(7, context.Execute("try{int.Parse(\"q\");}catch(Exception e){return 7;}"));
+            Assert.Equal(1, context.Execute("try { x.ToString(); } catch { } return 1;", new { x = 5 }));
             Assert.Equal(1, context.Execute("if (x > 0) return 1; else return 2;", new { x = 1 }));
+            Assert.Equal(3, context.Execute("int c = 0; int a = 1, b = c = 3; return c;"));
+            Assert.Equal(3, context.Execute("int a = 1, b = x.A = 3; return x.A;", new { x = new Box() }));
             Assert.Equal("boom", Assert.Throws<Exception>(() => context.Execute("throw new Exception(\"boom\");")).Message);
         }
 
@@ -195,6 +198,7 @@ namespace Z.Expressions.Tests
             Assert.Equal(3, context.Execute("new[] { 1, 2 }.Sum()"));
             Assert.Equal("b", context.Execute("new { A = 1, B = \"b\" }.B"));
             Assert.Equal(typeof(List<int>), context.Execute("typeof(List<int>)"));
+            Assert.Equal(typeof(int?[]), context.Execute("typeof(int?[])"));
             Assert.Equal(new object[] { true, "s", 0, "x" }, new[] { "x is int", "\"s\" as string", "default(int)", "nameof(x)" }.Select(code => context.Execute(code, new { x = 1 })));
             var p = new { x = 3, l = new List<int> { 1, 2, 3, 4 } };
             Assert.Equal(2, context.Execute("int[] a = {1, 2}; return a.Length;"));

@@ -327,8 +327,9 @@ namespace Z.Expressions.CodeCompiler.CSharp
                     if (body.Type == typeof(void))
                     {
                         // A void body with a typed result gets the result type's default appended,
-                        // for example 0 for int.
-                        body = Expression.Block(body, Expression.Constant(TypeExtensions.GetDefaultValue(tResult)));
+                        // for example 0 for int. It is typed as the result type, so that a null
+                        // default, as for string, is not typed object.
+                        body = Expression.Block(body, Expression.Constant(TypeExtensions.GetDefaultValue(tResult), tResult));
                     }
                     else if (tResult == typeof(void))
                     {
