@@ -18,9 +18,9 @@ internal static partial class ConstantFolder
     {
         var interfaceFounds = left.Type.GetInterfaces().Count(x => x.IsGenericType && x.GetGenericTypeDefinition() == typeof(ICollection<>));
 
-        // Several ICollection<T> implementations make the element type ambiguous, so this is
-        // rejected here; zero implementations make the Single call below throw instead.
-        if (interfaceFounds > 1)
+        // Several ICollection<T> implementations make the element type ambiguous, and none leaves
+        // no element type, so both are rejected here before the Single call below.
+        if (interfaceFounds != 1)
         {
             throw ErrorMessages.CreateEvalException("Oops! The left expression must inherit from the `ICollection<>` interface in the method `AddRemoveICollection`", syntaxNode.Expression);
         }

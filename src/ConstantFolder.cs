@@ -333,6 +333,13 @@ internal static partial class ConstantFolder
       result = null;
     }
 
+    // A null count, as in 1 << null, lifts the shift: the result is null of the nullable result
+    // type, not the left value shifted by zero.
+    if (result != null && constantExpression2.Value == null && result.Type.IsValueType)
+    {
+      result = Expression.Constant(null, typeof(Nullable<>).MakeGenericType(result.Type));
+    }
+
     // As in the binary fold, a null result becomes the "cannot be applied" EvalException with both
     // operand types.
     if (result == null)

@@ -35,10 +35,9 @@ internal static partial class ConstantFolder
                 return Expression.Constant(!excs.IsNotSpecialKind && left == long.MinValue && right == -1 ? long.MinValue : left / right);
             case SyntaxKind.ModuloExpression:
                 // A divisor of -1 always yields 0 and is short-circuited, because long.MinValue %
-                // -1 throws OverflowException on .NET even though the result is defined. Here the
-                // int literal 0 lifts to long?, so a null left with a -1 right still folds to 0,
-                // not null.
-                return Expression.Constant(right == -1 ? 0 : left % right);
+                // -1 throws OverflowException on .NET even though the result is defined. A null
+                // left is not short-circuited, so it still folds to null.
+                return Expression.Constant(left != null && right == -1 ? 0 : left % right);
             case SyntaxKind.BitwiseAndExpression:
                 return Expression.Constant(left & right);
             case SyntaxKind.BitwiseOrExpression:
