@@ -255,10 +255,13 @@ internal static partial class OverloadResolver {
             }
 
             // A missing argument for an optional parameter is filled with that parameter's default
-            // value as a constant.
+            // value, converted to the parameter type. A null default, or none given (Missing) for a
+            // parameter other than object, is the parameter type's default, as in C#.
             if (i >= arguments.Count) {
                 if (self.IsOptional) {
-                    newArgumentList.Add(Expression.Constant(self.DefaultValue));
+                    newArgumentList.Add(self.DefaultValue == null || self.DefaultValue is Missing && self.ParameterType != typeof(object)
+                        ? Expression.Default(self.ParameterType)
+                        : Expression.Convert(Expression.Constant(self.DefaultValue), self.ParameterType));
                     continue;
                 }
             }
@@ -536,6 +539,10 @@ internal static partial class OverloadResolver {
         var parameters = genericMethod.GetParameters();
         for (int i = 0; i < parameters.Length; i++) {
             var parameter = parameters[i];
+            if (i >= genericMethodArgInfo.ArgumentTypes.Length) {
+                continue;
+            }
+
             if (parameter.ParameterType.IsByRef) {
                 // The type name of a by-ref parameter ends with '&'. Removing it lets a parameter
                 // of type ref T be matched by name.
@@ -655,11 +662,11 @@ internal static partial class OverloadResolver {
                         }
 
                         // Unresolved type parameters are filled with object only to build a closed
-                        // method for typing the lambda. Parameter index 1 is assumed to be the
-                        // lambda's parameter.
+                        // method for typing the lambda. The lambda is typed against the parameter
+                        // whose delegate type queued it.
                         var genericArguments = genericMethodArgInfo.Select(x => x.InferredType ?? typeof(object)).ToArray();
                         var method = item.Candidate.GetMethod.MakeGenericMethod(genericArguments);
-                        var parameter = method.GetParameters()[1];
+                        var parameter = method.GetParameters()[Array.FindIndex(item.Candidate.GetMethod.GetParameters(), x => x.ParameterType == item.DelegateTypes[index])];
                         var genericLambda = (LambdaExpression)ConstantFolder.BuildParameterLambda(item.Candidate.Scope, node, method, parameter);
                         if (genericLambda != null) {
                             item.InferredType = genericLambda.ReturnType;

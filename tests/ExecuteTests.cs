@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Dynamic;
 using System.Linq;
+using System.Runtime.InteropServices;
 using Xunit;
 using Z.Expressions.Compiler.Shared;
 
@@ -13,6 +14,7 @@ namespace Z.Expressions.Tests
         {
             public int A;
             public string B { get; set; }
+            public int Opt([Optional] int y, int? x = 5) { return y + (x ?? 0); }
         }
 
         [Fact]
@@ -229,6 +231,8 @@ namespace Z.Expressions.Tests
             Assert.Equal(3, context.Execute("\"a,b;c\".Split(',', ';').Length"));
             Assert.Equal("c", context.Execute("\"a,b;c\".Split(',', ';')[2]"));
             Assert.Equal(10, context.Execute("Enumerable.Sum(l)", p));
+            Assert.Equal(5, context.Execute("b.Opt()", new { b = new Box() }));
+            Assert.Equal(6, context.Execute("b.Opt(1)", new { b = new Box() }));
         }
 
         [Fact]

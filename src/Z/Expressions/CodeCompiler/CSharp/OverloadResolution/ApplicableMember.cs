@@ -142,18 +142,20 @@ namespace Z.Expressions.CodeCompiler.CSharp.OverloadResolution
                     {
                         // A default of null, as with "= null" or default(T), is emitted as
                         // Expression.Default, so a value-type parameter gets its zero value rather
-                        // than an untyped null.
-                        if (applicableMemberParameter.MethodParameter.DefaultValue == null)
+                        // than an untyped null. So is an [Optional] parameter with no default
+                        // (Missing) other than object, as in C#.
+                        if (applicableMemberParameter.MethodParameter.DefaultValue == null
+                            || applicableMemberParameter.MethodParameter.DefaultValue is Missing && applicableMemberParameter.MethodParameter.ParameterType != typeof(object))
                         {
                             // Optional parameter not passed
                             applicableParameterExpressionList.Add(Expression.Default(applicableMemberParameter.MethodParameter.ParameterType));
                         }
                         else
                         {
-                            // The constant takes the runtime type of DefaultValue, which may
-                            // differ from the parameter type, for example an enum default stored
-                            // as its underlying number.
-                            applicableParameterExpressionList.Add(Expression.Constant(applicableMemberParameter.MethodParameter.DefaultValue));
+                            // The runtime type of DefaultValue may differ from the parameter type,
+                            // for example a nullable default stored as its underlying value, so
+                            // the constant is converted to the parameter type.
+                            applicableParameterExpressionList.Add(Expression.Convert(Expression.Constant(applicableMemberParameter.MethodParameter.DefaultValue), applicableMemberParameter.MethodParameter.ParameterType));
                         }
                     }
                     else
