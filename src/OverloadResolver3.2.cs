@@ -49,9 +49,9 @@ internal partial class OverloadResolver3
                 if (extensionMethodList.Count > 0)
                 {
                     var scope = currentScope;
-                    while (!scope.UseLazyLookup && scope != null && currentScope.parentScope != currentScope.outermostScope)
+                    while (!scope.UseLazyLookup && scope != null && scope.parentScope != currentScope.outermostScope)
                     {
-                        scope = currentScope.parentScope;
+                        scope = scope.parentScope;
                     }
 
                     foreach (var extensionMethod in extensionMethodList)

@@ -55,9 +55,9 @@ internal partial class OverloadResolver3
                             var applicableMembers2 =
                                 applicableMembers.Where(m => candidates.Count(mm => mm == m) == 1).ToList();
 
-                            // Resolve again only if some member was dropped. Otherwise best
-                            // stands.
-                            if (applicableMembers.Count() != applicableMembers2.Count())
+                            // Resolve again only if some member was dropped and some is left.
+                            // Otherwise best stands.
+                            if (applicableMembers2.Count > 0 && applicableMembers.Count() != applicableMembers2.Count())
                             {
                                 // And try again
                                 applicableMembers2.ForEach(x => x.RefreshGeneric());

@@ -227,7 +227,7 @@ internal partial class OverloadResolver3
 
                         if (parameterTypes.Length == 1)
                         {
-                            var typeInfo = typeInfoList.FirstOrDefault(ti => ti.Type == parameterTypes[0]);
+                            var typeInfo = typeInfoList.FirstOrDefault(ti => ti.Name == parameterTypes[0].Name);
 
                             // For these two-argument types the second type argument is what a
                             // one-argument parameter binds to.

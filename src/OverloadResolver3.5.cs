@@ -107,9 +107,8 @@ internal partial class OverloadResolver3
                                 // A parameter typed as a generic instance over a method type
                                 // argument, such as a list of T, is rebuilt with T's known type so
                                 // the lambda can be compiled against the closed type; a T that is
-                                // still unknown will throw here rather than reach the null check
-                                // below.
-                                genericArgument3.Type = methodParameterGenericArgumentType.GetGenericTypeDefinition().MakeGenericType(new Type[] { genericArgument2.Type });
+                                // still unknown leaves it null for the check below.
+                                genericArgument3.Type = genericArgument2.Type == null ? null : methodParameterGenericArgumentType.GetGenericTypeDefinition().MakeGenericType(new Type[] { genericArgument2.Type });
                                 genericArgument2 = genericArgument3;
                             }
                         }

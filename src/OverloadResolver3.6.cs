@@ -47,9 +47,9 @@ internal partial class OverloadResolver3
 				{
 					expression = parameter.FormExpandableValueExpressions[i];
 					constantExpression = (expression as ConstantExpression);
-					// A null constant aimed at a parameter whose type code is Object is accepted
-					// without conversion, since null fits any such type.
-					if (constantExpression == null || constantExpression.Value != null || TypeExtensions3.GetTypeCodeOf(parameter.MethodParameter.ParameterType) != TypeCode.Object)
+					// A null constant aimed at an element type that can hold null is accepted
+					// without conversion.
+					if (constantExpression == null || constantExpression.Value != null || !TypeExtensions.IsNullableType(elementType))
 					{
 						if (rejectLambdas)
 						{
@@ -195,7 +195,7 @@ internal partial class OverloadResolver3
 									parameter.FormNormalValueExpression = Expression.Convert(parameter.FormNormalValueExpression, parameter.MethodParameter.ParameterType);
 									continue;
 								}
-								if (objectConstant != null && objectConstant.Value == null && TypeExtensions.IsNullableType(commonType))
+								if (objectConstant != null && objectConstant.Value == null && TypeExtensions.IsNullableType(parameter.MethodParameter.ParameterType))
 								{
 									parameter.FormNormalValueExpression = Expression.Convert(parameter.FormNormalValueExpression, parameter.MethodParameter.ParameterType);
 									continue;

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading.Tasks;
 using Xunit;
 using Z.Expressions.CodeAnalysis;
 using Z.Expressions.Compiler.Shared;
@@ -130,6 +131,8 @@ namespace Z.Expressions.Tests
             Refused(context, "3.Twice()");
             context.RegisterExtensionMethod(typeof(CounterExtensions).GetMethod("Twice"));
             Assert.Equal(6, context.Execute("3.Twice()"));
+            // A call with no receiver inside a block looks outward scope by scope, and is refused.
+            Assert.True(Task.Run(() => Refused(context, "{ return Twice(); }")).Wait(10000));
 
             // In safe mode a member of an unregistered type runs only once it is registered.
             context.SafeMode = true;

@@ -248,6 +248,7 @@ namespace Z.Expressions.Tests
             Assert.Equal("A token is missing \")\" at position 5 near \"2\".", Assert.Throws<EvalException>(() => context.Execute("(1 + 2")).Message);
             Assert.Equal("Unexpected end of string with unclosed string at position 4 near \"\\\"abc\".", Assert.Throws<EvalException>(() => context.Execute("1 + \"abc")).Message);
             Assert.EndsWith("The error occurred for expression \".\" at position 1 near \".Nope\".", Assert.Throws<EvalException>(() => context.Execute("x.Nope", new { x = 3 })).Message);
+            Assert.StartsWith("Oops! No applicable member has been found", Assert.Throws<EvalException>(() => context.Execute("l.GroupJoin(null,a=>a,b=>b,(a,g)=>a)", new { l = new List<int> { 1 } })).Message);
             Assert.Equal("Unexpected unhandled expression \"{\" at position 11 near \"{new[]{1},new[]{2,3}}.Len\".", Assert.Throws<EvalException>(() => context.Execute("new int[][]{new[]{1},new[]{2,3}}.Length")).Message);
         }
     }
