@@ -212,11 +212,12 @@ internal static partial class ConstantFolder
         if (isDynamic == false)
             return TypeExtensions3.DynamicUnary(binder, typeof(object), expression);
         // Postfix forms must yield the value from before the operation, so it is stored in a
-        // variable first and that variable is the block's result.
+        // variable first and that variable is the block's result; the new value is written back.
         var scope = cscope.CreateInlineScope();
         var variable = scope.CreateVariable(expression.Type);
         scope.Expressions.Add(Expression.Assign(variable, expression));
-        scope.Expressions.Add(TypeExtensions3.DynamicUnary(binder, typeof(object), expression));
+        scope.Expressions.Add(AssignOrFallback(cscope, node, expression,
+            Expression.Convert(TypeExtensions3.DynamicUnary(binder, typeof(object), expression), expression.Type)));
         scope.Expressions.Add(Expression.Return(scope.GetOrCreateReturnLabel(null), variable));
         var exp = scope.CreateBody(true, expression.Type); // create a block
 

@@ -31,11 +31,12 @@ internal static partial class ConstantFolder
             return true;
         }
 
-        // A char constant is accepted for every numeric target without looking at its value, since
-        // every char code fits at least ushort and widens from there.
+        // A char constant is accepted for sbyte, byte and short only when its code fits; every char
+        // code fits ushort and the wider numeric targets.
         if (objectValue.Type == typeof(char))
         {
-            return type == typeof(sbyte) || type == typeof(byte) || type == typeof(short) || type == typeof(ushort) ||
+            var code = (char)objectValue.Value;
+            return type == typeof(sbyte) && code <= sbyte.MaxValue || type == typeof(byte) && code <= byte.MaxValue || type == typeof(short) && code <= short.MaxValue || type == typeof(ushort) ||
                 type == typeof(int) || type == typeof(uint) || type == typeof(long) || type == typeof(ulong) || type == typeof(float) || type == typeof(double) || type == typeof(decimal);
         }
 
@@ -531,12 +532,12 @@ internal static partial class ConstantFolder
                     {
                         switch (typeCode2)
                         {
-                            // Unlike GetCommonNumericType, uint with char, byte or ushort gives
-                            // Int32 here.
+                            // As in GetCommonNumericType, uint with char, byte or ushort stays
+                            // UInt32.
                             case TypeCode.Char:
                             case TypeCode.Byte:
                             case TypeCode.UInt16:
-                                resultType = TypeCode.Int32;
+                                resultType = TypeCode.UInt32;
                                 break;
                             case TypeCode.SByte:
                             case TypeCode.Int16:

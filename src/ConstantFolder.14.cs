@@ -290,12 +290,33 @@ internal static partial class ConstantFolder
 
                 if (expressionType != null)
                 {
+                    var operand = expression;
+                    var oldValue = Expression.Variable(typeof(object));
+                    var isPostfix = kind == SyntaxKind.PostIncrementExpression || kind == SyntaxKind.PostDecrementExpression;
+
                     // The operator kind is passed as a constant, so DynamicUnary decides the
                     // operation at run time from the actual operand value.
                     expression =
                         Expression.Call(typeof(ConstantFolder).GetMethod("DynamicUnary", BindingFlags.NonPublic | BindingFlags.Public |
                                                                              BindingFlags.Static),
-                            new List<Expression> { expression, Expression.Constant(expressionType.Value) });
+                            new List<Expression> { isPostfix ? oldValue : operand, Expression.Constant(expressionType.Value) });
+
+                    // An increment or decrement writes the new value back to its operand. The
+                    // postfix forms read the operand once into a variable and yield that value
+                    // from before the operation.
+                    if (expressionType == ExpressionType.Increment || expressionType == ExpressionType.Decrement)
+                    {
+                        try
+                        {
+                            expression = AssignOrFallback(scope, node, operand, expression);
+                        }
+                        catch (Exception e)
+                        {
+                            throw ErrorMessages.CreateEvalException(e.Message, node);
+                        }
+                    }
+                    if (isPostfix)
+                        expression = Expression.Block(new[] { oldValue }, Expression.Assign(oldValue, operand), expression, oldValue);
 
                     return expression;
                 }

@@ -204,15 +204,17 @@ internal static partial class ConstantFolder
 
                                     // The following checks narrow the dynamic result to a
                                     // preferred type registered under "owner name + prefix +
-                                    // member name". The owner may be a constant indexer key, a
-                                    // dynamic binder's Name, a parameter name or a member name.
+                                    // member name". The owner may be a constant string indexer
+                                    // key, a dynamic binder's Name, a parameter name or a member
+                                    // name.
                                     // Each matching check wraps the result in another Convert.
                                     if (instance is UnaryExpression indexUnary && indexUnary.Operand != null &&
                                         indexUnary.Operand is IndexExpression indexExpression && indexExpression.Arguments.Count == 1 &&
                                         indexExpression.Arguments.First() != null &&
                                         indexExpression.Arguments.First() is ConstantExpression indexConstant &&
+                                        indexConstant.Value is string indexKey &&
                                         scope.outermostScope.DynamicPreferedType.TryGetValue(
-                                            (string) indexConstant.Value + ExpressionScope.PreferedTypePrefixForFind + node.Token.Value, out indexPreferredType))
+                                            indexKey + ExpressionScope.PreferedTypePrefixForFind + node.Token.Value, out indexPreferredType))
                                         member = Expression.Convert(member, indexPreferredType);
                                 }
                                 if (member != null)
@@ -295,8 +297,9 @@ internal static partial class ConstantFolder
 
             // The last resort retries with the instance boxed to object, which sends the lookup
             // down the dynamic path. The retry cannot loop, because its instance type is object
-            // and so fails this condition.
-            if (member == null && instance != null && instance.Type != null && instance.Type != typeof(object)
+            // and so fails this condition. A lookup on a base type or base interface of the
+            // instance leaves the retry to the lookup on the instance's own type.
+            if (member == null && instance != null && instance.Type != null && instance.Type != typeof(object) && instance.Type == type
                 && (instance.Type.IsClass || instance.Type.IsInterface)
                 && instance.Type != typeof(Z.Expressions.CodeCompiler.FakeAnonymousType)
                 && !scope.outermostScope.DisableDynamicResolution)

@@ -64,7 +64,7 @@ internal static partial class ConstantFolder
 		#region Dynamic
 
 		bool isDynamic = !s.outermostScope.DisableDynamicResolution &&
-						 (IsDynamicOrObject(left) || IsDynamicOrObject(right) || right.Type == typeof(object));
+						 (IsDynamicOrObject(left) || IsDynamicOrObject(right));
 
 		// For == and != a plain object operand does not trigger late binding unless
 		// ForceObjectAsDynamic is set. This keeps reference comparison on object static; every
@@ -122,11 +122,11 @@ internal static partial class ConstantFolder
 					resultExpression = Expression.Convert(resultExpression, typeof(bool));
 				}
 			}
-			catch
+			catch (Exception e)
 			{
 				throw new Exception("Oops! A general error has occurred." +
 							 "Contact our support team for more information" +
-							 " or if you believe it's an error on our part: support@vendor.example");
+							 " or if you believe it's an error on our part: support@vendor.example", e);
 			}
 			return resultExpression;
 		}
@@ -145,7 +145,7 @@ internal static partial class ConstantFolder
 		Type commonType = GetCommonNumericType(left.Type, right.Type);
 		// typeEnum is set only when the common type is an enum. Enum arithmetic and comparison
 		// below run on this underlying integral type.
-		if (toType != null && commonType.IsEnum)
+		if (toType != null && commonType != null && commonType.IsEnum)
 			typeEnum = commonType.GetEnumUnderlyingType();
 
 		// A Nullable<> operand lifts the operator as in C#: both sides take the nullable form of
@@ -320,12 +320,16 @@ internal static partial class ConstantFolder
 			{
 				Func<Expression, Expression, Expression> binaryMethod = null;
 
-				if (expressionMethod == Expression.AddAssign || expressionMethod == Expression.AddAssignChecked)
+				if (expressionMethod == Expression.AddAssign)
 					binaryMethod = Expression.Add;
+				else if (expressionMethod == Expression.AddAssignChecked)
+					binaryMethod = Expression.AddChecked;
 				else if (expressionMethod == Expression.AndAssign)
 					binaryMethod = Expression.And;
 				else if (expressionMethod == Expression.DivideAssign)
 					binaryMethod = Expression.Divide;
+				else if (expressionMethod == Expression.ModuloAssign)
+					binaryMethod = Expression.Modulo;
 				else if (expressionMethod == Expression.ExclusiveOrAssign)
 					binaryMethod = Expression.ExclusiveOr;
 				else if (expressionMethod == Expression.MultiplyAssign)
@@ -385,12 +389,12 @@ internal static partial class ConstantFolder
 				}
 			}
 
-			// When the result still has the common type, it is wrapped as a constant of the enum
-			// type toType.
+			// When the result still has the common type, it is converted to the enum type toType,
+			// or to its nullable form for a lifted result.
 			if (toType != null && resultExpression.Type == commonType)
 			{
 				resultExpression =
-					Expression.Constant(Enum.ToObject(toType, ((ConstantExpression)(resultExpression)).Value));
+					Expression.Convert(resultExpression, Nullable.GetUnderlyingType(commonType) != null ? typeof(Nullable<>).MakeGenericType(toType) : toType);
 			}
 			else if (toType != null && typeEnum != null && resultExpression.Type == typeEnum && commonType != null && commonType.IsEnum)
 			{

@@ -48,6 +48,8 @@ namespace Z.Expressions.Tests
             context.DynamicGetMemberMissingValueFactory = (obj, name) => name + "?";
             Assert.Equal("Zed?", context.Execute("e.Zed", new { e = Person() }));
             Assert.Equal("Zed?", context.Execute("o.Zed", new { o = (object)"s" }));
+            Assert.Equal("Zed?", context.Execute("e.Zed", new { e = new SystemException() }));
+            Assert.Equal("Zed?", context.Execute("l[0].Zed", new { l = new List<string> { "s" } }));
             Assert.Equal(1, context.Execute("e.A", new { e = Person() }));
         }
 
@@ -92,6 +94,9 @@ namespace Z.Expressions.Tests
             Assert.Equal(-1, context.Execute("-e.A", new { e = Person() }));
             Assert.Equal(false, context.Execute("!x", new { x = (object)true }));
             Assert.Equal(-6, context.Execute("~x", new { x = (object)5 }));
+            Assert.Equal(1, context.Execute("var o = x; return o++;", new { x = (object)1 }));
+            Assert.Equal(2, context.Execute("var o = x; o++; return o;", new { x = (object)1 }));
+            Assert.Equal(0, context.Execute("var o = x; --o; return o;", new { x = (object)1 }));
         }
 
         [Fact]

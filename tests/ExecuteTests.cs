@@ -96,6 +96,8 @@ namespace Z.Expressions.Tests
             Assert.Equal(7.5m, context.Execute("dn * n", nullables));
             Assert.Equal(3, context.Execute("b + 1", nullables));
             Assert.Equal(5.5m, context.Execute("var k = dn; k += n; return k;", nullables));
+            Assert.Equal(4000000097u, context.Execute("4000000000u + 'a'"));
+            Assert.Equal(DayOfWeek.Tuesday, context.Execute("x + 1", new { x = DayOfWeek.Monday }));
 
             Assert.Throws<OverflowException>(() => context.Execute("2147483647 + 1"));
             Assert.Equal(int.MinValue, context.Execute("int.MaxValue + x", new { x = 1 }));
@@ -138,6 +140,7 @@ namespace Z.Expressions.Tests
             Assert.Equal(2, context.Execute("var a = t; a -= dt - dt; return a.Days;", p));
             Assert.Equal("ab3", context.Execute("var c = \"ab\"; c += x; return c;", p));
             Assert.Equal("x2c", context.Execute("var a = \"x\"; a += 2; a += 'c'; return a;"));
+            Assert.Equal((byte)2, context.Execute("byte b = 5; b %= 3; return b;"));
         }
 
         [Fact]
