@@ -152,7 +152,7 @@ internal static partial class ConstantFolder
         };
 
         var binder = Binder.SetMember(CSharpBinderFlags.None, memberName, obj.Type, binderArgInfo);
-        return TypeExtensions3.DynamicBinary(binder, typeof(object), oobj, value);
+        return ReflectionHelper.DynamicBinary(binder, typeof(object), oobj, value);
     }
 
     internal static Expression BuildUnaryOperation(ExpressionScope cscope, SyntaxNode node,
@@ -210,14 +210,14 @@ internal static partial class ConstantFolder
         }
 
         if (isDynamic == false)
-            return TypeExtensions3.DynamicUnary(binder, typeof(object), expression);
+            return ReflectionHelper.DynamicUnary(binder, typeof(object), expression);
         // Postfix forms must yield the value from before the operation, so it is stored in a
         // variable first and that variable is the block's result; the new value is written back.
         var scope = cscope.CreateInlineScope();
         var variable = scope.CreateVariable(expression.Type);
         scope.Expressions.Add(Expression.Assign(variable, expression));
         scope.Expressions.Add(AssignOrFallback(cscope, node, expression,
-            Expression.Convert(TypeExtensions3.DynamicUnary(binder, typeof(object), expression), expression.Type)));
+            Expression.Convert(ReflectionHelper.DynamicUnary(binder, typeof(object), expression), expression.Type)));
         scope.Expressions.Add(Expression.Return(scope.GetOrCreateReturnLabel(null), variable));
         var exp = scope.CreateBody(true, expression.Type); // create a block
 
@@ -295,7 +295,7 @@ internal static partial class ConstantFolder
         // Fractions to integer types round to even: 2.5 gives 2, 3.5 gives 4.
         if (optionTargetType == objectType)
             exp = Expression.Constant(value);
-        else switch (TypeExtensions3.GetTypeCodeOf(optionTargetType))
+        else switch (ReflectionHelper.GetTypeCodeOf(optionTargetType))
             {
                 case TypeCode.SByte:
                     exp = Expression.Constant(Convert.ToSByte(value));

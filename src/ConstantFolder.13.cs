@@ -156,7 +156,7 @@ internal static partial class ConstantFolder
     internal static bool IsDynamicObject(Type type)
     {
         // Only the interfaces declared directly on the type are checked.
-        return TypeExtensions3.GetDirectInterfaces(type).Contains(typeof(System.Dynamic.IDynamicMetaObjectProvider));
+        return ReflectionHelper.GetDirectInterfaces(type).Contains(typeof(System.Dynamic.IDynamicMetaObjectProvider));
     }
 
     /// <summary>Creates Parameters List from the given parameters.</summary>
@@ -325,8 +325,8 @@ internal static partial class ConstantFolder
             return expr1Type;
         }
 
-        var typeCode1 = TypeExtensions3.GetTypeCodeOf(expr1Type);
-        var typeCode2 = TypeExtensions3.GetTypeCodeOf(expr2Type);
+        var typeCode1 = ReflectionHelper.GetTypeCodeOf(expr1Type);
+        var typeCode2 = ReflectionHelper.GetTypeCodeOf(expr2Type);
         // The operands are swapped so typeCode1 is always the higher TypeCode value; the rules
         // below then only need to list each pair once.
         if (typeCode1 < typeCode2)
@@ -352,7 +352,7 @@ internal static partial class ConstantFolder
         {
             // With equal codes, a non-enum operand is preferred so an enum paired with its
             // underlying type gives the underlying type.
-            resultType = !TypeExtensions3.IsEnumType(expr1Type) ? expr1Type : expr2Type;
+            resultType = !ReflectionHelper.IsEnumType(expr1Type) ? expr1Type : expr2Type;
         }
         else
         {
@@ -484,8 +484,8 @@ internal static partial class ConstantFolder
         // expressions still need converting.
         var convertExpressionSource = expr1Type != expr1.Type || expr2Type != expr2.Type;
 
-        var typeCode1 = TypeExtensions3.GetTypeCodeOf(expr1Type);
-        var typeCode2 = TypeExtensions3.GetTypeCodeOf(expr2Type);
+        var typeCode1 = ReflectionHelper.GetTypeCodeOf(expr1Type);
+        var typeCode2 = ReflectionHelper.GetTypeCodeOf(expr2Type);
         if (typeCode1 < typeCode2)
         {
             // After the swap, expr2 points at the operand with the lower type code, so value2 is

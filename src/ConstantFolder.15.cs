@@ -161,7 +161,7 @@ internal static partial class ConstantFolder
                     ? type != typeof(decimal)
                         ? Expression.Field(instance, field)
                         : Expression.Constant(field.GetValue(instance))
-                    : !TypeExtensions3.IsEnumType(type)
+                    : !ReflectionHelper.IsEnumType(type)
                         ? Expression.Constant(field.GetValue(instance))
                         : Expression.Constant(Enum.ToObject(field.FieldType, field.GetValue(instance)));
             }
@@ -263,7 +263,7 @@ internal static partial class ConstantFolder
             // expanding interfaces again, and removing type avoids searching it twice.
             if (type.IsInterface)
             {
-                var interfaces = TypeExtensions3.GetAllInterfaces(type);
+                var interfaces = ReflectionHelper.GetAllInterfaces(type);
                 interfaces.Remove(type);
                 foreach (var interfaceType in interfaces)
                 {
@@ -350,7 +350,7 @@ internal static partial class ConstantFolder
     {
         ErrorMessages.RequireExpression(constant, node);
 
-        var typeCode = TypeExtensions3.GetTypeCodeOf(constant.Type);
+        var typeCode = ReflectionHelper.GetTypeCodeOf(constant.Type);
         Expression result;
 
         try

@@ -139,7 +139,7 @@ internal static partial class ConstantFolder
 		Expression originalLeft = left;
 
 		// toType records which operand is an enum, preferring the left one.
-		Type toType = TypeExtensions3.IsEnumType(left.Type) ? left.Type : TypeExtensions3.IsEnumType(right.Type) ? right.Type : null;
+		Type toType = ReflectionHelper.IsEnumType(left.Type) ? left.Type : ReflectionHelper.IsEnumType(right.Type) ? right.Type : null;
 
 		// Fix issue with numeric on enum like MyEnmu += 1;
 		Type commonType = GetCommonNumericType(left.Type, right.Type);
@@ -162,18 +162,18 @@ internal static partial class ConstantFolder
 			// A Nullable<> operand with no common value type, such as beside null, converts the
 			// other side to its nullable type. When both are Nullable<>, no result is built here
 			// and the generic path below handles them.
-			if (TypeExtensions3.IsGenericInstance(left.Type) && left.Type.GetGenericTypeDefinition() == typeof(Nullable<>))
+			if (ReflectionHelper.IsGenericInstance(left.Type) && left.Type.GetGenericTypeDefinition() == typeof(Nullable<>))
 			{
-				if (!TypeExtensions3.IsGenericInstance(right.Type) ||
+				if (!ReflectionHelper.IsGenericInstance(right.Type) ||
 					left.Type.GetGenericTypeDefinition() != right.Type.GetGenericTypeDefinition())
 				{
 					right = Expression.Convert(right, left.Type);
 					resultExpression = expressionMethod(left, right);
 				}
 			}
-			else if (TypeExtensions3.IsGenericInstance(right.Type) && right.Type.GetGenericTypeDefinition() == typeof(Nullable<>))
+			else if (ReflectionHelper.IsGenericInstance(right.Type) && right.Type.GetGenericTypeDefinition() == typeof(Nullable<>))
 			{
-				if (!TypeExtensions3.IsGenericInstance(left.Type) ||
+				if (!ReflectionHelper.IsGenericInstance(left.Type) ||
 					left.Type.GetGenericTypeDefinition() != right.Type.GetGenericTypeDefinition())
 				{
 					left = Expression.Convert(left, right.Type);
@@ -261,16 +261,16 @@ internal static partial class ConstantFolder
 				// the other side is retyped as ulong; u + 5 uses 5UL. Negative constants are left
 				// unchanged.
 				if (commonType == null &&
-					!((leftConstant == null || TypeExtensions3.GetTypeCodeOf(leftConstant.Type) == TypeCode.UInt64) &&
-					  (rightConstant == null || TypeExtensions3.GetTypeCodeOf(rightConstant.Type) == TypeCode.UInt64)) &&
-					(TypeExtensions3.GetTypeCodeOf(left.Type) == TypeCode.UInt64 || TypeExtensions3.GetTypeCodeOf(right.Type) == TypeCode.UInt64))
+					!((leftConstant == null || ReflectionHelper.GetTypeCodeOf(leftConstant.Type) == TypeCode.UInt64) &&
+					  (rightConstant == null || ReflectionHelper.GetTypeCodeOf(rightConstant.Type) == TypeCode.UInt64)) &&
+					(ReflectionHelper.GetTypeCodeOf(left.Type) == TypeCode.UInt64 || ReflectionHelper.GetTypeCodeOf(right.Type) == TypeCode.UInt64))
 				{
-					if (leftConstant != null && TypeExtensions3.GetTypeCodeOf(leftConstant.Type) != TypeCode.UInt64)
+					if (leftConstant != null && ReflectionHelper.GetTypeCodeOf(leftConstant.Type) != TypeCode.UInt64)
 					{
-						if (IsNonNegativeInteger(TypeExtensions3.GetTypeCodeOf(leftConstant.Type), leftConstant.Value))
+						if (IsNonNegativeInteger(ReflectionHelper.GetTypeCodeOf(leftConstant.Type), leftConstant.Value))
 							left = Expression.Constant(Convert.ToUInt64(leftConstant.Value), typeof(ulong));
 					}
-					else if (rightConstant != null && IsNonNegativeInteger(TypeExtensions3.GetTypeCodeOf(rightConstant.Type), rightConstant.Value))
+					else if (rightConstant != null && IsNonNegativeInteger(ReflectionHelper.GetTypeCodeOf(rightConstant.Type), rightConstant.Value))
 						right = Expression.Constant(Convert.ToUInt64(rightConstant.Value), typeof(ulong));
 				}
 

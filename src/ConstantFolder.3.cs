@@ -561,7 +561,7 @@ internal static partial class ConstantFolder
             case Z.Expressions.CodeAnalysis.SyntaxKind.SizeOfKeyword:
                 // The sizes are the fixed C# sizes of the primitive types, for example bool 1,
                 // char 2 and decimal 16. Any other type code is rejected as a managed type.
-                switch (TypeExtensions3.GetTypeCodeOf(ResolveTypeNode(scope, node.Condition, false)))
+                switch (ReflectionHelper.GetTypeCodeOf(ResolveTypeNode(scope, node.Condition, false)))
                 {
                     case TypeCode.Boolean:
                         result = Expression.Constant(1);
@@ -901,7 +901,7 @@ internal static partial class ConstantFolder
                     // .Value. The left expression therefore appears in both the test and the
                     // result.
                     var hasValue = Expression.NotEqual(left, Expression.Constant(null));
-                    if (TypeExtensions3.IsGenericInstance(left.Type))
+                    if (ReflectionHelper.IsGenericInstance(left.Type))
                         if (left.Type.GetGenericTypeDefinition() == typeof(Nullable<>))
                         {
                             var valueProperty = left.Type.GetProperty("Value");
@@ -1108,7 +1108,7 @@ internal static partial class ConstantFolder
                     // unless dynamic resolution is off.
                     if (scope.outermostScope.DisableDynamicResolution == false)
                         if (instance.Type == typeof(object))
-                            if (TypeExtensions3.GetTypeCodeOf(targetType) != TypeCode.Object)
+                            if (ReflectionHelper.GetTypeCodeOf(targetType) != TypeCode.Object)
                             {
                                 result = Expression.Call(typeof(ConstantFolder).GetMethod("DynamicCast", BindingFlags.Public | BindingFlags.Static | BindingFlags.NonPublic).MakeGenericMethod(new Type[] { targetType }), instance);
                                 break;
@@ -1767,7 +1767,7 @@ internal static partial class ConstantFolder
                                 ErrorMessages.RequireExpression(result, accessNode);
                                 accessNode.Kind = Z.Expressions.CodeAnalysis.SyntaxKind.ConditionalIndexAccessExpression;
 
-                                if (TypeExtensions3.IsPrimitiveType(result.Type))
+                                if (ReflectionHelper.IsPrimitiveType(result.Type))
                                 {
                                     conditionalAccesses.Add(new Tuple<Z.Expressions.CodeAnalysis.SyntaxNode, Expression>(accessNode, isNull));
                                 }
@@ -1826,7 +1826,7 @@ internal static partial class ConstantFolder
                                 }
                                 else
                                 {
-                                    if (TypeExtensions3.IsGenericInstance(result.Type) == false || result.Type.GetGenericTypeDefinition() != typeof(Nullable<>))
+                                    if (ReflectionHelper.IsGenericInstance(result.Type) == false || result.Type.GetGenericTypeDefinition() != typeof(Nullable<>))
                                     {
                                         var nullableType = typeof(Nullable<>).MakeGenericType(new Type[] { result.Type });
                                         result = Expression.Convert(result, nullableType);

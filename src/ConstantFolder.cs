@@ -41,13 +41,13 @@ internal static partial class ConstantFolder
 
     // The left operand's enum type wins when both sides are enums; it is the type given back to
     // the result afterwards.
-    var hasEnum = TypeExtensions3.IsEnumType(constantExpression1.Type) ? constantExpression1.Type : TypeExtensions3.IsEnumType(constantExpression2.Type) ? constantExpression2.Type : null;
+    var hasEnum = ReflectionHelper.IsEnumType(constantExpression1.Type) ? constantExpression1.Type : ReflectionHelper.IsEnumType(constantExpression2.Type) ? constantExpression2.Type : null;
 
     // Item1 is the common type code both operands are converted to, and Item2 is set when either
     // side is nullable, which selects the nullable fold for that type.
     var typeCodes = GetConstantTypeCodes(constantExpression1, constantExpression2);
-    var typeCode1 = TypeExtensions3.GetTypeCodeOf(constantExpression1.Type);
-    var typeCode2 = TypeExtensions3.GetTypeCodeOf(constantExpression2.Type);
+    var typeCode1 = ReflectionHelper.GetTypeCodeOf(constantExpression1.Type);
+    var typeCode2 = ReflectionHelper.GetTypeCodeOf(constantExpression2.Type);
 
     // With an enum operand only addition, subtraction, the bitwise operators and comparisons are
     // folded; any other operator falls through to the "cannot be applied" error.
@@ -236,12 +236,12 @@ internal static partial class ConstantFolder
     }
 
     // Check enum
-    if (hasEnum != null && TypeExtensions3.GetTypeCodeOf(result.Type) == typeCodes.Item1)
+    if (hasEnum != null && ReflectionHelper.GetTypeCodeOf(result.Type) == typeCodes.Item1)
     {
       // Enum minus enum of the same kind yields the underlying number, so only that case keeps the
       // plain result; every other allowed operator with an enum operand is boxed back into the
       // enum type.
-      if (node.Kind != SyntaxKind.SubtractExpression || !TypeExtensions3.IsEnumType(constantExpression1.Type) || !TypeExtensions3.IsEnumType(constantExpression2.Type))
+      if (node.Kind != SyntaxKind.SubtractExpression || !ReflectionHelper.IsEnumType(constantExpression1.Type) || !ReflectionHelper.IsEnumType(constantExpression2.Type))
       {
         result = Expression.Constant(Enum.ToObject(hasEnum, ((ConstantExpression)result).Value));
       }
@@ -265,7 +265,7 @@ internal static partial class ConstantFolder
     ErrorMessages.RequireExpression(constantExpression1, node);
     ErrorMessages.RequireExpression(constantExpression2, node);
 
-    var type1 = TypeExtensions3.GetTypeCodeOf(constantExpression1.Type);
+    var type1 = ReflectionHelper.GetTypeCodeOf(constantExpression1.Type);
     // The shift count is always made an int; a value outside the int range throws
     // OverflowException here, before the try block, so it gets no expression context.
     var value2 = constantExpression2.Type == typeof(int) ? (int)constantExpression2.Value : Convert.ToInt32(constantExpression2.Value);
@@ -274,7 +274,7 @@ internal static partial class ConstantFolder
 
     // Shifts are never folded when either operand is an enum, and end in the "cannot be applied"
     // error.
-    if (!TypeExtensions3.IsEnumType(constantExpression1.Type) && !TypeExtensions3.IsEnumType(constantExpression2.Type))
+    if (!ReflectionHelper.IsEnumType(constantExpression1.Type) && !ReflectionHelper.IsEnumType(constantExpression2.Type))
     {
       try
       {

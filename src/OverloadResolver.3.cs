@@ -13,11 +13,11 @@ internal static partial class OverloadResolver {
             var isLast = i == parameters.Length - 1;
 
             if (methodParam.IsOptional ||
-                TypeExtensions3.IsAttributeDefined(methodParam, typeof(ParamArrayAttribute), false)) {
+                ReflectionHelper.IsAttributeDefined(methodParam, typeof(ParamArrayAttribute), false)) {
                 // An optional or params parameter with no matching argument is skipped. An empty
                 // params parameter still marks the candidate as Position 2.
                 if (i >= argTypes.Length) {
-                    if (TypeExtensions3.IsAttributeDefined(methodParam, typeof(ParamArrayAttribute), false)) {
+                    if (ReflectionHelper.IsAttributeDefined(methodParam, typeof(ParamArrayAttribute), false)) {
                         self.Position = 2;
                     }
 
@@ -32,14 +32,14 @@ internal static partial class OverloadResolver {
 
             var arg = self.Arguments[i] as ConstantExpression;
             Type argType = argTypes[i];
-            if (isLast && TypeExtensions3.IsAttributeDefined(methodParam, typeof(ParamArrayAttribute), false)) {
+            if (isLast && ReflectionHelper.IsAttributeDefined(methodParam, typeof(ParamArrayAttribute), false)) {
                 int resultValue = 0;
                 // A single argument in the params slot is first tried as the whole array; a null
                 // constant is accepted with rank 1.
                 if (i == argTypes.Length - 1) {
                     // the argument may already be the array itself
                     if (arg != null && arg.Value == null &&
-                        TypeExtensions3.GetTypeCodeOf(methodParam.ParameterType) ==
+                        ReflectionHelper.GetTypeCodeOf(methodParam.ParameterType) ==
                         TypeCode.Object) {
                         resultValue = 1;
                     }
@@ -99,7 +99,7 @@ internal static partial class OverloadResolver {
             int value = -1;
             // A null constant fits any Object-coded parameter with rank 1.
             if (arg != null && arg.Value == null &&
-                TypeExtensions3.GetTypeCodeOf(methodParam.ParameterType) ==
+                ReflectionHelper.GetTypeCodeOf(methodParam.ParameterType) ==
                 TypeCode.Object) {
                 value = 1;
             }

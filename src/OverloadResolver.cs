@@ -296,15 +296,15 @@ internal static partial class OverloadResolver {
             return 0;
         }
 
-        var argumentTypeCode = TypeExtensions3.GetTypeCodeOf(argumentType);
-        var parameterTypeCode = TypeExtensions3.GetTypeCodeOf(parameterType);
+        var argumentTypeCode = ReflectionHelper.GetTypeCodeOf(argumentType);
+        var parameterTypeCode = ReflectionHelper.GetTypeCodeOf(parameterType);
 
         switch (argumentTypeCode) {
             case TypeCode.Object:
                 // A class or struct argument matches only through a conversion that
-                // TypeExtensions3 reports as implicit, and it always ranks below any numeric
+                // ReflectionHelper reports as implicit, and it always ranks below any numeric
                 // widening.
-                return TypeExtensions3.HasImplicitConversionTo(parameterType, argumentType) ? 99 : -1;
+                return ReflectionHelper.HasImplicitConversionTo(parameterType, argumentType) ? 99 : -1;
 
             case TypeCode.SByte: {
                 switch (parameterTypeCode) {
@@ -316,7 +316,7 @@ internal static partial class OverloadResolver {
                     case TypeCode.Double:
                     case TypeCode.Decimal:
                         return 4;
-                    case TypeCode.Object when TypeExtensions3.HasImplicitConversionTo(parameterType, argumentType):
+                    case TypeCode.Object when ReflectionHelper.HasImplicitConversionTo(parameterType, argumentType):
                         return 99;
                     case TypeCode.Object or TypeCode.Byte or TypeCode.UInt16 or TypeCode.UInt32 or TypeCode.UInt64:
                         return -1;
@@ -338,7 +338,7 @@ internal static partial class OverloadResolver {
                     case TypeCode.Double:
                     case TypeCode.Decimal:
                         return 7;
-                    case TypeCode.Object when TypeExtensions3.HasImplicitConversionTo(parameterType, argumentType):
+                    case TypeCode.Object when ReflectionHelper.HasImplicitConversionTo(parameterType, argumentType):
                         return 99;
                     case TypeCode.Object or TypeCode.SByte:
                         return -1;
@@ -356,7 +356,7 @@ internal static partial class OverloadResolver {
                     case TypeCode.Double:
                     case TypeCode.Decimal:
                         return 3;
-                    case TypeCode.Object when TypeExtensions3.HasImplicitConversionTo(parameterType, argumentType):
+                    case TypeCode.Object when ReflectionHelper.HasImplicitConversionTo(parameterType, argumentType):
                         return 99;
                     case TypeCode.Object or TypeCode.SByte or TypeCode.Byte or TypeCode.UInt16 or TypeCode.UInt32 or TypeCode.UInt64:
                         return -1;
@@ -376,7 +376,7 @@ internal static partial class OverloadResolver {
                     case TypeCode.Double:
                     case TypeCode.Decimal:
                         return 5;
-                    case TypeCode.Object when TypeExtensions3.HasImplicitConversionTo(parameterType, argumentType):
+                    case TypeCode.Object when ReflectionHelper.HasImplicitConversionTo(parameterType, argumentType):
                         return 99;
                     case TypeCode.Object or TypeCode.SByte or TypeCode.Byte:
                         return -1;
@@ -393,7 +393,7 @@ internal static partial class OverloadResolver {
                     case TypeCode.Double:
                     case TypeCode.Decimal:
                         return 3;
-                    case TypeCode.Object when TypeExtensions3.HasImplicitConversionTo(parameterType, argumentType):
+                    case TypeCode.Object when ReflectionHelper.HasImplicitConversionTo(parameterType, argumentType):
                         return 99;
                     case TypeCode.Object or TypeCode.SByte or TypeCode.Byte or TypeCode.Int16 or TypeCode.UInt16 or TypeCode.UInt32 or TypeCode.UInt64:
                         return -1;
@@ -411,7 +411,7 @@ internal static partial class OverloadResolver {
                     case TypeCode.Double:
                     case TypeCode.Decimal:
                         return 3;
-                    case TypeCode.Object when TypeExtensions3.HasImplicitConversionTo(parameterType, argumentType):
+                    case TypeCode.Object when ReflectionHelper.HasImplicitConversionTo(parameterType, argumentType):
                         return 99;
                     case TypeCode.Object or TypeCode.SByte or TypeCode.Byte or TypeCode.UInt16 or TypeCode.Int32:
                         return -1;
@@ -427,7 +427,7 @@ internal static partial class OverloadResolver {
                     case TypeCode.Double:
                     case TypeCode.Decimal:
                         return 1;
-                    case TypeCode.Object when TypeExtensions3.HasImplicitConversionTo(parameterType, argumentType):
+                    case TypeCode.Object when ReflectionHelper.HasImplicitConversionTo(parameterType, argumentType):
                         return 99;
                     case TypeCode.Object or TypeCode.SByte or TypeCode.Byte or TypeCode.Int16 or TypeCode.UInt16 or TypeCode.Int32 or TypeCode.UInt32 or TypeCode.UInt64:
                         return -1;
@@ -443,7 +443,7 @@ internal static partial class OverloadResolver {
                     case TypeCode.Double:
                     case TypeCode.Decimal:
                         return 1;
-                    case TypeCode.Object when TypeExtensions3.HasImplicitConversionTo(parameterType, argumentType):
+                    case TypeCode.Object when ReflectionHelper.HasImplicitConversionTo(parameterType, argumentType):
                         return 99;
                     case TypeCode.Object or TypeCode.SByte or TypeCode.Byte or TypeCode.UInt16 or TypeCode.Int32 or TypeCode.UInt32 or TypeCode.Int64:
                         return -1;
@@ -454,7 +454,7 @@ internal static partial class OverloadResolver {
 
             case TypeCode.Single: {
                 switch (parameterTypeCode) {
-                    case TypeCode.Object when TypeExtensions3.HasImplicitConversionTo(parameterType, argumentType):
+                    case TypeCode.Object when ReflectionHelper.HasImplicitConversionTo(parameterType, argumentType):
                         return 99;
                     case TypeCode.Object:
                         return -1;
@@ -470,7 +470,7 @@ internal static partial class OverloadResolver {
                     break;
                 }
 
-                return TypeExtensions3.HasImplicitConversionTo(parameterType, argumentType) ? 99 : -1;
+                return ReflectionHelper.HasImplicitConversionTo(parameterType, argumentType) ? 99 : -1;
             }
 
             case TypeCode.Decimal: {
@@ -478,7 +478,7 @@ internal static partial class OverloadResolver {
                     break;
                 }
 
-                return TypeExtensions3.HasImplicitConversionTo(parameterType, argumentType) ? 99 : -1;
+                return ReflectionHelper.HasImplicitConversionTo(parameterType, argumentType) ? 99 : -1;
             }
 
             case TypeCode.DateTime: {
@@ -486,13 +486,13 @@ internal static partial class OverloadResolver {
                     break;
                 }
 
-                return TypeExtensions3.HasImplicitConversionTo(parameterType, argumentType) ? 99 : -1;
+                return ReflectionHelper.HasImplicitConversionTo(parameterType, argumentType) ? 99 : -1;
             }
 
             case TypeCode.String: {
                 switch (parameterTypeCode) {
                     case TypeCode.String: return 0;
-                    case TypeCode.Object when TypeExtensions3.HasImplicitConversionTo(parameterType, argumentType):
+                    case TypeCode.Object when ReflectionHelper.HasImplicitConversionTo(parameterType, argumentType):
                         return 99;
                     case TypeCode.Object:
                         return -1;
@@ -503,7 +503,7 @@ internal static partial class OverloadResolver {
 
             case TypeCode.Boolean: {
                 if (parameterTypeCode == TypeCode.Object) {
-                    return TypeExtensions3.HasImplicitConversionTo(parameterType, argumentType) ? 99 : -1;
+                    return ReflectionHelper.HasImplicitConversionTo(parameterType, argumentType) ? 99 : -1;
                 }
                 
                 break;
@@ -581,7 +581,7 @@ internal static partial class OverloadResolver {
         // Is it a constructed generic type?
         for (var i = 0; i < parameters.Length; i++) {
             var parameter = parameters[i];
-            if (!TypeExtensions3.IsGenericInstance(parameter.ParameterType)) {
+            if (!ReflectionHelper.IsGenericInstance(parameter.ParameterType)) {
                 continue;
             }
 

@@ -18,12 +18,12 @@ internal partial class OverloadResolver3
 
         // An Expression<T> parameter counts as an exact match when its T equals the argument type,
         // so a lambda argument scores the same as a plain delegate.
-        if (TypeExtensions3.IsGenericInstance(parameterType) && parameterType.Name.StartsWith("Expression`"))
-            if (TypeExtensions3.GetGenericArgumentsOf(parameterType)[0] == argumentType) return 0;
+        if (ReflectionHelper.IsGenericInstance(parameterType) && parameterType.Name.StartsWith("Expression`"))
+            if (ReflectionHelper.GetGenericArgumentsOf(parameterType)[0] == argumentType) return 0;
 
-        var parameterTC = TypeExtensions3.GetTypeCodeOf(parameterType);
+        var parameterTC = ReflectionHelper.GetTypeCodeOf(parameterType);
 
-        var argumentTC = TypeExtensions3.GetTypeCodeOf(argumentType);
+        var argumentTC = ReflectionHelper.GetTypeCodeOf(argumentType);
 
         // A score of 100 ranks any pair involving an object, or a mismatch between enum and
         // non-enum types, behind any gap between two primitive types.
@@ -31,7 +31,7 @@ internal partial class OverloadResolver3
 
         if (argumentTC == TypeCode.Object) return 100;
 
-        if (TypeExtensions3.IsEnumType(parameterType) != TypeExtensions3.IsEnumType(argumentType)) return 100;
+        if (ReflectionHelper.IsEnumType(parameterType) != ReflectionHelper.IsEnumType(argumentType)) return 100;
 
         // Here both types are primitive, so the score is the gap between their TypeCode values,
         // and a narrower parameter scores lower. For example, parameter Int64 (11) and argument
@@ -187,21 +187,21 @@ internal partial class OverloadResolver3
 
             // A single-argument generic parameter such as IEnumerable<T> matched with an array
             // binds T to the array's element type.
-            if (TypeExtensions3.IsGenericInstance(methodParameterType)
-                && TypeExtensions3.GetGenericArgumentsOf(methodParameterType).Length == 1)
+            if (ReflectionHelper.IsGenericInstance(methodParameterType)
+                && ReflectionHelper.GetGenericArgumentsOf(methodParameterType).Length == 1)
                 if (argumentType.IsArray)
                 {
-                    methodParameterType = TypeExtensions3.GetGenericArgumentsOf(methodParameterType)[0];
+                    methodParameterType = ReflectionHelper.GetGenericArgumentsOf(methodParameterType)[0];
                     argumentType = argumentType.GetElementType();
                 }
 
-            if (TypeExtensions3.IsGenericInstance(methodParameterType))
+            if (ReflectionHelper.IsGenericInstance(methodParameterType))
             {
                 if (argumentType != typeof(SyntaxNode))
                 {
                     var interface1Type =
                         argumentType.GetInterfaces().FirstOrDefault(
-                            i => TypeExtensions3.IsGenericInstance(i)
+                            i => ReflectionHelper.IsGenericInstance(i)
                                  && i.GetGenericTypeDefinition().Name == methodParameterType.GetGenericTypeDefinition().Name);
 
                     // When a char argument has no matching interface, the interfaces of string are
@@ -210,20 +210,20 @@ internal partial class OverloadResolver3
                     if (interface1Type == null)
                         if (argumentType == typeof(char))
                             interface1Type = typeof(string).GetInterfaces().FirstOrDefault(
-                                c => TypeExtensions3.IsGenericInstance(c)
+                                c => ReflectionHelper.IsGenericInstance(c)
                                      && c.GetGenericTypeDefinition().Name == methodParameterType.GetGenericTypeDefinition().Name);
 
                     if (interface1Type != null)
                     {
-                        var parameterTypes = TypeExtensions3.GetGenericArgumentsOf(methodParameterType);
+                        var parameterTypes = ReflectionHelper.GetGenericArgumentsOf(methodParameterType);
                         UnifyParameterTypes(member, parameterTypes, interface1Type.GetGenericArguments(), typeInfoList);
                         continue;
                     }
 
-                    if (TypeExtensions3.IsGenericInstance(argumentType))
+                    if (ReflectionHelper.IsGenericInstance(argumentType))
                     {
-                        var parameterTypes = TypeExtensions3.GetGenericArgumentsOf(methodParameterType);
-                        var genericParameterTypes = TypeExtensions3.GetGenericArgumentsOf(argumentType);
+                        var parameterTypes = ReflectionHelper.GetGenericArgumentsOf(methodParameterType);
+                        var genericParameterTypes = ReflectionHelper.GetGenericArgumentsOf(argumentType);
 
                         if (parameterTypes.Length == 1)
                         {
@@ -279,11 +279,11 @@ internal partial class OverloadResolver3
                                     // When the common type is object, the binding goes to
                                     // whichever side the other converts to implicitly; if neither
                                     // side converts, the candidate is rejected.
-                                    if (TypeExtensions3.HasImplicitConversionTo(argumentType, typeInfo.Type))
+                                    if (ReflectionHelper.HasImplicitConversionTo(argumentType, typeInfo.Type))
                                         typeInfo.Type = argumentType;
                                     else
                                     {
-                                        if (!TypeExtensions3.HasImplicitConversionTo(typeInfo.Type, argumentType))
+                                        if (!ReflectionHelper.HasImplicitConversionTo(typeInfo.Type, argumentType))
                                         {
                                             member.IsValid = false;
                                             return;

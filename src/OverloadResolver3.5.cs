@@ -25,13 +25,13 @@ internal partial class OverloadResolver3
             var t = applicableMemberParameter.MethodParameter.ParameterType;
             // An expression-tree parameter is unwrapped to its delegate type so the Func check
             // below covers both forms.
-            if (t.Name.StartsWith("Expression`")) t = TypeExtensions3.GetGenericArgumentsOf(t)[0];
+            if (t.Name.StartsWith("Expression`")) t = ReflectionHelper.GetGenericArgumentsOf(t)[0];
             if (t.Name.StartsWith("Func`"))
             {
                 if (applicableMemberParameter.FormExpandableValueExpressions != null)
                 {
                     var arg = applicableMemberParameter.FormExpandableValueExpressions.First();
-                    var types = TypeExtensions3.GetGenericArgumentsOf(t);
+                    var types = ReflectionHelper.GetGenericArgumentsOf(t);
                     var last = types.Last();
                     var gal = applicableMemberGenericArguments.Find(x => x.Name == last.Name);
                     if (gal == null) { applicableMember.IsValid = false; return; }
@@ -67,21 +67,21 @@ internal partial class OverloadResolver3
                         // generic argument supplies the return type that the still-open generic
                         // argument was waiting for.
                         var newArg = ConstantFolder.GetVariableNameExpression(applicableMember.Scope, applicableMemberParameter, (SyntaxNode)value, methodParameterGenericArgumentTypeList);
-                        gal.Type = TypeExtensions3.GetGenericArgumentsOf(newArg.Type).Last(); // lambda
+                        gal.Type = ReflectionHelper.GetGenericArgumentsOf(newArg.Type).Last(); // lambda
                         applicableMemberParameter.FormExpandableValueExpressions[0] = newArg;
                     }
                     catch (Exception) { applicableMember.IsValid = false; return; }
                 }
                 if (applicableMemberParameter.FormNormalValueExpression != null)
                 {
-                    var types = TypeExtensions3.GetGenericArgumentsOf(t);
+                    var types = ReflectionHelper.GetGenericArgumentsOf(t);
                     var last = types.Last();
 
                     var flagEnumerable = false;
                     var genericArgument = applicableMemberGenericArguments.Find(x => x.Name == last.Name);
-                    if (genericArgument == null && TypeExtensions3.IsGenericInstance(last))
+                    if (genericArgument == null && ReflectionHelper.IsGenericInstance(last))
                     {
-                        genericArgument = applicableMemberGenericArguments.Find(x => x.Name == TypeExtensions3.GetGenericArgumentsOf(last)[0].Name);
+                        genericArgument = applicableMemberGenericArguments.Find(x => x.Name == ReflectionHelper.GetGenericArgumentsOf(last)[0].Name);
                         flagEnumerable = true;
                     }
 
@@ -97,8 +97,8 @@ internal partial class OverloadResolver3
                         var genericArgument2 = applicableMemberGenericArguments.Find(x => x.Name == methodParameterGenericArgumentType.Name);
                         if (genericArgument2 == null)
                         {
-                            if (!TypeExtensions3.IsGenericInstance(methodParameterGenericArgumentType)) { methodParameterGenericArgumentTypeList.Add(methodParameterGenericArgumentType); continue; }
-                            var methodParameterGenericArugumentTypes2 = TypeExtensions3.GetGenericArgumentsOf(methodParameterGenericArgumentType);
+                            if (!ReflectionHelper.IsGenericInstance(methodParameterGenericArgumentType)) { methodParameterGenericArgumentTypeList.Add(methodParameterGenericArgumentType); continue; }
+                            var methodParameterGenericArugumentTypes2 = ReflectionHelper.GetGenericArgumentsOf(methodParameterGenericArgumentType);
                             genericArgument2 = applicableMemberGenericArguments.Find(x => x.Name == methodParameterGenericArugumentTypes2[0].Name);
                             if (genericArgument2 == null) { applicableMember.IsValid = false; break; }
                             else
@@ -127,8 +127,8 @@ internal partial class OverloadResolver3
                         // (flagEnumerable), such as IEnumerable<TResult>, the inferred type is the
                         // type argument of that instance as the compiled lambda's return type
                         // implements it: int for an int[] as for a List<int>.
-                        var returnType = TypeExtensions3.GetGenericArgumentsOf(newArg.Type).Last();
-                        genericArgument.Type = flagEnumerable ? TypeExtensions3.GetGenericArgumentsOf(new[] { returnType }.Concat(TypeExtensions3.GetDirectInterfaces(returnType)).First(x => TypeExtensions3.IsGenericInstance(x) && x.GetGenericTypeDefinition() == last.GetGenericTypeDefinition()))[0] : returnType;
+                        var returnType = ReflectionHelper.GetGenericArgumentsOf(newArg.Type).Last();
+                        genericArgument.Type = flagEnumerable ? ReflectionHelper.GetGenericArgumentsOf(new[] { returnType }.Concat(ReflectionHelper.GetDirectInterfaces(returnType)).First(x => ReflectionHelper.IsGenericInstance(x) && x.GetGenericTypeDefinition() == last.GetGenericTypeDefinition()))[0] : returnType;
                         applicableMemberParameter.FormNormalValueExpression = newArg;
                     }
                     catch (Exception) { applicableMember.IsValid = false; return; }
@@ -217,7 +217,7 @@ internal partial class OverloadResolver3
             var passAsArray = (constantExpression != null && constantExpression.Value == null)
                 || formNormalParameterExpression.Value.Type == parameterType
                 || (formNormalParameterExpression.Value.Type.IsArray && parameterType.IsArray
-                    && (parameterType.GetElementType().IsGenericParameter || TypeExtensions3.IsGenericInstance(parameterType.GetElementType())));
+                    && (parameterType.GetElementType().IsGenericParameter || ReflectionHelper.IsGenericInstance(parameterType.GetElementType())));
 
             if (passAsArray)
             {

@@ -109,7 +109,7 @@ internal partial class OverloadResolver3
 					member.IsValid = false;
 					break;
 				}
-				if (valueConstant == null || valueConstant.Value != null || TypeExtensions3.GetTypeCodeOf(parameter.MethodParameter.ParameterType) != TypeCode.Object)
+				if (valueConstant == null || valueConstant.Value != null || ReflectionHelper.GetTypeCodeOf(parameter.MethodParameter.ParameterType) != TypeCode.Object)
 				{
 					if (parameter.FormNormalValueExpression.Type == typeof(SyntaxNode))
 					{
@@ -123,11 +123,11 @@ internal partial class OverloadResolver3
 						// For Expression<T> parameters the lambda is built against the delegate
 						// type T; any failure while binding the lambda body makes the candidate
 						// invalid rather than propagating.
-						if (TypeExtensions3.IsGenericInstance(parameterType) && parameterType.GetGenericTypeDefinition() == typeof(Expression<>))
+						if (ReflectionHelper.IsGenericInstance(parameterType) && parameterType.GetGenericTypeDefinition() == typeof(Expression<>))
 						{
 							try
 							{
-								parameter.FormNormalValueExpression = ConstantFolder.BuildDelegateLambda(member.Scope, TypeExtensions3.GetGenericArgumentsOf(parameterType)[0], (SyntaxNode)normalLambdaConstant.Value, default(ConversionKind), false);
+								parameter.FormNormalValueExpression = ConstantFolder.BuildDelegateLambda(member.Scope, ReflectionHelper.GetGenericArgumentsOf(parameterType)[0], (SyntaxNode)normalLambdaConstant.Value, default(ConversionKind), false);
 								continue;
 							}
 							catch (Exception)
@@ -152,18 +152,18 @@ internal partial class OverloadResolver3
 					Type valueType = parameter.FormNormalParameterExpression.IsByRef ? parameter.FormNormalValueExpression.Type.MakeByRefType() : parameter.FormNormalValueExpression.Type;
 					// An argument whose type is already the delegate type of an Expression<T>
 					// parameter is accepted as is.
-					if (TypeExtensions3.IsGenericInstance(parameter.MethodParameter.ParameterType) && parameter.MethodParameter.ParameterType.Name.StartsWith("Expression`") && TypeExtensions3.GetGenericArgumentsOf(parameter.MethodParameter.ParameterType)[0] == valueType)
+					if (ReflectionHelper.IsGenericInstance(parameter.MethodParameter.ParameterType) && parameter.MethodParameter.ParameterType.Name.StartsWith("Expression`") && ReflectionHelper.GetGenericArgumentsOf(parameter.MethodParameter.ParameterType)[0] == valueType)
 					{
 						continue;
 					}
 					// A value whose direct interfaces include an interface parameter type needs no
 					// conversion.
-					if (!parameter.MethodParameter.ParameterType.IsInterface || !TypeExtensions3.GetDirectInterfaces(valueType).ToList<Type>().Contains(parameter.MethodParameter.ParameterType))
+					if (!parameter.MethodParameter.ParameterType.IsInterface || !ReflectionHelper.GetDirectInterfaces(valueType).ToList<Type>().Contains(parameter.MethodParameter.ParameterType))
 					{
 						// A char constant can satisfy an interface that string implements
 						// directly, by becoming a one-character string; Power is rescored for the
 						// new type.
-						if (parameter.MethodParameter.ParameterType.IsInterface && valueType == typeof(char) && TypeExtensions3.GetDirectInterfaces(typeof(string)).ToList<Type>().Contains(parameter.MethodParameter.ParameterType) && valueConstant != null && valueConstant.Type == typeof(char))
+						if (parameter.MethodParameter.ParameterType.IsInterface && valueType == typeof(char) && ReflectionHelper.GetDirectInterfaces(typeof(string)).ToList<Type>().Contains(parameter.MethodParameter.ParameterType) && valueConstant != null && valueConstant.Type == typeof(char))
 						{
 							parameter.FormNormalValueExpression = Expression.Constant(valueConstant.Value.ToString());
 							parameter.Power = CompareTypeDistance(parameter.MethodParameter.ParameterType, parameter.FormNormalValueExpression.Type);
@@ -190,7 +190,7 @@ internal partial class OverloadResolver3
 							if (commonType == typeof(object))
 							{
 								ConstantExpression objectConstant = parameter.FormNormalValueExpression as ConstantExpression;
-								if (TypeExtensions3.HasImplicitConversionTo(parameter.MethodParameter.ParameterType, parameter.FormNormalValueExpression.Type))
+								if (ReflectionHelper.HasImplicitConversionTo(parameter.MethodParameter.ParameterType, parameter.FormNormalValueExpression.Type))
 								{
 									parameter.FormNormalValueExpression = Expression.Convert(parameter.FormNormalValueExpression, parameter.MethodParameter.ParameterType);
 									continue;

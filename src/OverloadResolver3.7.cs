@@ -305,7 +305,7 @@ internal partial class OverloadResolver3
         internal bool MatchesTargetName(System.Type type)
         {
             int isGeneric;
-            if (TypeExtensions3.IsGenericInstance(type))
+            if (ReflectionHelper.IsGenericInstance(type))
             {
                 isGeneric = 1;
             }
@@ -318,7 +318,7 @@ internal partial class OverloadResolver3
         internal bool IsTargetNamedType(System.Type type)
         {
             int isGeneric;
-            if (TypeExtensions3.IsGenericInstance(type))
+            if (ReflectionHelper.IsGenericInstance(type))
             {
                 isGeneric = 1;
             }
@@ -392,7 +392,7 @@ internal partial class OverloadResolver3
         /// </summary>
         internal bool MatchesReferenceElementName(Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberGenericArgument argument)
         {
-            return argument.Name == TypeExtensions3.GetGenericArgumentsOf(this.ReferenceType)[0].Name;
+            return argument.Name == ReflectionHelper.GetGenericArgumentsOf(this.ReferenceType)[0].Name;
         }
     }
     private sealed class GenericElementMatcher

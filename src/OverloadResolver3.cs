@@ -21,7 +21,7 @@ internal partial class OverloadResolver3
         // interfaces.
         if (type.IsInterface)
         {
-            foreach (var item in TypeExtensions3.GetAllInterfaces(type))
+            foreach (var item in ReflectionHelper.GetAllInterfaces(type))
                 properties.AddRange(item.GetProperties().Where(property => property.GetIndexParameters().Length > 0).ToList());
         }
         else
@@ -98,7 +98,7 @@ internal partial class OverloadResolver3
             // are searched instead.
             if (type.IsInterface && checkTypeExtensionMethods == false)
             {
-                foreach (var item in TypeExtensions3.GetAllInterfaces(type))
+                foreach (var item in ReflectionHelper.GetAllInterfaces(type))
                     methodsInfos.AddRange(item.GetMethods(BindingFlags.Instance | scope.outermostScope.BindingFlags).Where(x => string.Equals(x.Name, memberName, stringComparison)).ToList());
             }
             else

@@ -131,7 +131,7 @@ namespace Z.Expressions.CodeCompiler.CSharp {
 
                 // The built type is cached under the name key so later calls with the same names
                 // reuse it.
-                DynamicAnonymousType.DynamicTypes[dynamicName] = new Tuple<string, System.Type>(name, TypeExtensions3.BuildType(typeBuilder));
+                DynamicAnonymousType.DynamicTypes[dynamicName] = new Tuple<string, System.Type>(name, ReflectionHelper.BuildType(typeBuilder));
                 return DynamicAnonymousType.DynamicTypes[dynamicName].Item2;
             } catch (Exception ex) {
                 // Any emit or build failure is rethrown as an EvalException tied to the syntax

@@ -765,7 +765,7 @@ namespace Z.Expressions.CodeCompiler.CSharp
                             // DynamicMemberNames lists every member resolved dynamically,
                             // including duplicates across lookups.
                             this.outermostScope.DynamicMemberNames.Add(name);
-                            expression = TypeExtensions3.DynamicUnary(getMemberBinder, typeof(object), vexpr);
+                            expression = ReflectionHelper.DynamicUnary(getMemberBinder, typeof(object), vexpr);
 
                             // The lookup key is the parameter key, then the static prefix, then
                             // the member name. With key "{0}", the default prefix and member
@@ -804,7 +804,7 @@ namespace Z.Expressions.CodeCompiler.CSharp
                             if (pexpr.Type != typeof(ExpandoObject) && !ConstantFolder.IsDynamicObject(pexpr.Type) && !pexpr.Type.IsMarshalByRef) { continue; } // if not dynamic or com
                             var getMemberBinder = Microsoft.CSharp.RuntimeBinder.Binder.GetMember(Microsoft.CSharp.RuntimeBinder.CSharpBinderFlags.None, name, typeof(object), new[] { Microsoft.CSharp.RuntimeBinder.CSharpArgumentInfo.Create(Microsoft.CSharp.RuntimeBinder.CSharpArgumentInfoFlags.None, null) });
                             this.outermostScope.DynamicMemberNames.Add(name);
-                            expression = TypeExtensions3.DynamicUnary(getMemberBinder, typeof(object), pexpr);
+                            expression = ReflectionHelper.DynamicUnary(getMemberBinder, typeof(object), pexpr);
                             break;
                         }
                     }
@@ -929,7 +929,7 @@ namespace Z.Expressions.CodeCompiler.CSharp
                 memberNames = new HashSet<string>();
             }
 
-            if (TypeExtensions3.GetTypeCodeOf(memberType) == TypeCode.Object)
+            if (ReflectionHelper.GetTypeCodeOf(memberType) == TypeCode.Object)
             {
                 // The arrays are named against their content: "fields" holds non-indexer
                 // properties and "properties" holds fields. The filter and the lazy-variable loops

@@ -6,7 +6,7 @@ using System.Reflection.Emit;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 
-internal static class TypeExtensions3
+internal static class ReflectionHelper
 {
     public static Expression DynamicUnary(CallSiteBinder binder, Type returnType, Expression arg0)
     {
