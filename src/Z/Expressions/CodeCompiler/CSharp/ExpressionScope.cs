@@ -152,8 +152,8 @@ namespace Z.Expressions.CodeCompiler.CSharp
         internal ExpressionScope rootScope;
         internal ExpressionScope parentScope;
         internal ExpressionScope outermostScope;
-        internal bool IsNotSpecialKind { get { return this.scopeKind != OverflowMode.Unchecked; } }
-        internal bool IsPrimaryKind { get { return this.scopeKind == OverflowMode.Checked; } }
+        internal bool IsFoldingChecked { get { return this.scopeKind != OverflowMode.Unchecked; } }
+        internal bool IsChecked { get { return this.scopeKind == OverflowMode.Checked; } }
         public bool SafeMode;
         internal Type labelType;
         internal bool needsNewLabel;
