@@ -10,11 +10,11 @@ using Z.Expressions.CodeCompiler.CSharp;
 internal static partial class ConstantFolder
 {
     #region BinaryNullableDouble
-    internal static Expression BinaryNullableDouble(ExpressionScope scope, SyntaxNode unaryExpression, double? left, double? right)
+    internal static Expression BinaryNullableDouble(ExpressionScope scope, SyntaxNode node, double? left, double? right)
     {
         Expression expression;
 
-        switch (unaryExpression.Kind)
+        switch (node.Kind)
         {
             #region SyntaxKind.AddExpression
 
@@ -155,11 +155,11 @@ internal static partial class ConstantFolder
     #endregion
 
     #region BinaryDouble
-    internal static Expression BinaryDouble(ExpressionScope scope, SyntaxNode unaryExpression, double left, double right)
+    internal static Expression BinaryDouble(ExpressionScope scope, SyntaxNode node, double left, double right)
     {
         Expression expression;
 
-        switch (unaryExpression.Kind)
+        switch (node.Kind)
         {
             #region SyntaxKind.AddExpression
 
@@ -297,18 +297,18 @@ internal static partial class ConstantFolder
     #endregion
 
     #region NullBoolIntOperationA
-    internal static Expression NullBoolIntOperationA(ExpressionScope scope, SyntaxNode unaryExpression, bool left, int right)
+    internal static Expression NullBoolIntOperationA(ExpressionScope scope, SyntaxNode node, bool left, int right)
     {
         return null;
     }
     #endregion
 
     #region UnaryDouble
-    internal static Expression UnaryDouble(ExpressionScope scope, SyntaxNode unaryExpression, double left)
+    internal static Expression UnaryDouble(ExpressionScope scope, SyntaxNode node, double left)
     {
         Expression expression;
 
-        switch (unaryExpression.Kind)
+        switch (node.Kind)
         {
             #region SyntaxKind.UnaryMinusExpression
 
@@ -340,11 +340,11 @@ internal static partial class ConstantFolder
     #endregion
 
     #region BinaryNullableDecimal
-    internal static Expression BinaryNullableDecimal(ExpressionScope scope, SyntaxNode unaryExpression, decimal? left, decimal? right)
+    internal static Expression BinaryNullableDecimal(ExpressionScope scope, SyntaxNode node, decimal? left, decimal? right)
     {
         Expression expression;
 
-        switch (unaryExpression.Kind)
+        switch (node.Kind)
         {
             #region SyntaxKind.AddExpression
 
@@ -473,11 +473,11 @@ internal static partial class ConstantFolder
     #endregion
 
     #region BinaryDecimal
-    internal static Expression BinaryDecimal(ExpressionScope scope, SyntaxNode unaryExpression, decimal left, decimal right)
+    internal static Expression BinaryDecimal(ExpressionScope scope, SyntaxNode node, decimal left, decimal right)
     {
         Expression expression;
 
-        switch (unaryExpression.Kind)
+        switch (node.Kind)
         {
             #region SyntaxKind.AddExpression
 
@@ -606,18 +606,18 @@ internal static partial class ConstantFolder
     #endregion
 
     #region NullBoolIntOperationB
-    internal static Expression NullBoolIntOperationB(ExpressionScope scope, SyntaxNode unaryExpression, bool left, int right)
+    internal static Expression NullBoolIntOperationB(ExpressionScope scope, SyntaxNode node, bool left, int right)
     {
         return null;
     }
     #endregion
 
     #region UnaryDecimal
-    internal static Expression UnaryDecimal(ExpressionScope scope, SyntaxNode unaryExpression, decimal left)
+    internal static Expression UnaryDecimal(ExpressionScope scope, SyntaxNode node, decimal left)
     {
         Expression expression;
 
-        switch (unaryExpression.Kind)
+        switch (node.Kind)
         {
             #region SyntaxKind.UnaryMinusExpression
 

@@ -14,28 +14,28 @@ internal static partial class ConstantFolder
     /// so 1 &lt;&lt; 33 gives 2. Exponent yields a double, not an int.
     /// </summary>
     internal static System.Linq.Expressions.Expression FoldIntBinary(
-      ExpressionScope scopeGenerator,
+      ExpressionScope scope,
       SyntaxNode node,
       int leftValue,
       int rightValue) => node.Kind switch
       {
           SyntaxKind.AddExpression
-            => System.Linq.Expressions.Expression.Constant(scopeGenerator.IsFoldingChecked
+            => System.Linq.Expressions.Expression.Constant(scope.IsFoldingChecked
               ? checked(leftValue + rightValue)
               : leftValue + rightValue),
 
           SyntaxKind.SubtractExpression
-            => System.Linq.Expressions.Expression.Constant(scopeGenerator.IsFoldingChecked
+            => System.Linq.Expressions.Expression.Constant(scope.IsFoldingChecked
               ? checked(leftValue - rightValue)
               : leftValue - rightValue),
 
           SyntaxKind.MultiplyExpression
-            => System.Linq.Expressions.Expression.Constant(scopeGenerator.IsFoldingChecked
+            => System.Linq.Expressions.Expression.Constant(scope.IsFoldingChecked
               ? checked(leftValue * rightValue)
               : leftValue * rightValue),
 
           SyntaxKind.DivideExpression
-            => !scopeGenerator.IsFoldingChecked && leftValue == int.MinValue && rightValue == -1
+            => !scope.IsFoldingChecked && leftValue == int.MinValue && rightValue == -1
               ? System.Linq.Expressions.Expression.Constant(int.MinValue)
               : System.Linq.Expressions.Expression.Constant(leftValue / rightValue),
 
@@ -87,12 +87,12 @@ internal static partial class ConstantFolder
     /// wraps back to int.MinValue. Bitwise not of 0 gives -1.
     /// </summary>
     internal static System.Linq.Expressions.Expression FoldIntUnary(
-      ExpressionScope scopeGenerator,
+      ExpressionScope scope,
       SyntaxNode node,
       int value) => node.Kind switch
       {
           SyntaxKind.UnaryMinusExpression
-            => System.Linq.Expressions.Expression.Constant(scopeGenerator.IsFoldingChecked
+            => System.Linq.Expressions.Expression.Constant(scope.IsFoldingChecked
               ? checked(0 - value)
               : -value),
           SyntaxKind.UnaryPlusExpression
@@ -110,23 +110,23 @@ internal static partial class ConstantFolder
     /// Dividing two present values by zero throws DivideByZeroException.
     /// </summary>
     internal static System.Linq.Expressions.Expression FoldNullableUintBinary(
-      ExpressionScope scopeGenerator,
+      ExpressionScope scope,
       SyntaxNode node,
       uint? leftValue,
       uint? rightValue) => node.Kind switch
       {
           SyntaxKind.AddExpression
-            => System.Linq.Expressions.Expression.Constant(scopeGenerator.IsFoldingChecked
+            => System.Linq.Expressions.Expression.Constant(scope.IsFoldingChecked
               ? checked(leftValue + rightValue)
               : leftValue + rightValue),
 
           SyntaxKind.SubtractExpression
-            => System.Linq.Expressions.Expression.Constant(scopeGenerator.IsFoldingChecked
+            => System.Linq.Expressions.Expression.Constant(scope.IsFoldingChecked
               ? checked(leftValue - rightValue)
               : leftValue - rightValue),
 
           SyntaxKind.MultiplyExpression
-            => System.Linq.Expressions.Expression.Constant(scopeGenerator.IsFoldingChecked
+            => System.Linq.Expressions.Expression.Constant(scope.IsFoldingChecked
               ? checked(leftValue * rightValue)
               : leftValue * rightValue),
 
@@ -174,23 +174,23 @@ internal static partial class ConstantFolder
     /// yields a double. An unlisted kind returns null.
     /// </summary>
     internal static System.Linq.Expressions.Expression FoldUintBinary(
-      ExpressionScope scopeGenerator,
+      ExpressionScope scope,
       SyntaxNode node,
       uint leftValue,
       uint rightValue) => node.Kind switch
       {
           SyntaxKind.AddExpression
-            => System.Linq.Expressions.Expression.Constant(scopeGenerator.IsFoldingChecked
+            => System.Linq.Expressions.Expression.Constant(scope.IsFoldingChecked
               ? checked(leftValue + rightValue)
               : leftValue + rightValue),
 
           SyntaxKind.SubtractExpression
-            => System.Linq.Expressions.Expression.Constant(scopeGenerator.IsFoldingChecked
+            => System.Linq.Expressions.Expression.Constant(scope.IsFoldingChecked
               ? checked(leftValue - rightValue)
               : leftValue - rightValue),
 
           SyntaxKind.MultiplyExpression
-            => System.Linq.Expressions.Expression.Constant(scopeGenerator.IsFoldingChecked
+            => System.Linq.Expressions.Expression.Constant(scope.IsFoldingChecked
               ? checked(leftValue * rightValue)
               : leftValue * rightValue),
 
@@ -237,7 +237,7 @@ internal static partial class ConstantFolder
     /// 32 gives 1u. An unlisted kind returns null.
     /// </summary>
     internal static System.Linq.Expressions.Expression 
-    FoldUintShift(ExpressionScope scopeGenerator, SyntaxNode node, uint leftValue, int rightValue) 
+    FoldUintShift(ExpressionScope scope, SyntaxNode node, uint leftValue, int rightValue) 
     => node.Kind switch
     {
         SyntaxKind.LeftShiftExpression => System.Linq.Expressions.Expression.Constant(leftValue << rightValue),
@@ -253,14 +253,14 @@ internal static partial class ConstantFolder
     /// unchecked give the same value.
     /// </summary>
     internal static System.Linq.Expressions.Expression 
-    FoldUintUnary(ExpressionScope scopeGenerator, SyntaxNode node, uint value) => node.Kind switch
+    FoldUintUnary(ExpressionScope scope, SyntaxNode node, uint value) => node.Kind switch
     {
         SyntaxKind.UnaryMinusExpression
           => value == 2147483648u
              && node.Left.Target.Kind == SyntaxKind.Number
              && node.Left.Target.Token.TriviaKind == SyntaxKind.None
             ? System.Linq.Expressions.Expression.Constant(int.MinValue)
-            : System.Linq.Expressions.Expression.Constant(scopeGenerator.IsFoldingChecked
+            : System.Linq.Expressions.Expression.Constant(scope.IsFoldingChecked
                 ? checked(0 - value)
                 : (0L - value)),
         SyntaxKind.UnaryPlusExpression

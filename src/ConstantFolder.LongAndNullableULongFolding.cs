@@ -14,7 +14,7 @@ internal static partial class ConstantFolder
     /// and != compare null as a value). Returns null when the node kind is not handled, so the
     /// caller keeps the unfolded expression.
     /// </summary>
-    internal static Expression FoldNullableInt64Binary(ExpressionScope excs, SyntaxNode syntaxNode, long? left, long? right)
+    internal static Expression FoldNullableInt64Binary(ExpressionScope scope, SyntaxNode syntaxNode, long? left, long? right)
     {
         switch (syntaxNode.Kind)
         {
@@ -22,17 +22,17 @@ internal static partial class ConstantFolder
                 // IsFoldingChecked selects checked arithmetic, so overflow throws
                 // OverflowException at fold time instead of wrapping. For example, long.MaxValue +
                 // 1 throws when it is true and gives long.MinValue when it is false.
-                return Expression.Constant(excs.IsFoldingChecked ? checked(left + right) : left + right);
+                return Expression.Constant(scope.IsFoldingChecked ? checked(left + right) : left + right);
             case SyntaxKind.SubtractExpression:
-                return Expression.Constant(excs.IsFoldingChecked ? checked(left - right) : left - right);
+                return Expression.Constant(scope.IsFoldingChecked ? checked(left - right) : left - right);
             case SyntaxKind.MultiplyExpression:
-                return Expression.Constant(excs.IsFoldingChecked ? checked(left * right) : left * right);
+                return Expression.Constant(scope.IsFoldingChecked ? checked(left * right) : left * right);
             case SyntaxKind.DivideExpression:
                 // The special case keeps long.MinValue / -1 from throwing OverflowException in
                 // unchecked scope, returning long.MinValue the way unchecked two's-complement wrap
                 // would; in checked scope the division throws. A null operand gives null, and a
                 // zero divisor throws DivideByZeroException.
-                return Expression.Constant(!excs.IsFoldingChecked && left == long.MinValue && right == -1 ? long.MinValue : left / right);
+                return Expression.Constant(!scope.IsFoldingChecked && left == long.MinValue && right == -1 ? long.MinValue : left / right);
             case SyntaxKind.ModuloExpression:
                 // A divisor of -1 always yields 0 and is short-circuited, because long.MinValue %
                 // -1 throws OverflowException on .NET even though the result is defined. A null
@@ -81,18 +81,18 @@ internal static partial class ConstantFolder
     /// Non-nullable counterpart of FoldNullableInt64Binary with the same overflow rules. Returns
     /// null for unhandled kinds.
     /// </summary>
-    internal static Expression FoldInt64Binary(ExpressionScope excs, SyntaxNode syntaxNode, long left, long right)
+    internal static Expression FoldInt64Binary(ExpressionScope scope, SyntaxNode syntaxNode, long left, long right)
     {
         switch (syntaxNode.Kind)
         {
             case SyntaxKind.AddExpression:
-                return Expression.Constant(excs.IsFoldingChecked ? checked(left + right) : left + right);
+                return Expression.Constant(scope.IsFoldingChecked ? checked(left + right) : left + right);
             case SyntaxKind.SubtractExpression:
-                return Expression.Constant(excs.IsFoldingChecked ? checked(left - right) : left - right);
+                return Expression.Constant(scope.IsFoldingChecked ? checked(left - right) : left - right);
             case SyntaxKind.MultiplyExpression:
-                return Expression.Constant(excs.IsFoldingChecked ? checked(left * right) : left * right);
+                return Expression.Constant(scope.IsFoldingChecked ? checked(left * right) : left * right);
             case SyntaxKind.DivideExpression:
-                return Expression.Constant(!excs.IsFoldingChecked && left == long.MinValue && right == -1 ? long.MinValue : left / right);
+                return Expression.Constant(!scope.IsFoldingChecked && left == long.MinValue && right == -1 ? long.MinValue : left / right);
             case SyntaxKind.ModuloExpression:
                 return Expression.Constant(right == -1 ? 0 : left % right);
             case SyntaxKind.BitwiseAndExpression:
@@ -132,7 +132,7 @@ internal static partial class ConstantFolder
     /// arithmetic and keeps the sign: -8L &gt;&gt; 1 gives -4. The checked setting has no effect on
     /// shifts.
     /// </summary>
-    internal static Expression FoldInt64Shift(ExpressionScope excs, SyntaxNode syntaxNode, long left, int right)
+    internal static Expression FoldInt64Shift(ExpressionScope scope, SyntaxNode syntaxNode, long left, int right)
     {
         switch (syntaxNode.Kind)
         {
@@ -146,20 +146,20 @@ internal static partial class ConstantFolder
         return null;
     }
 
-    internal static Expression FoldInt64Unary(ExpressionScope excs, SyntaxNode syntaxNode, long right)
+    internal static Expression FoldInt64Unary(ExpressionScope scope, SyntaxNode syntaxNode, long value)
     {
         switch (syntaxNode.Kind)
         {
             case SyntaxKind.UnaryMinusExpression:
-                // Negation is written as 0L - right so the checked context applies: -long.MinValue
+                // Negation is written as 0L - value so the checked context applies: -long.MinValue
                 // throws in checked scope and stays long.MinValue otherwise.
-                return Expression.Constant(excs.IsFoldingChecked ? checked(0L - right) : -right);
+                return Expression.Constant(scope.IsFoldingChecked ? checked(0L - value) : -value);
 
             case SyntaxKind.UnaryPlusExpression:
-                return Expression.Constant(right);
+                return Expression.Constant(value);
 
             case SyntaxKind.BitwiseNotExpression:
-                return Expression.Constant(~right);
+                return Expression.Constant(~value);
         }
 
         return null;
@@ -170,16 +170,16 @@ internal static partial class ConstantFolder
     /// Subtraction below zero throws in checked scope and wraps otherwise, for example 0 - 1
     /// becomes ulong.MaxValue.
     /// </summary>
-    internal static Expression FoldNullableUInt64Binary(ExpressionScope excs, SyntaxNode syntaxNode, ulong? left, ulong? right)
+    internal static Expression FoldNullableUInt64Binary(ExpressionScope scope, SyntaxNode syntaxNode, ulong? left, ulong? right)
     {
         switch (syntaxNode.Kind)
         {
             case SyntaxKind.AddExpression:
-                return Expression.Constant(excs.IsFoldingChecked ? checked(left + right) : left + right);
+                return Expression.Constant(scope.IsFoldingChecked ? checked(left + right) : left + right);
             case SyntaxKind.SubtractExpression:
-                return Expression.Constant(excs.IsFoldingChecked ? checked(left - right) : left - right);
+                return Expression.Constant(scope.IsFoldingChecked ? checked(left - right) : left - right);
             case SyntaxKind.MultiplyExpression:
-                return Expression.Constant(excs.IsFoldingChecked ? checked(left * right) : left * right);
+                return Expression.Constant(scope.IsFoldingChecked ? checked(left * right) : left * right);
             case SyntaxKind.ModuloExpression:
                 return Expression.Constant(left % right);
             case SyntaxKind.DivideExpression:
