@@ -196,7 +196,7 @@ internal static partial class ConstantFolder
 		return null;
 	}
 
-	internal static System.Linq.Expressions.Expression BuildNullExpression(Z.Expressions.CodeCompiler.CSharp.ExpressionScope scope, Z.Expressions.CodeAnalysis.SyntaxNode node, bool left, int right)
+	internal static System.Linq.Expressions.Expression FoldBoolShift(Z.Expressions.CodeCompiler.CSharp.ExpressionScope scope, Z.Expressions.CodeAnalysis.SyntaxNode node, bool left, int right)
 	{
 		return null;
 	}
@@ -246,7 +246,7 @@ internal static partial class ConstantFolder
 	/// The shift result is an int because the char is promoted first. Only the low five bits of
 	/// right are used as the shift count.
 	/// </summary>
-	internal static System.Linq.Expressions.Expression FoldShiftOperator(Z.Expressions.CodeCompiler.CSharp.ExpressionScope scope, Z.Expressions.CodeAnalysis.SyntaxNode node, char left, int right)
+	internal static System.Linq.Expressions.Expression FoldCharShift(Z.Expressions.CodeCompiler.CSharp.ExpressionScope scope, Z.Expressions.CodeAnalysis.SyntaxNode node, char left, int right)
 	{
 		switch (node.Kind)
 		{
@@ -262,7 +262,7 @@ internal static partial class ConstantFolder
 	/// <summary>
 	/// Both unary operators promote the char to int, so the folded constant has type int, not char.
 	/// </summary>
-	internal static System.Linq.Expressions.Expression FoldUnaryOperator(Z.Expressions.CodeCompiler.CSharp.ExpressionScope scope, Z.Expressions.CodeAnalysis.SyntaxNode node, char left)
+	internal static System.Linq.Expressions.Expression FoldCharUnary(Z.Expressions.CodeCompiler.CSharp.ExpressionScope scope, Z.Expressions.CodeAnalysis.SyntaxNode node, char left)
 	{
 		switch (node.Kind)
 		{

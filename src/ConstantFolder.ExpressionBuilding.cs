@@ -870,7 +870,7 @@ internal static partial class ConstantFolder
                 result = BuildExpression(scope, node, Expression.ExclusiveOrAssign);
                 break;
             case Z.Expressions.CodeAnalysis.SyntaxKind.LeftShiftAssignmentExpression:
-                result = LowerBinary(scope, node, Expression.LeftShiftAssign);
+                result = BuildShiftExpression(scope, node, Expression.LeftShiftAssign);
                 break;
             case Z.Expressions.CodeAnalysis.SyntaxKind.ModuloAssignmentExpression:
                 result = BuildExpression(scope, node, Expression.ModuloAssign);
@@ -882,7 +882,7 @@ internal static partial class ConstantFolder
                 result = BuildExpression(scope, node, Expression.OrAssign);
                 break;
             case Z.Expressions.CodeAnalysis.SyntaxKind.RightShiftAssignmentExpression:
-                result = LowerBinary(scope, node, Expression.RightShiftAssign);
+                result = BuildShiftExpression(scope, node, Expression.RightShiftAssign);
                 break;
             case Z.Expressions.CodeAnalysis.SyntaxKind.SimpleAssignmentExpression:
                 result = CreateAssignment(scope, node);
@@ -996,10 +996,10 @@ internal static partial class ConstantFolder
                 result = BuildExpression(scope, node, Expression.GreaterThanOrEqual);
                 break;
             case Z.Expressions.CodeAnalysis.SyntaxKind.LeftShiftExpression:
-                result = LowerBinary(scope, node, Expression.LeftShift);
+                result = BuildShiftExpression(scope, node, Expression.LeftShift);
                 break;
             case Z.Expressions.CodeAnalysis.SyntaxKind.RightShiftExpression:
-                result = LowerBinary(scope, node, Expression.RightShift);
+                result = BuildShiftExpression(scope, node, Expression.RightShift);
                 break;
             case Z.Expressions.CodeAnalysis.SyntaxKind.AddExpression:
                 {

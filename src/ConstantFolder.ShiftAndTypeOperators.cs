@@ -1,9 +1,9 @@
 internal static partial class ConstantFolder {
   /// <summary>
   /// Builds a two-operand node whose right side must end up typed int. When both sides are
-  /// constants and folding is allowed, the result comes from FoldTypedOperation instead of factory.
+  /// constants and folding is allowed, the result comes from FoldShiftExpression instead of factory.
   /// </summary>
-  internal static System.Linq.Expressions.Expression LowerBinary(Z.Expressions.CodeCompiler.CSharp.ExpressionScope scope, Z.Expressions.CodeAnalysis.SyntaxNode node, System.Func<System.Linq.Expressions.Expression, System.Linq.Expressions.Expression, System.Linq.Expressions.Expression> factory) {
+  internal static System.Linq.Expressions.Expression BuildShiftExpression(Z.Expressions.CodeCompiler.CSharp.ExpressionScope scope, Z.Expressions.CodeAnalysis.SyntaxNode node, System.Func<System.Linq.Expressions.Expression, System.Linq.Expressions.Expression, System.Linq.Expressions.Expression> factory) {
     System.Linq.Expressions.Expression left = BuildExpression(scope, node.Expression, null, false);
     System.Linq.Expressions.Expression right = BuildExpression(scope, node.Body, null, false);
     System.Linq.Expressions.ConstantExpression leftConstant = left as System.Linq.Expressions.ConstantExpression;
@@ -12,7 +12,7 @@ internal static partial class ConstantFolder {
     // Folding runs before the right side is converted, so it sees both constants with their built
     // types.
     if (leftConstant != null && rightConstant != null && !scope.outermostScope.DisableConstantFolding) {
-      return FoldTypedOperation(scope, node, leftConstant, rightConstant);
+      return FoldShiftExpression(scope, node, leftConstant, rightConstant);
     }
     ErrorMessages.RequireExpression(right, node.Body);
     if (right.Type != typeof(int)) {
@@ -34,7 +34,7 @@ internal static partial class ConstantFolder {
   }
 
   /// <summary>
-  /// The operand is built with the same arguments as the left side of LowerBinary and is passed to
+  /// The operand is built with the same arguments as the left side of BuildShiftExpression and is passed to
   /// factory unchanged.
   /// </summary>
   internal static System.Linq.Expressions.Expression LowerTypeOperation(Z.Expressions.CodeCompiler.CSharp.ExpressionScope scope, Z.Expressions.CodeAnalysis.SyntaxNode node, System.Type type, System.Func<System.Linq.Expressions.Expression, System.Type, System.Linq.Expressions.Expression> factory) {

@@ -258,7 +258,7 @@ internal static partial class ConstantFolder
   /// <param name="constantExpression1">The constant expression1.</param>
   /// <param name="constantExpression2">The constant expression2.</param>
   /// <returns>Expression.</returns>
-  internal static Expression FoldTypedOperation(ExpressionScope scope, SyntaxNode node, ConstantExpression constantExpression1, ConstantExpression constantExpression2)
+  internal static Expression FoldShiftExpression(ExpressionScope scope, SyntaxNode node, ConstantExpression constantExpression1, ConstantExpression constantExpression2)
   {
     // Folds a shift whose right operand is an int count; the left operand picks the fold by its
     // own type code, with no common type taken from both sides.
@@ -281,10 +281,10 @@ internal static partial class ConstantFolder
         switch (type1)
         {
           case TypeCode.Boolean:
-            result = BuildNullExpression(scope, node, (bool)constantExpression1.Value, value2);
+            result = FoldBoolShift(scope, node, (bool)constantExpression1.Value, value2);
             break;
           case TypeCode.Char:
-            result = FoldShiftOperator(scope, node, (char)constantExpression1.Value, value2);
+            result = FoldCharShift(scope, node, (char)constantExpression1.Value, value2);
             break;
           // Types narrower than int are widened to int first, so their shifts produce an int, for
           // example (byte)1 << 9 gives 512.
