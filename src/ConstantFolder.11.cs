@@ -86,7 +86,7 @@ internal static object DynamicGetMember(object obj, string name, CallSiteSelecto
             // site.
             var key = $"{type.FullName}:Z:{name1}";
             CallSiteBinder binder = null;
-            if(!CallSiteCache.TryGetValue(key, out CallSite result))
+            if(!MemberCallSiteCache.TryGetValue(key, out CallSite result))
             {
                 binder = Microsoft.CSharp.RuntimeBinder.Binder.GetMember(CSharpBinderFlags.None, name1, typeof(object),
                                                      new[] {CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null)});
@@ -96,7 +96,7 @@ internal static object DynamicGetMember(object obj, string name, CallSiteSelecto
             // that one.
             if(binder != null)
             {
-                CallSiteCache.TryAdd(key, callsite);
+                MemberCallSiteCache.TryAdd(key, callsite);
             }
             try
             {

@@ -19,7 +19,7 @@ internal static partial class ConstantFolder
         var fullName = obj.GetType().FullName + ":expressionType:" + expressionType.ToString();
 
         CallSite<Func<CallSite, object, object>> callSite = null;
-        if (CallSiteCache2.TryGetValue(fullName, out callSite) == false)
+        if (UnaryCallSiteCache.TryGetValue(fullName, out callSite) == false)
         {
             var binderArgInfo = new List<CSharpArgumentInfo>
             {
@@ -29,7 +29,7 @@ internal static partial class ConstantFolder
             callSite = CallSite<Func<CallSite, object, object>>.Create(binder);
             // If the key was added meanwhile, this call still runs its own new site; only the
             // cached entry differs.
-            CallSiteCache2.TryAdd(fullName, callSite);
+            UnaryCallSiteCache.TryAdd(fullName, callSite);
         }
 
         return callSite.Target(callSite, obj);
