@@ -135,7 +135,7 @@ internal static partial class ConstantFolder
 
 		#region Static
 
-		Type origianlLeftType = left.Type;
+		Type originalLeftType = left.Type;
 		Expression originalLeft = left;
 
 		// toType records which operand is an enum, preferring the left one.
@@ -364,12 +364,12 @@ internal static partial class ConstantFolder
 
 						resultExpression =
 							AssignOrFallback(s, n, leftObject,
-								Expression.Convert(Expression.Convert(resultExpression, origianlLeftType), typeof(object)));
+								Expression.Convert(Expression.Convert(resultExpression, originalLeftType), typeof(object)));
 					}
 					else
 					{
 						resultExpression = Expression.Assign(originalLeft,
-							Expression.Convert(resultExpression, origianlLeftType));
+							Expression.Convert(resultExpression, originalLeftType));
 					}
 				}
 				catch (Exception e)

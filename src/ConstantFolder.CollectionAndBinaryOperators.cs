@@ -16,18 +16,18 @@ internal static partial class ConstantFolder
     /// </summary>
     internal static Expression AddRemoveCollection(Expression left, Expression right, SyntaxNode syntaxNode, bool isRemoveFunc = false)
     {
-        var interfaceFounds = left.Type.GetInterfaces().Count(x => x.IsGenericType && x.GetGenericTypeDefinition() == typeof(ICollection<>));
+        var collectionInterfaceCount = left.Type.GetInterfaces().Count(x => x.IsGenericType && x.GetGenericTypeDefinition() == typeof(ICollection<>));
 
         // Several ICollection<T> implementations make the element type ambiguous, and none leaves
         // no element type, so both are rejected here before the Single call below.
-        if (interfaceFounds != 1)
+        if (collectionInterfaceCount != 1)
         {
             throw ErrorMessages.CreateEvalException("Oops! The left expression must inherit from the `ICollection<>` interface in the method `AddRemoveICollection`", syntaxNode.Expression);
         }
 
         // Left
         var iCollection = left.Type.GetInterfaces().Single(x => x.IsGenericType && x.GetGenericTypeDefinition() == typeof(ICollection<>));
-        var typeInterface = iCollection.GetGenericArguments()[0];
+        var elementType = iCollection.GetGenericArguments()[0];
 
         // Right
         bool isCollection = right.Type.GetInterfaces().Count(x => x.IsGenericType && x.GetGenericTypeDefinition() == typeof(ICollection<>)) > 0;
@@ -36,22 +36,22 @@ internal static partial class ConstantFolder
             var isStaticCall = true;
             // Single throws if right implements ICollection<T> for more than one T.
             var rightTypeArgument = right.Type.GetInterfaces().Single(x => x.IsGenericType && x.GetGenericTypeDefinition() == typeof(ICollection<>)).GetGenericArguments()[0];
-            if (rightTypeArgument != typeInterface)
+            if (rightTypeArgument != elementType)
             {
-                if (OverloadResolver.GetConversionRank(rightTypeArgument, typeInterface) == -1)
+                if (OverloadResolver.GetConversionRank(rightTypeArgument, elementType) == -1)
                 {
-                    throw ErrorMessages.CreateEvalException("Oops! The type `" + rightTypeArgument.FullName + "` is not compatible with the type `" + typeInterface.FullName + "` in the method `AddRemoveICollection`.", syntaxNode);
+                    throw ErrorMessages.CreateEvalException("Oops! The type `" + rightTypeArgument.FullName + "` is not compatible with the type `" + elementType.FullName + "` in the method `AddRemoveICollection`.", syntaxNode);
                 }
 
                 // Enumerable.Cast<T>(source) adapts the elements to the left element type, so the
                 // range call receives an IEnumerable<T> with T matching the left side.
-                right = Expression.Call(typeof(Enumerable).GetMethods(BindingFlags.Static | BindingFlags.Public).First(x => x.Name == "Cast" && x.GetParameters().Length == 1).MakeGenericMethod(typeInterface), right);
+                right = Expression.Call(typeof(Enumerable).GetMethods(BindingFlags.Static | BindingFlags.Public).First(x => x.Name == "Cast" && x.GetParameters().Length == 1).MakeGenericMethod(elementType), right);
             }
 
-            MethodInfo methodAdsRemove;
+            MethodInfo addRemoveMethod;
             if (isRemoveFunc)
             {
-                methodAdsRemove = InternalPublicMethod.RemoveRangeMethod2.MakeGenericMethod(typeInterface);
+                addRemoveMethod = InternalPublicMethod.RemoveRangeMethod2.MakeGenericMethod(elementType);
             }
             else
             {
@@ -64,48 +64,48 @@ internal static partial class ConstantFolder
 
                 if (methodInfos.Count > 0)
                 {
-                    methodAdsRemove = methodInfos.First();
+                    addRemoveMethod = methodInfos.First();
                     isStaticCall = false;
                 }
                 else
                 {
                     // With no matching instance method on left, a static helper is called with
                     // left as its first argument.
-                    methodAdsRemove = InternalPublicMethod.AddRangeMethod2.MakeGenericMethod(typeInterface);
+                    addRemoveMethod = InternalPublicMethod.AddRangeMethod2.MakeGenericMethod(elementType);
                 }
             }
 
             if (!isStaticCall)
             {
-                return Expression.Call(left, methodAdsRemove, right);
+                return Expression.Call(left, addRemoveMethod, right);
             }
 
-            return Expression.Call(methodAdsRemove, left, right);
+            return Expression.Call(addRemoveMethod, left, right);
         }
 
         // A char constant becomes a string constant at build time, so no conversion call is
         // emitted for it.
-        if (typeInterface == typeof(string) && right is ConstantExpression cte && cte.Type == typeof(char))
+        if (elementType == typeof(string) && right is ConstantExpression cte && cte.Type == typeof(char))
         {
             right = Expression.Constant(InternalPublicMethod.ToStringSafe(cte.Value));
         }
 
-        if (typeInterface == typeof(string) && right.Type != typeof(string))
+        if (elementType == typeof(string) && right.Type != typeof(string))
         {
             // Other non-string values are boxed to object and converted to a string when the tree
             // runs.
             right = Expression.Call(InternalPublicMethod.ToStringSafeMethod2, Expression.Convert(right, typeof(object)));
         }
 
-        if (typeInterface != right.Type)
+        if (elementType != right.Type)
         {
-            if (OverloadResolver.GetConversionRank(right.Type, typeInterface) == -1)
+            if (OverloadResolver.GetConversionRank(right.Type, elementType) == -1)
             {
-                throw ErrorMessages.CreateEvalException("Oops! The type `" + right.Type.FullName + "` is not compatible with the type `" + typeInterface.FullName + "` in the method `AddRemoveICollection`.", syntaxNode);
+                throw ErrorMessages.CreateEvalException("Oops! The type `" + right.Type.FullName + "` is not compatible with the type `" + elementType.FullName + "` in the method `AddRemoveICollection`.", syntaxNode);
             }
 
             // Allowed only when a conversion rank exists, for example int to a long collection.
-            right = Expression.Convert(right, typeInterface);
+            right = Expression.Convert(right, elementType);
         }
 
         MethodInfo method;
@@ -121,7 +121,7 @@ internal static partial class ConstantFolder
         return Expression.Call(left, method, right);
     }
 
-    internal static Expression BuildExpression(ExpressionScope scope, SyntaxNode node, Func<Expression, Expression, Expression> bindBinaryMethodInfo)
+    internal static Expression BuildExpression(ExpressionScope scope, SyntaxNode node, Func<Expression, Expression, Expression> expressionMethod)
     {
         // left
         var left = BuildExpression(scope, node.Expression, null, false);
@@ -130,6 +130,6 @@ internal static partial class ConstantFolder
         // Right
         var right = BuildExpression(scope, node.Body, null, false);
 
-        return BuildBinary(scope, node, left, right, bindBinaryMethodInfo);
+        return BuildBinary(scope, node, left, right, expressionMethod);
     }
 }

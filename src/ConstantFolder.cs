@@ -41,7 +41,7 @@ internal static partial class ConstantFolder
 
     // The left operand's enum type wins when both sides are enums; it is the type given back to
     // the result afterwards.
-    var hasEnum = ReflectionHelper.IsEnumType(constantExpression1.Type) ? constantExpression1.Type : ReflectionHelper.IsEnumType(constantExpression2.Type) ? constantExpression2.Type : null;
+    var enumType = ReflectionHelper.IsEnumType(constantExpression1.Type) ? constantExpression1.Type : ReflectionHelper.IsEnumType(constantExpression2.Type) ? constantExpression2.Type : null;
 
     // Item1 is the common type code both operands are converted to, and Item2 is set when either
     // side is nullable, which selects the nullable fold for that type.
@@ -51,7 +51,7 @@ internal static partial class ConstantFolder
 
     // With an enum operand only addition, subtraction, the bitwise operators and comparisons are
     // folded; any other operator falls through to the "cannot be applied" error.
-    var canApplyOperator = hasEnum == null || node.Kind == SyntaxKind.AddExpression || node.Kind == SyntaxKind.SubtractExpression || node.Kind == SyntaxKind.BitwiseAndExpression || node.Kind == SyntaxKind.BitwiseOrExpression || node.Kind == SyntaxKind.ExclusiveOrExpression || node.Kind == SyntaxKind.EqualsExpression || node.Kind == SyntaxKind.NotEqualsExpression || node.Kind == SyntaxKind.GreaterThanExpression || node.Kind == SyntaxKind.GreaterThanOrEqualExpression || node.Kind == SyntaxKind.LessThanExpression || node.Kind == SyntaxKind.LessThanOrEqualExpression;
+    var canApplyOperator = enumType == null || node.Kind == SyntaxKind.AddExpression || node.Kind == SyntaxKind.SubtractExpression || node.Kind == SyntaxKind.BitwiseAndExpression || node.Kind == SyntaxKind.BitwiseOrExpression || node.Kind == SyntaxKind.ExclusiveOrExpression || node.Kind == SyntaxKind.EqualsExpression || node.Kind == SyntaxKind.NotEqualsExpression || node.Kind == SyntaxKind.GreaterThanExpression || node.Kind == SyntaxKind.GreaterThanOrEqualExpression || node.Kind == SyntaxKind.LessThanExpression || node.Kind == SyntaxKind.LessThanOrEqualExpression;
 
     Expression result;
 
@@ -236,14 +236,14 @@ internal static partial class ConstantFolder
     }
 
     // Check enum
-    if (hasEnum != null && ReflectionHelper.GetTypeCodeOf(result.Type) == typeCodes.Item1)
+    if (enumType != null && ReflectionHelper.GetTypeCodeOf(result.Type) == typeCodes.Item1)
     {
       // Enum minus enum of the same kind yields the underlying number, so only that case keeps the
       // plain result; every other allowed operator with an enum operand is boxed back into the
       // enum type.
       if (node.Kind != SyntaxKind.SubtractExpression || !ReflectionHelper.IsEnumType(constantExpression1.Type) || !ReflectionHelper.IsEnumType(constantExpression2.Type))
       {
-        result = Expression.Constant(Enum.ToObject(hasEnum, ((ConstantExpression)result).Value));
+        result = Expression.Constant(Enum.ToObject(enumType, ((ConstantExpression)result).Value));
       }
     }
 
