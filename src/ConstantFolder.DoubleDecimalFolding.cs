@@ -21,9 +21,9 @@ internal static partial class ConstantFolder
             case SyntaxKind.AddExpression:
 
                 if (scope.IsFoldingChecked)
-                    expression = Expression.Constant((double?)(left + right));
+                    expression = Expression.Constant(left + right);
                 else
-                    expression = Expression.Constant((double?)(left + right));
+                    expression = Expression.Constant(left + right);
 
                 break;
 
@@ -34,9 +34,9 @@ internal static partial class ConstantFolder
             case SyntaxKind.SubtractExpression:
 
                 if (scope.IsFoldingChecked)
-                    expression = Expression.Constant((double?)(left - right));
+                    expression = Expression.Constant(left - right);
                 else
-                    expression = Expression.Constant((double?)(left - right));
+                    expression = Expression.Constant(left - right);
 
                 break;
 
@@ -47,9 +47,9 @@ internal static partial class ConstantFolder
             case SyntaxKind.MultiplyExpression:
 
                 if (scope.IsFoldingChecked)
-                    expression = Expression.Constant((double?)(left * right));
+                    expression = Expression.Constant(left * right);
                 else
-                    expression = Expression.Constant((double?)(left * right));
+                    expression = Expression.Constant(left * right);
 
                 break;
 
@@ -59,7 +59,7 @@ internal static partial class ConstantFolder
 
             case SyntaxKind.DivideExpression:
 
-                expression = Expression.Constant((double?)(left / right));
+                expression = Expression.Constant(left / right);
 
                 break;
 
@@ -69,7 +69,7 @@ internal static partial class ConstantFolder
 
             case SyntaxKind.ModuloExpression:
 
-                expression = Expression.Constant((double?)(left % right));
+                expression = Expression.Constant(left % right);
 
                 break;
 
@@ -166,9 +166,9 @@ internal static partial class ConstantFolder
             case SyntaxKind.AddExpression:
 
                 if (scope.IsFoldingChecked)
-                    expression = Expression.Constant((double)(left + right));
+                    expression = Expression.Constant(left + right);
                 else
-                    expression = Expression.Constant((double)(left + right));
+                    expression = Expression.Constant(left + right);
 
                 break;
 
@@ -179,9 +179,9 @@ internal static partial class ConstantFolder
             case SyntaxKind.SubtractExpression:
 
                 if (scope.IsFoldingChecked)
-                    expression = Expression.Constant((double)(left - right));
+                    expression = Expression.Constant(left - right);
                 else
-                    expression = Expression.Constant((double)(left - right));
+                    expression = Expression.Constant(left - right);
 
                 break;
 
@@ -192,9 +192,9 @@ internal static partial class ConstantFolder
             case SyntaxKind.MultiplyExpression:
 
                 if (scope.IsFoldingChecked)
-                    expression = Expression.Constant((double)(left * right));
+                    expression = Expression.Constant(left * right);
                 else
-                    expression = Expression.Constant((double)(left * right));
+                    expression = Expression.Constant(left * right);
 
                 break;
 
@@ -204,7 +204,7 @@ internal static partial class ConstantFolder
 
             case SyntaxKind.DivideExpression:
 
-                expression = Expression.Constant((double)(left / right));
+                expression = Expression.Constant(left / right);
 
                 break;
 
@@ -214,7 +214,7 @@ internal static partial class ConstantFolder
 
             case SyntaxKind.ModuloExpression:
 
-                expression = Expression.Constant((double)(left % right));
+                expression = Expression.Constant(left % right);
 
                 break;
 
@@ -314,7 +314,7 @@ internal static partial class ConstantFolder
 
             case SyntaxKind.UnaryMinusExpression:
 
-                expression = Expression.Constant((double)(-left));
+                expression = Expression.Constant(-left);
 
                 break;
 
@@ -324,7 +324,7 @@ internal static partial class ConstantFolder
 
             case SyntaxKind.UnaryPlusExpression:
 
-                expression = Expression.Constant((double)left);
+                expression = Expression.Constant(left);
 
                 break;
 
@@ -351,9 +351,9 @@ internal static partial class ConstantFolder
             case SyntaxKind.AddExpression:
 
                 if (scope.IsFoldingChecked)
-                    expression = Expression.Constant((decimal?)(left + right));
+                    expression = Expression.Constant(left + right);
                 else
-                    expression = Expression.Constant((decimal?)(left + right));
+                    expression = Expression.Constant(left + right);
 
                 break;
 
@@ -364,9 +364,9 @@ internal static partial class ConstantFolder
             case SyntaxKind.SubtractExpression:
 
                 if (scope.IsFoldingChecked)
-                    expression = Expression.Constant((decimal?)(left - right));
+                    expression = Expression.Constant(left - right);
                 else
-                    expression = Expression.Constant((decimal?)(left - right));
+                    expression = Expression.Constant(left - right);
 
                 break;
 
@@ -377,9 +377,9 @@ internal static partial class ConstantFolder
             case SyntaxKind.MultiplyExpression:
 
                 if (scope.IsFoldingChecked)
-                    expression = Expression.Constant((decimal?)(left * right));
+                    expression = Expression.Constant(left * right);
                 else
-                    expression = Expression.Constant((decimal?)(left * right));
+                    expression = Expression.Constant(left * right);
 
                 break;
 
@@ -389,7 +389,7 @@ internal static partial class ConstantFolder
 
             case SyntaxKind.DivideExpression:
 
-                expression = Expression.Constant((decimal?)(left / right));
+                expression = Expression.Constant(left / right);
 
                 break;
 
@@ -399,7 +399,7 @@ internal static partial class ConstantFolder
 
             case SyntaxKind.ModuloExpression:
 
-                expression = Expression.Constant((decimal?)(left % right));
+                expression = Expression.Constant(left % right);
 
                 break;
 
@@ -484,9 +484,9 @@ internal static partial class ConstantFolder
             case SyntaxKind.AddExpression:
 
                 if (scope.IsFoldingChecked)
-                    expression = Expression.Constant((decimal)(left + right));
+                    expression = Expression.Constant(left + right);
                 else
-                    expression = Expression.Constant((decimal)(left + right));
+                    expression = Expression.Constant(left + right);
 
                 break;
 
@@ -497,9 +497,9 @@ internal static partial class ConstantFolder
             case SyntaxKind.SubtractExpression:
 
                 if (scope.IsFoldingChecked)
-                    expression = Expression.Constant((decimal)(left - right));
+                    expression = Expression.Constant(left - right);
                 else
-                    expression = Expression.Constant((decimal)(left - right));
+                    expression = Expression.Constant(left - right);
 
                 break;
 
@@ -510,9 +510,9 @@ internal static partial class ConstantFolder
             case SyntaxKind.MultiplyExpression:
 
                 if (scope.IsFoldingChecked)
-                    expression = Expression.Constant((decimal)(left * right));
+                    expression = Expression.Constant(left * right);
                 else
-                    expression = Expression.Constant((decimal)(left * right));
+                    expression = Expression.Constant(left * right);
 
                 break;
 
@@ -522,7 +522,7 @@ internal static partial class ConstantFolder
 
             case SyntaxKind.DivideExpression:
 
-                expression = Expression.Constant((decimal)(left / right));
+                expression = Expression.Constant(left / right);
 
                 break;
 
@@ -532,7 +532,7 @@ internal static partial class ConstantFolder
 
             case SyntaxKind.ModuloExpression:
 
-                expression = Expression.Constant((decimal)(left % right));
+                expression = Expression.Constant(left % right);
 
                 break;
 
@@ -623,7 +623,7 @@ internal static partial class ConstantFolder
 
             case SyntaxKind.UnaryMinusExpression:
 
-                expression = Expression.Constant((decimal)(-left));
+                expression = Expression.Constant(-left);
 
                 break;
 
@@ -633,7 +633,7 @@ internal static partial class ConstantFolder
 
             case SyntaxKind.UnaryPlusExpression:
 
-                expression = Expression.Constant((decimal)left);
+                expression = Expression.Constant(left);
 
                 break;
 
