@@ -14,7 +14,7 @@ internal static partial class ConstantFolder
     static ConstantFolder()
     {
         ChangeTypeMethod = typeof(Convert).GetMethod("ChangeType", new[] { typeof(object), typeof(Type) });
-        ConvertValueMethod = typeof(string).GetMethod("Concat", new[] { typeof(string), typeof(string) });
+        StringConcatMethod = typeof(string).GetMethod("Concat", new[] { typeof(string), typeof(string) });
         BinaryCallSiteCache = new ConcurrentDictionary<string, CallSite>();
         MemberCallSiteCache = new ConcurrentDictionary<string, CallSite>();
         DecrementCallSites = new ConcurrentDictionary<string, CallSite>();

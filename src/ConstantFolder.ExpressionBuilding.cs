@@ -45,10 +45,10 @@ internal static partial class ConstantFolder
                     result = scope.CreateVariable(scope.expectedType, node.Token.Value);
                     break;
                 }
-                // isCompiled is set only by the UnaryContainer retry further down. In that pass a
+                // resolveNamesAsTypes is set only by the UnaryContainer retry further down. In that pass a
                 // bare name is taken as a type and becomes a Type constant, not a variable lookup;
                 // a name that is no type gives null, so the UnaryContainer reports it.
-                if (scope.isCompiled)
+                if (scope.resolveNamesAsTypes)
                 {
                     var compiledType = ResolveTypeNode(scope, node, true);
                     result = compiledType == null ? null : Expression.Constant(compiledType);
@@ -304,11 +304,11 @@ internal static partial class ConstantFolder
                 result = CreateExpressionBody(scope.CreateChildScopeOfKind(OverflowMode.Checked), node.Target, null, true);
                 break;
             case Z.Expressions.CodeAnalysis.SyntaxKind.ConstKeyword:
-                // hasLoopExit is set to true while the const body is built and then reset to
+                // isBuildingConst is set to true while the const body is built and then reset to
                 // false. The const body is otherwise lowered like the node it wraps.
-                scope.hasLoopExit = true;
+                scope.isBuildingConst = true;
                 result = BuildExpression(scope, node.Body, instance, isStatement);
-                scope.hasLoopExit = false;
+                scope.isBuildingConst = false;
                 break;
             case Z.Expressions.CodeAnalysis.SyntaxKind.ContinueKeyword:
                 result = Expression.Continue(scope.GetContinueLabel(null));
@@ -831,7 +831,7 @@ internal static partial class ConstantFolder
                     ErrorMessages.RequireExpression(left, node.Expression);
                     // string += : a constant right side is turned into its string form at build
                     // time, any other side that is not a string is passed through ToStringSafe,
-                    // and the result is joined through ConvertValueMethod.
+                    // and the result is joined through StringConcatMethod.
                     if (left.Type == typeof(string))
                     {
                         if (right is ConstantExpression)
@@ -840,7 +840,7 @@ internal static partial class ConstantFolder
                         if (right.Type != typeof(string))
                             right = Expression.Call(Z.Expressions.CodeCompiler.CSharp.Helper.InternalPublicMethod.ToStringSafeMethod2, Expression.Convert(right, typeof(object)));
 
-                        result = Expression.AddAssign(left, right, ConvertValueMethod);
+                        result = Expression.AddAssign(left, right, StringConcatMethod);
                         break;
                     }
                     // Adding to an event is rejected with an error.
@@ -1062,7 +1062,7 @@ internal static partial class ConstantFolder
                         if (right.Type != typeof(string))
                             right = Expression.Call(Z.Expressions.CodeCompiler.CSharp.Helper.InternalPublicMethod.ToStringSafeMethod2, Expression.Convert(right, typeof(object)));
 
-                        result = Expression.Call(ConvertValueMethod, left, right);
+                        result = Expression.Call(StringConcatMethod, left, right);
                         break;
                     }
                     result = scope.IsChecked ? BuildBinary(scope, node, left, right, Expression.AddChecked) : BuildBinary(scope, node, left, right, Expression.Add);
@@ -1860,13 +1860,13 @@ internal static partial class ConstantFolder
                         }
                     }
 
-                    // A member chain that resolved to nothing is retried once with isCompiled set,
+                    // A member chain that resolved to nothing is retried once with resolveNamesAsTypes set,
                     // so bare names are read as types. The flag is cleared afterwards.
                     if (result == null && isMemberAccess)
                     {
-                        scope.isCompiled = true;
+                        scope.resolveNamesAsTypes = true;
                         result = BuildExpression(scope, node, instance, isStatement);
-                        scope.isCompiled = false;
+                        scope.resolveNamesAsTypes = false;
                     }
                     break;
                 }

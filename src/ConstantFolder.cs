@@ -13,7 +13,7 @@ using Z.Expressions.CodeCompiler.CSharp;
 internal static partial class ConstantFolder
 {
   internal static readonly MethodInfo ChangeTypeMethod;
-  internal static readonly MethodInfo ConvertValueMethod;
+  internal static readonly MethodInfo StringConcatMethod;
   internal static ConcurrentDictionary<string, CallSite> BinaryCallSiteCache;
   internal static ConcurrentDictionary<string, CallSite> MemberCallSiteCache;
   internal static ConcurrentDictionary<string, CallSite> DecrementCallSites;

@@ -147,8 +147,8 @@ namespace Z.Expressions.CodeCompiler.CSharp
         public HashSet<Type> UsedTypes { get; set; }
         internal OverflowMode scopeKind;
         internal Type expectedType;
-        internal bool hasLoopExit;
-        internal bool isCompiled;
+        internal bool isBuildingConst;
+        internal bool resolveNamesAsTypes;
         internal ExpressionScope rootScope;
         internal ExpressionScope parentScope;
         internal ExpressionScope outermostScope;
