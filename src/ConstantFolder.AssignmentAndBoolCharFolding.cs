@@ -63,7 +63,7 @@ internal static partial class ConstantFolder
 		// are read and written as they are, so it is set aside while the value is built.
 		var expectedType = scope.expectedType;
 		scope.expectedType = null;
-		var leftExpression = BuildExpression(scope, node.Body, null, false);
+		var valueExpression = BuildExpression(scope, node.Body, null, false);
 		scope.expectedType = expectedType;
 		System.Linq.Expressions.Expression variable = null;
 
@@ -74,7 +74,7 @@ internal static partial class ConstantFolder
 			// With "var", the variable takes the type of the already built right-hand side.
 			if (node.Expression.Expression.Token != null && node.Expression.Expression.Token.Value == "var")
 			{
-				type = leftExpression.Type;
+				type = valueExpression.Type;
 			}
 			else
 			{
@@ -132,7 +132,7 @@ internal static partial class ConstantFolder
 
 		// The right side is built before the target's type is known. A null result here means it
 		// needs that type, as with an array initializer or a lambda.
-		if (leftExpression == null && node.Body.Kind == Z.Expressions.CodeAnalysis.SyntaxKind.AnonymousBodyContainer)
+		if (valueExpression == null && node.Body.Kind == Z.Expressions.CodeAnalysis.SyntaxKind.AnonymousBodyContainer)
 		{
 			if (variable.Type.IsArray)
 			{
@@ -140,28 +140,28 @@ internal static partial class ConstantFolder
 				foreach (var exprNode in node.Body.Arguments[0].Arguments)
 					list.Add(BuildExpression(scope, exprNode, null, false));
 
-				leftExpression = System.Linq.Expressions.Expression.NewArrayInit(variable.Type.GetElementType(), list);
+				valueExpression = System.Linq.Expressions.Expression.NewArrayInit(variable.Type.GetElementType(), list);
 			}
 		}
-		else if (leftExpression == null && node.Body.Kind == Z.Expressions.CodeAnalysis.SyntaxKind.SimpleLambdaExpression)
+		else if (valueExpression == null && node.Body.Kind == Z.Expressions.CodeAnalysis.SyntaxKind.SimpleLambdaExpression)
 		{
-		    leftExpression = BuildDelegateLambda(scope, variable.Type, node.Body, ConversionKind.Lambda, false);
+		    valueExpression = BuildDelegateLambda(scope, variable.Type, node.Body, ConversionKind.Lambda, false);
 		}
 		
-		ErrorMessages.RequireExpression(leftExpression, node);
+		ErrorMessages.RequireExpression(valueExpression, node);
 
-		if (leftExpression.Type != variable.Type)
+		if (valueExpression.Type != variable.Type)
 		{
 		    // A char constant assigned to a string becomes its text. Expression.Convert has no
 		    // char-to-string conversion and would throw.
-		    if (variable.Type == typeof(string) && leftExpression is ConstantExpression && leftExpression.Type == typeof(char))
-		        leftExpression = System.Linq.Expressions.Expression.Constant(((ConstantExpression)leftExpression).Value.ToString());
+		    if (variable.Type == typeof(string) && valueExpression is ConstantExpression && valueExpression.Type == typeof(char))
+		        valueExpression = System.Linq.Expressions.Expression.Constant(((ConstantExpression)valueExpression).Value.ToString());
 		    else
-		        leftExpression = System.Linq.Expressions.Expression.Convert(leftExpression, variable.Type);
+		        valueExpression = System.Linq.Expressions.Expression.Convert(valueExpression, variable.Type);
 		}
 
 		// A DynamicIndex call can only read, and a late-bound member read is written late-bound.
-		x = AssignOrFallback(scope, node, variable, leftExpression);
+		x = AssignOrFallback(scope, node, variable, valueExpression);
 	}
 
 		return x;
