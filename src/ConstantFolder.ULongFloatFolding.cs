@@ -93,7 +93,7 @@ internal static partial class ConstantFolder
                     && (operatorExpression.Left.Target.Token.TriviaKind == SyntaxKind.None || operatorExpression.Left.Target.Token.TriviaKind == SyntaxKind.NumberL))
                 {
                     // The literal is a long, so the folded node has type Int64, not UInt64.
-                    return Expression.Constant(-9223372036854775808);
+                    return Expression.Constant(long.MinValue);
                 }
                 return default(ConstantExpression);
             case SyntaxKind.UnaryPlusExpression:
