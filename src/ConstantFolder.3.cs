@@ -1483,7 +1483,7 @@ internal static partial class ConstantFolder
                         var lastIndex = pending.Count - 1;
                         var operand = pending[lastIndex];
 
-                        var current = operand.FirstNode ?? operand.ThirdNode;
+                        var current = operand.LeftNode ?? operand.RightNode;
 
                         if (!resolved.ContainsKey(current.Expression))
                         {
@@ -1504,7 +1504,7 @@ internal static partial class ConstantFolder
                             if (TryFindNodeLink(pending, current, out link))
                             {
                                 expanded.Add(current);
-                                CollectNodeChain(pending, link.ThirdNode);
+                                CollectNodeChain(pending, link.RightNode);
                                 continue;
                             }
                         }

@@ -130,7 +130,7 @@ internal static partial class ConstantFolder {
                         // or the anonymous body the parser makes of a brace in an initializer)
                         // with at least one comma container among its target arguments; this is
                         // the shape of { { k, v }, { k, v } } and of a lone { { k, v } }.
-                        if (initializerNode.Arguments.Count == 1 && (initializerNode.Arguments[0].Arguments != null && initializerNode.Arguments[0].Arguments.All(ConstantFolder.DelegateCache2.Instance.HasCommaContainerChild) || ((initializerNode.Arguments[0].Kind == Z.Expressions.CodeAnalysis.SyntaxKind.BodyExpression || initializerNode.Arguments[0].Kind == Z.Expressions.CodeAnalysis.SyntaxKind.AnonymousBodyContainer) && initializerNode.Arguments[0].Target != null && initializerNode.Arguments[0].Target.Arguments != null && initializerNode.Arguments[0].Target.Arguments.Any(ConstantFolder.DelegateCache2.Instance.IsCommaContainerNode)))) {
+                        if (initializerNode.Arguments.Count == 1 && (initializerNode.Arguments[0].Arguments != null && initializerNode.Arguments[0].Arguments.All(ConstantFolder.NewExpressionLambdas.Instance.HasCommaContainerChild) || ((initializerNode.Arguments[0].Kind == Z.Expressions.CodeAnalysis.SyntaxKind.BodyExpression || initializerNode.Arguments[0].Kind == Z.Expressions.CodeAnalysis.SyntaxKind.AnonymousBodyContainer) && initializerNode.Arguments[0].Target != null && initializerNode.Arguments[0].Target.Arguments != null && initializerNode.Arguments[0].Target.Arguments.Any(ConstantFolder.NewExpressionLambdas.Instance.IsCommaContainerNode)))) {
                             // Treated as a dictionary only when the type has exactly two generic
                             // arguments and is an ICollection of KeyValuePair of those two.
                             // Dictionary<int, string> qualifies; a List<T> or a custom
@@ -179,7 +179,7 @@ internal static partial class ConstantFolder {
                                 // method accepted by IsAddMethod and that method takes exactly one
                                 // parameter; with zero or several such methods, items are added
                                 // without conversion.
-                                ConstantFolder.ElementAddContext elementContext = new ConstantFolder.ElementAddContext() { ElementType = null, }; System.Collections.Generic.List<System.Reflection.MethodInfo> addMethods = newExpression.Type.GetMethods(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance).Where(ConstantFolder.DelegateCache2.Instance.IsAddMethod).ToList();
+                                ConstantFolder.ElementAddContext elementContext = new ConstantFolder.ElementAddContext() { ElementType = null, }; System.Collections.Generic.List<System.Reflection.MethodInfo> addMethods = newExpression.Type.GetMethods(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance).Where(ConstantFolder.NewExpressionLambdas.Instance.IsAddMethod).ToList();
                                 if (addMethods.Count == 1) {
                                     System.Reflection.ParameterInfo[] addParameters = addMethods.First().GetParameters();
                                     if (addParameters.Length == 1) {
@@ -194,7 +194,7 @@ internal static partial class ConstantFolder {
                                             // only when an element type is known and at least one
                                             // value passes ElementPredicate; otherwise the
                                             // constants are added unchanged.
-                                            if (((System.Linq.Expressions.BlockExpression)item).Expressions.All(ConstantFolder.DelegateCache2.Instance.IsConstantExpression)) {
+                                            if (((System.Linq.Expressions.BlockExpression)item).Expressions.All(ConstantFolder.NewExpressionLambdas.Instance.IsConstantExpression)) {
                                                 if (elementContext.ElementType != null) {
                                                     if (((System.Linq.Expressions.BlockExpression)item).Expressions.Any(elementContext.ElementPredicate)) {
                                                         foreach (System.Linq.Expressions.Expression value in ((System.Linq.Expressions.BlockExpression)item).Expressions) {
@@ -217,7 +217,7 @@ internal static partial class ConstantFolder {
                         // Same single-Add rule as above, used for the flat list of items: one Add
                         // method taking one parameter fixes the element type, any other case
                         // leaves the items as built.
-                        System.Collections.Generic.List<System.Reflection.MethodInfo> addMethodInfos = newExpression.Type.GetMethods(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance).Where(ConstantFolder.DelegateCache2.Instance.IsAddMethodInfo).ToList();
+                        System.Collections.Generic.List<System.Reflection.MethodInfo> addMethodInfos = newExpression.Type.GetMethods(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance).Where(ConstantFolder.NewExpressionLambdas.Instance.IsAddMethodInfo).ToList();
                         System.Collections.Generic.List<System.Linq.Expressions.Expression> convertedItems = new System.Collections.Generic.List<System.Linq.Expressions.Expression>(); System.Type elementType = null;
                         if (addMethodInfos.Count == 1) {
                             System.Reflection.ParameterInfo[] addParameterInfos = addMethodInfos.First().GetParameters();
@@ -240,10 +240,10 @@ internal static partial class ConstantFolder {
                         // Every argument is boxed to object and passed as one object array to the
                         // generic DynamicConstructor closed over the target type, so the choice
                         // of constructor happens at run time.
-                        if (parameters.Any(ConstantFolder.DelegateCache2.Instance.ValueIsObject)) {
+                        if (parameters.Any(ConstantFolder.NewExpressionLambdas.Instance.ValueIsObject)) {
                             System.Reflection.MethodInfo dynamicConstructor = typeof(ConstantFolder).GetMethod("DynamicConstructor", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static).MakeGenericMethod(type);
-                            System.Collections.Generic.List<System.Linq.Expressions.Expression> argumentValues = parameters.Select(ConstantFolder.DelegateCache2.Instance.GetValue).ToList();
-                            argumentValues = argumentValues.Select(ConstantFolder.DelegateCache2.Instance.ToObjectExpression).ToList();
+                            System.Collections.Generic.List<System.Linq.Expressions.Expression> argumentValues = parameters.Select(ConstantFolder.NewExpressionLambdas.Instance.GetValue).ToList();
+                            argumentValues = argumentValues.Select(ConstantFolder.NewExpressionLambdas.Instance.ToObjectExpression).ToList();
                             System.Linq.Expressions.NewArrayExpression argumentArray = System.Linq.Expressions.Expression.NewArrayInit(typeof(object), argumentValues);
                             return System.Linq.Expressions.Expression.Call(dynamicConstructor, argumentArray);
                         }}}

@@ -180,11 +180,11 @@ internal static partial class ConstantFolder
     }
 
     /// <summary>
-    /// The lambdas of CreateNewExpression, cached once. Named "2" beside the DelegateCache field.
+    /// The lambdas of CreateNewExpression, cached once.
     /// </summary>
-    internal sealed class DelegateCache2
+    internal sealed class NewExpressionLambdas
     {
-        internal static readonly DelegateCache2 Instance = new DelegateCache2();
+        internal static readonly NewExpressionLambdas Instance = new NewExpressionLambdas();
 
         /// <summary>
         /// An entry of "{ { k, v }, { k, v } }": a node whose children hold a comma list.

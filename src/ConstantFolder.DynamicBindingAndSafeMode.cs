@@ -108,7 +108,7 @@ internal static partial class ConstantFolder
         var createDynamicGetMember = typeof(ConstantFolder).GetMethod("DynamicGetMember",
             BindingFlags.Public | BindingFlags.Static | BindingFlags.NonPublic);
 
-        CallSiteSelector dynamicOption = new CallSiteSelector();
+        DynamicGetMemberOptions dynamicOption = new DynamicGetMemberOptions();
 
         // These options are read now and baked into the tree as a constant.
         dynamicOption.BindingOptions = cscope.outermostScope.BindingFlags;
@@ -224,26 +224,26 @@ internal static partial class ConstantFolder
         return exp;
     }
 
-    internal static void CollectNodeChain(List<BinaryOperand> containers2, SyntaxNode node)
+    internal static void CollectNodeChain(List<BinaryOperand> links, SyntaxNode node)
     {
         // Records each parent and child pair while the left child is a BinaryContainer, top-down;
         // the list is unchanged if the first node does not qualify.
         while (node.Expression?.Left != null && node.Expression.Left.Kind == SyntaxKind.BinaryContainer)
         {
-            BinaryOperand containers3 = new BinaryOperand()
+            BinaryOperand link = new BinaryOperand()
             {
-                SecondNode = node,
-                FirstNode = node.Expression
+                ParentNode = node,
+                LeftNode = node.Expression
             };
             node = node.Expression;
-            containers2.Add(containers3);
+            links.Add(link);
         }
     }
 
-    internal static bool TryFindNodeLink(List<BinaryOperand> containers2, SyntaxNode node,
-        out BinaryOperand containers)
+    internal static bool TryFindNodeLink(List<BinaryOperand> links, SyntaxNode node,
+        out BinaryOperand link)
     {
-        containers = null;
+        link = null;
         // as and is nodes are never linked. The result is true only when a pair was added to the
         // list.
         if (node.Kind != SyntaxKind.AsKeyword
@@ -251,14 +251,14 @@ internal static partial class ConstantFolder
             && node.Body?.Left != null
             && node.Body.Left.Kind == SyntaxKind.BinaryContainer)
         {
-            containers = new BinaryOperand()
+            link = new BinaryOperand()
             {
-                SecondNode = node,
-                ThirdNode = node.Body
+                ParentNode = node,
+                RightNode = node.Body
             };
-            containers2.Add(containers);
+            links.Add(link);
         }
-        return containers != null;
+        return link != null;
     }
 
     internal static bool IsNonNegativeInteger(TypeCode typeCode, object value)

@@ -11,7 +11,7 @@ internal static partial class ConstantFolder
 /// <summary>
 /// Returns null only when a stored value, a resolver or a member yields null.
 /// </summary>
-internal static object DynamicGetMember(object obj, string name, CallSiteSelector option)
+internal static object DynamicGetMember(object obj, string name, DynamicGetMemberOptions option)
     {
         var expando = obj as ExpandoObject;
         var success = false;

@@ -5,7 +5,7 @@ using System.Reflection;
 /// The options of a late-bound member read, baked into the tree by ConstantFolder.BuildGetMember:
 /// the scope's binding flags, and the factory that answers for a member that is not found.
 /// </summary>
-internal class CallSiteSelector
+internal class DynamicGetMemberOptions
 {
     internal BindingFlags BindingOptions { get; set; }
 
