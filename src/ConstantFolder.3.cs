@@ -846,9 +846,9 @@ internal static partial class ConstantFolder
                     // Adding to an event is rejected with an error.
                     if (left.Type.Name == "RuntimeEventInfo")
                         throw ErrorMessages.CreateEvalException("Oops! something is not yet supported.Contact our support team for more information or if you believe it's an error on our part: info@vendor.example", node.Expression);
-                    // IsPrimaryKind selects the overflow-checked operator variants. The same
+                    // IsChecked selects the overflow-checked operator variants. The same
                     // choice is made for -=, *=, +, -, * and unary minus.
-                    result = scope.IsPrimaryKind ? BuildExpression(scope, node, Expression.AddAssignChecked) : BuildExpression(scope, node, Expression.AddAssign);
+                    result = scope.IsChecked ? BuildExpression(scope, node, Expression.AddAssignChecked) : BuildExpression(scope, node, Expression.AddAssign);
                     break;
                 }
             case Z.Expressions.CodeAnalysis.SyntaxKind.AndAssignmentExpression:
@@ -876,7 +876,7 @@ internal static partial class ConstantFolder
                 result = BuildExpression(scope, node, Expression.ModuloAssign);
                 break;
             case Z.Expressions.CodeAnalysis.SyntaxKind.MultiplyAssignmentExpression:
-                result = scope.IsPrimaryKind ? BuildExpression(scope, node, Expression.MultiplyAssignChecked) : BuildExpression(scope, node, Expression.MultiplyAssign);
+                result = scope.IsChecked ? BuildExpression(scope, node, Expression.MultiplyAssignChecked) : BuildExpression(scope, node, Expression.MultiplyAssign);
                 break;
             case Z.Expressions.CodeAnalysis.SyntaxKind.OrAssignmentExpression:
                 result = BuildExpression(scope, node, Expression.OrAssign);
@@ -888,7 +888,7 @@ internal static partial class ConstantFolder
                 result = CreateAssignment(scope, node);
                 break;
             case Z.Expressions.CodeAnalysis.SyntaxKind.SubtractAssignmentExpression:
-                result = scope.IsPrimaryKind ? BuildExpression(scope, node, Expression.SubtractAssignChecked) : BuildExpression(scope, node, Expression.SubtractAssign);
+                result = scope.IsChecked ? BuildExpression(scope, node, Expression.SubtractAssignChecked) : BuildExpression(scope, node, Expression.SubtractAssign);
                 break;
             case Z.Expressions.CodeAnalysis.SyntaxKind.CoalesceExpression:
                 {
@@ -1065,7 +1065,7 @@ internal static partial class ConstantFolder
                         result = Expression.Call(ConvertValueMethod, left, right);
                         break;
                     }
-                    result = scope.IsPrimaryKind ? BuildBinary(scope, node, left, right, Expression.AddChecked) : BuildBinary(scope, node, left, right, Expression.Add);
+                    result = scope.IsChecked ? BuildBinary(scope, node, left, right, Expression.AddChecked) : BuildBinary(scope, node, left, right, Expression.Add);
                     break;
                 }
             case Z.Expressions.CodeAnalysis.SyntaxKind.SubtractExpression:
@@ -1081,11 +1081,11 @@ internal static partial class ConstantFolder
                         result = AddRemoveCollection(left, right, node, true);
                         break;
                     }
-                    result = scope.IsPrimaryKind ? BuildExpression(scope, node, Expression.SubtractChecked) : BuildExpression(scope, node, Expression.Subtract);
+                    result = scope.IsChecked ? BuildExpression(scope, node, Expression.SubtractChecked) : BuildExpression(scope, node, Expression.Subtract);
                     break;
                 }
             case Z.Expressions.CodeAnalysis.SyntaxKind.MultiplyExpression:
-                result = scope.IsPrimaryKind ? BuildExpression(scope, node, Expression.MultiplyChecked) : BuildExpression(scope, node, Expression.Multiply);
+                result = scope.IsChecked ? BuildExpression(scope, node, Expression.MultiplyChecked) : BuildExpression(scope, node, Expression.Multiply);
                 break;
             case Z.Expressions.CodeAnalysis.SyntaxKind.DivideExpression:
                 result = BuildExpression(scope, node, Expression.Divide);
@@ -1138,7 +1138,7 @@ internal static partial class ConstantFolder
                 result = BuildUnaryExpression(scope, node, instance, Expression.PreIncrementAssign);
                 break;
             case Z.Expressions.CodeAnalysis.SyntaxKind.UnaryMinusExpression:
-                result = scope.IsPrimaryKind ? BuildUnaryExpression(scope, node, instance, Expression.NegateChecked) : BuildUnaryExpression(scope, node, instance, Expression.Negate);
+                result = scope.IsChecked ? BuildUnaryExpression(scope, node, instance, Expression.NegateChecked) : BuildUnaryExpression(scope, node, instance, Expression.Negate);
                 break;
             case Z.Expressions.CodeAnalysis.SyntaxKind.UnaryPlusExpression:
                 result = BuildUnaryExpression(scope, node, instance, Expression.UnaryPlus);

@@ -19,7 +19,7 @@ internal static partial class ConstantFolder
         if (kind == SyntaxKind.SubtractExpression)
         {
             // The constant's type is TimeSpan?, not TimeSpan, so callers see a nullable result.
-            Expression result = Expression.Constant(scope.IsNotSpecialKind ? left - right : left - right);
+            Expression result = Expression.Constant(scope.IsCheckedFolding ? left - right : left - right);
             return result;
         }
 
@@ -52,7 +52,7 @@ internal static partial class ConstantFolder
         {
             // Subtracting two DateTime values yields a TimeSpan, e.g. 10:00 minus 08:30 gives
             // 01:30:00.
-            Expression result = Expression.Constant(scope.IsNotSpecialKind ? left - right : left - right);
+            Expression result = Expression.Constant(scope.IsCheckedFolding ? left - right : left - right);
             return result;
         }
 

@@ -359,9 +359,9 @@ internal static partial class ConstantFolder
         // The label state is saved before an inline scope is made for the lambda body. The finally
         // block restores it even when building the body throws, so the outer expression keeps its
         // own return label settings.
-        var lastIsChecked = scope.isLabelPending;
-        var lastIsObfuscate = scope.needsNewLabel;
-        var lastReturnType = scope.labelType;
+        var lastIsLabelPending = scope.isLabelPending;
+        var lastNeedsNewLabel = scope.needsNewLabel;
+        var lastLabelType = scope.labelType;
 
         try
         {
@@ -501,9 +501,9 @@ internal static partial class ConstantFolder
         }
         finally
         {
-            scope.isLabelPending = lastIsChecked;
-            scope.needsNewLabel = lastIsObfuscate;
-            scope.labelType = lastReturnType;
+            scope.isLabelPending = lastIsLabelPending;
+            scope.needsNewLabel = lastNeedsNewLabel;
+            scope.labelType = lastLabelType;
         }
     }
 

@@ -152,8 +152,8 @@ namespace Z.Expressions.CodeCompiler.CSharp
         internal ExpressionScope rootScope;
         internal ExpressionScope parentScope;
         internal ExpressionScope outermostScope;
-        internal bool IsNotSpecialKind { get { return this.scopeKind != OverflowMode.Unchecked; } }
-        internal bool IsPrimaryKind { get { return this.scopeKind == OverflowMode.Checked; } }
+        internal bool IsCheckedFolding { get { return this.scopeKind != OverflowMode.Unchecked; } }
+        internal bool IsChecked { get { return this.scopeKind == OverflowMode.Checked; } }
         public bool SafeMode;
         internal Type labelType;
         internal bool needsNewLabel;
@@ -524,12 +524,12 @@ namespace Z.Expressions.CodeCompiler.CSharp
         }
 
         /// <summary>Creates a child scope. When not found, request are send to the parent scope.</summary>
-        /// <param name="status">The status.</param>
+        /// <param name="mode">The overflow mode.</param>
         /// <returns>The new child.</returns>
-        internal ExpressionScope CreateChildScopeOfKind(OverflowMode status)
+        internal ExpressionScope CreateChildScopeOfKind(OverflowMode mode)
         {
             ExpressionScope scope = this.CreateChildScope();
-            scope.scopeKind = status;
+            scope.scopeKind = mode;
             return scope;
         }
 
@@ -931,11 +931,8 @@ namespace Z.Expressions.CodeCompiler.CSharp
 
             if (ReflectionHelper.GetTypeCodeOf(memberType) == TypeCode.Object)
             {
-                // The arrays are named against their content: "fields" holds non-indexer
-                // properties and "properties" holds fields. The filter and the lazy-variable loops
-                // below keep that pairing, so renaming one side alone would swap member kinds.
-                var fields = memberType.GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy).Where(p => p.GetIndexParameters().Count() == 0).ToArray();
-                var properties = memberType.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy);
+                var properties = memberType.GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy).Where(p => p.GetIndexParameters().Count() == 0).ToArray();
+                var fields = memberType.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy);
                 var methods = memberType.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy);
                 if (typeMemberMethodFilterList != null)
                 {
@@ -944,42 +941,42 @@ namespace Z.Expressions.CodeCompiler.CSharp
                     // type.
                     var filter = typeMemberMethodFilterList.Single(p => p.Item1 == memberType);
                     List<PropertyInfo> validProperties = new List<PropertyInfo>();
-                    PropertyInfo ppt;
-                    for (int i = 0; i < fields.Length; i++)
+                    PropertyInfo property;
+                    for (int i = 0; i < properties.Length; i++)
                     {
-                        ppt = fields[i];
+                        property = properties[i];
                         // Properties and fields are both filtered by Item2; only methods use
                         // Item3.
-                        if (filter.Item2.Contains(ppt.Name))
-                        { validProperties.Add(ppt); }
+                        if (filter.Item2.Contains(property.Name))
+                        { validProperties.Add(property); }
                     }
 
                     List<FieldInfo> validFields = new List<FieldInfo>();
-                    FieldInfo prt;
-                    for (int i = 0; i < properties.Length; i++)
+                    FieldInfo field;
+                    for (int i = 0; i < fields.Length; i++)
                     {
-                        prt = properties[i];
-                        if (!filter.Item2.Contains(prt.Name)) { continue; }
-                        validFields.Add(prt);
+                        field = fields[i];
+                        if (!filter.Item2.Contains(field.Name)) { continue; }
+                        validFields.Add(field);
                     }
 
                     List<MethodInfo> validMethods = new List<MethodInfo>();
-                    MethodInfo mth;
+                    MethodInfo method;
                     for (int i = 0; i < methods.Length; i++)
                     {
-                        mth = methods[i];
-                        if (!filter.Item3.Contains(mth.Name)) { continue; }
-                        validMethods.Add(mth);
+                        method = methods[i];
+                        if (!filter.Item3.Contains(method.Name)) { continue; }
+                        validMethods.Add(method);
                     }
 
-                    fields = validProperties.ToArray();
-                    properties = validFields.ToArray();
+                    properties = validProperties.ToArray();
+                    fields = validFields.ToArray();
                     methods = validMethods.ToArray();
                 }
 
-                for (int i = 0; i < fields.Length; i++)
+                for (int i = 0; i < properties.Length; i++)
                 {
-                    PropertyInfo property = fields[i];
+                    PropertyInfo property = properties[i];
                     // A name already claimed by an earlier parameter or member kind is skipped, so
                     // the first registration wins and properties take precedence over fields of
                     // the same name.
@@ -991,9 +988,9 @@ namespace Z.Expressions.CodeCompiler.CSharp
                     memberNames.Add(property.Name);
                 }
 
-                for (int i = 0; i < properties.Length; i++)
+                for (int i = 0; i < fields.Length; i++)
                 {
-                    FieldInfo field = properties[i];
+                    FieldInfo field = fields[i];
                     if (memberNames.Contains(field.Name)) { continue; }
                     scope.CreateLazyVariable(field.Name, new Lazy<Expression>(() => Expression.Field(scope.GetValueExpressionOrNull(scope, parameterName), field)));
                     memberNames.Add(field.Name);
