@@ -51,7 +51,7 @@ internal static partial class ConstantFolder
             MethodInfo methodAdsRemove;
             if (isRemoveFunc)
             {
-                methodAdsRemove = InternalPublicMethod.RemoveRangeMethod2.MakeGenericMethod(typeInterface);
+                methodAdsRemove = InternalPublicMethod.GetRemoveRangeMethodInfo.MakeGenericMethod(typeInterface);
             }
             else
             {
@@ -71,7 +71,7 @@ internal static partial class ConstantFolder
                 {
                     // With no matching instance method on left, a static helper is called with
                     // left as its first argument.
-                    methodAdsRemove = InternalPublicMethod.AddRangeMethod2.MakeGenericMethod(typeInterface);
+                    methodAdsRemove = InternalPublicMethod.GetAddRangeMethodInfo.MakeGenericMethod(typeInterface);
                 }
             }
 
@@ -94,7 +94,7 @@ internal static partial class ConstantFolder
         {
             // Other non-string values are boxed to object and converted to a string when the tree
             // runs.
-            right = Expression.Call(InternalPublicMethod.ToStringSafeMethod2, Expression.Convert(right, typeof(object)));
+            right = Expression.Call(InternalPublicMethod.GetToStringSafeMethodInfo, Expression.Convert(right, typeof(object)));
         }
 
         if (typeInterface != right.Type)

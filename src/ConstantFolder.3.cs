@@ -838,7 +838,7 @@ internal static partial class ConstantFolder
                             right = Expression.Constant((right as ConstantExpression).Value.ToString());
                         ErrorMessages.RequireExpression(right, node.Body);
                         if (right.Type != typeof(string))
-                            right = Expression.Call(Z.Expressions.CodeCompiler.CSharp.Helper.InternalPublicMethod.ToStringSafeMethod2, Expression.Convert(right, typeof(object)));
+                            right = Expression.Call(Z.Expressions.CodeCompiler.CSharp.Helper.InternalPublicMethod.GetToStringSafeMethodInfo, Expression.Convert(right, typeof(object)));
 
                         result = Expression.AddAssign(left, right, ConvertValueMethod);
                         break;
@@ -1057,10 +1057,10 @@ internal static partial class ConstantFolder
                         // Any side that is not a string is boxed and passed through ToStringSafe
                         // before the join.
                         if (left.Type != typeof(string))
-                            left = Expression.Call(Z.Expressions.CodeCompiler.CSharp.Helper.InternalPublicMethod.ToStringSafeMethod2, Expression.Convert(left, typeof(object)));
+                            left = Expression.Call(Z.Expressions.CodeCompiler.CSharp.Helper.InternalPublicMethod.GetToStringSafeMethodInfo, Expression.Convert(left, typeof(object)));
 
                         if (right.Type != typeof(string))
-                            right = Expression.Call(Z.Expressions.CodeCompiler.CSharp.Helper.InternalPublicMethod.ToStringSafeMethod2, Expression.Convert(right, typeof(object)));
+                            right = Expression.Call(Z.Expressions.CodeCompiler.CSharp.Helper.InternalPublicMethod.GetToStringSafeMethodInfo, Expression.Convert(right, typeof(object)));
 
                         result = Expression.Call(ConvertValueMethod, left, right);
                         break;

@@ -144,7 +144,7 @@ internal static partial class ConstantFolder
             && typeof(System.Collections.Generic.IEnumerable<>).MakeGenericType(expr.Type.GetGenericArguments()[0]).IsAssignableFrom(type)
             && !typeof(System.Collections.Generic.List<>).MakeGenericType(expr.Type.GetGenericArguments()[0]).IsAssignableFrom(expr.Type))
         {
-            methodInfo = InternalPublicMethod.ToListOptimizedMethod2.MakeGenericMethod(type.GetGenericArguments()[0]);
+            methodInfo = InternalPublicMethod.GetToListOptimizedMethodInfo.MakeGenericMethod(type.GetGenericArguments()[0]);
         }
 
         return methodInfo != null ? Expression.Call(null, methodInfo, expr) : Expression.Convert(expr, type);

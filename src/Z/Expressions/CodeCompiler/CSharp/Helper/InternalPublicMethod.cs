@@ -52,7 +52,7 @@ namespace Z.Expressions.CodeCompiler.CSharp.Helper
             set { _getToStringSafeMethodInfo = value; }
         }
 
-        internal static MethodInfo ToStringSafeMethod2
+        internal static MethodInfo GetToStringSafeMethodInfo
         {
             get
             {
@@ -73,7 +73,7 @@ namespace Z.Expressions.CodeCompiler.CSharp.Helper
             set { _getAddRangeMethodInfo = value; }
         }
 
-        internal static MethodInfo AddRangeMethod2
+        internal static MethodInfo GetAddRangeMethodInfo
         {
             get
             {
@@ -93,7 +93,7 @@ namespace Z.Expressions.CodeCompiler.CSharp.Helper
             set { _getToListOptimizedMethodInfo = value; }
         }
 
-        internal static MethodInfo ToListOptimizedMethod2
+        internal static MethodInfo GetToListOptimizedMethodInfo
         {
             get
             {
@@ -111,7 +111,7 @@ namespace Z.Expressions.CodeCompiler.CSharp.Helper
             set { _getRemoveRangeMethodInfo = value; }
         }
 
-        internal static MethodInfo RemoveRangeMethod2
+        internal static MethodInfo GetRemoveRangeMethodInfo
         {
             get
             {
