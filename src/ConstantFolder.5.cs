@@ -192,11 +192,11 @@ internal static partial class ConstantFolder {
                                             // A nested block of constants is flattened into the
                                             // element list. It is converted element by element
                                             // only when an element type is known and at least one
-                                            // value passes ElementPredicate; otherwise the
+                                            // value passes DiffersFromElementType; otherwise the
                                             // constants are added unchanged.
                                             if (((System.Linq.Expressions.BlockExpression)item).Expressions.All(ConstantFolder.NewExpressionLambdas.Instance.IsConstantExpression)) {
                                                 if (elementContext.ElementType != null) {
-                                                    if (((System.Linq.Expressions.BlockExpression)item).Expressions.Any(elementContext.ElementPredicate)) {
+                                                    if (((System.Linq.Expressions.BlockExpression)item).Expressions.Any(elementContext.DiffersFromElementType)) {
                                                         foreach (System.Linq.Expressions.Expression value in ((System.Linq.Expressions.BlockExpression)item).Expressions) {
                                                             if (value.Type != elementContext.ElementType) {
                                                                 elements.Add(System.Linq.Expressions.Expression.Convert(value, elementContext.ElementType));

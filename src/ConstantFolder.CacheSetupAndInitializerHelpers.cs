@@ -159,7 +159,7 @@ internal static partial class ConstantFolder
     {
         internal Type ElementType;
 
-        internal bool ElementPredicate(Expression value)
+        internal bool DiffersFromElementType(Expression value)
         {
             return value.Type != ElementType;
         }

@@ -16,10 +16,10 @@ internal static partial class ConstantFolder
         // The cache key pairs the runtime type's full name with the operator, so each type and
         // operator pair reuses one call site. obj must be non-null, since its type is read here
         // and bound below.
-        var fullName = obj.GetType().FullName + ":expressionType:" + expressionType.ToString();
+        var key = obj.GetType().FullName + ":expressionType:" + expressionType.ToString();
 
         CallSite<Func<CallSite, object, object>> callSite = null;
-        if (CallSiteCache2.TryGetValue(fullName, out callSite) == false)
+        if (CallSiteCache2.TryGetValue(key, out callSite) == false)
         {
             var binderArgInfo = new List<CSharpArgumentInfo>
             {
@@ -29,7 +29,7 @@ internal static partial class ConstantFolder
             callSite = CallSite<Func<CallSite, object, object>>.Create(binder);
             // If the key was added meanwhile, this call still runs its own new site; only the
             // cached entry differs.
-            CallSiteCache2.TryAdd(fullName, callSite);
+            CallSiteCache2.TryAdd(key, callSite);
         }
 
         return callSite.Target(callSite, obj);
@@ -105,7 +105,7 @@ internal static partial class ConstantFolder
 
     internal static Expression BuildGetMember(ExpressionScope cscope, SyntaxNode node, Expression obj)
     {
-        var createDynamicGetMember = typeof(ConstantFolder).GetMethod("DynamicGetMember",
+        var dynamicGetMemberMethod = typeof(ConstantFolder).GetMethod("DynamicGetMember",
             BindingFlags.Public | BindingFlags.Static | BindingFlags.NonPublic);
 
         DynamicGetMemberOptions dynamicOption = new DynamicGetMemberOptions();
@@ -115,7 +115,7 @@ internal static partial class ConstantFolder
         dynamicOption.Resolver = cscope.outermostScope.DynamicGetMemberMissingValueFactory;
         // The argument order (target, name, options) is relied on by BuildSetMember, which reads
         // the name from Arguments[1] and the target from Arguments[0].
-        return Expression.Call(createDynamicGetMember, new List<Expression>
+        return Expression.Call(dynamicGetMemberMethod, new List<Expression>
         {
             obj,
             Expression.Constant(node.Token.Value),
@@ -127,7 +127,7 @@ internal static partial class ConstantFolder
         Expression value)
     {
         string memberName;
-        Expression oobj;
+        Expression target;
 
         // obj must come from BuildGetMember or be a dynamic get-member expression; anything else
         // fails the casts below.
@@ -135,13 +135,13 @@ internal static partial class ConstantFolder
         if (methodCallExp != null)
         {
             memberName = (string) ((ConstantExpression) methodCallExp.Arguments[1]).Value;
-            oobj = methodCallExp.Arguments[0];
+            target = methodCallExp.Arguments[0];
         }
         else
         {
             var dynamicExp = (DynamicExpression) obj;
             memberName = ((GetMemberBinder) dynamicExp.Binder).Name;
-            oobj = dynamicExp.Arguments[0];
+            target = dynamicExp.Arguments[0];
         }
 
         // One argument info for the target and one for the assigned value.
@@ -152,7 +152,7 @@ internal static partial class ConstantFolder
         };
 
         var binder = Binder.SetMember(CSharpBinderFlags.None, memberName, obj.Type, binderArgInfo);
-        return ReflectionHelper.DynamicBinary(binder, typeof(object), oobj, value);
+        return ReflectionHelper.DynamicBinary(binder, typeof(object), target, value);
     }
 
     internal static Expression BuildUnaryOperation(ExpressionScope cscope, SyntaxNode node,
@@ -219,9 +219,8 @@ internal static partial class ConstantFolder
         scope.Expressions.Add(AssignOrFallback(cscope, node, expression,
             Expression.Convert(ReflectionHelper.DynamicUnary(binder, typeof(object), expression), expression.Type)));
         scope.Expressions.Add(Expression.Return(scope.GetOrCreateReturnLabel(null), variable));
-        var exp = scope.CreateBody(true, expression.Type); // create a block
+        return scope.CreateBody(true, expression.Type);
 
-        return exp;
     }
 
     internal static void CollectNodeChain(List<BinaryOperand> links, SyntaxNode node)

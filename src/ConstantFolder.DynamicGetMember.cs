@@ -16,17 +16,16 @@ internal static object DynamicGetMember(object obj, string name, DynamicGetMembe
         var expando = obj as ExpandoObject;
         var success = false;
         object ret = null;
-        var name1 = name;
         if(expando != null)
         {
             var dict = (IDictionary<string, object>)expando;
-            if(dict.TryGetValue(name1, out ret))
+            if(dict.TryGetValue(name, out ret))
             {
                 success = true;
             }
             else if(option.BindingOptions.HasFlag(BindingFlags.IgnoreCase))
             {
-                var keysfound = dict.Keys.Where(k => k.Equals(name1, StringComparison.OrdinalIgnoreCase)).ToList();
+                var keysfound = dict.Keys.Where(k => k.Equals(name, StringComparison.OrdinalIgnoreCase)).ToList();
                 // A case-insensitive match is accepted only when exactly one key matches. With no
                 // match or several differently cased keys, the lookup falls through to reflection
                 // and the binder.
@@ -54,41 +53,41 @@ internal static object DynamicGetMember(object obj, string name, DynamicGetMembe
                 // in case and raise AmbiguousMatchException.
                 var exactFlags = flags & ~BindingFlags.IgnoreCase;
                 {
-                    var prop1 = type.GetProperty(name1, exactFlags);
+                    var prop1 = type.GetProperty(name, exactFlags);
                     if(prop1 != null)
                     {
                         return prop1.GetValue(obj, null);
                     }
                     {
-                        var tr = type.GetField(name1, exactFlags);
-                        if(tr != null)
+                        var field = type.GetField(name, exactFlags);
+                        if(field != null)
                         {
-                            return tr.GetValue(obj);
+                            return field.GetValue(obj);
                         }
                     }
                 }
             }
             {
-                var prop = type.GetProperty(name1, flags);
+                var prop = type.GetProperty(name, flags);
                 if(prop != null)
                 {
                     return prop.GetValue(obj, null);
                 }
                 {
-                    var tr = type.GetField(name1, flags);
-                    if(tr != null)
+                    var field = type.GetField(name, flags);
+                    if(field != null)
                     {
-                        return tr.GetValue(obj);
+                        return field.GetValue(obj);
                     }
                 }
             }
             // The key combines the runtime type and the member name, so each pair reuses one call
             // site.
-            var key = $"{type.FullName}:Z:{name1}";
+            var key = $"{type.FullName}:Z:{name}";
             CallSiteBinder binder = null;
             if(!CallSiteCache.TryGetValue(key, out CallSite result))
             {
-                binder = Microsoft.CSharp.RuntimeBinder.Binder.GetMember(CSharpBinderFlags.None, name1, typeof(object),
+                binder = Microsoft.CSharp.RuntimeBinder.Binder.GetMember(CSharpBinderFlags.None, name, typeof(object),
                                                      new[] {CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null)});
             }
             var callsite = result as CallSite<Func<CallSite, object, object>> ?? CallSite<Func<CallSite, object, object>>.Create(binder);
@@ -106,7 +105,7 @@ internal static object DynamicGetMember(object obj, string name, DynamicGetMembe
             {
                 if(option.Resolver != null)
                 {
-                    ret = option.Resolver.Invoke(obj, name1);
+                    ret = option.Resolver.Invoke(obj, name);
                 }
                 else
                 {

@@ -51,12 +51,12 @@ internal static partial class ConstantFolder
             {
                 if (exp.Type == typeof(object) || indexes.All(f => f.Value.Type == typeof(object)))
                 {
-                    var exp2 = typeof(ConstantFolder).GetMethod("DynamicIndex", SystemReflection.BindingFlags.Static | SystemReflection.BindingFlags.Public | SystemReflection.BindingFlags.NonPublic);
+                    var dynamicIndexMethod = typeof(ConstantFolder).GetMethod("DynamicIndex", SystemReflection.BindingFlags.Static | SystemReflection.BindingFlags.Public | SystemReflection.BindingFlags.NonPublic);
                     // Indexes are boxed into an object array so the runtime helper accepts any
                     // index types.
                     var callArgs = indexes.Select(f => f.Value).ToList().Select(f => Expr.Convert(f, typeof(object))).ToList();
                     var callArgsExp = Expr.NewArrayInit(typeof(object), callArgs);
-                    return Expr.Call(exp2, exp, callArgsExp);
+                    return Expr.Call(dynamicIndexMethod, exp, callArgsExp);
                 }
             }
         }
@@ -74,12 +74,12 @@ internal static partial class ConstantFolder
 
     internal static global::System.Linq.Expressions.Expression BuildMemberCall(ExpressionScope scope, SyntaxNode node, type type, global::System.Linq.Expressions.Expression exp, List<type> genericTypeArguments = null)
     {
-        ConstantExpression exp2 = exp as ConstantExpression;
-        if (exp2 != null)
+        ConstantExpression constant = exp as ConstantExpression;
+        if (constant != null)
         {
             // Check if Type returned from RuntimeType
             if (exp.Type.Name == "RuntimeType")
-                return BuildMemberCall(scope, node, exp2.Value as type, null, null);
+                return BuildMemberCall(scope, node, constant.Value as type, null, null);
         }
 
         var args = GetParameterInfos(scope, node.Condition);
@@ -101,12 +101,12 @@ internal static partial class ConstantFolder
             {
                 // With no type, a variable of this name holding a non-object value is treated as a
                 // delegate and invoked through its Invoke method.
-                var temp = scope.GetValueExpressionOrNull(scope, node.Token.Value, false);
-                if (temp != null && temp.Type != typeof(object))
+                var variable = scope.GetValueExpressionOrNull(scope, node.Token.Value, false);
+                if (variable != null && variable.Type != typeof(object))
                 {
-                    var mi = temp.Type.GetMethod("Invoke", SystemReflection.BindingFlags.Instance | SystemReflection.BindingFlags.Public);
-                    var expList = BuildArguments(mi, args, false, null);
-                    return Expr.Invoke(temp, expList);
+                    var invokeMethod = variable.Type.GetMethod("Invoke", SystemReflection.BindingFlags.Instance | SystemReflection.BindingFlags.Public);
+                    var expList = BuildArguments(invokeMethod, args, false, null);
+                    return Expr.Invoke(variable, expList);
                 }
             }
         }
@@ -127,19 +127,19 @@ internal static partial class ConstantFolder
             )
             {
                 // Create the method to call for a runtime call
-                var exp3 = typeof(ConstantFolder).GetMethod("DynamicMethod", SystemReflection.BindingFlags.Static | SystemReflection.BindingFlags.Public | SystemReflection.BindingFlags.NonPublic);
+                var dynamicMethod = typeof(ConstantFolder).GetMethod("DynamicMethod", SystemReflection.BindingFlags.Static | SystemReflection.BindingFlags.Public | SystemReflection.BindingFlags.NonPublic);
 
                 // Arguments for the method call
                 var callArgs = args.Select(f => f.Value).ToList().Select(f => Expr.Convert(f, typeof(object))).ToList();
                 var callArgsExp = Expr.NewArrayInit(typeof(object), callArgs);
 
-                var methodInfo = new List<SystemReflection.MethodInfo>();
+                var extensionMethods = new List<SystemReflection.MethodInfo>();
 
                 // Add correct extension methods types to the reflection call
                 var comparison = scope.outermostScope.BindingFlags.HasFlag(SystemReflection.BindingFlags.IgnoreCase) ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
                 // Alias extension methods registered under the same name are collected so the
                 // runtime call can consider them; the match honours the IgnoreCase binding flag.
-                methodInfo.AddRange(scope.outermostScope.AliasExtensionMethods.Where(f => string.Equals(f.Key, token, comparison)).Select(f => f.Value.Keys).SelectMany(f => f).ToList());
+                extensionMethods.AddRange(scope.outermostScope.AliasExtensionMethods.Where(f => string.Equals(f.Key, token, comparison)).Select(f => f.Value.Keys).SelectMany(f => f).ToList());
 
                 // Response
                 object symbol = "1";
@@ -158,7 +158,7 @@ internal static partial class ConstantFolder
                 // resolved method or the placeholder symbol, the name, the boxed argument values,
                 // the original argument infos and any alias extension methods so resolution can be
                 // redone at run time.
-                return Expr.Call(exp3, exp, Expr.Constant(isStatic), Expr.Constant(symbol), Expr.Constant(token), callArgsExp, Expr.Constant(args), Expr.Constant(methodInfo));
+                return Expr.Call(dynamicMethod, exp, Expr.Constant(isStatic), Expr.Constant(symbol), Expr.Constant(token), callArgsExp, Expr.Constant(args), Expr.Constant(extensionMethods));
             }
         }
 
@@ -171,13 +171,13 @@ internal static partial class ConstantFolder
                 if (applicableMember.IsOptionalApplicable || applicableMember.IsAmbiguous)
                 {
                     // Create the method to call for a runtime call
-                    var exp3 = typeof(ConstantFolder).GetMethod("DynamicStaticMethod", SystemReflection.BindingFlags.Static | SystemReflection.BindingFlags.Public | SystemReflection.BindingFlags.NonPublic);
+                    var dynamicStaticMethod = typeof(ConstantFolder).GetMethod("DynamicStaticMethod", SystemReflection.BindingFlags.Static | SystemReflection.BindingFlags.Public | SystemReflection.BindingFlags.NonPublic);
 
                     // Arguments for the method call
                     var callArgs = args.Select(f => f.Value).ToList().Select(f => Expr.Convert(f, typeof(object))).ToList();
                     var callArgsExp = Expr.NewArrayInit(typeof(object), callArgs);
 
-                    return Expr.Call(exp3, Expr.Constant(applicableMember.Method), callArgsExp);
+                    return Expr.Call(dynamicStaticMethod, Expr.Constant(applicableMember.Method), callArgsExp);
                 }
             }
         }
@@ -190,32 +190,32 @@ internal static partial class ConstantFolder
 
         applicableMember.CreateOutAssignmentVariable();
 
-        global::System.Linq.Expressions.Expression exp4;
+        global::System.Linq.Expressions.Expression call;
         // Methods carrying ZedMethodInfoAttribute are user-registered and go through their
         // delegate rather than a direct reflection call.
         if (applicableMember.Method.IsDefined(typeof(ZedMethodInfoAttribute), false))
-            exp4 = BuildInvokeDelegate(applicableMember, args, exp);
+            call = BuildInvokeDelegate(applicableMember, args, exp);
         else
-            exp4 = Expr.Call(applicableMember.IsExtensionMember ? null : exp, (SystemReflection.MethodInfo)applicableMember.Method, applicableMember.GetApplicableParameters(node));
+            call = Expr.Call(applicableMember.IsExtensionMember ? null : exp, (SystemReflection.MethodInfo)applicableMember.Method, applicableMember.GetApplicableParameters(node));
 
-        return exp4;
+        return call;
     }
 
     internal static global::System.Linq.Expressions.Expression BuildInvokeDelegate(ApplicableMember applicableMember, List<ParameterExpressionInfo> args, global::System.Linq.Expressions.Expression exp)
     {
         ZedMethodInfo zedMethodInfo = applicableMember.Method as ZedMethodInfo;
 
-        MethodInfo mi = null;
+        MethodInfo signatureMethod = null;
 
         // A stored invoke delegate supplies the parameter list through its own Invoke method;
         // otherwise the wrapped method's signature is used.
         if (zedMethodInfo.InvokeExpression != null)
-            mi = zedMethodInfo.InvokeExpression.GetType().GetMethod("Invoke");
+            signatureMethod = zedMethodInfo.InvokeExpression.GetType().GetMethod("Invoke");
         else
-            mi = zedMethodInfo.MethodInfo;
+            signatureMethod = zedMethodInfo.MethodInfo;
 
         var isExtension = zedMethodInfo.IsExtensionAttribute;
-        var expList = BuildArguments(mi, args, isExtension, exp);
+        var expList = BuildArguments(signatureMethod, args, isExtension, exp);
 
         global::System.Linq.Expressions.Expression methodExp;
         if (zedMethodInfo.InvokeExpression != null)
@@ -223,7 +223,6 @@ internal static partial class ConstantFolder
         else
             methodExp = zedMethodInfo.ExpressionToCall;
 
-        var finalExp = Expr.Invoke(methodExp, expList);
-        return finalExp;
+        return Expr.Invoke(methodExp, expList);
     }
 }
