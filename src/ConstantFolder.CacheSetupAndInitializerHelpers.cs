@@ -67,7 +67,7 @@ internal static partial class ConstantFolder
 
         if (instance is ConstantExpression constant && !scope.outermostScope.DisableConstantFolding && !IsIncrementOrDecrement(node.Kind))
         {
-            return ConvertConstant(scope, node, constant);
+            return FoldUnaryConstant(scope, node, constant);
         }
 
         var result = BuildUnaryOperator(scope, node, instance);
@@ -112,7 +112,7 @@ internal static partial class ConstantFolder
     /// Builds a lambda argument whose parameter types are known and whose return type is not yet:
     /// the body's type gives it, as the last generic argument of the lambda's Func type.
     /// </summary>
-    internal static Expression GetVariableNameExpression(ExpressionScope scope, ApplicableMemberParameter parameter, SyntaxNode lambdaNode, List<Type> parameterTypes)
+    internal static Expression BuildLambdaWithInferredReturn(ExpressionScope scope, ApplicableMemberParameter parameter, SyntaxNode lambdaNode, List<Type> parameterTypes)
     {
         var lambda = (LambdaExpression)BuildDelegateLambda(scope, Expression.GetActionType(parameterTypes.ToArray()), lambdaNode, ConversionKind.Lambda);
         return Expression.Lambda(lambda.Body, lambda.Parameters);

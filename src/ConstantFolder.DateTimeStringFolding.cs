@@ -19,8 +19,7 @@ internal static partial class ConstantFolder
         if (kind == SyntaxKind.SubtractExpression)
         {
             // The constant's type is TimeSpan?, not TimeSpan, so callers see a nullable result.
-            Expression result = Expression.Constant(scope.IsCheckedFolding ? left - right : left - right);
-            return result;
+            return Expression.Constant(scope.IsCheckedFolding ? left - right : left - right);
         }
 
         switch (kind)
@@ -52,8 +51,7 @@ internal static partial class ConstantFolder
         {
             // Subtracting two DateTime values yields a TimeSpan, e.g. 10:00 minus 08:30 gives
             // 01:30:00.
-            Expression result = Expression.Constant(scope.IsCheckedFolding ? left - right : left - right);
-            return result;
+            return Expression.Constant(scope.IsCheckedFolding ? left - right : left - right);
         }
 
         switch (kind)
@@ -82,21 +80,18 @@ internal static partial class ConstantFolder
         if (kind == SyntaxKind.AddExpression)
         {
             // String concatenation treats a null operand as empty, so null + "a" folds to "a".
-            Expression result = Expression.Constant(left + right);
-            return result;
+            return Expression.Constant(left + right);
         }
 
         if (kind == SyntaxKind.EqualsExpression)
         {
             // This is ordinal value equality, not reference equality, and two nulls compare equal.
-            Expression result = Expression.Constant(left == right);
-            return result;
+            return Expression.Constant(left == right);
         }
 
         if (kind == SyntaxKind.NotEqualsExpression)
         {
-            Expression result = Expression.Constant(left != right);
-            return result;
+            return Expression.Constant(left != right);
         }
 
         return null;
@@ -107,7 +102,7 @@ internal static partial class ConstantFolder
         return null;
     }
 
-    internal static Expression StringMemberAccess(ExpressionScope scope, SyntaxNode node, string value)
+    internal static Expression FoldStringUnary(ExpressionScope scope, SyntaxNode node, string value)
     {
         return null;
     }

@@ -94,7 +94,7 @@ internal static partial class ConstantFolder
             break;
         }
 
-        return (arguments);
+        return arguments;
     }
     /// <summary>
     /// Resolves a member name on type in this order: property, field, event, nested type, and
@@ -119,7 +119,7 @@ internal static partial class ConstantFolder
                     member = Expression.Call(instance, getValueMethod.MakeGenericMethod(valueType),
                         Expression.Constant(node.Token.Value));
 
-                    return (member);
+                    return member;
                 }
             }
         }
@@ -308,7 +308,7 @@ internal static partial class ConstantFolder
             }
         }
 
-        return (member);
+        return member;
     }
 
     /// <summary>
@@ -346,7 +346,7 @@ internal static partial class ConstantFolder
     /// Folds the unary operator in node over a constant operand at compile time, choosing the
     /// helper by the operand's type code.
     /// </summary>
-    internal static Expression ConvertConstant(ExpressionScope scope, SyntaxNode node, ConstantExpression constant)
+    internal static Expression FoldUnaryConstant(ExpressionScope scope, SyntaxNode node, ConstantExpression constant)
     {
         ErrorMessages.RequireExpression(constant, node);
 
@@ -390,7 +390,7 @@ internal static partial class ConstantFolder
                     result = UnaryDecimal(scope, node, (decimal)constant.Value);
                     break;
                 case TypeCode.String:
-                    result = StringMemberAccess(scope, node, (string)constant.Value);
+                    result = FoldStringUnary(scope, node, (string)constant.Value);
                     break;
                 case TypeCode.Char:
                     result = FoldUnaryOperator(scope, node, (char)constant.Value);
@@ -417,6 +417,6 @@ internal static partial class ConstantFolder
             throw new Z.Expressions.Compiler.Shared.EvalException(ErrorMessages.CreateFormattedError("Operator '{0}' cannot be applied to operand of type '{1}'", node.Token.ToString(), constant.Type, node), inner);
         }
 
-        return (result);
+        return result;
     }
 }

@@ -460,7 +460,7 @@ internal static partial class ConstantFolder
 
             newScope.labelType = returnType;
             newScope.isLabelPending = true;
-            // A void return type may stand for one not known yet (GetVariableNameExpression), so
+            // A void return type may stand for one not known yet (BuildLambdaWithInferredReturn), so
             // the first "return value;" gives the label its type.
             newScope.needsNewLabel = returnType == typeof(void);
 

@@ -66,7 +66,7 @@ internal partial class OverloadResolver3
                         // the already-known parameter types, and the compiled lambda's last
                         // generic argument supplies the return type that the still-open generic
                         // argument was waiting for.
-                        var newArg = ConstantFolder.GetVariableNameExpression(applicableMember.Scope, applicableMemberParameter, (SyntaxNode)value, methodParameterGenericArgumentTypeList);
+                        var newArg = ConstantFolder.BuildLambdaWithInferredReturn(applicableMember.Scope, applicableMemberParameter, (SyntaxNode)value, methodParameterGenericArgumentTypeList);
                         gal.Type = ReflectionHelper.GetGenericArgumentsOf(newArg.Type).Last(); // lambda
                         applicableMemberParameter.FormExpandableValueExpressions[0] = newArg;
                     }
@@ -122,7 +122,7 @@ internal partial class OverloadResolver3
 
                     try
                     {
-                        var newArg = ConstantFolder.GetVariableNameExpression(applicableMember.Scope, applicableMemberParameter, (SyntaxNode)value, methodParameterGenericArgumentTypeList);
+                        var newArg = ConstantFolder.BuildLambdaWithInferredReturn(applicableMember.Scope, applicableMemberParameter, (SyntaxNode)value, methodParameterGenericArgumentTypeList);
                         // When the lambda's return slot was matched through a generic instance
                         // (flagEnumerable), such as IEnumerable<TResult>, the inferred type is the
                         // type argument of that instance as the compiled lambda's return type
