@@ -47,46 +47,46 @@ internal static partial class ConstantFolder
         // fits byte but not sbyte, and a long 5 is not accepted for int here.
         if (type == typeof(sbyte) && objectValue.Type == typeof(int))
         {
-            if (sbyte.TryParse(value, out var _1))
+            if (sbyte.TryParse(value, out _))
                 return true;
         }
         if (type == typeof(byte) && objectValue.Type == typeof(int))
         {
-            if (byte.TryParse(value, out var _2))
+            if (byte.TryParse(value, out _))
                 return true;
         }
         if (type == typeof(short) && objectValue.Type == typeof(int))
         {
-            if (short.TryParse(value, out var _3))
+            if (short.TryParse(value, out _))
                 return true;
         }
         if (type == typeof(ushort) && objectValue.Type == typeof(int))
         {
-            if (ushort.TryParse(value, out var _4))
+            if (ushort.TryParse(value, out _))
                 return true;
         }
         if (type == typeof(int) && objectValue.Type == typeof(int))
         {
-            if (int.TryParse(value, out var _5))
+            if (int.TryParse(value, out _))
                 return true;
         }
         // uint and long also accept only int constants, e.g. -1 fails uint but passes long, and a
         // long 2 or a double 2.0 passes neither.
         if (type == typeof(uint) && objectValue.Type == typeof(int))
         {
-            if (uint.TryParse(value, out var _6))
+            if (uint.TryParse(value, out _))
                 return true;
         }
         if (type == typeof(long) && objectValue.Type == typeof(int))
         {
-            if (long.TryParse(value, out var _7))
+            if (long.TryParse(value, out _))
                 return true;
         }
         // ulong is the last range check, so its parse result is returned directly; it accepts int
         // and long constants.
         if (type == typeof(ulong) && (objectValue.Type == typeof(int) || objectValue.Type == typeof(long)))
         {
-            return ulong.TryParse(value, out var _8);
+            return ulong.TryParse(value, out _);
         }
 
         // float, double, decimal and any other target are accepted only from a char or a null
