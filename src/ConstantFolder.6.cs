@@ -262,7 +262,7 @@ internal static partial class ConstantFolder
 	/// <summary>
 	/// Both unary operators promote the char to int, so the folded constant has type int, not char.
 	/// </summary>
-	internal static System.Linq.Expressions.Expression FoldUnaryOperator(Z.Expressions.CodeCompiler.CSharp.ExpressionScope scope, Z.Expressions.CodeAnalysis.SyntaxNode node, char left)
+	internal static System.Linq.Expressions.Expression FoldCharUnary(Z.Expressions.CodeCompiler.CSharp.ExpressionScope scope, Z.Expressions.CodeAnalysis.SyntaxNode node, char left)
 	{
 		switch (node.Kind)
 		{
@@ -286,24 +286,24 @@ internal static partial class ConstantFolder
 		{
 			case Z.Expressions.CodeAnalysis.SyntaxKind.AddExpression:
 				{
-					// When IsCheckedFolding is false, arithmetic wraps, so int.MaxValue + 1 folds
+					// When IsFoldingChecked is false, arithmetic wraps, so int.MaxValue + 1 folds
 					// to int.MinValue. Otherwise the checked form throws OverflowException while
 					// the expression is being compiled.
-					if (!scope.IsCheckedFolding)
+					if (!scope.IsFoldingChecked)
 						return System.Linq.Expressions.Expression.Constant(left + right);
 
 					return System.Linq.Expressions.Expression.Constant(checked(left + right));
 				}
 			case Z.Expressions.CodeAnalysis.SyntaxKind.SubtractExpression:
 				{
-					if (!scope.IsCheckedFolding)
+					if (!scope.IsFoldingChecked)
 						return System.Linq.Expressions.Expression.Constant(left - right);
 
 					return System.Linq.Expressions.Expression.Constant(checked(left - right));
 				}
 			case Z.Expressions.CodeAnalysis.SyntaxKind.MultiplyExpression:
 				{
-					if (!scope.IsCheckedFolding)
+					if (!scope.IsFoldingChecked)
 						return System.Linq.Expressions.Expression.Constant(left * right);
 
 					return System.Linq.Expressions.Expression.Constant(checked(left * right));
@@ -311,7 +311,7 @@ internal static partial class ConstantFolder
 			case Z.Expressions.CodeAnalysis.SyntaxKind.DivideExpression:
 				// In unchecked mode int.MinValue / -1 folds to int.MinValue instead of throwing.
 				// Division by zero still throws DivideByZeroException here.
-				return System.Linq.Expressions.Expression.Constant(!scope.IsCheckedFolding && left == int.MinValue && right == -1 ? int.MinValue : left / right);
+				return System.Linq.Expressions.Expression.Constant(!scope.IsFoldingChecked && left == int.MinValue && right == -1 ? int.MinValue : left / right);
 			case Z.Expressions.CodeAnalysis.SyntaxKind.ModuloExpression:
 				// Any value modulo -1 is 0. Returning 0 directly avoids the OverflowException that
 				// int.MinValue % -1 raises at run time. A null left still gives null.

@@ -6,7 +6,7 @@ internal static partial class ConstantFolder
 {
     /// <summary>
     /// Returns null for a node kind that is not listed, so the caller can leave the node unfolded.
-    /// With IsCheckedFolding, add, subtract and multiply throw OverflowException on overflow;
+    /// With IsFoldingChecked, add, subtract and multiply throw OverflowException on overflow;
     /// otherwise they wrap, so int.MaxValue + 1 gives int.MinValue. For division, int.MinValue / -1
     /// folds to int.MinValue only on the unchecked path, while the checked path throws
     /// OverflowException. Modulo by -1 is folded to 0 directly because int.MinValue % -1 would
@@ -20,22 +20,22 @@ internal static partial class ConstantFolder
       int rightValue) => node.Kind switch
       {
           SyntaxKind.AddExpression
-            => System.Linq.Expressions.Expression.Constant(scopeGenerator.IsCheckedFolding
+            => System.Linq.Expressions.Expression.Constant(scopeGenerator.IsFoldingChecked
               ? checked(leftValue + rightValue)
               : leftValue + rightValue),
 
           SyntaxKind.SubtractExpression
-            => System.Linq.Expressions.Expression.Constant(scopeGenerator.IsCheckedFolding
+            => System.Linq.Expressions.Expression.Constant(scopeGenerator.IsFoldingChecked
               ? checked(leftValue - rightValue)
               : leftValue - rightValue),
 
           SyntaxKind.MultiplyExpression
-            => System.Linq.Expressions.Expression.Constant(scopeGenerator.IsCheckedFolding
+            => System.Linq.Expressions.Expression.Constant(scopeGenerator.IsFoldingChecked
               ? checked(leftValue * rightValue)
               : leftValue * rightValue),
 
           SyntaxKind.DivideExpression
-            => !scopeGenerator.IsCheckedFolding && leftValue == int.MinValue && rightValue == -1
+            => !scopeGenerator.IsFoldingChecked && leftValue == int.MinValue && rightValue == -1
               ? System.Linq.Expressions.Expression.Constant(int.MinValue)
               : System.Linq.Expressions.Expression.Constant(leftValue / rightValue),
 
@@ -83,7 +83,7 @@ internal static partial class ConstantFolder
       };
 
     /// <summary>
-    /// Negation under IsCheckedFolding throws OverflowException for int.MinValue; otherwise it
+    /// Negation under IsFoldingChecked throws OverflowException for int.MinValue; otherwise it
     /// wraps back to int.MinValue. Bitwise not of 0 gives -1.
     /// </summary>
     internal static System.Linq.Expressions.Expression FoldIntUnary(
@@ -92,7 +92,7 @@ internal static partial class ConstantFolder
       int value) => node.Kind switch
       {
           SyntaxKind.UnaryMinusExpression
-            => System.Linq.Expressions.Expression.Constant(scopeGenerator.IsCheckedFolding
+            => System.Linq.Expressions.Expression.Constant(scopeGenerator.IsFoldingChecked
               ? checked(0 - value)
               : -value),
           SyntaxKind.UnaryPlusExpression
@@ -116,17 +116,17 @@ internal static partial class ConstantFolder
       uint? rightValue) => node.Kind switch
       {
           SyntaxKind.AddExpression
-            => System.Linq.Expressions.Expression.Constant(scopeGenerator.IsCheckedFolding
+            => System.Linq.Expressions.Expression.Constant(scopeGenerator.IsFoldingChecked
               ? checked(leftValue + rightValue)
               : leftValue + rightValue),
 
           SyntaxKind.SubtractExpression
-            => System.Linq.Expressions.Expression.Constant(scopeGenerator.IsCheckedFolding
+            => System.Linq.Expressions.Expression.Constant(scopeGenerator.IsFoldingChecked
               ? checked(leftValue - rightValue)
               : leftValue - rightValue),
 
           SyntaxKind.MultiplyExpression
-            => System.Linq.Expressions.Expression.Constant(scopeGenerator.IsCheckedFolding
+            => System.Linq.Expressions.Expression.Constant(scopeGenerator.IsFoldingChecked
               ? checked(leftValue * rightValue)
               : leftValue * rightValue),
 
@@ -180,17 +180,17 @@ internal static partial class ConstantFolder
       uint rightValue) => node.Kind switch
       {
           SyntaxKind.AddExpression
-            => System.Linq.Expressions.Expression.Constant(scopeGenerator.IsCheckedFolding
+            => System.Linq.Expressions.Expression.Constant(scopeGenerator.IsFoldingChecked
               ? checked(leftValue + rightValue)
               : leftValue + rightValue),
 
           SyntaxKind.SubtractExpression
-            => System.Linq.Expressions.Expression.Constant(scopeGenerator.IsCheckedFolding
+            => System.Linq.Expressions.Expression.Constant(scopeGenerator.IsFoldingChecked
               ? checked(leftValue - rightValue)
               : leftValue - rightValue),
 
           SyntaxKind.MultiplyExpression
-            => System.Linq.Expressions.Expression.Constant(scopeGenerator.IsCheckedFolding
+            => System.Linq.Expressions.Expression.Constant(scopeGenerator.IsFoldingChecked
               ? checked(leftValue * rightValue)
               : leftValue * rightValue),
 
@@ -260,7 +260,7 @@ internal static partial class ConstantFolder
              && node.Left.Target.Kind == SyntaxKind.Number
              && node.Left.Target.Token.TriviaKind == SyntaxKind.None
             ? System.Linq.Expressions.Expression.Constant(int.MinValue)
-            : System.Linq.Expressions.Expression.Constant(scopeGenerator.IsCheckedFolding
+            : System.Linq.Expressions.Expression.Constant(scopeGenerator.IsFoldingChecked
                 ? checked(0 - value)
                 : (0L - value)),
         SyntaxKind.UnaryPlusExpression

@@ -16,15 +16,15 @@ internal static partial class ConstantFolder
             switch (operatorExpression.Kind)
             {
                 case SyntaxKind.AddExpression:
-                    // When IsCheckedFolding is set, overflow throws OverflowException during
+                    // When IsFoldingChecked is set, overflow throws OverflowException during
                     // folding (for example ulong.MaxValue + 1); otherwise the sum wraps to 0.
-                    return Expression.Constant(scope.IsCheckedFolding ? checked(operand + other) : operand + other);
+                    return Expression.Constant(scope.IsFoldingChecked ? checked(operand + other) : operand + other);
                 case SyntaxKind.SubtractExpression:
                     // Unsigned subtraction below zero throws when checked; unchecked, 0 - 1 wraps
                     // to 18446744073709551615.
-                    return Expression.Constant(scope.IsCheckedFolding ? checked(operand - other) : operand - other);
+                    return Expression.Constant(scope.IsFoldingChecked ? checked(operand - other) : operand - other);
                 case SyntaxKind.MultiplyExpression:
-                    return Expression.Constant(scope.IsCheckedFolding ? checked(operand * other) : operand * other);
+                    return Expression.Constant(scope.IsFoldingChecked ? checked(operand * other) : operand * other);
                 case SyntaxKind.ModuloExpression:
                     // Modulo and division are always evaluated with ordinary C# semantics, so a
                     // zero divisor throws DivideByZeroException while folding.
@@ -116,11 +116,11 @@ internal static partial class ConstantFolder
             case SyntaxKind.AddExpression:
                 // Both branches are identical because float arithmetic never throws on overflow;
                 // it yields infinity instead.
-                return Expression.Constant(scope.IsCheckedFolding ? operand + other : operand + other);
+                return Expression.Constant(scope.IsFoldingChecked ? operand + other : operand + other);
             case SyntaxKind.SubtractExpression:
-                return Expression.Constant(scope.IsCheckedFolding ? operand - other : operand - other);
+                return Expression.Constant(scope.IsFoldingChecked ? operand - other : operand - other);
             case SyntaxKind.MultiplyExpression:
-                return Expression.Constant(scope.IsCheckedFolding ? operand * other : operand * other);
+                return Expression.Constant(scope.IsFoldingChecked ? operand * other : operand * other);
             case SyntaxKind.DivideExpression:
                 return Expression.Constant(operand / other);
             case SyntaxKind.ModuloExpression:
@@ -167,11 +167,11 @@ internal static partial class ConstantFolder
             switch (operatorExpression.Kind)
             {
                 case SyntaxKind.AddExpression:
-                    return Expression.Constant(scope.IsCheckedFolding ? operand + other : operand + other);
+                    return Expression.Constant(scope.IsFoldingChecked ? operand + other : operand + other);
                 case SyntaxKind.SubtractExpression:
-                    return Expression.Constant(scope.IsCheckedFolding ? operand - other : operand - other);
+                    return Expression.Constant(scope.IsFoldingChecked ? operand - other : operand - other);
                 case SyntaxKind.MultiplyExpression:
-                    return Expression.Constant(scope.IsCheckedFolding ? operand * other : operand * other);
+                    return Expression.Constant(scope.IsFoldingChecked ? operand * other : operand * other);
                 case SyntaxKind.DivideExpression:
                     return Expression.Constant(operand / other);
                 case SyntaxKind.ModuloExpression:

@@ -20,7 +20,7 @@ internal static partial class ConstantFolder
 
             case SyntaxKind.AddExpression:
 
-                if (scope.IsCheckedFolding)
+                if (scope.IsFoldingChecked)
                     expression = Expression.Constant((double?)(left + right));
                 else
                     expression = Expression.Constant((double?)(left + right));
@@ -33,7 +33,7 @@ internal static partial class ConstantFolder
 
             case SyntaxKind.SubtractExpression:
 
-                if (scope.IsCheckedFolding)
+                if (scope.IsFoldingChecked)
                     expression = Expression.Constant((double?)(left - right));
                 else
                     expression = Expression.Constant((double?)(left - right));
@@ -46,7 +46,7 @@ internal static partial class ConstantFolder
 
             case SyntaxKind.MultiplyExpression:
 
-                if (scope.IsCheckedFolding)
+                if (scope.IsFoldingChecked)
                     expression = Expression.Constant((double?)(left * right));
                 else
                     expression = Expression.Constant((double?)(left * right));
@@ -165,7 +165,7 @@ internal static partial class ConstantFolder
 
             case SyntaxKind.AddExpression:
 
-                if (scope.IsCheckedFolding)
+                if (scope.IsFoldingChecked)
                     expression = Expression.Constant((double)(left + right));
                 else
                     expression = Expression.Constant((double)(left + right));
@@ -178,7 +178,7 @@ internal static partial class ConstantFolder
 
             case SyntaxKind.SubtractExpression:
 
-                if (scope.IsCheckedFolding)
+                if (scope.IsFoldingChecked)
                     expression = Expression.Constant((double)(left - right));
                 else
                     expression = Expression.Constant((double)(left - right));
@@ -191,7 +191,7 @@ internal static partial class ConstantFolder
 
             case SyntaxKind.MultiplyExpression:
 
-                if (scope.IsCheckedFolding)
+                if (scope.IsFoldingChecked)
                     expression = Expression.Constant((double)(left * right));
                 else
                     expression = Expression.Constant((double)(left * right));
@@ -350,7 +350,7 @@ internal static partial class ConstantFolder
 
             case SyntaxKind.AddExpression:
 
-                if (scope.IsCheckedFolding)
+                if (scope.IsFoldingChecked)
                     expression = Expression.Constant((decimal?)(left + right));
                 else
                     expression = Expression.Constant((decimal?)(left + right));
@@ -363,7 +363,7 @@ internal static partial class ConstantFolder
 
             case SyntaxKind.SubtractExpression:
 
-                if (scope.IsCheckedFolding)
+                if (scope.IsFoldingChecked)
                     expression = Expression.Constant((decimal?)(left - right));
                 else
                     expression = Expression.Constant((decimal?)(left - right));
@@ -376,7 +376,7 @@ internal static partial class ConstantFolder
 
             case SyntaxKind.MultiplyExpression:
 
-                if (scope.IsCheckedFolding)
+                if (scope.IsFoldingChecked)
                     expression = Expression.Constant((decimal?)(left * right));
                 else
                     expression = Expression.Constant((decimal?)(left * right));
@@ -483,7 +483,7 @@ internal static partial class ConstantFolder
 
             case SyntaxKind.AddExpression:
 
-                if (scope.IsCheckedFolding)
+                if (scope.IsFoldingChecked)
                     expression = Expression.Constant((decimal)(left + right));
                 else
                     expression = Expression.Constant((decimal)(left + right));
@@ -496,7 +496,7 @@ internal static partial class ConstantFolder
 
             case SyntaxKind.SubtractExpression:
 
-                if (scope.IsCheckedFolding)
+                if (scope.IsFoldingChecked)
                     expression = Expression.Constant((decimal)(left - right));
                 else
                     expression = Expression.Constant((decimal)(left - right));
@@ -509,7 +509,7 @@ internal static partial class ConstantFolder
 
             case SyntaxKind.MultiplyExpression:
 
-                if (scope.IsCheckedFolding)
+                if (scope.IsFoldingChecked)
                     expression = Expression.Constant((decimal)(left * right));
                 else
                     expression = Expression.Constant((decimal)(left * right));

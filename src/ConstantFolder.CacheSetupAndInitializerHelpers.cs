@@ -16,13 +16,13 @@ internal static partial class ConstantFolder
         ChangeTypeMethod = typeof(Convert).GetMethod("ChangeType", new[] { typeof(object), typeof(Type) });
         ConvertValueMethod = typeof(string).GetMethod("Concat", new[] { typeof(string), typeof(string) });
         BinaryCallSiteCache = new ConcurrentDictionary<string, CallSite>();
-        CallSiteCache = new ConcurrentDictionary<string, CallSite>();
+        MemberCallSiteCache = new ConcurrentDictionary<string, CallSite>();
         DecrementCallSites = new ConcurrentDictionary<string, CallSite>();
         IndexCallSiteCache = new ConcurrentDictionary<string, CallSite>();
         BinaryCallSites = new ConcurrentDictionary<string, CallSite>();
         DelegateCache = new ConcurrentDictionary<string, Delegate>();
         InvokeCallSiteCache = new ConcurrentDictionary<string, CallSite>();
-        CallSiteCache2 = new ConcurrentDictionary<string, CallSite<Func<CallSite, object, object>>>();
+        UnaryCallSiteCache = new ConcurrentDictionary<string, CallSite<Func<CallSite, object, object>>>();
     }
 
     /// <summary>

@@ -19,7 +19,7 @@ internal static partial class ConstantFolder
         if (kind == SyntaxKind.SubtractExpression)
         {
             // The constant's type is TimeSpan?, not TimeSpan, so callers see a nullable result.
-            return Expression.Constant(scope.IsCheckedFolding ? left - right : left - right);
+            return Expression.Constant(scope.IsFoldingChecked ? left - right : left - right);
         }
 
         switch (kind)
@@ -51,7 +51,7 @@ internal static partial class ConstantFolder
         {
             // Subtracting two DateTime values yields a TimeSpan, e.g. 10:00 minus 08:30 gives
             // 01:30:00.
-            return Expression.Constant(scope.IsCheckedFolding ? left - right : left - right);
+            return Expression.Constant(scope.IsFoldingChecked ? left - right : left - right);
         }
 
         switch (kind)

@@ -19,7 +19,7 @@ internal static partial class ConstantFolder
         var key = obj.GetType().FullName + ":expressionType:" + expressionType.ToString();
 
         CallSite<Func<CallSite, object, object>> callSite = null;
-        if (CallSiteCache2.TryGetValue(key, out callSite) == false)
+        if (UnaryCallSiteCache.TryGetValue(key, out callSite) == false)
         {
             var binderArgInfo = new List<CSharpArgumentInfo>
             {
@@ -29,7 +29,7 @@ internal static partial class ConstantFolder
             callSite = CallSite<Func<CallSite, object, object>>.Create(binder);
             // If the key was added meanwhile, this call still runs its own new site; only the
             // cached entry differs.
-            CallSiteCache2.TryAdd(key, callSite);
+            UnaryCallSiteCache.TryAdd(key, callSite);
         }
 
         return callSite.Target(callSite, obj);

@@ -85,7 +85,7 @@ internal static object DynamicGetMember(object obj, string name, DynamicGetMembe
             // site.
             var key = $"{type.FullName}:Z:{name}";
             CallSiteBinder binder = null;
-            if(!CallSiteCache.TryGetValue(key, out CallSite result))
+            if(!MemberCallSiteCache.TryGetValue(key, out CallSite result))
             {
                 binder = Microsoft.CSharp.RuntimeBinder.Binder.GetMember(CSharpBinderFlags.None, name, typeof(object),
                                                      new[] {CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null)});
@@ -95,7 +95,7 @@ internal static object DynamicGetMember(object obj, string name, DynamicGetMembe
             // that one.
             if(binder != null)
             {
-                CallSiteCache.TryAdd(key, callsite);
+                MemberCallSiteCache.TryAdd(key, callsite);
             }
             try
             {

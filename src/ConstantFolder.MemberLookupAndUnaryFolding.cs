@@ -393,7 +393,7 @@ internal static partial class ConstantFolder
                     result = FoldStringUnary(scope, node, (string)constant.Value);
                     break;
                 case TypeCode.Char:
-                    result = FoldUnaryOperator(scope, node, (char)constant.Value);
+                    result = FoldCharUnary(scope, node, (char)constant.Value);
                     break;
                 default:
                     result = null;

@@ -15,13 +15,13 @@ internal static partial class ConstantFolder
   internal static readonly MethodInfo ChangeTypeMethod;
   internal static readonly MethodInfo ConvertValueMethod;
   internal static ConcurrentDictionary<string, CallSite> BinaryCallSiteCache;
-  internal static ConcurrentDictionary<string, CallSite> CallSiteCache;
+  internal static ConcurrentDictionary<string, CallSite> MemberCallSiteCache;
   internal static ConcurrentDictionary<string, CallSite> DecrementCallSites;
   internal static ConcurrentDictionary<string, CallSite> IndexCallSiteCache;
   internal static ConcurrentDictionary<string, CallSite> BinaryCallSites;
   internal static ConcurrentDictionary<string, Delegate> DelegateCache;
   internal static ConcurrentDictionary<string, CallSite> InvokeCallSiteCache;
-  internal static ConcurrentDictionary<string, CallSite<Func<CallSite, object, object>>> CallSiteCache2;
+  internal static ConcurrentDictionary<string, CallSite<Func<CallSite, object, object>>> UnaryCallSiteCache;
 
   /// <summary>
   /// Evaluates the operator.

@@ -19,20 +19,20 @@ internal static partial class ConstantFolder
         switch (syntaxNode.Kind)
         {
             case SyntaxKind.AddExpression:
-                // IsCheckedFolding selects checked arithmetic, so overflow throws
+                // IsFoldingChecked selects checked arithmetic, so overflow throws
                 // OverflowException at fold time instead of wrapping. For example, long.MaxValue +
                 // 1 throws when it is true and gives long.MinValue when it is false.
-                return Expression.Constant(excs.IsCheckedFolding ? checked(left + right) : left + right);
+                return Expression.Constant(excs.IsFoldingChecked ? checked(left + right) : left + right);
             case SyntaxKind.SubtractExpression:
-                return Expression.Constant(excs.IsCheckedFolding ? checked(left - right) : left - right);
+                return Expression.Constant(excs.IsFoldingChecked ? checked(left - right) : left - right);
             case SyntaxKind.MultiplyExpression:
-                return Expression.Constant(excs.IsCheckedFolding ? checked(left * right) : left * right);
+                return Expression.Constant(excs.IsFoldingChecked ? checked(left * right) : left * right);
             case SyntaxKind.DivideExpression:
                 // The special case keeps long.MinValue / -1 from throwing OverflowException in
                 // unchecked scope, returning long.MinValue the way unchecked two's-complement wrap
                 // would; in checked scope the division throws. A null operand gives null, and a
                 // zero divisor throws DivideByZeroException.
-                return Expression.Constant(!excs.IsCheckedFolding && left == long.MinValue && right == -1 ? long.MinValue : left / right);
+                return Expression.Constant(!excs.IsFoldingChecked && left == long.MinValue && right == -1 ? long.MinValue : left / right);
             case SyntaxKind.ModuloExpression:
                 // A divisor of -1 always yields 0 and is short-circuited, because long.MinValue %
                 // -1 throws OverflowException on .NET even though the result is defined. A null
@@ -86,13 +86,13 @@ internal static partial class ConstantFolder
         switch (syntaxNode.Kind)
         {
             case SyntaxKind.AddExpression:
-                return Expression.Constant(excs.IsCheckedFolding ? checked(left + right) : left + right);
+                return Expression.Constant(excs.IsFoldingChecked ? checked(left + right) : left + right);
             case SyntaxKind.SubtractExpression:
-                return Expression.Constant(excs.IsCheckedFolding ? checked(left - right) : left - right);
+                return Expression.Constant(excs.IsFoldingChecked ? checked(left - right) : left - right);
             case SyntaxKind.MultiplyExpression:
-                return Expression.Constant(excs.IsCheckedFolding ? checked(left * right) : left * right);
+                return Expression.Constant(excs.IsFoldingChecked ? checked(left * right) : left * right);
             case SyntaxKind.DivideExpression:
-                return Expression.Constant(!excs.IsCheckedFolding && left == long.MinValue && right == -1 ? long.MinValue : left / right);
+                return Expression.Constant(!excs.IsFoldingChecked && left == long.MinValue && right == -1 ? long.MinValue : left / right);
             case SyntaxKind.ModuloExpression:
                 return Expression.Constant(right == -1 ? 0 : left % right);
             case SyntaxKind.BitwiseAndExpression:
@@ -153,7 +153,7 @@ internal static partial class ConstantFolder
             case SyntaxKind.UnaryMinusExpression:
                 // Negation is written as 0L - right so the checked context applies: -long.MinValue
                 // throws in checked scope and stays long.MinValue otherwise.
-                return Expression.Constant(excs.IsCheckedFolding ? checked(0L - right) : -right);
+                return Expression.Constant(excs.IsFoldingChecked ? checked(0L - right) : -right);
 
             case SyntaxKind.UnaryPlusExpression:
                 return Expression.Constant(right);
@@ -175,11 +175,11 @@ internal static partial class ConstantFolder
         switch (syntaxNode.Kind)
         {
             case SyntaxKind.AddExpression:
-                return Expression.Constant(excs.IsCheckedFolding ? checked(left + right) : left + right);
+                return Expression.Constant(excs.IsFoldingChecked ? checked(left + right) : left + right);
             case SyntaxKind.SubtractExpression:
-                return Expression.Constant(excs.IsCheckedFolding ? checked(left - right) : left - right);
+                return Expression.Constant(excs.IsFoldingChecked ? checked(left - right) : left - right);
             case SyntaxKind.MultiplyExpression:
-                return Expression.Constant(excs.IsCheckedFolding ? checked(left * right) : left * right);
+                return Expression.Constant(excs.IsFoldingChecked ? checked(left * right) : left * right);
             case SyntaxKind.ModuloExpression:
                 return Expression.Constant(left % right);
             case SyntaxKind.DivideExpression:

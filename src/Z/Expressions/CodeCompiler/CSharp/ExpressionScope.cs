@@ -152,7 +152,7 @@ namespace Z.Expressions.CodeCompiler.CSharp
         internal ExpressionScope rootScope;
         internal ExpressionScope parentScope;
         internal ExpressionScope outermostScope;
-        internal bool IsCheckedFolding { get { return this.scopeKind != OverflowMode.Unchecked; } }
+        internal bool IsFoldingChecked { get { return this.scopeKind != OverflowMode.Unchecked; } }
         internal bool IsChecked { get { return this.scopeKind == OverflowMode.Checked; } }
         public bool SafeMode;
         internal Type labelType;
