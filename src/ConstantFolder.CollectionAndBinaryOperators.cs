@@ -51,7 +51,7 @@ internal static partial class ConstantFolder
             MethodInfo addRemoveMethod;
             if (isRemoveFunc)
             {
-                addRemoveMethod = InternalPublicMethod.RemoveRangeMethod2.MakeGenericMethod(elementType);
+                addRemoveMethod = InternalPublicMethod.GetRemoveRangeMethodInfo.MakeGenericMethod(elementType);
             }
             else
             {
@@ -71,7 +71,7 @@ internal static partial class ConstantFolder
                 {
                     // With no matching instance method on left, a static helper is called with
                     // left as its first argument.
-                    addRemoveMethod = InternalPublicMethod.AddRangeMethod2.MakeGenericMethod(elementType);
+                    addRemoveMethod = InternalPublicMethod.GetAddRangeMethodInfo.MakeGenericMethod(elementType);
                 }
             }
 
@@ -94,7 +94,7 @@ internal static partial class ConstantFolder
         {
             // Other non-string values are boxed to object and converted to a string when the tree
             // runs.
-            right = Expression.Call(InternalPublicMethod.ToStringSafeMethod2, Expression.Convert(right, typeof(object)));
+            right = Expression.Call(InternalPublicMethod.GetToStringSafeMethodInfo, Expression.Convert(right, typeof(object)));
         }
 
         if (elementType != right.Type)

@@ -67,7 +67,7 @@ internal static partial class ConstantFolder
 
         if (instance is ConstantExpression constant && !scope.outermostScope.DisableConstantFolding && !IsIncrementOrDecrement(node.Kind))
         {
-            return ConvertConstant(scope, node, constant);
+            return FoldUnaryConstant(scope, node, constant);
         }
 
         var result = BuildUnaryOperator(scope, node, instance);
@@ -112,7 +112,7 @@ internal static partial class ConstantFolder
     /// Builds a lambda argument whose parameter types are known and whose return type is not yet:
     /// the body's type gives it, as the last generic argument of the lambda's Func type.
     /// </summary>
-    internal static Expression GetVariableNameExpression(ExpressionScope scope, ApplicableMemberParameter parameter, SyntaxNode lambdaNode, List<Type> parameterTypes)
+    internal static Expression BuildLambdaWithInferredReturn(ExpressionScope scope, ApplicableMemberParameter parameter, SyntaxNode lambdaNode, List<Type> parameterTypes)
     {
         var lambda = (LambdaExpression)BuildDelegateLambda(scope, Expression.GetActionType(parameterTypes.ToArray()), lambdaNode, ConversionKind.Lambda);
         return Expression.Lambda(lambda.Body, lambda.Parameters);
@@ -159,7 +159,7 @@ internal static partial class ConstantFolder
     {
         internal Type ElementType;
 
-        internal bool ElementPredicate(Expression value)
+        internal bool DiffersFromElementType(Expression value)
         {
             return value.Type != ElementType;
         }
@@ -180,11 +180,11 @@ internal static partial class ConstantFolder
     }
 
     /// <summary>
-    /// The lambdas of CreateNewExpression, cached once. Named "2" beside the DelegateCache field.
+    /// The lambdas of CreateNewExpression, cached once.
     /// </summary>
-    internal sealed class DelegateCache2
+    internal sealed class NewExpressionLambdas
     {
-        internal static readonly DelegateCache2 Instance = new DelegateCache2();
+        internal static readonly NewExpressionLambdas Instance = new NewExpressionLambdas();
 
         /// <summary>
         /// An entry of "{ { k, v }, { k, v } }": a node whose children hold a comma list.
