@@ -60,8 +60,8 @@ internal static partial class ConstantFolder
     internal static T DynamicConstructor<T>(object[] args)
     {
         var argInfos = GetDynamicArgumentInfos(args, null);
-        var candidates = typeof(T).GetConstructors().Select(x => OverloadResolver2.IsApplicableDynamic(false, new ApplicableMember { Member = x, Method = x }, argInfos, null)).Where(x => x != null && x.IsValid).ToList();
-        var member = OverloadResolver3.PickFirstCandidate(candidates);
+        var candidates = typeof(T).GetConstructors().Select(x => DynamicOverloadResolver.IsApplicableDynamic(false, new ApplicableMember { Member = x, Method = x }, argInfos, null)).Where(x => x != null && x.IsValid).ToList();
+        var member = ApplicableMemberResolver.PickFirstCandidate(candidates);
 
         if (member == null)
         {
@@ -97,7 +97,7 @@ internal static partial class ConstantFolder
     internal static object DynamicMethod(object instance, bool isStatic, object methodOrSymbol, string name, object[] args, List<ParameterExpressionInfo> argInfos, List<MethodInfo> extensionMethods)
     {
         var methods = instance.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance).Where(x => x.Name == name).ToList();
-        var member = OverloadResolver2.DynamicBetterMember(methods, extensionMethods, instance, name, GetDynamicArgumentInfos(args, argInfos));
+        var member = DynamicOverloadResolver.DynamicBetterMember(methods, extensionMethods, instance, name, GetDynamicArgumentInfos(args, argInfos));
 
         if (member != null)
         {
@@ -117,7 +117,7 @@ internal static partial class ConstantFolder
 
         // The declaring type stands in for the value: only its type is read, so that no match
         // throws, and no extension method is tried.
-        var member = OverloadResolver2.DynamicBetterMember(methods, new List<MethodInfo>(), method.DeclaringType, method.Name, GetDynamicArgumentInfos(args, null));
+        var member = DynamicOverloadResolver.DynamicBetterMember(methods, new List<MethodInfo>(), method.DeclaringType, method.Name, GetDynamicArgumentInfos(args, null));
         return InvokeDynamicMember(member, null);
     }
 

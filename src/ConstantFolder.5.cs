@@ -49,7 +49,7 @@ internal static partial class ConstantFolder {
                             ex = System.Linq.Expressions.Expression.Call(null, createInstanceMethod, new System.Linq.Expressions.Expression[] {System.Linq.Expressions.Expression.Constant(type)});
                             return ex;
                         }}}
-                Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMember bestMember = OverloadResolver3.SelectBestMember(context.Scope, null, type, null, parameters, node, candidates, true);
+                Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMember bestMember = ApplicableMemberResolver.SelectBestMember(context.Scope, null, type, null, parameters, node, candidates, true);
                 constructor = (System.Reflection.ConstructorInfo)bestMember.Method;
                 ValidateSafeMember(context.Scope, constructor, node);
                 // When overload resolution finds no constructor for a compiler-generated anonymous

@@ -41,7 +41,7 @@ internal static partial class ConstantFolder
         var indexes = GetParameterInfos(scope, node.Condition);
         ErrorMessages.RequireExpression(exp, node);
 
-        ApplicableMember member = OverloadResolver3.FindBestMember(scope, exp, exp.Type, indexes, exp == null, node);
+        ApplicableMember member = ApplicableMemberResolver.FindBestMember(scope, exp, exp.Type, indexes, exp == null, node);
 
         if (! scope.outermostScope.DisableDynamicResolution)
         {
@@ -112,7 +112,7 @@ internal static partial class ConstantFolder
         }
 
         global::System.Linq.Expressions.Expression convertedExpression;
-        ApplicableMember applicableMember = OverloadResolver3.ResolveMember(scope, exp, type, token, args, exp == null, genericTypeArguments, node, out convertedExpression);
+        ApplicableMember applicableMember = ApplicableMemberResolver.ResolveMember(scope, exp, type, token, args, exp == null, genericTypeArguments, node, out convertedExpression);
         // Resolution may replace the target expression, so later checks and the final call use
         // that replacement.
         if (applicableMember != null && applicableMember.Expression1 != null)

@@ -11,7 +11,7 @@ using Z.Expressions.CodeAnalysis;
 using Z.Expressions.CodeCompiler.CSharp;
 using Z.Expressions.CodeCompiler.CSharp.OverloadResolution;
 
-internal partial class OverloadResolver3
+internal partial class ApplicableMemberResolver
 {
 	/// <summary>
 	/// Binds each argument of one overload candidate to its parameter, rewriting argument

@@ -8,7 +8,7 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using OverloadResolution = Z.Expressions.CodeCompiler.CSharp.OverloadResolution;
 
-internal partial class OverloadResolver3
+internal partial class ApplicableMemberResolver
 {
     #region override method
 

@@ -3,7 +3,7 @@ using Z.Expressions.CodeCompiler.CSharp.OverloadResolution;
 
 /// <summary>(Experimental).A helper class used internally by the library.This method can be changed or removed anytime.</summary>
 /// <seealso cref="System.Object" />
-internal class OverloadResolver2
+internal class DynamicOverloadResolver
 {
     #region Members
 
@@ -72,7 +72,7 @@ internal class OverloadResolver2
         {
             // With zero candidates this is also called, and a null result falls through to the
             // check below.
-            betterMember = OverloadResolver3.PickFirstCandidate(memberApplicable, false);
+            betterMember = ApplicableMemberResolver.PickFirstCandidate(memberApplicable, false);
         }
 
         if(betterMember == null)
@@ -132,7 +132,7 @@ internal class OverloadResolver2
             argTypeList.Insert(0, new ParameterExpressionInfo() { Value = System.Linq.Expressions.Expression.Constant(value) });
         }
 
-        if (!OverloadResolver3.MatchArguments(member, argTypeList))
+        if (!ApplicableMemberResolver.MatchArguments(member, argTypeList))
         {
             return null;
         }
@@ -141,13 +141,13 @@ internal class OverloadResolver2
         // last, since it needs the closed types.
         if (isGeneric)
         {
-            if (!OverloadResolver3.InferGenericArguments(member, true))
+            if (!ApplicableMemberResolver.InferGenericArguments(member, true))
             {
                 return null;
             }
         }
 
-        if (!OverloadResolver3.TryBindArguments(member, true))
+        if (!ApplicableMemberResolver.TryBindArguments(member, true))
         {
             return null;
         }

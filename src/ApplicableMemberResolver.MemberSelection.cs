@@ -8,7 +8,7 @@ using Z.Expressions.CodeAnalysis;
 using Z.Expressions.CodeCompiler.CSharp;
 using OverloadResolution = Z.Expressions.CodeCompiler.CSharp.OverloadResolution;
 
-internal partial class OverloadResolver3
+internal partial class ApplicableMemberResolver
 {
     /// <summary>
     /// Resolves memberName on type, falling back to instance and alias extension methods registered

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Z.Expressions.CodeCompiler.CSharp.OverloadResolution;
 
-internal partial class OverloadResolver3
+internal partial class ApplicableMemberResolver
 {
         internal static ApplicableMember ChooseMostSpecific(List<ApplicableMember> applicableMembers, ApplicableMember best)
         {

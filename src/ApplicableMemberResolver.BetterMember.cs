@@ -5,7 +5,7 @@ using ApplicableMember = Z.Expressions.CodeCompiler.CSharp.OverloadResolution.Ap
 using ApplicableMemberKind = Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberKind;
 using ApplicableMemberParameter = Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberParameter;
 
-internal partial class OverloadResolver3
+internal partial class ApplicableMemberResolver
 {
 	/// <summary>
 	/// Picks the better of two applicable candidates. Returns null never; when nothing separates

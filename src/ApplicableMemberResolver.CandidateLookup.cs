@@ -7,7 +7,7 @@ using Z.Expressions.CodeAnalysis;
 using Z.Expressions.CodeCompiler.CSharp;
 using Z.Expressions.CodeCompiler.CSharp.OverloadResolution;
 
-internal partial class OverloadResolver3
+internal partial class ApplicableMemberResolver
 {
     /// <summary>
     /// Collects every indexed property of the type as a candidate; the isStatic argument plays no

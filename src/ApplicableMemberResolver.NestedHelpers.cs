@@ -1,4 +1,4 @@
-internal partial class OverloadResolver3
+internal partial class ApplicableMemberResolver
 {
     private sealed partial class DelegateCache
     {
@@ -503,7 +503,7 @@ internal partial class OverloadResolver3
     private sealed class AliasLookup
     {
         public string ExpectedKey;
-        public OverloadResolver3.MemberLookup Criteria;
+        public ApplicableMemberResolver.MemberLookup Criteria;
         public AliasLookup()
         {
         }
@@ -544,7 +544,7 @@ internal partial class OverloadResolver3
     private sealed class NameMatchFilter
     {
         public System.StringComparison Comparison;
-        public OverloadResolver3.GenericMethodFilter GenericFilter;
+        public ApplicableMemberResolver.GenericMethodFilter GenericFilter;
         public NameMatchFilter()
         {
         }
@@ -615,7 +615,7 @@ internal partial class OverloadResolver3
         /// </summary>
         internal bool HasDuplicateParameter(Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberParameter parameter)
         {
-            OverloadResolver3.ParameterComparer comparer = new OverloadResolver3.ParameterComparer();
+            ApplicableMemberResolver.ParameterComparer comparer = new ApplicableMemberResolver.ParameterComparer();
             comparer.Reference = parameter;
             // The Power == 0 test is done first. A nonzero Power never counts as a duplicate, so
             // the exact-type check only runs for zero-Power parameters.
@@ -685,7 +685,7 @@ internal partial class OverloadResolver3
     private sealed class AmbiguityChecker
     {
         public int ParameterIndex;
-        public OverloadResolver3.CandidateGroups Context;
+        public ApplicableMemberResolver.CandidateGroups Context;
         public AmbiguityChecker()
         {
         }
@@ -699,7 +699,7 @@ internal partial class OverloadResolver3
     private sealed class CandidatePairFilter
     {
         public MemberParameterPair<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMember, System.Collections.Generic.List<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberParameter>> Candidate;
-        public OverloadResolver3.AmbiguityChecker Checker;
+        public ApplicableMemberResolver.AmbiguityChecker Checker;
         public CandidatePairFilter()
         {
         }
@@ -722,7 +722,7 @@ internal partial class OverloadResolver3
     private sealed class ParameterTypeFilter
     {
         public System.Type ExpectedParameterType;
-        public OverloadResolver3.AmbiguityChecker IndexChecker;
+        public ApplicableMemberResolver.AmbiguityChecker IndexChecker;
         public ParameterTypeFilter()
         {
         }

@@ -11,7 +11,7 @@ using Z.Expressions.CodeCompiler.CSharp.OverloadResolution;
 using Z.Expressions.CodeCompiler.CSharp;
 
 
-internal partial class OverloadResolver3
+internal partial class ApplicableMemberResolver
 {
     /// <summary>
     /// Fills in missing method type arguments from lambda arguments: each Func parameter whose

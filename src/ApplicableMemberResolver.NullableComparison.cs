@@ -1,6 +1,6 @@
 using Z.Expressions.CodeCompiler.CSharp.OverloadResolution;
 
-internal partial class OverloadResolver3
+internal partial class ApplicableMemberResolver
 {
     private sealed partial class DelegateCache
     {
