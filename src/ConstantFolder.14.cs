@@ -141,7 +141,7 @@ internal static partial class ConstantFolder
         {
             // Operator methods are static, so a candidate that carries a target instance cannot be
             // a valid operator. It is reported as an ambiguity instead of being called.
-            if (item.HasTarget)
+            if (item.IsAmbiguous)
             {
                 throw ErrorMessages.CreateEvalException("Oops! An ambigious member has been found." +
                                         "Contact our support team for more information or if you believe it's an error on our part: support@vendor.example", node);
@@ -331,7 +331,7 @@ internal static partial class ConstantFolder
             return null;
         }
 
-        if (item.HasTarget)
+        if (item.IsAmbiguous)
         {
             throw ErrorMessages.CreateEvalException("Oops! An ambigious member has been found." +
                                         "Contact our support team for more information or if you believe it's an error on our part: support@vendor.example", node);

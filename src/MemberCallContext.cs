@@ -11,17 +11,17 @@ using Type = System.Type;
 /// </summary>
 internal class MemberCallContext {
     internal ParameterInfo[] Parameters;
-    internal int ArgumentCount;
+    internal int ParameterCount;
     internal List<Expression> Arguments;
-    internal bool HasTarget, IsVariadic;
-    internal int Position, Stage;
+    internal bool IsAmbiguous, IsExtension;
+    internal int ParamsForm, Stage;
     internal MethodInfo GetMethod, SetMethod;
     internal PropertyInfo IndexerProperty;
-    internal Type[] TypeArguments;
-    internal Dictionary<int, int> CodeMap = new Dictionary<int, int>();
+    internal Type[] ArgumentTypes;
+    internal Dictionary<int, int> ConversionRanks = new Dictionary<int, int>();
     internal PropertyInfo CountProperty, ItemProperty;
     internal ExpressionScope Scope;
-    internal Type ElementType;
+    internal Type ReceiverType;
     internal Expression Target;
 
     public List<Expression> BuildArgumentList() {

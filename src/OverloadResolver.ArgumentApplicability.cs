@@ -6,7 +6,7 @@ internal static partial class OverloadResolver {
     internal static bool CanApplyArguments(MemberCallContext self) {
         bool result = true;
         var parameters = self.Parameters;
-        var argTypes = self.TypeArguments;
+        var argTypes = self.ArgumentTypes;
 
         for (int i = 0; i < parameters.Length; i++) {
             var methodParam = parameters[i];
@@ -15,10 +15,10 @@ internal static partial class OverloadResolver {
             if (methodParam.IsOptional ||
                 ReflectionHelper.IsAttributeDefined(methodParam, typeof(ParamArrayAttribute), false)) {
                 // An optional or params parameter with no matching argument is skipped. An empty
-                // params parameter still marks the candidate as Position 2.
+                // params parameter still marks the candidate as ParamsForm 2.
                 if (i >= argTypes.Length) {
                     if (ReflectionHelper.IsAttributeDefined(methodParam, typeof(ParamArrayAttribute), false)) {
-                        self.Position = 2;
+                        self.ParamsForm = 2;
                     }
 
                     continue;
@@ -48,7 +48,7 @@ internal static partial class OverloadResolver {
                     }
 
                     if (resultValue != -1) {
-                        self.CodeMap.Add(i, resultValue);
+                        self.ConversionRanks.Add(i, resultValue);
                         return result;
                     }
                 }
@@ -68,8 +68,8 @@ internal static partial class OverloadResolver {
                     break;
                 }
 
-                self.Position = 2;
-                self.CodeMap.Add(i, resultValue);
+                self.ParamsForm = 2;
+                self.ConversionRanks.Add(i, resultValue);
                 continue;
             }
 
@@ -112,7 +112,7 @@ internal static partial class OverloadResolver {
                 break;
             }
 
-            self.CodeMap.Add(i, value);
+            self.ConversionRanks.Add(i, value);
         }
 
         return result;

@@ -72,11 +72,11 @@ internal static partial class OverloadResolver {
                 GetMethod = method,
                 SetMethod = method,
                 Stage = 1,
-                ElementType = type ?? method.DeclaringType,
-                TypeArguments = argTypes,
+                ReceiverType = type ?? method.DeclaringType,
+                ArgumentTypes = argTypes,
                 Target = helper,
                 Arguments = new List<Expression>(arguments),
-                IsVariadic = method.IsDefined(typeof(ExtensionAttribute), false)
+                IsExtension = method.IsDefined(typeof(ExtensionAttribute), false)
             };
             // Generic methods are closed over inferred type arguments before their parameters are
             // read; if inference fails, the candidate is dropped.
@@ -96,9 +96,9 @@ internal static partial class OverloadResolver {
                 continue;
             }
 
-            // ArgumentCount holds the parameter count after any receiver parameter is skipped, not
+            // ParameterCount is the count after any receiver parameter is skipped, not
             // the number of arguments passed.
-            self.ArgumentCount = self.Parameters.Length;
+            self.ParameterCount = self.Parameters.Length;
 
             result.Add(self);
         }
@@ -127,14 +127,14 @@ internal static partial class OverloadResolver {
         var parameters = self.GetMethod.GetParameters();
         // Stage 1 moves to 3 for non-generic extension methods; ResolveGenericMethod has already
         // set generic ones to 2 or 4. A lower stage wins ties in PickBetterCandidate.
-        if (self.IsVariadic) {
+        if (self.IsExtension) {
             if (self.Stage == 1) {
                 self.Stage = 3;
             }
 
             // The receiver type must be assignable to the first parameter, or the extension method
             // does not apply.
-            if (!parameters[0].ParameterType.IsAssignableFrom(self.ElementType)) {
+            if (!parameters[0].ParameterType.IsAssignableFrom(self.ReceiverType)) {
                 return null;
             }
 
@@ -163,14 +163,14 @@ internal static partial class OverloadResolver {
             return null;
         }
 
-        // Candidates are folded pairwise from left to right. A tie flags HasTarget on the
+        // Candidates are folded pairwise from left to right. A tie flags IsAmbiguous on the
         // survivor, and any flag still set at the end makes the call ambiguous.
         MemberCallContext use = result[0];
         for (int i = 1; i < result.Count; i++) {
             use = PickBetterCandidate(use, result[i]);
         }
 
-        if (use.HasTarget) {
+        if (use.IsAmbiguous) {
             throw ErrorMessages.CreateEvalException("Oops! An ambigious member has been found.Contact our support team for more information or if you believe it's an error on our part: support@vendor.example", syntaxNode);
         }
 
@@ -178,15 +178,15 @@ internal static partial class OverloadResolver {
     }
 
     /// <summary>
-    /// Lower conversion ranks in CodeMap are better. If one candidate wins on some argument and the
+    /// Lower ranks in ConversionRanks are better. If one candidate wins on some argument and the
     /// other wins on a different one, the pair is ambiguous.
     /// </summary>
     internal static MemberCallContext PickBetterCandidate(MemberCallContext self, MemberCallContext use) {
-        var paramLength = Math.Min(self.ArgumentCount, use.ArgumentCount);
+        var paramLength = Math.Min(self.ParameterCount, use.ParameterCount);
         MemberCallContext better = null;
         for (int i = 0; i < paramLength; i++) {
-            var selfParamater = self.CodeMap[i];
-            var useParamater = use.CodeMap[i];
+            var selfParamater = self.ConversionRanks[i];
+            var useParamater = use.ConversionRanks[i];
             if (selfParamater == useParamater) {
                 continue;
             }
@@ -196,27 +196,27 @@ internal static partial class OverloadResolver {
                 better = candidate;
             }
             else if (better != candidate) {
-                better.HasTarget = true;
+                better.IsAmbiguous = true;
                 return better; // ambigious
             }
         }
 
         // When no argument decides, the tie-breaks run in this order: lower Stage, then lower
-        // Position (non-params over params), then more parameters. If all are equal, the result is
+        // ParamsForm (non-params over params), then more parameters. If all are equal, the result is
         // ambiguous.
         if (better == null) {
             if (self.Stage != use.Stage) {
                 better = self.Stage < use.Stage ? self : use;
             }
-            else if (self.Position != use.Position) {
-                better = self.Position < use.Position ? self : use;
+            else if (self.ParamsForm != use.ParamsForm) {
+                better = self.ParamsForm < use.ParamsForm ? self : use;
             }
-            else if (self.ArgumentCount != use.ArgumentCount) {
-                better = self.ArgumentCount > use.ArgumentCount ? self : use;
+            else if (self.ParameterCount != use.ParameterCount) {
+                better = self.ParameterCount > use.ParameterCount ? self : use;
             }
             else {
                 better = self;
-                better.HasTarget = true;
+                better.IsAmbiguous = true;
             }
         }
 
@@ -234,9 +234,9 @@ internal static partial class OverloadResolver {
 
         for (int i = 0; i < use.Parameters.Length; i++) {
             var self = use.Parameters[i];
-            // Position 2 marks a params candidate. The trailing arguments, from this index on, are
+            // ParamsForm 2 marks a params candidate. The trailing arguments, from this index on, are
             // packed into one new array, each converted to the element type.
-            bool isParamArray = use.Position == 2;
+            bool isParamArray = use.ParamsForm == 2;
             if (isParamArray && i == use.Parameters.Length - 1) {
                 var paramArrayType = self.ParameterType.GetElementType();
                 var paramArrayArgumentList = new List<Expression>();
@@ -519,16 +519,16 @@ internal static partial class OverloadResolver {
         List<Type> listCandidateType;
         // For an extension method, the receiver type leads the argument types, so its position
         // lines up with the first generic parameter slot.
-        if (self.IsVariadic) {
+        if (self.IsExtension) {
             self.Stage = 4;
             listCandidateType = new List<Type> {
-                self.ElementType
+                self.ReceiverType
             };
-            listCandidateType.AddRange(self.TypeArguments);
+            listCandidateType.AddRange(self.ArgumentTypes);
         }
         else {
             self.Stage = 2;
-            return MakeGenericCandidate(self, self.TypeArguments);
+            return MakeGenericCandidate(self, self.ArgumentTypes);
         }
 
         var first = listCandidateType.ToArray();
@@ -609,7 +609,7 @@ internal static partial class OverloadResolver {
                 if (argType == typeof(SyntaxNode) && type.Name.StartsWith("Func") && index == genericArguments.Length - 1) {
                     // With an extension method, ArgumentTypes has the receiver prepended, so the
                     // matching lambda argument sits one index earlier in Arguments.
-                    var node = genericMethodArgInfo.Candidate.IsVariadic
+                    var node = genericMethodArgInfo.Candidate.IsExtension
                         ? (SyntaxNode)((ConstantExpression)genericMethodArgInfo.Candidate.Arguments[genericMethodArgInfo.ArgumentIndex - 1]).Value
                         : (SyntaxNode)((ConstantExpression)genericMethodArgInfo.Candidate.Arguments[genericMethodArgInfo.ArgumentIndex]).Value;
                     // The return type depends on the lambda body, evaluated later
