@@ -25,16 +25,16 @@ internal class MemberCallContext {
     internal Expression Target;
 
     public List<Expression> BuildArgumentList() {
-        var os = OverloadResolver.BuildArgumentList(this);
+        var arguments = OverloadResolver.BuildArgumentList(this);
         // Only stages 3 and 4 put Target at index 0; every other stage returns the resolver's list
         // unchanged.
         if (this.Stage == 3) {
-            os.Insert(0, this.Target);
+            arguments.Insert(0, this.Target);
         }
         else if (this.Stage == 4) {
-            os.Insert(0, this.Target);
+            arguments.Insert(0, this.Target);
         }
 
-        return os;
+        return arguments;
     }
 }

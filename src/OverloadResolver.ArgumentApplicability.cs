@@ -55,10 +55,10 @@ internal static partial class OverloadResolver {
 
                 var elementType = methodParam.ParameterType.GetElementType();
                 for (int j = i; j < argTypes.Length; j++) {
-                    var methodParamArrayType = argTypes[j];
+                    var trailingArgType = argTypes[j];
                     // In expanded form, the rank is the worst rank over all trailing arguments;
                     // any argument with no conversion (-1) makes the candidate inapplicable.
-                    var rank = GetConversionRank(methodParamArrayType, elementType);
+                    var rank = GetConversionRank(trailingArgType, elementType);
                     resultValue = rank == -1 ? -1 : Math.Max(resultValue, rank);
                     if (resultValue != -1) {
                         continue;

@@ -59,7 +59,7 @@ internal static partial class OverloadResolver {
     /// </summary>
     internal static List<MemberCallContext> CollectApplicableCandidates(
         Type type,
-        Expression helper,
+        Expression target,
         MethodInfo[] methodList,
         Type[] argTypes,
         List<Expression> arguments,
@@ -74,7 +74,7 @@ internal static partial class OverloadResolver {
                 Stage = 1,
                 ReceiverType = type ?? method.DeclaringType,
                 ArgumentTypes = argTypes,
-                Target = helper,
+                Target = target,
                 Arguments = new List<Expression>(arguments),
                 IsExtension = method.IsDefined(typeof(ExtensionAttribute), false)
             };
@@ -156,42 +156,42 @@ internal static partial class OverloadResolver {
     }
 
     internal static MemberCallContext SelectBestCandidate(
-        List<MemberCallContext> result,
+        List<MemberCallContext> candidates,
         Type[] types,
         SyntaxNode syntaxNode) {
-        if (result.Count == 0) {
+        if (candidates.Count == 0) {
             return null;
         }
 
         // Candidates are folded pairwise from left to right. A tie flags IsAmbiguous on the
         // survivor, and any flag still set at the end makes the call ambiguous.
-        MemberCallContext use = result[0];
-        for (int i = 1; i < result.Count; i++) {
-            use = PickBetterCandidate(use, result[i]);
+        MemberCallContext best = candidates[0];
+        for (int i = 1; i < candidates.Count; i++) {
+            best = PickBetterCandidate(best, candidates[i]);
         }
 
-        if (use.IsAmbiguous) {
+        if (best.IsAmbiguous) {
             throw ErrorMessages.CreateEvalException("Oops! An ambigious member has been found.Contact our support team for more information or if you believe it's an error on our part: support@vendor.example", syntaxNode);
         }
 
-        return use;
+        return best;
     }
 
     /// <summary>
     /// Lower ranks in ConversionRanks are better. If one candidate wins on some argument and the
     /// other wins on a different one, the pair is ambiguous.
     /// </summary>
-    internal static MemberCallContext PickBetterCandidate(MemberCallContext self, MemberCallContext use) {
-        var paramLength = Math.Min(self.ParameterCount, use.ParameterCount);
+    internal static MemberCallContext PickBetterCandidate(MemberCallContext self, MemberCallContext other) {
+        var paramLength = Math.Min(self.ParameterCount, other.ParameterCount);
         MemberCallContext better = null;
         for (int i = 0; i < paramLength; i++) {
-            var selfParamater = self.ConversionRanks[i];
-            var useParamater = use.ConversionRanks[i];
-            if (selfParamater == useParamater) {
+            var selfRank = self.ConversionRanks[i];
+            var otherRank = other.ConversionRanks[i];
+            if (selfRank == otherRank) {
                 continue;
             }
 
-            var candidate = selfParamater < useParamater ? self : use;
+            var candidate = selfRank < otherRank ? self : other;
             if (better == null) {
                 better = candidate;
             }
@@ -205,14 +205,14 @@ internal static partial class OverloadResolver {
         // ParamsForm (non-params over params), then more parameters. If all are equal, the result is
         // ambiguous.
         if (better == null) {
-            if (self.Stage != use.Stage) {
-                better = self.Stage < use.Stage ? self : use;
+            if (self.Stage != other.Stage) {
+                better = self.Stage < other.Stage ? self : other;
             }
-            else if (self.ParamsForm != use.ParamsForm) {
-                better = self.ParamsForm < use.ParamsForm ? self : use;
+            else if (self.ParamsForm != other.ParamsForm) {
+                better = self.ParamsForm < other.ParamsForm ? self : other;
             }
-            else if (self.ParameterCount != use.ParameterCount) {
-                better = self.ParameterCount > use.ParameterCount ? self : use;
+            else if (self.ParameterCount != other.ParameterCount) {
+                better = self.ParameterCount > other.ParameterCount ? self : other;
             }
             else {
                 better = self;
@@ -223,22 +223,22 @@ internal static partial class OverloadResolver {
         return better;
     }
 
-    internal static List<Expression> BuildArgumentList(MemberCallContext use) {
+    internal static List<Expression> BuildArgumentList(MemberCallContext candidate) {
         // if we know it's an indexer, we don't care the result our argument list is ok
-        if (use.ItemProperty != null) {
-            return use.Arguments;
+        if (candidate.ItemProperty != null) {
+            return candidate.Arguments;
         }
 
-        var arguments = use.Arguments;
+        var arguments = candidate.Arguments;
         var newArgumentList = new List<Expression>();
 
-        for (int i = 0; i < use.Parameters.Length; i++) {
-            var self = use.Parameters[i];
+        for (int i = 0; i < candidate.Parameters.Length; i++) {
+            var parameter = candidate.Parameters[i];
             // ParamsForm 2 marks a params candidate. The trailing arguments, from this index on, are
             // packed into one new array, each converted to the element type.
-            bool isParamArray = use.ParamsForm == 2;
-            if (isParamArray && i == use.Parameters.Length - 1) {
-                var paramArrayType = self.ParameterType.GetElementType();
+            bool isParamArray = candidate.ParamsForm == 2;
+            if (isParamArray && i == candidate.Parameters.Length - 1) {
+                var paramArrayType = parameter.ParameterType.GetElementType();
                 var paramArrayArgumentList = new List<Expression>();
                 for (var index = i; index < arguments.Count; index++) {
                     var exp = arguments[index];
@@ -258,19 +258,19 @@ internal static partial class OverloadResolver {
             // value, converted to the parameter type. A null default, or none given (Missing) for a
             // parameter other than object, is the parameter type's default, as in C#.
             if (i >= arguments.Count) {
-                if (self.IsOptional) {
-                    newArgumentList.Add(self.DefaultValue == null || self.DefaultValue is Missing && self.ParameterType != typeof(object)
-                        ? Expression.Default(self.ParameterType)
-                        : Expression.Convert(Expression.Constant(self.DefaultValue), self.ParameterType));
+                if (parameter.IsOptional) {
+                    newArgumentList.Add(parameter.DefaultValue == null || parameter.DefaultValue is Missing && parameter.ParameterType != typeof(object)
+                        ? Expression.Default(parameter.ParameterType)
+                        : Expression.Convert(Expression.Constant(parameter.DefaultValue), parameter.ParameterType));
                     continue;
                 }
             }
 
-            if (self.ParameterType != arguments[i].Type) {
+            if (parameter.ParameterType != arguments[i].Type) {
                 // A by-ref parameter receives the argument unchanged when its element type already
                 // matches the argument type.
-                if (!self.ParameterType.IsByRef || (self.ParameterType.GetElementType() != arguments[i].Type)) {
-                    newArgumentList.Add(Expression.Convert(arguments[i], self.ParameterType));
+                if (!parameter.ParameterType.IsByRef || (parameter.ParameterType.GetElementType() != arguments[i].Type)) {
+                    newArgumentList.Add(Expression.Convert(arguments[i], parameter.ParameterType));
                 }
                 else {
                     newArgumentList.Add(arguments[i]);
@@ -516,23 +516,22 @@ internal static partial class OverloadResolver {
     }
 
     internal static MethodInfo ResolveGenericMethod(MemberCallContext self) {
-        List<Type> listCandidateType;
+        List<Type> argumentTypes;
         // For an extension method, the receiver type leads the argument types, so its position
         // lines up with the first generic parameter slot.
         if (self.IsExtension) {
             self.Stage = 4;
-            listCandidateType = new List<Type> {
+            argumentTypes = new List<Type> {
                 self.ReceiverType
             };
-            listCandidateType.AddRange(self.ArgumentTypes);
+            argumentTypes.AddRange(self.ArgumentTypes);
         }
         else {
             self.Stage = 2;
             return MakeGenericCandidate(self, self.ArgumentTypes);
         }
 
-        var first = listCandidateType.ToArray();
-        return MakeGenericCandidate(self, first);
+        return MakeGenericCandidate(self, argumentTypes.ToArray());
     }
 
     internal static void MatchGenericParameters(MethodInfo genericMethod, GenericInferenceState genericMethodArgInfo) {
