@@ -9,7 +9,7 @@ internal partial class ApplicableMemberResolver
 {
 	/// <summary>
 	/// Picks the better of two applicable candidates. Returns null never; when nothing separates
-	/// them, A is returned with IsBetter set so the tie can be reported. IsBetter is also set when
+	/// them, A is returned with IsTied set so the tie can be reported. IsTied is also set when
 	/// parameters disagree on which candidate wins.
 	/// </summary>
 	internal static ApplicableMember BetterMember(ApplicableMember A, ApplicableMember B)
@@ -37,7 +37,7 @@ internal partial class ApplicableMemberResolver
 				{
 					if (!ReferenceEquals(result, applicableMember))
 					{
-						result.IsBetter = true;
+						result.IsTied = true;
 						return result;
 					}
 				}
@@ -56,7 +56,7 @@ internal partial class ApplicableMemberResolver
 					{
 						if (!ReferenceEquals(result, applicableMember))
 						{
-							result.IsBetter = true;
+							result.IsTied = true;
 							return result;
 						}
 					}
@@ -134,7 +134,7 @@ internal partial class ApplicableMemberResolver
 							{
 								if (!ReferenceEquals(result, B))
 								{
-									result.IsBetter = true;
+									result.IsTied = true;
 									return result;
 								}
 							}
@@ -147,7 +147,7 @@ internal partial class ApplicableMemberResolver
 							{
 								if (!ReferenceEquals(result, A))
 								{
-									result.IsBetter = true;
+									result.IsTied = true;
 									return result;
 								}
 							}
@@ -171,7 +171,7 @@ internal partial class ApplicableMemberResolver
 			{
 				if (!ReferenceEquals(result, applicableMember))
 				{
-					result.IsBetter = true;
+					result.IsTied = true;
 					return result;
 				}
 			}
@@ -310,7 +310,7 @@ internal partial class ApplicableMemberResolver
 				return A.Method.GetGenericArguments().Length > B.Method.GetGenericArguments().Length ? B : A;
 		}
 		// No rule separated the candidates, so A is returned flagged as an unresolved tie.
-		A.IsBetter = true;
+		A.IsTied = true;
 		return A;
 	}
 }

@@ -153,7 +153,7 @@ internal partial class ApplicableMemberResolver
         }
 
         // Global method variables are matched by exact dictionary key, without the case rule
-        // above, and each candidate carries the stored expression in Expression1.
+        // above, and each candidate carries the stored expression in GlobalVariableTarget.
         if (checkTypeExtensionMethods)
         {
             {
@@ -168,7 +168,7 @@ internal partial class ApplicableMemberResolver
                             Method = x,
                             Property = null,
                             Scope = scope,
-                            Expression1 = list.Item2
+                            GlobalVariableTarget = list.Item2
                         };
 
                         applicableMembers.Add(applicableMember);

@@ -142,9 +142,9 @@ internal partial class ApplicableMemberResolver
         }
 
         var applicableMember = SelectBestMember(currentScope, leftExpression, type, genericMethodFilter.MethodName, parameterExpressionInfoCollection, node, applicableMemberList, false);
-        if (applicableMember != null && applicableMember.Expression3 != null)
+        if (applicableMember != null && applicableMember.ReplacementTarget != null)
         {
-            rightExpression = applicableMember.Expression3;
+            rightExpression = applicableMember.ReplacementTarget;
         }
 
         return applicableMember;
@@ -162,7 +162,7 @@ internal partial class ApplicableMemberResolver
         foreach (var item in applicableMemberList)
         {
             // A receiver bound to the candidate takes precedence over leftExpression.
-            var overloadExpression = CheckApplicableMember(currentScope, item.Expression2 ?? leftExpression, item, parameterExpressionInfoCollection);
+            var overloadExpression = CheckApplicableMember(currentScope, item.ReceiverExpression ?? leftExpression, item, parameterExpressionInfoCollection);
             if (overloadExpression != null && overloadExpression.IsValid)
                 applicableMemberCandidateList.Add(overloadExpression);
         }
@@ -185,7 +185,7 @@ internal partial class ApplicableMemberResolver
 
         // A candidate flagged better but not ambiguous is still tested for ambiguity here when not
         // lenient.
-        if (applicableMember.IsBetter && !applicableMember.IsAmbiguous && !lenient)
+        if (applicableMember.IsTied && !applicableMember.IsAmbiguous && !lenient)
         {
             var declaringTypeFilter = new DeclaringTypeFilter();
             declaringTypeFilter.DeclaringType = applicableMember.Method != null ? applicableMember.Method.DeclaringType : null;
@@ -237,10 +237,10 @@ internal partial class ApplicableMemberResolver
             applicableMember = BetterMember(applicableMember, applicableMemberList[i]);
         }
 
-        // When the fold left no clear winner, the winner is compared again with every other
-        // candidate. It takes the IsBetter flag from the first comparison that prefers a different
+        // When the fold left a winner not flagged as tied, it is compared again with every other
+        // candidate. It takes the IsTied flag from the first comparison that prefers a different
         // member, and the loop stops once the flag is set.
-        if (!applicableMember.IsBetter)
+        if (!applicableMember.IsTied)
         {
             for (var i = 0; i < applicableMemberList.Count; i++)
             {
@@ -248,9 +248,9 @@ internal partial class ApplicableMemberResolver
                 {
                     var betterMember = BetterMember(applicableMember, applicableMemberList[i]);
                     if (applicableMember != betterMember)
-                        applicableMember.IsBetter = betterMember.IsBetter;
+                        applicableMember.IsTied = betterMember.IsTied;
 
-                    if (applicableMember.IsBetter)
+                    if (applicableMember.IsTied)
                         break;
                 }
             }

@@ -11,7 +11,7 @@ internal partial class ApplicableMemberResolver
 
             // Re-resolution runs only when a better, unambiguous best exists and at least one
             // parameter of any candidate is generic. Otherwise best is returned unchanged.
-            if (best.IsBetter)
+            if (best.IsTied)
                 if (!best.IsAmbiguous)
                     if (genericParameters.Any(i => i.Generic))
                     {

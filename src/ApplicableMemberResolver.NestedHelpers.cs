@@ -182,12 +182,12 @@ internal partial class ApplicableMemberResolver
             return pair.Member;
         }
         /// <summary>
-        /// Clears IsBetter only; it does not touch IsAmbiguous, so the member can still pass
+        /// Clears IsTied only; it does not touch IsAmbiguous, so the member can still pass
         /// IsNotExcluded.
         /// </summary>
         internal void DisableMember(Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMember member)
         {
-            member.IsBetter = false;
+            member.IsTied = false;
         }
         /// <summary>
         /// Only the simple type name is kept, for example "T" or "List`1". Generic arguments are
@@ -575,7 +575,7 @@ internal partial class ApplicableMemberResolver
         {
             // Both expression slots get the same instance, so later code that replaces one of them
             // does not change the other.
-            member.Expression2 = member.Expression3 = this.ValueExpression;
+            member.ReceiverExpression = member.ReplacementTarget = this.ValueExpression;
         }
     }
     private sealed class DeclaringTypeFilter

@@ -90,7 +90,7 @@ internal class DynamicOverloadResolver
             return null;
         }
 
-        if (betterMember.IsBetter)
+        if (betterMember.IsTied)
         {
             if (betterMember.IsAmbiguous == false)
             {

@@ -65,7 +65,7 @@ internal static partial class ConstantFolder
             throw ErrorMessages.CreateEvalException("Oops! No applicable member has been found for the expression", node);
 
         // More than one equally good indexer is rejected rather than one being picked.
-        if (member.IsBetter)
+        if (member.IsTied)
             throw ErrorMessages.CreateEvalException(string.Format("Oops! Ambiguous match found for: '{0}'", "Indexer"), node);
 
         ValidateSafeMember(scope, member.Property, node);
@@ -115,8 +115,8 @@ internal static partial class ConstantFolder
         ApplicableMember applicableMember = ApplicableMemberResolver.ResolveMember(scope, exp, type, token, args, exp == null, genericTypeArguments, node, out convertedExpression);
         // Resolution may replace the target expression, so later checks and the final call use
         // that replacement.
-        if (applicableMember != null && applicableMember.Expression1 != null)
-            exp = applicableMember.Expression1;
+        if (applicableMember != null && applicableMember.GlobalVariableTarget != null)
+            exp = applicableMember.GlobalVariableTarget;
 
         if (!scope.outermostScope.DisableDynamicResolution)
         {

@@ -21,7 +21,7 @@ namespace Z.Expressions.CodeCompiler.CSharp.OverloadResolution
 
         #region Members
 
-        internal bool IsBetter;
+        internal bool IsTied;
         internal bool IsValid = true;
         internal ApplicableMemberKind Kind;
         internal MemberInfo Member;
@@ -34,9 +34,9 @@ namespace Z.Expressions.CodeCompiler.CSharp.OverloadResolution
         internal bool IsOptionalApplicable;
         internal bool IsAmbiguous;
         internal bool IsExpandable;
-        internal Expression Expression1;
-        internal Expression Expression2;
-        internal Expression Expression3;
+        internal Expression GlobalVariableTarget;
+        internal Expression ReceiverExpression;
+        internal Expression ReplacementTarget;
 
         #endregion
 
@@ -45,7 +45,7 @@ namespace Z.Expressions.CodeCompiler.CSharp.OverloadResolution
         /// </summary>
         internal void RefreshGeneric()
         {
-            IsBetter = false;
+            IsTied = false;
             IsAmbiguous = false;
         }
 
