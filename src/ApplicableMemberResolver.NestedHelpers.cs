@@ -233,7 +233,7 @@ internal partial class ApplicableMemberResolver
             }
             if (hasNormal == 1)
             {
-                System.Linq.Expressions.ConstantExpression constant = (object) parameter.FormNormalValueExpression as System.Linq.Expressions.ConstantExpression;
+                System.Linq.Expressions.ConstantExpression constant = parameter.FormNormalValueExpression as System.Linq.Expressions.ConstantExpression;
                 int isConstant;
                 if (constant != null)
                 {
@@ -485,7 +485,7 @@ internal partial class ApplicableMemberResolver
             {
                 isGeneric = 0;
             }
-            return isGeneric == 1 && System.Linq.Enumerable.Count<System.Type>((System.Collections.Generic.IEnumerable<System.Type>) method.GetGenericArguments()) == this.TypeArguments.Count;
+            return isGeneric == 1 && System.Linq.Enumerable.Count<System.Type>(method.GetGenericArguments()) == this.TypeArguments.Count;
         }
         /// <summary>
         /// Call this only after HasMatchingArity has passed. MakeGenericMethod still throws when a
@@ -534,7 +534,7 @@ internal partial class ApplicableMemberResolver
             }
             // Same arity rule as MemberLookup; a method named Foo<T> is rejected when two type
             // arguments are supplied.
-            return isGeneric == 1 && System.Linq.Enumerable.Count<System.Type>((System.Collections.Generic.IEnumerable<System.Type>) method.GetGenericArguments()) == this.GenericTypes.Count;
+            return isGeneric == 1 && System.Linq.Enumerable.Count<System.Type>(method.GetGenericArguments()) == this.GenericTypes.Count;
         }
         internal System.Reflection.MethodInfo MakeClosedGenericMethod(System.Reflection.MethodInfo method)
         {
@@ -632,7 +632,7 @@ internal partial class ApplicableMemberResolver
                 }
                 if (isExactType == 1)
                 {
-                    return System.Linq.Enumerable.Any<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberParameter>((System.Collections.Generic.IEnumerable<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberParameter>) this.Parameters, new System.Func<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberParameter, bool>(comparer.IsDifferentParameter));
+                    return System.Linq.Enumerable.Any<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberParameter>(this.Parameters, new System.Func<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberParameter, bool>(comparer.IsDifferentParameter));
                 }
             }
             return false;
