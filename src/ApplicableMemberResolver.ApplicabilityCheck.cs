@@ -80,7 +80,7 @@ internal partial class ApplicableMemberResolver
         return member;
     }
 
-    public static bool InferGenericArguments(OverloadResolution.ApplicableMember member, bool secondProcess)
+    public static bool InferGenericArguments(OverloadResolution.ApplicableMember member, bool rejectLambdas)
     {
         var typeArguments = member.Method.GetGenericArguments();
         var typeArgumentList = typeArguments
@@ -99,7 +99,7 @@ internal partial class ApplicableMemberResolver
         if (typeArgumentList.Any(DelegateCache.CachedDelegates.IsUnboundArgument)
             && member.Parameters.Any(DelegateCache.CachedDelegates.IsDelegateOrExpressionParameter))
         {
-            InferGenericParameterTypes(member, methodParameterTypes, member.Parameters, typeArgumentList, secondProcess);
+            InferGenericParameterTypes(member, methodParameterTypes, member.Parameters, typeArgumentList, rejectLambdas);
             if (!member.IsValid) return false;
         }
 
@@ -199,7 +199,7 @@ internal partial class ApplicableMemberResolver
             {
                 if (argumentType != typeof(SyntaxNode))
                 {
-                    var interface1Type =
+                    var matchingInterface =
                         argumentType.GetInterfaces().FirstOrDefault(
                             i => ReflectionHelper.IsGenericInstance(i)
                                  && i.GetGenericTypeDefinition().Name == methodParameterType.GetGenericTypeDefinition().Name);
@@ -207,16 +207,16 @@ internal partial class ApplicableMemberResolver
                     // When a char argument has no matching interface, the interfaces of string are
                     // searched instead, so a char can take part in inference where a sequence type
                     // is expected.
-                    if (interface1Type == null)
+                    if (matchingInterface == null)
                         if (argumentType == typeof(char))
-                            interface1Type = typeof(string).GetInterfaces().FirstOrDefault(
+                            matchingInterface = typeof(string).GetInterfaces().FirstOrDefault(
                                 c => ReflectionHelper.IsGenericInstance(c)
                                      && c.GetGenericTypeDefinition().Name == methodParameterType.GetGenericTypeDefinition().Name);
 
-                    if (interface1Type != null)
+                    if (matchingInterface != null)
                     {
                         var parameterTypes = ReflectionHelper.GetGenericArgumentsOf(methodParameterType);
-                        UnifyParameterTypes(member, parameterTypes, interface1Type.GetGenericArguments(), typeInfoList);
+                        UnifyParameterTypes(member, parameterTypes, matchingInterface.GetGenericArguments(), typeInfoList);
                         continue;
                     }
 

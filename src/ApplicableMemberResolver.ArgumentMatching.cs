@@ -18,7 +18,7 @@ internal partial class ApplicableMemberResolver
     /// input types are all known gets its lambda compiled, and the lambda's return type becomes the
     /// open argument named by the Func's last type. Any compile failure marks the member invalid.
     /// </summary>
-    internal static void InferGenericParameterTypes(ApplicableMember applicableMember, Type[] methodParameterGenericArgumentTypes, List<ApplicableMemberParameter> applicableMemberParameters, List<ApplicableMemberGenericArgument> applicableMemberGenericArguments, bool interpretation)
+    internal static void InferGenericParameterTypes(ApplicableMember applicableMember, Type[] methodParameterGenericArgumentTypes, List<ApplicableMemberParameter> applicableMemberParameters, List<ApplicableMemberGenericArgument> applicableMemberGenericArguments, bool rejectLambdas)
     {
         foreach (ApplicableMemberParameter applicableMemberParameter in applicableMemberParameters)
         {
@@ -33,32 +33,32 @@ internal partial class ApplicableMemberResolver
                     var arg = applicableMemberParameter.FormExpandableValueExpressions.First();
                     var types = ReflectionHelper.GetGenericArgumentsOf(t);
                     var last = types.Last();
-                    var gal = applicableMemberGenericArguments.Find(x => x.Name == last.Name);
-                    if (gal == null) { applicableMember.IsValid = false; return; }
+                    var genericArgument = applicableMemberGenericArguments.Find(x => x.Name == last.Name);
+                    if (genericArgument == null) { applicableMember.IsValid = false; return; }
                     // A return type that is already known needs no inference, so the lambda is
                     // left as it is.
-                    if (gal.Type != null) continue;
+                    if (genericArgument.Type != null) continue;
 
                     var typeArgumentCorrect = true;
                     var methodParameterGenericArgumentTypeList = new List<Type>();
                     for (var i = 0; i < types.Length - 1; i++)
                     {
                         var methodParameterGenericArgumentType = types[i];
-                        var genericArgument2 = applicableMemberGenericArguments.Find(x => x.Name == methodParameterGenericArgumentType.Name);
+                        var inputArgument = applicableMemberGenericArguments.Find(x => x.Name == methodParameterGenericArgumentType.Name);
                         // This break leaves only the inner loop; the outer steps still run for
                         // this parameter even though the member is now marked invalid.
-                        if (genericArgument2 == null) { applicableMember.IsValid = false; break; }
-                        if (genericArgument2.Type == null) typeArgumentCorrect = false;
-                        methodParameterGenericArgumentTypeList.Add(genericArgument2.Type);
+                        if (inputArgument == null) { applicableMember.IsValid = false; break; }
+                        if (inputArgument.Type == null) typeArgumentCorrect = false;
+                        methodParameterGenericArgumentTypeList.Add(inputArgument.Type);
                     }
                     // A lambda whose parameter types are not all known yet is skipped, so its
                     // return type stays open for this pass.
                     if (!typeArgumentCorrect) continue;
 
                     var value = ((ConstantExpression)arg).Value;
-                    // In interpretation mode a lambda argument cannot be compiled, so the
+                    // When lambdas are rejected, a lambda argument is not compiled, so the
                     // candidate is rejected instead.
-                    if (interpretation) { applicableMember.IsValid = false; return; }
+                    if (rejectLambdas) { applicableMember.IsValid = false; return; }
 
                     try
                     {
@@ -67,7 +67,7 @@ internal partial class ApplicableMemberResolver
                         // generic argument supplies the return type that the still-open generic
                         // argument was waiting for.
                         var newArg = ConstantFolder.GetVariableNameExpression(applicableMember.Scope, applicableMemberParameter, (SyntaxNode)value, methodParameterGenericArgumentTypeList);
-                        gal.Type = ReflectionHelper.GetGenericArgumentsOf(newArg.Type).Last(); // lambda
+                        genericArgument.Type = ReflectionHelper.GetGenericArgumentsOf(newArg.Type).Last(); // lambda
                         applicableMemberParameter.FormExpandableValueExpressions[0] = newArg;
                     }
                     catch (Exception) { applicableMember.IsValid = false; return; }
@@ -94,31 +94,31 @@ internal partial class ApplicableMemberResolver
                     for (var i = 0; i < types.Length - 1; i++)
                     {
                         var methodParameterGenericArgumentType = types[i];
-                        var genericArgument2 = applicableMemberGenericArguments.Find(x => x.Name == methodParameterGenericArgumentType.Name);
-                        if (genericArgument2 == null)
+                        var inputArgument = applicableMemberGenericArguments.Find(x => x.Name == methodParameterGenericArgumentType.Name);
+                        if (inputArgument == null)
                         {
                             if (!ReflectionHelper.IsGenericInstance(methodParameterGenericArgumentType)) { methodParameterGenericArgumentTypeList.Add(methodParameterGenericArgumentType); continue; }
-                            var methodParameterGenericArugumentTypes2 = ReflectionHelper.GetGenericArgumentsOf(methodParameterGenericArgumentType);
-                            genericArgument2 = applicableMemberGenericArguments.Find(x => x.Name == methodParameterGenericArugumentTypes2[0].Name);
-                            if (genericArgument2 == null) { applicableMember.IsValid = false; break; }
+                            var innerTypeArguments = ReflectionHelper.GetGenericArgumentsOf(methodParameterGenericArgumentType);
+                            inputArgument = applicableMemberGenericArguments.Find(x => x.Name == innerTypeArguments[0].Name);
+                            if (inputArgument == null) { applicableMember.IsValid = false; break; }
                             else
                             {
-                                var genericArgument3 = new ApplicableMemberGenericArgument("");
+                                var constructedArgument = new ApplicableMemberGenericArgument("");
                                 // A parameter typed as a generic instance over a method type
                                 // argument, such as a list of T, is rebuilt with T's known type so
                                 // the lambda can be compiled against the closed type; a T that is
                                 // still unknown leaves it null for the check below.
-                                genericArgument3.Type = genericArgument2.Type == null ? null : methodParameterGenericArgumentType.GetGenericTypeDefinition().MakeGenericType(new Type[] { genericArgument2.Type });
-                                genericArgument2 = genericArgument3;
+                                constructedArgument.Type = inputArgument.Type == null ? null : methodParameterGenericArgumentType.GetGenericTypeDefinition().MakeGenericType(new Type[] { inputArgument.Type });
+                                inputArgument = constructedArgument;
                             }
                         }
-                        if (genericArgument2.Type == null) typeArgumentCorrect = false;
-                        methodParameterGenericArgumentTypeList.Add(genericArgument2.Type);
+                        if (inputArgument.Type == null) typeArgumentCorrect = false;
+                        methodParameterGenericArgumentTypeList.Add(inputArgument.Type);
                     }
                     if (!typeArgumentCorrect) continue;
 
                     var value = ((ConstantExpression)applicableMemberParameter.FormNormalValueExpression).Value;
-                    if (interpretation) { applicableMember.IsValid = false; return; }
+                    if (rejectLambdas) { applicableMember.IsValid = false; return; }
 
                     try
                     {

@@ -100,13 +100,13 @@ internal partial class ApplicableMemberResolver
                 }
             }
 
-            var isAliasScopeIndex = false;
+            var hasExplicitTypeArguments = false;
             // Explicit generic arguments keep only methods with matching arity, closed over those
             // arguments. The flag is used later to look up the registered name through the open
             // generic definition.
             if (genericMethodFilter.GenericTypes != null && genericMethodFilter.GenericTypes.Count > 0)
             {
-                isAliasScopeIndex = true;
+                hasExplicitTypeArguments = true;
                 instanceMethodList = instanceMethodList.Where(genericMethodFilter.HasMatchingArity).Select(genericMethodFilter.MakeClosedGenericMethod).ToList();
             }
 
@@ -128,7 +128,7 @@ internal partial class ApplicableMemberResolver
                 // With exactly one receiver name found, that name is used. Otherwise the name is
                 // looked up in InstanceMethods by the first candidate, or by its generic
                 // definition when the candidates were closed above.
-                var resultMemberName = names.Count == 1 ? names.First() : isAliasScopeIndex ? currentScope.outermostScope.InstanceMethods[instanceMethodList[0].GetGenericMethodDefinition()] : currentScope.outermostScope.InstanceMethods[instanceMethodList[0]];
+                var resultMemberName = names.Count == 1 ? names.First() : hasExplicitTypeArguments ? currentScope.outermostScope.InstanceMethods[instanceMethodList[0].GetGenericMethodDefinition()] : currentScope.outermostScope.InstanceMethods[instanceMethodList[0]];
                 candidateBinder.ValueExpression = currentScope.outermostScope.GetValueExpressionOrNull(currentScope, resultMemberName, false);
                 // When the scope yields no value for the name, the lazy scope parameter chosen
                 // above serves as the receiver.
@@ -162,9 +162,9 @@ internal partial class ApplicableMemberResolver
         foreach (var item in applicableMemberList)
         {
             // A receiver bound to the candidate takes precedence over leftExpression.
-            var overloadExpression = CheckApplicableMember(currentScope, item.ReceiverExpression ?? leftExpression, item, parameterExpressionInfoCollection);
-            if (overloadExpression != null && overloadExpression.IsValid)
-                applicableMemberCandidateList.Add(overloadExpression);
+            var checkedMember = CheckApplicableMember(currentScope, item.ReceiverExpression ?? leftExpression, item, parameterExpressionInfoCollection);
+            if (checkedMember != null && checkedMember.IsValid)
+                applicableMemberCandidateList.Add(checkedMember);
         }
 
         if (applicableMemberCandidateList.Count == 1)

@@ -6,14 +6,14 @@ internal partial class ApplicableMemberResolver
 {
         internal static ApplicableMember ChooseMostSpecific(List<ApplicableMember> applicableMembers, ApplicableMember best)
         {
-            var genericParameters =
+            var allParameters =
                 applicableMembers.SelectMany(m => m.Parameters).ToList();
 
             // Re-resolution runs only when a better, unambiguous best exists and at least one
             // parameter of any candidate is generic. Otherwise best is returned unchanged.
             if (best.IsTied)
                 if (!best.IsAmbiguous)
-                    if (genericParameters.Any(i => i.Generic))
+                    if (allParameters.Any(i => i.Generic))
                     {
                         var candidates = new List<ApplicableMember>();
 
@@ -38,10 +38,9 @@ internal partial class ApplicableMemberResolver
                             // Select the methods that have that unique type
                             foreach (var type in types)
                             {
-                                var type1 = type;
                                 var methodsByType =
                                     allParameterTypes
-                                        .Where(v => v.P.Count > level && DelegateCache.CachedDelegates.ResolveValueType(v.P[level]) == type1)
+                                        .Where(v => v.P.Count > level && DelegateCache.CachedDelegates.ResolveValueType(v.P[level]) == type)
                                         .Select(v => v.M).ToList();
 
                                 // Add them to the list that we'll check shortly
@@ -52,18 +51,18 @@ internal partial class ApplicableMemberResolver
                         if (candidates.Any())
                         {
                             // Keep the members that appear only once in the list
-                            var applicableMembers2 =
+                            var uniqueMembers =
                                 applicableMembers.Where(m => candidates.Count(mm => mm == m) == 1).ToList();
 
                             // Resolve again only if some member was dropped and some is left.
                             // Otherwise best stands.
-                            if (applicableMembers2.Count > 0 && applicableMembers.Count() != applicableMembers2.Count())
+                            if (uniqueMembers.Count > 0 && applicableMembers.Count() != uniqueMembers.Count())
                             {
                                 // And try again
-                                applicableMembers2.ForEach(x => x.RefreshGeneric());
+                                uniqueMembers.ForEach(x => x.RefreshGeneric());
                                 // Generic state is refreshed before the reduced set is resolved,
                                 // and that result replaces best.
-                                return PickFirstCandidate(applicableMembers2, true);
+                                return PickFirstCandidate(uniqueMembers, true);
                             }
                         }
                     }

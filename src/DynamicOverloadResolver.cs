@@ -77,12 +77,12 @@ internal class DynamicOverloadResolver
 
         if(betterMember == null)
         {
-            var consoleObjectType = typeof(global::System.Object);
-            var consoleExpandoObjectType = typeof(global::System.Dynamic.ExpandoObject);
+            var objectType = typeof(global::System.Object);
+            var expandoObjectType = typeof(global::System.Dynamic.ExpandoObject);
 
             // No match is tolerated only for a plain object or an ExpandoObject, where null tells
             // the caller to resolve the member some other way; any other type throws.
-            if (valueType != consoleObjectType && valueType != consoleExpandoObjectType)
+            if (valueType != objectType && valueType != expandoObjectType)
             {
                throw new System.Exception("Oops! A general error occurred in the DynamicBetterMember. No better member has been found.");
             }
