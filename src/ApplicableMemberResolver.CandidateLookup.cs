@@ -50,7 +50,7 @@ internal partial class ApplicableMemberResolver
     /// Gathers candidate methods by name; a null type means a bare call, which is looked up only
     /// among registered static aliases.
     /// </summary>
-    internal static List<ApplicableMember> GetApplicableMethods(ExpressionScope scope, Type type, string memberName, bool checkTypeExtensionMethods, List<Type> resultTypes)
+    internal static List<ApplicableMember> GetApplicableMethods(ExpressionScope scope, Type type, string memberName, bool isStaticCall, List<Type> typeArguments)
     {
         var methodsInfos = new List<MethodInfo>();
 
@@ -94,15 +94,15 @@ internal partial class ApplicableMemberResolver
         else
         {
             // Interface methods are gathered from each interface in GetAllInterfaces, as with
-            // properties; when extension methods are requested, static methods of the type itself
+            // properties; for a static call, static methods of the type itself
             // are searched instead.
-            if (type.IsInterface && checkTypeExtensionMethods == false)
+            if (type.IsInterface && isStaticCall == false)
             {
                 foreach (var item in ReflectionHelper.GetAllInterfaces(type))
                     methodsInfos.AddRange(item.GetMethods(BindingFlags.Instance | scope.outermostScope.BindingFlags).Where(x => string.Equals(x.Name, memberName, stringComparison)).ToList());
             }
             else
-                methodsInfos = checkTypeExtensionMethods ? type.GetMethods(BindingFlags.Static | scope.outermostScope.BindingFlags).Where(x => string.Equals(x.Name, memberName, stringComparison)).ToList()
+                methodsInfos = isStaticCall ? type.GetMethods(BindingFlags.Static | scope.outermostScope.BindingFlags).Where(x => string.Equals(x.Name, memberName, stringComparison)).ToList()
                     : type.GetMethods(BindingFlags.Instance | scope.outermostScope.BindingFlags).Where(x => string.Equals(x.Name, memberName, stringComparison)).ToList();
 
             methodsInfos.AddRange(
@@ -126,10 +126,10 @@ internal partial class ApplicableMemberResolver
 
         // With explicit type arguments, only generic definitions with exactly that many type
         // parameters are kept, each closed over them; all other methods are dropped.
-        if (resultTypes != null)
+        if (typeArguments != null)
             methodsInfos = methodsInfos
-                .Where(x => x.IsGenericMethodDefinition && x.GetGenericArguments().Length == resultTypes.Count)
-                .Select(x => x.MakeGenericMethod(resultTypes.ToArray()))
+                .Where(x => x.IsGenericMethodDefinition && x.GetGenericArguments().Length == typeArguments.Count)
+                .Select(x => x.MakeGenericMethod(typeArguments.ToArray()))
                 .ToList();
 
         // Falls back to the object members, for example ToString on an interface type, when no
@@ -154,7 +154,7 @@ internal partial class ApplicableMemberResolver
 
         // Global method variables are matched by exact dictionary key, without the case rule
         // above, and each candidate carries the stored expression in GlobalVariableTarget.
-        if (checkTypeExtensionMethods)
+        if (isStaticCall)
         {
             {
                 Tuple<List<MethodInfo>, Expression> list;
