@@ -155,7 +155,7 @@ internal static partial class ConstantFolder
                 // or 2).
                 if ((item.Stage == 1 || item.Stage == 2))
                 {
-                    if ((leftType != item.GetMethod.ReturnType) ||
+                    if ((leftType != item.Method.ReturnType) ||
                        (!(GetStaticMethodsByName(scope, leftType, "op_True").Any()
                        && GetStaticMethodsByName(scope, leftType, "op_False").Any())))
                     {
@@ -171,13 +171,13 @@ internal static partial class ConstantFolder
             {
                 arguments = OverloadResolver.BuildArgumentList(item);
 
-                expression = Expression.Call(item.GetMethod, arguments);
+                expression = Expression.Call(item.Method, arguments);
             }
             else if (item.Stage == 2)
             {
                 arguments = OverloadResolver.BuildArgumentList(item);
 
-                expression = Expression.Call(item.GetMethod, arguments);
+                expression = Expression.Call(item.Method, arguments);
             }
 
             return expression;
@@ -341,13 +341,13 @@ internal static partial class ConstantFolder
         {
             arguments = OverloadResolver.BuildArgumentList(item);
 
-            expression = Expression.Call(item.GetMethod, arguments);
+            expression = Expression.Call(item.Method, arguments);
         }
         else if (item.Stage == 2)
         {
             arguments = OverloadResolver.BuildArgumentList(item);
 
-            expression = Expression.Call(item.GetMethod, arguments);
+            expression = Expression.Call(item.Method, arguments);
         }
 
         return expression;

@@ -15,7 +15,7 @@ internal class MemberCallContext {
     internal List<Expression> Arguments;
     internal bool IsAmbiguous, IsExtension;
     internal int ParamsForm, Stage;
-    internal MethodInfo GetMethod, SetMethod;
+    internal MethodInfo Method, SetMethod;
     internal PropertyInfo IndexerProperty;
     internal Type[] ArgumentTypes;
     internal Dictionary<int, int> ConversionRanks = new Dictionary<int, int>();

@@ -84,7 +84,7 @@ internal static partial class OverloadResolver {
             // We lost the value so we cannot validate it below
             if (argType == typeof(SyntaxNode)) {
                 var node = (SyntaxNode) ((ConstantExpression)self.Arguments[i]).Value;
-                var expression = ConstantFolder.BuildParameterLambda(self.Scope, node, self.GetMethod, methodParam);
+                var expression = ConstantFolder.BuildParameterLambda(self.Scope, node, self.Method, methodParam);
                 if (expression == null) {
                     result = false;
                     break;

@@ -23,7 +23,7 @@ internal static partial class OverloadResolver {
 internal static partial class OverloadResolver {
     internal static MethodInfo MakeGenericCandidate(MemberCallContext self, Type[] argumentTypeList) {
         var genericMethodArgInfo = new List<GenericInferenceState>();
-        var genericArguments = self.GetMethod.GetGenericArguments();
+        var genericArguments = self.Method.GetGenericArguments();
         for (var index = 0; index < genericArguments.Length; index++) {
             var item = genericArguments[index];
 
@@ -33,7 +33,7 @@ internal static partial class OverloadResolver {
                 ArgumentTypes = argumentTypeList
             };
             genericMethodArgInfo.Add(genericInfo);
-            MatchGenericParameters(self.GetMethod, genericInfo);
+            MatchGenericParameters(self.Method, genericInfo);
 
             // We need an info in the arguments otherwise we cannot use the function
             if (genericInfo.InferredType == null && genericInfo.ConstantNodes.Count == 0) {
@@ -50,6 +50,6 @@ internal static partial class OverloadResolver {
         }
 
         var array = genericMethodArgInfo.Select(x => x.InferredType).ToArray();
-        return self.GetMethod.MakeGenericMethod(array);
+        return self.Method.MakeGenericMethod(array);
     }
 }

@@ -69,7 +69,7 @@ internal static partial class OverloadResolver {
             var method = methodList[i];
             var self = new MemberCallContext {
                 Scope = scope,
-                GetMethod = method,
+                Method = method,
                 SetMethod = method,
                 Stage = 1,
                 ReceiverType = type ?? method.DeclaringType,
@@ -81,8 +81,8 @@ internal static partial class OverloadResolver {
             // Generic methods are closed over inferred type arguments before their parameters are
             // read; if inference fails, the candidate is dropped.
             if (method.IsGenericMethod) {
-                self.GetMethod = ResolveGenericMethod(self);
-                if (self.GetMethod == null) {
+                self.Method = ResolveGenericMethod(self);
+                if (self.Method == null) {
                     continue;
                 }
             }
@@ -124,7 +124,7 @@ internal static partial class OverloadResolver {
     }
 
     internal static ParameterInfo[] GetEffectiveParameters(MemberCallContext self) {
-        var parameters = self.GetMethod.GetParameters();
+        var parameters = self.Method.GetParameters();
         // Stage 1 moves to 3 for non-generic extension methods; ResolveGenericMethod has already
         // set generic ones to 2 or 4. A lower stage wins ties in PickBetterCandidate.
         if (self.IsExtension) {
@@ -664,8 +664,8 @@ internal static partial class OverloadResolver {
                         // method for typing the lambda. The lambda is typed against the parameter
                         // whose delegate type queued it.
                         var genericArguments = genericMethodArgInfo.Select(x => x.InferredType ?? typeof(object)).ToArray();
-                        var method = item.Candidate.GetMethod.MakeGenericMethod(genericArguments);
-                        var parameter = method.GetParameters()[Array.FindIndex(item.Candidate.GetMethod.GetParameters(), x => x.ParameterType == item.DelegateTypes[index])];
+                        var method = item.Candidate.Method.MakeGenericMethod(genericArguments);
+                        var parameter = method.GetParameters()[Array.FindIndex(item.Candidate.Method.GetParameters(), x => x.ParameterType == item.DelegateTypes[index])];
                         var genericLambda = (LambdaExpression)ConstantFolder.BuildParameterLambda(item.Candidate.Scope, node, method, parameter);
                         if (genericLambda != null) {
                             item.InferredType = genericLambda.ReturnType;
