@@ -13,14 +13,14 @@ internal partial class ApplicableMemberResolver
     /// <summary>
     /// Resolves memberName on type, falling back to instance and alias extension methods registered
     /// on the outermost scope when nothing is found or when that scope forces instance methods to
-    /// be included. rightExpression is null unless the chosen member carries a bound expression.
+    /// be included. replacementTarget is null unless the chosen member carries a bound expression.
     /// </summary>
-    internal static OverloadResolution.ApplicableMember ResolveMember(ExpressionScope currentScope, System.Linq.Expressions.Expression leftExpression, System.Type type, string memberName, List<ParameterExpressionInfo> parameterExpressionInfoCollection, bool supportInstanceExtensionMethodResolution, List<System.Type> genericParameterList, SyntaxNode node, out System.Linq.Expressions.Expression rightExpression)
+    internal static OverloadResolution.ApplicableMember ResolveMember(ExpressionScope currentScope, System.Linq.Expressions.Expression leftExpression, System.Type type, string memberName, List<ParameterExpressionInfo> parameterExpressionInfoCollection, bool supportInstanceExtensionMethodResolution, List<System.Type> genericParameterList, SyntaxNode node, out System.Linq.Expressions.Expression replacementTarget)
     {
         var genericMethodFilter = new GenericMethodFilter();
         genericMethodFilter.MethodName = memberName;
         genericMethodFilter.GenericTypes = genericParameterList;
-        rightExpression = null;
+        replacementTarget = null;
 
         var applicableMemberList = GetApplicableMethods(currentScope, type, genericMethodFilter.MethodName, supportInstanceExtensionMethodResolution, genericMethodFilter.GenericTypes);
 
@@ -144,7 +144,7 @@ internal partial class ApplicableMemberResolver
         var applicableMember = SelectBestMember(currentScope, leftExpression, type, genericMethodFilter.MethodName, parameterExpressionInfoCollection, node, applicableMemberList, false);
         if (applicableMember != null && applicableMember.ReplacementTarget != null)
         {
-            rightExpression = applicableMember.ReplacementTarget;
+            replacementTarget = applicableMember.ReplacementTarget;
         }
 
         return applicableMember;

@@ -82,11 +82,11 @@ namespace Z.Expressions.CodeCompiler.CSharp.OverloadResolution
 
                     Type type = applicableMemberParameter.MethodParameter.ParameterType.GetElementType();
 
-                    Expression[] netValue = applicableMemberParameter.FormExpandableValueExpressions;
+                    Expression[] values = applicableMemberParameter.FormExpandableValueExpressions;
 
-                    while (j < netValue.Length)
+                    while (j < values.Length)
                     {
-                        Expression value = netValue[j];
+                        Expression value = values[j];
 
                         ConstantExpression constantValue = value as ConstantExpression;
                         // A null constant is typed as object, so it is converted to the element
