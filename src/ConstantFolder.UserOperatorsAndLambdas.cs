@@ -141,7 +141,7 @@ internal static partial class ConstantFolder
         {
             // Operator methods are static, so a candidate that carries a target instance cannot be
             // a valid operator. It is reported as an ambiguity instead of being called.
-            if (item.HasTarget)
+            if (item.IsAmbiguous)
             {
                 throw ErrorMessages.CreateEvalException("Oops! An ambigious member has been found." +
                                         "Contact our support team for more information or if you believe it's an error on our part: support@vendor.example", node);
@@ -155,7 +155,7 @@ internal static partial class ConstantFolder
                 // or 2).
                 if ((item.Stage == 1 || item.Stage == 2))
                 {
-                    if ((leftType != item.GetMethod.ReturnType) ||
+                    if ((leftType != item.Method.ReturnType) ||
                        (!(GetStaticMethodsByName(scope, leftType, "op_True").Any()
                        && GetStaticMethodsByName(scope, leftType, "op_False").Any())))
                     {
@@ -171,13 +171,13 @@ internal static partial class ConstantFolder
             {
                 arguments = OverloadResolver.BuildArgumentList(item);
 
-                expression = Expression.Call(item.GetMethod, arguments);
+                expression = Expression.Call(item.Method, arguments);
             }
             else if (item.Stage == 2)
             {
                 arguments = OverloadResolver.BuildArgumentList(item);
 
-                expression = Expression.Call(item.GetMethod, arguments);
+                expression = Expression.Call(item.Method, arguments);
             }
 
             return expression;
@@ -331,7 +331,7 @@ internal static partial class ConstantFolder
             return null;
         }
 
-        if (item.HasTarget)
+        if (item.IsAmbiguous)
         {
             throw ErrorMessages.CreateEvalException("Oops! An ambigious member has been found." +
                                         "Contact our support team for more information or if you believe it's an error on our part: support@vendor.example", node);
@@ -341,13 +341,13 @@ internal static partial class ConstantFolder
         {
             arguments = OverloadResolver.BuildArgumentList(item);
 
-            expression = Expression.Call(item.GetMethod, arguments);
+            expression = Expression.Call(item.Method, arguments);
         }
         else if (item.Stage == 2)
         {
             arguments = OverloadResolver.BuildArgumentList(item);
 
-            expression = Expression.Call(item.GetMethod, arguments);
+            expression = Expression.Call(item.Method, arguments);
         }
 
         return expression;

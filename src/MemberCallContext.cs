@@ -11,30 +11,30 @@ using Type = System.Type;
 /// </summary>
 internal class MemberCallContext {
     internal ParameterInfo[] Parameters;
-    internal int ArgumentCount;
+    internal int ParameterCount;
     internal List<Expression> Arguments;
-    internal bool HasTarget, IsVariadic;
-    internal int Position, Stage;
-    internal MethodInfo GetMethod, SetMethod;
+    internal bool IsAmbiguous, IsExtension;
+    internal int ParamsForm, Stage;
+    internal MethodInfo Method, SetMethod;
     internal PropertyInfo IndexerProperty;
-    internal Type[] TypeArguments;
-    internal Dictionary<int, int> CodeMap = new Dictionary<int, int>();
+    internal Type[] ArgumentTypes;
+    internal Dictionary<int, int> ConversionRanks = new Dictionary<int, int>();
     internal PropertyInfo CountProperty, ItemProperty;
     internal ExpressionScope Scope;
-    internal Type ElementType;
+    internal Type ReceiverType;
     internal Expression Target;
 
     public List<Expression> BuildArgumentList() {
-        var os = OverloadResolver.BuildArgumentList(this);
+        var arguments = OverloadResolver.BuildArgumentList(this);
         // Only stages 3 and 4 put Target at index 0; every other stage returns the resolver's list
         // unchanged.
         if (this.Stage == 3) {
-            os.Insert(0, this.Target);
+            arguments.Insert(0, this.Target);
         }
         else if (this.Stage == 4) {
-            os.Insert(0, this.Target);
+            arguments.Insert(0, this.Target);
         }
 
-        return os;
+        return arguments;
     }
 }

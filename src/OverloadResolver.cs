@@ -59,7 +59,7 @@ internal static partial class OverloadResolver {
     /// </summary>
     internal static List<MemberCallContext> CollectApplicableCandidates(
         Type type,
-        Expression helper,
+        Expression target,
         MethodInfo[] methodList,
         Type[] argTypes,
         List<Expression> arguments,
@@ -69,20 +69,20 @@ internal static partial class OverloadResolver {
             var method = methodList[i];
             var self = new MemberCallContext {
                 Scope = scope,
-                GetMethod = method,
+                Method = method,
                 SetMethod = method,
                 Stage = 1,
-                ElementType = type ?? method.DeclaringType,
-                TypeArguments = argTypes,
-                Target = helper,
+                ReceiverType = type ?? method.DeclaringType,
+                ArgumentTypes = argTypes,
+                Target = target,
                 Arguments = new List<Expression>(arguments),
-                IsVariadic = method.IsDefined(typeof(ExtensionAttribute), false)
+                IsExtension = method.IsDefined(typeof(ExtensionAttribute), false)
             };
             // Generic methods are closed over inferred type arguments before their parameters are
             // read; if inference fails, the candidate is dropped.
             if (method.IsGenericMethod) {
-                self.GetMethod = ResolveGenericMethod(self);
-                if (self.GetMethod == null) {
+                self.Method = ResolveGenericMethod(self);
+                if (self.Method == null) {
                     continue;
                 }
             }
@@ -96,9 +96,9 @@ internal static partial class OverloadResolver {
                 continue;
             }
 
-            // ArgumentCount holds the parameter count after any receiver parameter is skipped, not
+            // ParameterCount is the count after any receiver parameter is skipped, not
             // the number of arguments passed.
-            self.ArgumentCount = self.Parameters.Length;
+            self.ParameterCount = self.Parameters.Length;
 
             result.Add(self);
         }
@@ -124,17 +124,17 @@ internal static partial class OverloadResolver {
     }
 
     internal static ParameterInfo[] GetEffectiveParameters(MemberCallContext self) {
-        var parameters = self.GetMethod.GetParameters();
+        var parameters = self.Method.GetParameters();
         // Stage 1 moves to 3 for non-generic extension methods; ResolveGenericMethod has already
         // set generic ones to 2 or 4. A lower stage wins ties in PickBetterCandidate.
-        if (self.IsVariadic) {
+        if (self.IsExtension) {
             if (self.Stage == 1) {
                 self.Stage = 3;
             }
 
             // The receiver type must be assignable to the first parameter, or the extension method
             // does not apply.
-            if (!parameters[0].ParameterType.IsAssignableFrom(self.ElementType)) {
+            if (!parameters[0].ParameterType.IsAssignableFrom(self.ReceiverType)) {
                 return null;
             }
 
@@ -156,89 +156,89 @@ internal static partial class OverloadResolver {
     }
 
     internal static MemberCallContext SelectBestCandidate(
-        List<MemberCallContext> result,
+        List<MemberCallContext> candidates,
         Type[] types,
         SyntaxNode syntaxNode) {
-        if (result.Count == 0) {
+        if (candidates.Count == 0) {
             return null;
         }
 
-        // Candidates are folded pairwise from left to right. A tie flags HasTarget on the
+        // Candidates are folded pairwise from left to right. A tie flags IsAmbiguous on the
         // survivor, and any flag still set at the end makes the call ambiguous.
-        MemberCallContext use = result[0];
-        for (int i = 1; i < result.Count; i++) {
-            use = PickBetterCandidate(use, result[i]);
+        MemberCallContext best = candidates[0];
+        for (int i = 1; i < candidates.Count; i++) {
+            best = PickBetterCandidate(best, candidates[i]);
         }
 
-        if (use.HasTarget) {
+        if (best.IsAmbiguous) {
             throw ErrorMessages.CreateEvalException("Oops! An ambigious member has been found.Contact our support team for more information or if you believe it's an error on our part: support@vendor.example", syntaxNode);
         }
 
-        return use;
+        return best;
     }
 
     /// <summary>
-    /// Lower conversion ranks in CodeMap are better. If one candidate wins on some argument and the
+    /// Lower ranks in ConversionRanks are better. If one candidate wins on some argument and the
     /// other wins on a different one, the pair is ambiguous.
     /// </summary>
-    internal static MemberCallContext PickBetterCandidate(MemberCallContext self, MemberCallContext use) {
-        var paramLength = Math.Min(self.ArgumentCount, use.ArgumentCount);
+    internal static MemberCallContext PickBetterCandidate(MemberCallContext self, MemberCallContext other) {
+        var paramLength = Math.Min(self.ParameterCount, other.ParameterCount);
         MemberCallContext better = null;
         for (int i = 0; i < paramLength; i++) {
-            var selfParamater = self.CodeMap[i];
-            var useParamater = use.CodeMap[i];
-            if (selfParamater == useParamater) {
+            var selfRank = self.ConversionRanks[i];
+            var otherRank = other.ConversionRanks[i];
+            if (selfRank == otherRank) {
                 continue;
             }
 
-            var candidate = selfParamater < useParamater ? self : use;
+            var candidate = selfRank < otherRank ? self : other;
             if (better == null) {
                 better = candidate;
             }
             else if (better != candidate) {
-                better.HasTarget = true;
+                better.IsAmbiguous = true;
                 return better; // ambigious
             }
         }
 
         // When no argument decides, the tie-breaks run in this order: lower Stage, then lower
-        // Position (non-params over params), then more parameters. If all are equal, the result is
+        // ParamsForm (non-params over params), then more parameters. If all are equal, the result is
         // ambiguous.
         if (better == null) {
-            if (self.Stage != use.Stage) {
-                better = self.Stage < use.Stage ? self : use;
+            if (self.Stage != other.Stage) {
+                better = self.Stage < other.Stage ? self : other;
             }
-            else if (self.Position != use.Position) {
-                better = self.Position < use.Position ? self : use;
+            else if (self.ParamsForm != other.ParamsForm) {
+                better = self.ParamsForm < other.ParamsForm ? self : other;
             }
-            else if (self.ArgumentCount != use.ArgumentCount) {
-                better = self.ArgumentCount > use.ArgumentCount ? self : use;
+            else if (self.ParameterCount != other.ParameterCount) {
+                better = self.ParameterCount > other.ParameterCount ? self : other;
             }
             else {
                 better = self;
-                better.HasTarget = true;
+                better.IsAmbiguous = true;
             }
         }
 
         return better;
     }
 
-    internal static List<Expression> BuildArgumentList(MemberCallContext use) {
+    internal static List<Expression> BuildArgumentList(MemberCallContext candidate) {
         // if we know it's an indexer, we don't care the result our argument list is ok
-        if (use.ItemProperty != null) {
-            return use.Arguments;
+        if (candidate.ItemProperty != null) {
+            return candidate.Arguments;
         }
 
-        var arguments = use.Arguments;
+        var arguments = candidate.Arguments;
         var newArgumentList = new List<Expression>();
 
-        for (int i = 0; i < use.Parameters.Length; i++) {
-            var self = use.Parameters[i];
-            // Position 2 marks a params candidate. The trailing arguments, from this index on, are
+        for (int i = 0; i < candidate.Parameters.Length; i++) {
+            var parameter = candidate.Parameters[i];
+            // ParamsForm 2 marks a params candidate. The trailing arguments, from this index on, are
             // packed into one new array, each converted to the element type.
-            bool isParamArray = use.Position == 2;
-            if (isParamArray && i == use.Parameters.Length - 1) {
-                var paramArrayType = self.ParameterType.GetElementType();
+            bool isParamArray = candidate.ParamsForm == 2;
+            if (isParamArray && i == candidate.Parameters.Length - 1) {
+                var paramArrayType = parameter.ParameterType.GetElementType();
                 var paramArrayArgumentList = new List<Expression>();
                 for (var index = i; index < arguments.Count; index++) {
                     var exp = arguments[index];
@@ -258,19 +258,19 @@ internal static partial class OverloadResolver {
             // value, converted to the parameter type. A null default, or none given (Missing) for a
             // parameter other than object, is the parameter type's default, as in C#.
             if (i >= arguments.Count) {
-                if (self.IsOptional) {
-                    newArgumentList.Add(self.DefaultValue == null || self.DefaultValue is Missing && self.ParameterType != typeof(object)
-                        ? Expression.Default(self.ParameterType)
-                        : Expression.Convert(Expression.Constant(self.DefaultValue), self.ParameterType));
+                if (parameter.IsOptional) {
+                    newArgumentList.Add(parameter.DefaultValue == null || parameter.DefaultValue is Missing && parameter.ParameterType != typeof(object)
+                        ? Expression.Default(parameter.ParameterType)
+                        : Expression.Convert(Expression.Constant(parameter.DefaultValue), parameter.ParameterType));
                     continue;
                 }
             }
 
-            if (self.ParameterType != arguments[i].Type) {
+            if (parameter.ParameterType != arguments[i].Type) {
                 // A by-ref parameter receives the argument unchanged when its element type already
                 // matches the argument type.
-                if (!self.ParameterType.IsByRef || (self.ParameterType.GetElementType() != arguments[i].Type)) {
-                    newArgumentList.Add(Expression.Convert(arguments[i], self.ParameterType));
+                if (!parameter.ParameterType.IsByRef || (parameter.ParameterType.GetElementType() != arguments[i].Type)) {
+                    newArgumentList.Add(Expression.Convert(arguments[i], parameter.ParameterType));
                 }
                 else {
                     newArgumentList.Add(arguments[i]);
@@ -516,23 +516,22 @@ internal static partial class OverloadResolver {
     }
 
     internal static MethodInfo ResolveGenericMethod(MemberCallContext self) {
-        List<Type> listCandidateType;
+        List<Type> argumentTypes;
         // For an extension method, the receiver type leads the argument types, so its position
         // lines up with the first generic parameter slot.
-        if (self.IsVariadic) {
+        if (self.IsExtension) {
             self.Stage = 4;
-            listCandidateType = new List<Type> {
-                self.ElementType
+            argumentTypes = new List<Type> {
+                self.ReceiverType
             };
-            listCandidateType.AddRange(self.TypeArguments);
+            argumentTypes.AddRange(self.ArgumentTypes);
         }
         else {
             self.Stage = 2;
-            return MakeGenericCandidate(self, self.TypeArguments);
+            return MakeGenericCandidate(self, self.ArgumentTypes);
         }
 
-        var first = listCandidateType.ToArray();
-        return MakeGenericCandidate(self, first);
+        return MakeGenericCandidate(self, argumentTypes.ToArray());
     }
 
     internal static void MatchGenericParameters(MethodInfo genericMethod, GenericInferenceState genericMethodArgInfo) {
@@ -609,7 +608,7 @@ internal static partial class OverloadResolver {
                 if (argType == typeof(SyntaxNode) && type.Name.StartsWith("Func") && index == genericArguments.Length - 1) {
                     // With an extension method, ArgumentTypes has the receiver prepended, so the
                     // matching lambda argument sits one index earlier in Arguments.
-                    var node = genericMethodArgInfo.Candidate.IsVariadic
+                    var node = genericMethodArgInfo.Candidate.IsExtension
                         ? (SyntaxNode)((ConstantExpression)genericMethodArgInfo.Candidate.Arguments[genericMethodArgInfo.ArgumentIndex - 1]).Value
                         : (SyntaxNode)((ConstantExpression)genericMethodArgInfo.Candidate.Arguments[genericMethodArgInfo.ArgumentIndex]).Value;
                     // The return type depends on the lambda body, evaluated later
@@ -665,8 +664,8 @@ internal static partial class OverloadResolver {
                         // method for typing the lambda. The lambda is typed against the parameter
                         // whose delegate type queued it.
                         var genericArguments = genericMethodArgInfo.Select(x => x.InferredType ?? typeof(object)).ToArray();
-                        var method = item.Candidate.GetMethod.MakeGenericMethod(genericArguments);
-                        var parameter = method.GetParameters()[Array.FindIndex(item.Candidate.GetMethod.GetParameters(), x => x.ParameterType == item.DelegateTypes[index])];
+                        var method = item.Candidate.Method.MakeGenericMethod(genericArguments);
+                        var parameter = method.GetParameters()[Array.FindIndex(item.Candidate.Method.GetParameters(), x => x.ParameterType == item.DelegateTypes[index])];
                         var genericLambda = (LambdaExpression)ConstantFolder.BuildParameterLambda(item.Candidate.Scope, node, method, parameter);
                         if (genericLambda != null) {
                             item.InferredType = genericLambda.ReturnType;

@@ -6,7 +6,7 @@ internal static partial class OverloadResolver {
     internal static bool CanApplyArguments(MemberCallContext self) {
         bool result = true;
         var parameters = self.Parameters;
-        var argTypes = self.TypeArguments;
+        var argTypes = self.ArgumentTypes;
 
         for (int i = 0; i < parameters.Length; i++) {
             var methodParam = parameters[i];
@@ -15,10 +15,10 @@ internal static partial class OverloadResolver {
             if (methodParam.IsOptional ||
                 ReflectionHelper.IsAttributeDefined(methodParam, typeof(ParamArrayAttribute), false)) {
                 // An optional or params parameter with no matching argument is skipped. An empty
-                // params parameter still marks the candidate as Position 2.
+                // params parameter still marks the candidate as ParamsForm 2.
                 if (i >= argTypes.Length) {
                     if (ReflectionHelper.IsAttributeDefined(methodParam, typeof(ParamArrayAttribute), false)) {
-                        self.Position = 2;
+                        self.ParamsForm = 2;
                     }
 
                     continue;
@@ -48,17 +48,17 @@ internal static partial class OverloadResolver {
                     }
 
                     if (resultValue != -1) {
-                        self.CodeMap.Add(i, resultValue);
+                        self.ConversionRanks.Add(i, resultValue);
                         return result;
                     }
                 }
 
                 var elementType = methodParam.ParameterType.GetElementType();
                 for (int j = i; j < argTypes.Length; j++) {
-                    var methodParamArrayType = argTypes[j];
+                    var trailingArgType = argTypes[j];
                     // In expanded form, the rank is the worst rank over all trailing arguments;
                     // any argument with no conversion (-1) makes the candidate inapplicable.
-                    var rank = GetConversionRank(methodParamArrayType, elementType);
+                    var rank = GetConversionRank(trailingArgType, elementType);
                     resultValue = rank == -1 ? -1 : Math.Max(resultValue, rank);
                     if (resultValue != -1) {
                         continue;
@@ -68,8 +68,8 @@ internal static partial class OverloadResolver {
                     break;
                 }
 
-                self.Position = 2;
-                self.CodeMap.Add(i, resultValue);
+                self.ParamsForm = 2;
+                self.ConversionRanks.Add(i, resultValue);
                 continue;
             }
 
@@ -84,7 +84,7 @@ internal static partial class OverloadResolver {
             // We lost the value so we cannot validate it below
             if (argType == typeof(SyntaxNode)) {
                 var node = (SyntaxNode) ((ConstantExpression)self.Arguments[i]).Value;
-                var expression = ConstantFolder.BuildParameterLambda(self.Scope, node, self.GetMethod, methodParam);
+                var expression = ConstantFolder.BuildParameterLambda(self.Scope, node, self.Method, methodParam);
                 if (expression == null) {
                     result = false;
                     break;
@@ -112,7 +112,7 @@ internal static partial class OverloadResolver {
                 break;
             }
 
-            self.CodeMap.Add(i, value);
+            self.ConversionRanks.Add(i, value);
         }
 
         return result;

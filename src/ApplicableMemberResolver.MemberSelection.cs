@@ -8,19 +8,19 @@ using Z.Expressions.CodeAnalysis;
 using Z.Expressions.CodeCompiler.CSharp;
 using OverloadResolution = Z.Expressions.CodeCompiler.CSharp.OverloadResolution;
 
-internal partial class OverloadResolver3
+internal partial class ApplicableMemberResolver
 {
     /// <summary>
     /// Resolves memberName on type, falling back to instance and alias extension methods registered
     /// on the outermost scope when nothing is found or when that scope forces instance methods to
-    /// be included. rightExpression is null unless the chosen member carries a bound expression.
+    /// be included. replacementTarget is null unless the chosen member carries a bound expression.
     /// </summary>
-    internal static OverloadResolution.ApplicableMember ResolveMember(ExpressionScope currentScope, System.Linq.Expressions.Expression leftExpression, System.Type type, string memberName, List<ParameterExpressionInfo> parameterExpressionInfoCollection, bool supportInstanceExtensionMethodResolution, List<System.Type> genericParameterList, SyntaxNode node, out System.Linq.Expressions.Expression rightExpression)
+    internal static OverloadResolution.ApplicableMember ResolveMember(ExpressionScope currentScope, System.Linq.Expressions.Expression leftExpression, System.Type type, string memberName, List<ParameterExpressionInfo> parameterExpressionInfoCollection, bool supportInstanceExtensionMethodResolution, List<System.Type> genericParameterList, SyntaxNode node, out System.Linq.Expressions.Expression replacementTarget)
     {
         var genericMethodFilter = new GenericMethodFilter();
         genericMethodFilter.MethodName = memberName;
         genericMethodFilter.GenericTypes = genericParameterList;
-        rightExpression = null;
+        replacementTarget = null;
 
         var applicableMemberList = GetApplicableMethods(currentScope, type, genericMethodFilter.MethodName, supportInstanceExtensionMethodResolution, genericMethodFilter.GenericTypes);
 
@@ -100,13 +100,13 @@ internal partial class OverloadResolver3
                 }
             }
 
-            var isAliasScopeIndex = false;
+            var hasExplicitTypeArguments = false;
             // Explicit generic arguments keep only methods with matching arity, closed over those
             // arguments. The flag is used later to look up the registered name through the open
             // generic definition.
             if (genericMethodFilter.GenericTypes != null && genericMethodFilter.GenericTypes.Count > 0)
             {
-                isAliasScopeIndex = true;
+                hasExplicitTypeArguments = true;
                 instanceMethodList = instanceMethodList.Where(genericMethodFilter.HasMatchingArity).Select(genericMethodFilter.MakeClosedGenericMethod).ToList();
             }
 
@@ -128,7 +128,7 @@ internal partial class OverloadResolver3
                 // With exactly one receiver name found, that name is used. Otherwise the name is
                 // looked up in InstanceMethods by the first candidate, or by its generic
                 // definition when the candidates were closed above.
-                var resultMemberName = names.Count == 1 ? names.First() : isAliasScopeIndex ? currentScope.outermostScope.InstanceMethods[instanceMethodList[0].GetGenericMethodDefinition()] : currentScope.outermostScope.InstanceMethods[instanceMethodList[0]];
+                var resultMemberName = names.Count == 1 ? names.First() : hasExplicitTypeArguments ? currentScope.outermostScope.InstanceMethods[instanceMethodList[0].GetGenericMethodDefinition()] : currentScope.outermostScope.InstanceMethods[instanceMethodList[0]];
                 candidateBinder.ValueExpression = currentScope.outermostScope.GetValueExpressionOrNull(currentScope, resultMemberName, false);
                 // When the scope yields no value for the name, the lazy scope parameter chosen
                 // above serves as the receiver.
@@ -142,9 +142,9 @@ internal partial class OverloadResolver3
         }
 
         var applicableMember = SelectBestMember(currentScope, leftExpression, type, genericMethodFilter.MethodName, parameterExpressionInfoCollection, node, applicableMemberList, false);
-        if (applicableMember != null && applicableMember.Expression3 != null)
+        if (applicableMember != null && applicableMember.ReplacementTarget != null)
         {
-            rightExpression = applicableMember.Expression3;
+            replacementTarget = applicableMember.ReplacementTarget;
         }
 
         return applicableMember;
@@ -162,9 +162,9 @@ internal partial class OverloadResolver3
         foreach (var item in applicableMemberList)
         {
             // A receiver bound to the candidate takes precedence over leftExpression.
-            var overloadExpression = CheckApplicableMember(currentScope, item.Expression2 ?? leftExpression, item, parameterExpressionInfoCollection);
-            if (overloadExpression != null && overloadExpression.IsValid)
-                applicableMemberCandidateList.Add(overloadExpression);
+            var checkedMember = CheckApplicableMember(currentScope, item.ReceiverExpression ?? leftExpression, item, parameterExpressionInfoCollection);
+            if (checkedMember != null && checkedMember.IsValid)
+                applicableMemberCandidateList.Add(checkedMember);
         }
 
         if (applicableMemberCandidateList.Count == 1)
@@ -185,7 +185,7 @@ internal partial class OverloadResolver3
 
         // A candidate flagged better but not ambiguous is still tested for ambiguity here when not
         // lenient.
-        if (applicableMember.IsBetter && !applicableMember.IsAmbiguous && !lenient)
+        if (applicableMember.IsTied && !applicableMember.IsAmbiguous && !lenient)
         {
             var declaringTypeFilter = new DeclaringTypeFilter();
             declaringTypeFilter.DeclaringType = applicableMember.Method != null ? applicableMember.Method.DeclaringType : null;
@@ -237,10 +237,10 @@ internal partial class OverloadResolver3
             applicableMember = BetterMember(applicableMember, applicableMemberList[i]);
         }
 
-        // When the fold left no clear winner, the winner is compared again with every other
-        // candidate. It takes the IsBetter flag from the first comparison that prefers a different
+        // When the fold left a winner not flagged as tied, it is compared again with every other
+        // candidate. It takes the IsTied flag from the first comparison that prefers a different
         // member, and the loop stops once the flag is set.
-        if (!applicableMember.IsBetter)
+        if (!applicableMember.IsTied)
         {
             for (var i = 0; i < applicableMemberList.Count; i++)
             {
@@ -248,9 +248,9 @@ internal partial class OverloadResolver3
                 {
                     var betterMember = BetterMember(applicableMember, applicableMemberList[i]);
                     if (applicableMember != betterMember)
-                        applicableMember.IsBetter = betterMember.IsBetter;
+                        applicableMember.IsTied = betterMember.IsTied;
 
-                    if (applicableMember.IsBetter)
+                    if (applicableMember.IsTied)
                         break;
                 }
             }

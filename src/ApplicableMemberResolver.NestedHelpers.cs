@@ -1,4 +1,4 @@
-internal partial class OverloadResolver3
+internal partial class ApplicableMemberResolver
 {
     private sealed partial class DelegateCache
     {
@@ -182,12 +182,12 @@ internal partial class OverloadResolver3
             return pair.Member;
         }
         /// <summary>
-        /// Clears IsBetter only; it does not touch IsAmbiguous, so the member can still pass
+        /// Clears IsTied only; it does not touch IsAmbiguous, so the member can still pass
         /// IsNotExcluded.
         /// </summary>
         internal void DisableMember(Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMember member)
         {
-            member.IsBetter = false;
+            member.IsTied = false;
         }
         /// <summary>
         /// Only the simple type name is kept, for example "T" or "List`1". Generic arguments are
@@ -233,7 +233,7 @@ internal partial class OverloadResolver3
             }
             if (hasNormal == 1)
             {
-                System.Linq.Expressions.ConstantExpression constant = (object) parameter.FormNormalValueExpression as System.Linq.Expressions.ConstantExpression;
+                System.Linq.Expressions.ConstantExpression constant = parameter.FormNormalValueExpression as System.Linq.Expressions.ConstantExpression;
                 int isConstant;
                 if (constant != null)
                 {
@@ -485,7 +485,7 @@ internal partial class OverloadResolver3
             {
                 isGeneric = 0;
             }
-            return isGeneric == 1 && System.Linq.Enumerable.Count<System.Type>((System.Collections.Generic.IEnumerable<System.Type>) method.GetGenericArguments()) == this.TypeArguments.Count;
+            return isGeneric == 1 && System.Linq.Enumerable.Count<System.Type>(method.GetGenericArguments()) == this.TypeArguments.Count;
         }
         /// <summary>
         /// Call this only after HasMatchingArity has passed. MakeGenericMethod still throws when a
@@ -503,7 +503,7 @@ internal partial class OverloadResolver3
     private sealed class AliasLookup
     {
         public string ExpectedKey;
-        public OverloadResolver3.MemberLookup Criteria;
+        public ApplicableMemberResolver.MemberLookup Criteria;
         public AliasLookup()
         {
         }
@@ -534,7 +534,7 @@ internal partial class OverloadResolver3
             }
             // Same arity rule as MemberLookup; a method named Foo<T> is rejected when two type
             // arguments are supplied.
-            return isGeneric == 1 && System.Linq.Enumerable.Count<System.Type>((System.Collections.Generic.IEnumerable<System.Type>) method.GetGenericArguments()) == this.GenericTypes.Count;
+            return isGeneric == 1 && System.Linq.Enumerable.Count<System.Type>(method.GetGenericArguments()) == this.GenericTypes.Count;
         }
         internal System.Reflection.MethodInfo MakeClosedGenericMethod(System.Reflection.MethodInfo method)
         {
@@ -544,7 +544,7 @@ internal partial class OverloadResolver3
     private sealed class NameMatchFilter
     {
         public System.StringComparison Comparison;
-        public OverloadResolver3.GenericMethodFilter GenericFilter;
+        public ApplicableMemberResolver.GenericMethodFilter GenericFilter;
         public NameMatchFilter()
         {
         }
@@ -575,7 +575,7 @@ internal partial class OverloadResolver3
         {
             // Both expression slots get the same instance, so later code that replaces one of them
             // does not change the other.
-            member.Expression2 = member.Expression3 = this.ValueExpression;
+            member.ReceiverExpression = member.ReplacementTarget = this.ValueExpression;
         }
     }
     private sealed class DeclaringTypeFilter
@@ -615,7 +615,7 @@ internal partial class OverloadResolver3
         /// </summary>
         internal bool HasDuplicateParameter(Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberParameter parameter)
         {
-            OverloadResolver3.ParameterComparer comparer = new OverloadResolver3.ParameterComparer();
+            ApplicableMemberResolver.ParameterComparer comparer = new ApplicableMemberResolver.ParameterComparer();
             comparer.Reference = parameter;
             // The Power == 0 test is done first. A nonzero Power never counts as a duplicate, so
             // the exact-type check only runs for zero-Power parameters.
@@ -632,7 +632,7 @@ internal partial class OverloadResolver3
                 }
                 if (isExactType == 1)
                 {
-                    return System.Linq.Enumerable.Any<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberParameter>((System.Collections.Generic.IEnumerable<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberParameter>) this.Parameters, new System.Func<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberParameter, bool>(comparer.IsDifferentParameter));
+                    return System.Linq.Enumerable.Any<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberParameter>(this.Parameters, new System.Func<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberParameter, bool>(comparer.IsDifferentParameter));
                 }
             }
             return false;
@@ -685,7 +685,7 @@ internal partial class OverloadResolver3
     private sealed class AmbiguityChecker
     {
         public int ParameterIndex;
-        public OverloadResolver3.CandidateGroups Context;
+        public ApplicableMemberResolver.CandidateGroups Context;
         public AmbiguityChecker()
         {
         }
@@ -699,7 +699,7 @@ internal partial class OverloadResolver3
     private sealed class CandidatePairFilter
     {
         public MemberParameterPair<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMember, System.Collections.Generic.List<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberParameter>> Candidate;
-        public OverloadResolver3.AmbiguityChecker Checker;
+        public ApplicableMemberResolver.AmbiguityChecker Checker;
         public CandidatePairFilter()
         {
         }
@@ -722,7 +722,7 @@ internal partial class OverloadResolver3
     private sealed class ParameterTypeFilter
     {
         public System.Type ExpectedParameterType;
-        public OverloadResolver3.AmbiguityChecker IndexChecker;
+        public ApplicableMemberResolver.AmbiguityChecker IndexChecker;
         public ParameterTypeFilter()
         {
         }
