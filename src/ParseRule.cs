@@ -27,7 +27,7 @@ internal class ParseRule
                     {
                         if (w.Value.IsCurrentKind(kinds[0]))
                         {
-                            w.Tag = ExpressionParser2.ParseNoOperand(w.Value);
+                            w.Tag = SyntaxNodeParser.ParseNoOperand(w.Value);
                             w.HasValue = true;
                         }
                     };
@@ -36,7 +36,7 @@ internal class ParseRule
         {
             mode.validators += w => {
                 if ((w.Value.IsCurrentKind(kinds[0]) || w.Value.IsCurrentKind(kinds[1]))) {
-                    w.Tag = ExpressionParser2.ParseNoOperand(w.Value);
+                    w.Tag = SyntaxNodeParser.ParseNoOperand(w.Value);
                     w.HasValue = true;
                     return;
                 }
@@ -47,7 +47,7 @@ internal class ParseRule
         {
             mode.validators += w => {
                 if (w.Value.IsCurrentKind(kinds[0]) || w.Value.IsCurrentKind(kinds[1]) || w.Value.IsCurrentKind(kinds[2])) {
-                    w.Tag = ExpressionParser2.ParseNoOperand(w.Value);
+                    w.Tag = SyntaxNodeParser.ParseNoOperand(w.Value);
                     w.HasValue = true;
                     return;
                 }
@@ -58,7 +58,7 @@ internal class ParseRule
         {
             mode.validators += w => {
                 if (kinds.Any(new Func<SyntaxKind, bool>(w.Value.IsCurrentKind))) {
-                    w.Tag = ExpressionParser2.ParseNoOperand(w.Value);
+                    w.Tag = SyntaxNodeParser.ParseNoOperand(w.Value);
                     w.HasValue = true;
                     return;
                 }
@@ -77,7 +77,7 @@ internal class ParseRule
         ParseRule mode = new ParseRule();
         mode.validators += w => {
             if (func(w.Value)) {
-                w.Tag = ExpressionParser2.ParseNoOperand(w.Value);
+                w.Tag = SyntaxNodeParser.ParseNoOperand(w.Value);
                 w.HasValue = true;
                 return;
             }

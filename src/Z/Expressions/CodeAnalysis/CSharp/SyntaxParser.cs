@@ -144,7 +144,7 @@ namespace Z.Expressions.CodeAnalysis.CSharp
             if (Options.ForceCharAsString)
                 Tokens.Where(t => t.Kind == SyntaxKind.Char).ToList().ForEach(t => t.Kind = SyntaxKind.String);
             Advance();
-            List<SyntaxNode> statements = ExpressionParser2.ParseExpressionList(this, null);
+            List<SyntaxNode> statements = SyntaxNodeParser.ParseExpressionList(this, null);
             // A token still current after the expression list means input remained that no rule
             // consumed.
             if (Current != null)

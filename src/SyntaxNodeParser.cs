@@ -12,7 +12,7 @@ using Z.Expressions.CodeAnalysis.CSharp;
 /// operator once its right side is known. ParseExpressionNode loops over those calls and applies
 /// the pending rewriters at the end.
 /// </summary>
-internal static class ExpressionParser2
+internal static class SyntaxNodeParser
 {
     internal static SyntaxNode GetFirstChainNode(SyntaxNode root)
     {
