@@ -70,7 +70,7 @@ internal static partial class ConstantFolder
                 {
                     // DefaultNumberType applies only to literals with no suffix. A literal with a
                     // U or L suffix keeps its C# meaning.
-                    var useDefaultType = node.Token.TriviaKind == Z.Expressions.CodeAnalysis.SyntaxKind.None
+                    var useDefaultType = node.Token.SuffixKind == Z.Expressions.CodeAnalysis.SyntaxKind.None
                         && scope.outermostScope.DefaultNumberType != DefaultNumberType.None;
 
                     if (useDefaultType)
@@ -94,20 +94,20 @@ internal static partial class ConstantFolder
                     // C# rules for hex literals: try int, then uint, then long, then ulong, and
                     // keep the first type that holds the value. For example, 0xFFFFFFFF does not
                     // fit in int (it would be -1), so it becomes uint 4294967295.
-                    if (node.Token.TriviaKind == Z.Expressions.CodeAnalysis.SyntaxKind.None && int.TryParse(node.Token.Value, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out var hexInt) && hexInt >= 0)
+                    if (node.Token.SuffixKind == Z.Expressions.CodeAnalysis.SyntaxKind.None && int.TryParse(node.Token.Value, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out var hexInt) && hexInt >= 0)
                     { result = Expression.Constant(hexInt); break; }
 
                     // The U suffix skips int and starts at uint.
-                    if ((node.Token.TriviaKind == Z.Expressions.CodeAnalysis.SyntaxKind.None || node.Token.TriviaKind == Z.Expressions.CodeAnalysis.SyntaxKind.NumberU) && uint.TryParse(node.Token.Value, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out var hexUInt))
+                    if ((node.Token.SuffixKind == Z.Expressions.CodeAnalysis.SyntaxKind.None || node.Token.SuffixKind == Z.Expressions.CodeAnalysis.SyntaxKind.NumberU) && uint.TryParse(node.Token.Value, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out var hexUInt))
                     { result = Expression.Constant(hexUInt); break; }
 
                     // The L suffix skips int and uint and starts at long.
-                    if ((node.Token.TriviaKind == Z.Expressions.CodeAnalysis.SyntaxKind.None || node.Token.TriviaKind == Z.Expressions.CodeAnalysis.SyntaxKind.NumberL) && long.TryParse(node.Token.Value, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out var hexLong) && hexLong >= 0)
+                    if ((node.Token.SuffixKind == Z.Expressions.CodeAnalysis.SyntaxKind.None || node.Token.SuffixKind == Z.Expressions.CodeAnalysis.SyntaxKind.NumberL) && long.TryParse(node.Token.Value, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out var hexLong) && hexLong >= 0)
                     { result = Expression.Constant(hexLong); break; }
 
                     // ulong is the last candidate, so any hex value above ulong's range reaches
                     // the throw below.
-                    if ((node.Token.TriviaKind == Z.Expressions.CodeAnalysis.SyntaxKind.None || node.Token.TriviaKind == Z.Expressions.CodeAnalysis.SyntaxKind.NumberU || node.Token.TriviaKind == Z.Expressions.CodeAnalysis.SyntaxKind.NumberL || node.Token.TriviaKind == Z.Expressions.CodeAnalysis.SyntaxKind.NumberUL) && ulong.TryParse(node.Token.Value, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out var hexULong))
+                    if ((node.Token.SuffixKind == Z.Expressions.CodeAnalysis.SyntaxKind.None || node.Token.SuffixKind == Z.Expressions.CodeAnalysis.SyntaxKind.NumberU || node.Token.SuffixKind == Z.Expressions.CodeAnalysis.SyntaxKind.NumberL || node.Token.SuffixKind == Z.Expressions.CodeAnalysis.SyntaxKind.NumberUL) && ulong.TryParse(node.Token.Value, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out var hexULong))
                     { result = Expression.Constant(hexULong); break; }
 
                     // Reached when no candidate type allowed by the suffix can hold the value.
@@ -115,7 +115,7 @@ internal static partial class ConstantFolder
                 }
             case Z.Expressions.CodeAnalysis.SyntaxKind.Number:
                 {
-                    var noSuffix = node.Token.TriviaKind == Z.Expressions.CodeAnalysis.SyntaxKind.None;
+                    var noSuffix = node.Token.SuffixKind == Z.Expressions.CodeAnalysis.SyntaxKind.None;
 
                     if (noSuffix && scope.outermostScope.DefaultNumberType != DefaultNumberType.None)
                     {
@@ -148,24 +148,24 @@ internal static partial class ConstantFolder
                     if (noSuffix && int.TryParse(node.Token.Value, NumberStyles.None, CultureInfo.InvariantCulture, out var intValue))
                     { result = Expression.Constant(intValue); break; }
 
-                    if ((noSuffix || node.Token.TriviaKind == Z.Expressions.CodeAnalysis.SyntaxKind.NumberU) && uint.TryParse(node.Token.Value, NumberStyles.None, CultureInfo.InvariantCulture, out var uintValue))
+                    if ((noSuffix || node.Token.SuffixKind == Z.Expressions.CodeAnalysis.SyntaxKind.NumberU) && uint.TryParse(node.Token.Value, NumberStyles.None, CultureInfo.InvariantCulture, out var uintValue))
                     { result = Expression.Constant(uintValue); break; }
 
-                    if ((noSuffix || node.Token.TriviaKind == Z.Expressions.CodeAnalysis.SyntaxKind.NumberL) && long.TryParse(node.Token.Value, NumberStyles.None, CultureInfo.InvariantCulture, out var longValue))
+                    if ((noSuffix || node.Token.SuffixKind == Z.Expressions.CodeAnalysis.SyntaxKind.NumberL) && long.TryParse(node.Token.Value, NumberStyles.None, CultureInfo.InvariantCulture, out var longValue))
                     { result = Expression.Constant(longValue); break; }
 
-                    if ((noSuffix || node.Token.TriviaKind == Z.Expressions.CodeAnalysis.SyntaxKind.NumberU || node.Token.TriviaKind == Z.Expressions.CodeAnalysis.SyntaxKind.NumberL || node.Token.TriviaKind == Z.Expressions.CodeAnalysis.SyntaxKind.NumberUL) && ulong.TryParse(node.Token.Value, NumberStyles.None, CultureInfo.InvariantCulture, out var ulongValue))
+                    if ((noSuffix || node.Token.SuffixKind == Z.Expressions.CodeAnalysis.SyntaxKind.NumberU || node.Token.SuffixKind == Z.Expressions.CodeAnalysis.SyntaxKind.NumberL || node.Token.SuffixKind == Z.Expressions.CodeAnalysis.SyntaxKind.NumberUL) && ulong.TryParse(node.Token.Value, NumberStyles.None, CultureInfo.InvariantCulture, out var ulongValue))
                     { result = Expression.Constant(ulongValue); break; }
 
                     // An integer literal with F, D or M, such as "5f", is parsed straight into
                     // that floating or decimal type.
-                    if (node.Token.TriviaKind == Z.Expressions.CodeAnalysis.SyntaxKind.NumberF && float.TryParse(node.Token.Value, NumberStyles.None, CultureInfo.InvariantCulture, out var floatValue))
+                    if (node.Token.SuffixKind == Z.Expressions.CodeAnalysis.SyntaxKind.NumberF && float.TryParse(node.Token.Value, NumberStyles.None, CultureInfo.InvariantCulture, out var floatValue))
                     { result = Expression.Constant(floatValue); break; }
 
-                    if (node.Token.TriviaKind == Z.Expressions.CodeAnalysis.SyntaxKind.NumberD && double.TryParse(node.Token.Value, NumberStyles.None, CultureInfo.InvariantCulture, out var doubleValue))
+                    if (node.Token.SuffixKind == Z.Expressions.CodeAnalysis.SyntaxKind.NumberD && double.TryParse(node.Token.Value, NumberStyles.None, CultureInfo.InvariantCulture, out var doubleValue))
                     { result = Expression.Constant(doubleValue); break; }
 
-                    if (node.Token.TriviaKind == Z.Expressions.CodeAnalysis.SyntaxKind.NumberM && decimal.TryParse(node.Token.Value, NumberStyles.None, CultureInfo.InvariantCulture, out var decimalValue))
+                    if (node.Token.SuffixKind == Z.Expressions.CodeAnalysis.SyntaxKind.NumberM && decimal.TryParse(node.Token.Value, NumberStyles.None, CultureInfo.InvariantCulture, out var decimalValue))
                     { result = Expression.Constant(decimalValue); break; }
 
                     // Also reached when a suffixed literal does not fit its type, for example
@@ -174,7 +174,7 @@ internal static partial class ConstantFolder
                 }
             case Z.Expressions.CodeAnalysis.SyntaxKind.Real:
                 {
-                    var noSuffix = node.Token.TriviaKind == Z.Expressions.CodeAnalysis.SyntaxKind.None;
+                    var noSuffix = node.Token.SuffixKind == Z.Expressions.CodeAnalysis.SyntaxKind.None;
 
                     if (noSuffix && scope.outermostScope.DefaultNumberType != DefaultNumberType.None)
                     {
@@ -191,14 +191,14 @@ internal static partial class ConstantFolder
                         { result = Expression.Constant(defaultDecimal); break; }
                     }
 
-                    if (node.Token.TriviaKind == Z.Expressions.CodeAnalysis.SyntaxKind.NumberF && float.TryParse(node.Token.Value, NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out var floatValue))
+                    if (node.Token.SuffixKind == Z.Expressions.CodeAnalysis.SyntaxKind.NumberF && float.TryParse(node.Token.Value, NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out var floatValue))
                     { result = Expression.Constant(floatValue); break; }
 
                     // A real literal with no suffix is a double, as in C#.
-                    if ((noSuffix || node.Token.TriviaKind == Z.Expressions.CodeAnalysis.SyntaxKind.NumberD) && double.TryParse(node.Token.Value, NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out var doubleValue))
+                    if ((noSuffix || node.Token.SuffixKind == Z.Expressions.CodeAnalysis.SyntaxKind.NumberD) && double.TryParse(node.Token.Value, NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out var doubleValue))
                     { result = Expression.Constant(doubleValue); break; }
 
-                    if (node.Token.TriviaKind == Z.Expressions.CodeAnalysis.SyntaxKind.NumberM && decimal.TryParse(node.Token.Value, NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out var decimalValue))
+                    if (node.Token.SuffixKind == Z.Expressions.CodeAnalysis.SyntaxKind.NumberM && decimal.TryParse(node.Token.Value, NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out var decimalValue))
                     { result = Expression.Constant(decimalValue); break; }
 
                     // The same message is used for a real literal that fails to parse in its

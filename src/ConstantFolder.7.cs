@@ -258,7 +258,7 @@ internal static partial class ConstantFolder
         SyntaxKind.UnaryMinusExpression
           => value == 2147483648u
              && node.Left.Target.Kind == SyntaxKind.Number
-             && node.Left.Target.Token.TriviaKind == SyntaxKind.None
+             && node.Left.Target.Token.SuffixKind == SyntaxKind.None
             ? System.Linq.Expressions.Expression.Constant(int.MinValue)
             : System.Linq.Expressions.Expression.Constant(scopeGenerator.IsNotSpecialKind
                 ? checked(0 - value)

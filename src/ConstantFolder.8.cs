@@ -90,7 +90,7 @@ internal static partial class ConstantFolder
                 // other negated ulong is left unfolded (null) so the caller handles it.
                 if (operand == 9223372036854775808
                     && operatorExpression.Left.Target.Kind == SyntaxKind.Number
-                    && (operatorExpression.Left.Target.Token.TriviaKind == SyntaxKind.None || operatorExpression.Left.Target.Token.TriviaKind == SyntaxKind.NumberL))
+                    && (operatorExpression.Left.Target.Token.SuffixKind == SyntaxKind.None || operatorExpression.Left.Target.Token.SuffixKind == SyntaxKind.NumberL))
                 {
                     // The literal is a long, so the folded node has type Int64, not UInt64.
                     return Expression.Constant(-9223372036854775808);

@@ -1428,7 +1428,7 @@ internal static class SyntaxNodeParser
                 value += parser.Current.Value;
                 parser.Advance();
                 value += parser.Current.Value;
-                int index = parser.Current.Index;
+                int index = parser.Current.EndIndex;
                 parser.Advance();
                 result = new SyntaxNode(new TokenInfo(SyntaxKind.ParameterExpression, value, text, offset, index));
                 break;

@@ -325,7 +325,7 @@ internal static class TokenizerExtensions
 
     /// <summary>
     /// Reads 0x or 0X followed by hex digits and an optional letter suffix. The value holds only
-    /// the digits, and the prefix goes into Lexeme.
+    /// the digits, and the prefix goes into Prefix.
     /// </summary>
     internal static TokenInfo ReadHexadecimalLiteral(this StringBuilder source, int index)
     {
@@ -378,8 +378,8 @@ internal static class TokenizerExtensions
             {
                 token = new TokenInfo(SyntaxKind.Hexadecimal, digits.ToString(), source, index, position)
                 {
-                    Lexeme = prefix,
-                    TriviaKind = suffix != null ? Tokenizer.KeywordKinds["{#" + suffix.ToString() + "}"] : SyntaxKind.None
+                    Prefix = prefix,
+                    SuffixKind = suffix != null ? Tokenizer.KeywordKinds["{#" + suffix.ToString() + "}"] : SyntaxKind.None
                 };
             }
         }
@@ -512,7 +512,7 @@ internal static class TokenizerExtensions
         {
             token = new TokenInfo(hasPeriod || hasExponent ? SyntaxKind.Real : SyntaxKind.Number, digits.ToString(), source, index, position)
             {
-                TriviaKind = suffix != null ? Tokenizer.KeywordKinds["{#" + suffix.ToString() + "}"] : SyntaxKind.None
+                SuffixKind = suffix != null ? Tokenizer.KeywordKinds["{#" + suffix.ToString() + "}"] : SyntaxKind.None
             };
         }
 
@@ -1015,7 +1015,7 @@ internal static class TokenizerExtensions
         var text = new StringBuilder(token.Value);
         int position = 0;
         int start = token.Offset;
-        int end = token.Index;
+        int end = token.EndIndex;
         bool inFormat = false;
 
         while (position < text.Length)
@@ -1162,7 +1162,7 @@ internal static class TokenizerExtensions
                     if (current.Kind == SyntaxKind.ColonToken && parenDepth == 0 && !inFormat)
                     {
                         inFormat = true;
-                        position = current.Index + 1;
+                        position = current.EndIndex + 1;
                         continue;
                     }
 
@@ -1185,7 +1185,7 @@ internal static class TokenizerExtensions
                         expressionTokens.AddRange(expanded);
                     }
 
-                    position = current.Index + 1;
+                    position = current.EndIndex + 1;
                 }
             }
             else if (dollarCount > 1 && (character == '{' || character == '}'))

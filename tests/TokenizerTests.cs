@@ -28,16 +28,16 @@ namespace Z.Expressions.Tests
             Assert.Equal(new[] { "x", "+=", "12", "+", "3.5", "-", "FF", "*", "c", "+", "s\n", "+", "v\"q", "+", "string", ".", "Format", "(", "i{0,3}", ",", "{", "y", "}", ")", "+", "r", "+", "2024-01-31" },
                 tokens.Select(t => t.Value).ToArray());
 
-            Assert.Equal(SyntaxKind.None, tokens[2].TriviaKind);
-            Assert.Equal(SyntaxKind.NumberF, tokens[4].TriviaKind);
-            Assert.Equal(SyntaxKind.NumberUL, tokens[6].TriviaKind);
+            Assert.Equal(SyntaxKind.None, tokens[2].SuffixKind);
+            Assert.Equal(SyntaxKind.NumberF, tokens[4].SuffixKind);
+            Assert.Equal(SyntaxKind.NumberUL, tokens[6].SuffixKind);
             Assert.Equal("0xFF", tokens[6].ToString());
 
             // Offset and Index are the first and last characters of the token in the text.
             Assert.Equal(2, tokens[1].Offset);
-            Assert.Equal(3, tokens[1].Index);
+            Assert.Equal(3, tokens[1].EndIndex);
             Assert.Equal(code.IndexOf("0xFFUL"), tokens[6].Offset);
-            Assert.Equal(code.IndexOf("0xFFUL") + 5, tokens[6].Index);
+            Assert.Equal(code.IndexOf("0xFFUL") + 5, tokens[6].EndIndex);
             Assert.Equal(code.IndexOf('#'), tokens.Last().Offset);
         }
 

@@ -3,7 +3,7 @@ namespace Z.Expressions.CodeAnalysis
     /// <summary>
     /// The kind of a token or of a syntax node. The tokenizer gives token kinds (Tokenizer.KeywordKinds
     /// maps each text to its kind), the parser relabels tokens into expression kinds, and the folder
-    /// switches on the result. None is 0: a token without a numeric suffix keeps it as TriviaKind.
+    /// switches on the result. None is 0: a token without a numeric suffix keeps it as SuffixKind.
     /// </summary>
     internal enum SyntaxKind
     {
@@ -22,7 +22,7 @@ namespace Z.Expressions.CodeAnalysis
         SingleLineCommentTrivia,
         MultiLineCommentTrivia,
 
-        // Numeric suffixes, kept in TokenInfo.TriviaKind
+        // Numeric suffixes, kept in TokenInfo.SuffixKind
         NumberU,
         NumberL,
         NumberUL,

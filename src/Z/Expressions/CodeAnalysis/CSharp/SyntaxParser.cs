@@ -16,7 +16,7 @@ namespace Z.Expressions.CodeAnalysis.CSharp
             SyntaxParser clone = new SyntaxParser(Options, Text.ToString()) { Position = Position };
             // Tokens are rebuilt one by one because ParseNodes and Tokenize change Kind in place;
             // sharing instances would let one parser's relabelling show up in the other.
-            clone.Tokens = Tokens.Select(t => new TokenInfo(t.Kind, t.Value, t.ParserText, t.Offset, t.Index) { Lexeme = t.Lexeme, TriviaKind = t.TriviaKind }).ToArray();
+            clone.Tokens = Tokens.Select(t => new TokenInfo(t.Kind, t.Value, t.ParserText, t.Offset, t.EndIndex) { Prefix = t.Prefix, SuffixKind = t.SuffixKind }).ToArray();
             // Position is -1 before the first Advance, and this index would throw there, so clones
             // are only valid after parsing has begun.
             clone.Current = clone.Tokens[clone.Position];

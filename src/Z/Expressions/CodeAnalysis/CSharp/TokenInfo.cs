@@ -10,13 +10,13 @@ namespace Z.Expressions.CodeAnalysis.CSharp
     [ComVisible(false)]
     public class TokenInfo
     {
-        internal TokenInfo(SyntaxKind kind, string value, StringBuilder parserText, int offset, int index)
+        internal TokenInfo(SyntaxKind kind, string value, StringBuilder parserText, int offset, int endIndex)
         {
             Kind = kind;
             Value = value;
             ParserText = parserText;
             Offset = offset;
-            Index = index;
+            EndIndex = endIndex;
         }
 
         internal SyntaxKind Kind { get; set; }
@@ -36,21 +36,21 @@ namespace Z.Expressions.CodeAnalysis.CSharp
         /// <summary>
         /// The index of the token's last character in ParserText.
         /// </summary>
-        internal int Index { get; }
+        internal int EndIndex { get; }
 
         /// <summary>
         /// The prefix that the value leaves out, such as "0x" for a hexadecimal number.
         /// </summary>
-        internal string Lexeme { get; set; }
+        internal string Prefix { get; set; }
 
         /// <summary>
         /// The kind of a numeric literal's suffix, or None.
         /// </summary>
-        internal SyntaxKind TriviaKind { get; set; }
+        internal SyntaxKind SuffixKind { get; set; }
 
         public override string ToString()
         {
-            return Lexeme + Value;
+            return Prefix + Value;
         }
     }
 }

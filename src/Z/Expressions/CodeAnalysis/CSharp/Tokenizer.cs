@@ -214,7 +214,7 @@ namespace Z.Expressions.CodeAnalysis.CSharp
 
                 var read = ReadToken(text, ref current).ToList();
                 tokens.AddRange(keepTrivia && read.Count == 0 ? new List<TokenInfo> { current } : read);
-                position = current.Index + 1;
+                position = current.EndIndex + 1;
             }
 
             return tokens;
@@ -223,7 +223,7 @@ namespace Z.Expressions.CodeAnalysis.CSharp
         /// <summary>
         /// Completes the token that ReadNextToken started: a quote or the opening of an interpolated
         /// string is read to its end, and '#' becomes a date, a time or a #region line. current is
-        /// replaced by the whole token, so the next read starts after its Index. An interpolated
+        /// replaced by the whole token, so the next read starts after its EndIndex. An interpolated
         /// string gives several tokens; trivia gives none.
         /// </summary>
         internal static IEnumerable<TokenInfo> ReadToken(StringBuilder text, ref TokenInfo current)
