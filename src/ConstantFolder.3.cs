@@ -1345,9 +1345,9 @@ internal static partial class ConstantFolder
                     bool hasThis = false;
                     Type returnType = null;
 
-                    // IsRewritten on the return-type node marks a nullable return type, such as
+                    // IsNullable on the return-type node marks a nullable return type, such as
                     // "int?", which is wrapped in Nullable<> below.
-                    bool isNullableReturn = node.Expression.IsRewritten;
+                    bool isNullableReturn = node.Expression.IsNullable;
 
                     returnType = ResolveTypeNode(scope, node.Expression, true);
 

@@ -417,7 +417,7 @@ internal static class SyntaxNodeParser
                 }
 
                 // An if that appears as a statement ends the surrounding expression without a ';'.
-                result.IsConstant = isStatement;
+                result.IsComplete = isStatement;
                 break;
 
             case SyntaxKind.InKeyword:
@@ -705,26 +705,26 @@ internal static class SyntaxNodeParser
                     result = new SyntaxNode(SyntaxKind.CommaContainer, new List<SyntaxNode> { left });
                     if (left != null)
                     {
-                        left.IsNegated = true;
+                        left.IsConsumed = true;
                     }
 
                     bool followsNumber = false;
                     while (parser.IsCurrentKind(SyntaxKind.CommaToken))
                     {
                         // Records whether the comma directly follows a number. "1, 2" then marks
-                        // the container IsCached and keeps the second number's token.
+                        // the container IsNumberList and keeps the second number's token.
                         // ParseExpressionList uses that to reject such a list, reporting that
                         // token's position.
-                        if (!result.IsCached && parser.Position > 0)
+                        if (!result.IsNumberList && parser.Position > 0)
                         {
                             TokenInfo previousToken = parser.PeekAt(-2);
                             followsNumber = previousToken != null && previousToken.Kind == SyntaxKind.Number;
                         }
 
                         parser.Advance();
-                        if (!result.IsCached && followsNumber && parser.Current != null && parser.Current.Kind == SyntaxKind.Number)
+                        if (!result.IsNumberList && followsNumber && parser.Current != null && parser.Current.Kind == SyntaxKind.Number)
                         {
-                            result.IsCached = true;
+                            result.IsNumberList = true;
                             result.OriginalToken = parser.Current;
                         }
 
@@ -1185,7 +1185,7 @@ internal static class SyntaxNodeParser
                 result = AttachRightAssociativeOperand(questionNode, left, branches);
                 // Marks the condition as consumed so ParseExpressionNode does not report it as a
                 // stray operand.
-                left.IsNegated = true;
+                left.IsConsumed = true;
                 break;
             }
 
@@ -1356,7 +1356,7 @@ internal static class SyntaxNodeParser
 
                 method.Kind = parser.Current.Kind;
                 parser.Current.Kind = SyntaxKind.OpenParenToken;
-                left.IsNegated = true;
+                left.IsConsumed = true;
                 ParseArgumentList(parser, rule, method);
                 break;
             }
@@ -1474,7 +1474,7 @@ internal static class SyntaxNodeParser
         }
 
         operatorNode.Expression = left;
-        left.IsNegated = true;
+        left.IsConsumed = true;
         SyntaxNode container;
         // The right operand is a plain node, so this starts a new chain whose root and latest
         // operator are both this operator.
@@ -1550,7 +1550,7 @@ internal static class SyntaxNodeParser
         }
 
         operatorNode.Expression = left;
-        left.IsNegated = true;
+        left.IsConsumed = true;
         SyntaxNode container;
         if (right.Kind != SyntaxKind.BinaryContainer)
         {
@@ -1843,7 +1843,7 @@ internal static class SyntaxNodeParser
 
     /// <summary>
     /// Parses a possibly dotted, possibly generic type or name. Any '?' after a segment is consumed
-    /// and marks the node IsRewritten, meaning nullable.
+    /// and sets IsNullable on the node.
     /// </summary>
     internal static SyntaxNode ParseDottedName(SyntaxParser parser, ParseRule rule)
     {
@@ -1851,7 +1851,7 @@ internal static class SyntaxNodeParser
         if (parser.Current.Kind == SyntaxKind.QuestionToken)
         {
             parser.MoveNext();
-            node.IsRewritten = true;
+            node.IsNullable = true;
         }
 
         while (parser.IsCurrentKind(SyntaxKind.DotToken))
@@ -1861,7 +1861,7 @@ internal static class SyntaxNodeParser
             if (parser.Current.Kind == SyntaxKind.QuestionToken)
             {
                 parser.MoveNext();
-                node.IsRewritten = true;
+                node.IsNullable = true;
             }
         }
 
@@ -1888,7 +1888,7 @@ internal static class SyntaxNodeParser
     internal static SyntaxNode ConsumeSemicolon(SyntaxParser parser, SyntaxNode node)
     {
         parser.Expect(SyntaxKind.SemicolonToken, false);
-        node.IsConstant = true;
+        node.IsComplete = true;
         return node;
     }
 
@@ -1897,8 +1897,8 @@ internal static class SyntaxNodeParser
     /// </summary>
     internal static SyntaxNode MarkStatementComplete(SyntaxParser parser, SyntaxNode node)
     {
-        node.IsNegated = true;
-        node.IsConstant = true;
+        node.IsConsumed = true;
+        node.IsComplete = true;
         return node;
     }
 
@@ -1910,7 +1910,7 @@ internal static class SyntaxNodeParser
     {
         if (node != null)
         {
-            node.IsNegated = true;
+            node.IsConsumed = true;
         }
         else
         {
@@ -1918,7 +1918,7 @@ internal static class SyntaxNodeParser
         }
 
         parser.MoveNext();
-        node.IsConstant = true;
+        node.IsComplete = true;
         return node;
     }
 
@@ -1961,7 +1961,7 @@ internal static class SyntaxNodeParser
     }
 
     /// <summary>
-    /// Drives ParseExpression until no token remains, the result is marked complete (IsConstant),
+    /// Drives ParseExpression until no token remains, the result is marked complete (IsComplete),
     /// or ParseExpression returns null. A null result after a non-null one means the operand before
     /// it is finished. Binary operators leave a pending node and reset current to null, so the next
     /// call parses the right operand with no left side.
@@ -2009,7 +2009,7 @@ internal static class SyntaxNodeParser
                 pendingRewriters.Clear();
                 allowStatement = true;
             }
-            else if (previous != null && !previous.IsNegated)
+            else if (previous != null && !previous.IsConsumed)
             {
                 throw SyntaxErrors.CreateUnexpectedTokenError("Unexpected unhandled expression \"{0}\" at position {1} near \"{2}\".", previous.Token ?? current.Token);
             }
@@ -2021,7 +2021,7 @@ internal static class SyntaxNodeParser
                     break;
                 }
 
-                if (current.IsConstant)
+                if (current.IsComplete)
                 {
                     break;
                 }
@@ -2035,9 +2035,9 @@ internal static class SyntaxNodeParser
 
         // At end of input a top-level statement counts as terminated even without ';'. Callers
         // such as ParseExpressionList rely on that to stop.
-        if (!parser.HasCurrent && isStatement && current != null && !current.IsConstant)
+        if (!parser.HasCurrent && isStatement && current != null && !current.IsComplete)
         {
-            current.IsConstant = true;
+            current.IsComplete = true;
         }
 
         // Rewriters still pending when the loop exits (e.g. at end of input) must run here, or the
@@ -2068,7 +2068,7 @@ internal static class SyntaxNodeParser
         if (operand != null)
         {
             node.Expression = operand;
-            operand.IsNegated = true;
+            operand.IsConsumed = true;
         }
 
         return node;
@@ -2110,7 +2110,7 @@ internal static class SyntaxNodeParser
         }
 
         operatorNode.Left = container;
-        operand.IsNegated = true;
+        operand.IsConsumed = true;
         return container;
     }
 
@@ -2160,7 +2160,7 @@ internal static class SyntaxNodeParser
         {
             container = new SyntaxNode(SyntaxKind.UnaryContainer) { Target = operand, Expression = new SyntaxNode(SyntaxKind.ExpressionContainer, new List<SyntaxNode> { operatorNode }) };
             operatorNode.Left = container;
-            operatorNode.IsNegated = true;
+            operatorNode.IsConsumed = true;
         }
 
         return container;
@@ -2197,9 +2197,9 @@ internal static class SyntaxNodeParser
 
     private static bool IsCompleteComma(SyntaxNode node)
     {
-        if (node.Kind == SyntaxKind.CommaContainer && node.IsConstant)
+        if (node.Kind == SyntaxKind.CommaContainer && node.IsComplete)
         {
-            return node.IsCached;
+            return node.IsNumberList;
         }
 
         return false;
@@ -2207,9 +2207,9 @@ internal static class SyntaxNodeParser
 
     private static bool IsMarkedComma(SyntaxNode node)
     {
-        if (node.Kind == SyntaxKind.CommaContainer && node.IsConstant)
+        if (node.Kind == SyntaxKind.CommaContainer && node.IsComplete)
         {
-            return node.IsCached;
+            return node.IsNumberList;
         }
 
         return false;

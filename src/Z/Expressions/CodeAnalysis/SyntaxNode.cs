@@ -11,8 +11,8 @@ namespace Z.Expressions.CodeAnalysis
         internal SyntaxNode Left;
         internal SyntaxNode Right;
         internal SyntaxNode Condition;
-        internal bool IsNegated;
-        internal bool IsConstant;
+        internal bool IsConsumed;
+        internal bool IsComplete;
         internal SyntaxKind Kind;
         internal SyntaxNode Expression;
         internal SyntaxNode Alternative;
@@ -23,8 +23,8 @@ namespace Z.Expressions.CodeAnalysis
         internal SyntaxNode Parent;
         internal System.Linq.Expressions.Expression CompiledExpression;
         internal System.Func<SyntaxNode, SyntaxNode> Rewriter;
-        internal bool IsRewritten;
-        internal bool IsCached;
+        internal bool IsNullable;
+        internal bool IsNumberList;
         internal Z.Expressions.CodeAnalysis.CSharp.TokenInfo OriginalToken;
         internal SyntaxNode(SyntaxKind kind)
         {
@@ -48,14 +48,14 @@ namespace Z.Expressions.CodeAnalysis
             return this.Token == null ? this.Kind.ToString() : this.Token.ToString();
         }
         /// <summary>
-        /// Shallow copy: children, Arguments and Parent are shared with the source. IsCached and
+        /// Shallow copy: children, Arguments and Parent are shared with the source. IsNumberList and
         /// OriginalToken are not copied and start at their defaults.
         /// </summary>
         public SyntaxNode Clone()
         {
             return new SyntaxNode(this.Kind)
             {
-                Arguments = this.Arguments, Target = this.Target, Left = this.Left, Right = this.Right, Condition = this.Condition, IsNegated = this.IsNegated, IsConstant = this.IsConstant, Kind = this.Kind, Expression = this.Expression, Alternative = this.Alternative, Position = this.Position, Body = this.Body, Operand = this.Operand, Token = this.Token, Parent = this.Parent, CompiledExpression = this.CompiledExpression, Rewriter = this.Rewriter, IsRewritten = this.IsRewritten
+                Arguments = this.Arguments, Target = this.Target, Left = this.Left, Right = this.Right, Condition = this.Condition, IsConsumed = this.IsConsumed, IsComplete = this.IsComplete, Kind = this.Kind, Expression = this.Expression, Alternative = this.Alternative, Position = this.Position, Body = this.Body, Operand = this.Operand, Token = this.Token, Parent = this.Parent, CompiledExpression = this.CompiledExpression, Rewriter = this.Rewriter, IsNullable = this.IsNullable
             };
         }
         /// <summary>
@@ -67,7 +67,7 @@ namespace Z.Expressions.CodeAnalysis
         {
             return new SyntaxNode(this.Kind)
             {
-                Arguments = this.Arguments == null ? null : new System.Collections.Generic.List<SyntaxNode>(this.Arguments), Target = this.Target, Left = this.Left, Right = this.Right, Condition = this.Condition, IsNegated = this.IsNegated, IsConstant = this.IsConstant, Kind = this.Kind, Expression = this.Expression == null ? null : this.Expression.CloneWithArguments(), Alternative = this.Alternative, Position = this.Position, Body = this.Body == null ? null : this.Body.CloneWithArguments(), Operand = this.Operand, Token = this.Token, Parent = this.Parent, CompiledExpression = this.CompiledExpression, Rewriter = this.Rewriter, IsRewritten = this.IsRewritten
+                Arguments = this.Arguments == null ? null : new System.Collections.Generic.List<SyntaxNode>(this.Arguments), Target = this.Target, Left = this.Left, Right = this.Right, Condition = this.Condition, IsConsumed = this.IsConsumed, IsComplete = this.IsComplete, Kind = this.Kind, Expression = this.Expression == null ? null : this.Expression.CloneWithArguments(), Alternative = this.Alternative, Position = this.Position, Body = this.Body == null ? null : this.Body.CloneWithArguments(), Operand = this.Operand, Token = this.Token, Parent = this.Parent, CompiledExpression = this.CompiledExpression, Rewriter = this.Rewriter, IsNullable = this.IsNullable
             };
         }
         /// <summary>
