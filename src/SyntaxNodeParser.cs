@@ -1172,12 +1172,12 @@ internal static class SyntaxNodeParser
                 result = ParseRightAssociativeBinary(parser, rule, left, 2);
                 break;
 
-            // Position 2 gives the ternary the precedence of assignment-like right-associative
+            // Precedence 2 gives the ternary the precedence of assignment-like right-associative
             // operators. The true branch is parsed up to ':'; the false branch is parsed as the
             // right operand, so nested ternaries group to the right.
             case SyntaxKind.ConditionalExpression:
             {
-                SyntaxNode questionNode = new SyntaxNode(parser.Current) { Position = 2 };
+                SyntaxNode questionNode = new SyntaxNode(parser.Current) { Precedence = 2 };
                 parser.MoveNext();
                 SyntaxNode whenTrue = ParseExpressionNode(parser, ParseRule.ForKinds(new SyntaxKind[] { SyntaxKind.ColonToken }), false, null);
                 parser.RequireCurrentKind(SyntaxKind.ColonToken, () => SyntaxErrors.CreateUnexpectedTokenError("Missing colon operator ':' for ternary expression at position {1} near \"{2}\".", parser.Current));
@@ -1444,21 +1444,21 @@ internal static class SyntaxNodeParser
     /// <summary>
     /// Binary operators cannot bind yet because the right operand is not parsed. The operator is
     /// returned as a PendingExpression, and ParseExpressionNode calls the rewriter with the right
-    /// operand later. precedence is stored in Position; a higher value binds tighter (3 for ||, 12
+    /// operand later. precedence is stored in Precedence; a higher value binds tighter (3 for ||, 12
     /// for *).
     /// </summary>
     internal static SyntaxNode ParseBinaryExpression(SyntaxParser parser, ParseRule rule, SyntaxNode left, int precedence)
     {
-        SyntaxNode operatorNode = new SyntaxNode(parser.Current) { Position = precedence };
+        SyntaxNode operatorNode = new SyntaxNode(parser.Current) { Precedence = precedence };
         parser.MoveNext();
         return new SyntaxNode(SyntaxKind.PendingExpression) { Rewriter = right => BindBinaryOperator(operatorNode, left, right) };
     }
 
     /// <summary>
     /// Builds or extends a BinaryContainer. In the container, Operand holds the root operator and Right
-    /// holds the most recently added operator. Each operator's Alternative points to its parent
+    /// holds the most recently added operator. Each operator's ParentOperator points to its parent
     /// operator, or, on an operand, to the operator that owns it. Because rewriters run right to
-    /// left, the new operator is inserted into an existing chain by walking up Alternative links
+    /// left, the new operator is inserted into an existing chain by walking up ParentOperator links
     /// while its precedence is lower.
     /// </summary>
     internal static SyntaxNode BindBinaryOperator(SyntaxNode operatorNode, SyntaxNode left, SyntaxNode right)
@@ -1483,7 +1483,7 @@ internal static class SyntaxNodeParser
             container = new SyntaxNode(SyntaxKind.BinaryContainer) { Operand = operatorNode, Right = operatorNode };
             operatorNode.Left = container;
             operatorNode.Body = right;
-            right.Alternative = operatorNode;
+            right.ParentOperator = operatorNode;
             return container;
         }
 
@@ -1494,9 +1494,9 @@ internal static class SyntaxNodeParser
         // A strictly-lower comparison keeps operators of equal precedence left-associative. For "a
         // - b - c", the second '-' is added first; the first '-' then stops at it and takes over
         // its left operand, giving (a - b) - c.
-        while (current != null && operatorNode.Position < current.Position)
+        while (current != null && operatorNode.Precedence < current.Precedence)
         {
-            current = current.Alternative;
+            current = current.ParentOperator;
         }
 
         // The new operator binds looser than everything in the chain, so it becomes the new root
@@ -1505,16 +1505,16 @@ internal static class SyntaxNodeParser
         {
             operatorNode.Body = container.Operand;
             container.Operand = operatorNode;
-            operatorNode.Body.Alternative = operatorNode;
+            operatorNode.Body.ParentOperator = operatorNode;
         }
         else
         {
             // Splices the new operator under current. It takes current's left operand as its right
             // side and becomes current's left operand.
-            operatorNode.Alternative = current;
+            operatorNode.ParentOperator = current;
             operatorNode.Body = current.Expression;
             current.Expression = operatorNode;
-            operatorNode.Body.Alternative = operatorNode;
+            operatorNode.Body.ParentOperator = operatorNode;
         }
 
         return container;
@@ -1527,7 +1527,7 @@ internal static class SyntaxNodeParser
     internal static SyntaxNode ParseRightAssociativeBinary(SyntaxParser parser, ParseRule rule, SyntaxNode left, int precedence)
     {
         SyntaxNode operatorNode = new SyntaxNode(parser.Current);
-        operatorNode.Position = precedence;
+        operatorNode.Precedence = precedence;
         parser.MoveNext();
         SyntaxNode right = ParseExpressionNode(parser, rule, false, null);
         return AttachRightAssociativeOperand(operatorNode, left, right);
@@ -1566,16 +1566,16 @@ internal static class SyntaxNodeParser
         container.Right = operatorNode;
         // The operator binds no tighter than the latest one, so it walks up to the first ancestor
         // with higher precedence. Running out of ancestors makes it the new root.
-        if (operatorNode.Position <= current.Position)
+        if (operatorNode.Precedence <= current.Precedence)
         {
-            while (current.Alternative != null && operatorNode.Position <= current.Position)
+            while (current.ParentOperator != null && operatorNode.Precedence <= current.Precedence)
             {
-                current = current.Alternative;
+                current = current.ParentOperator;
             }
 
             // After the loop, current is the last operator the new one may not sit under; its
-            // Alternative is where the splice happens.
-            current = current.Alternative;
+            // ParentOperator is where the splice happens.
+            current = current.ParentOperator;
             if (current == null)
             {
                 operatorNode.Body = container.Operand;
@@ -1584,10 +1584,10 @@ internal static class SyntaxNodeParser
             }
         }
 
-        operatorNode.Alternative = current;
+        operatorNode.ParentOperator = current;
         operatorNode.Body = current.Expression;
         current.Expression = operatorNode;
-        operatorNode.Body.Alternative = operatorNode;
+        operatorNode.Body.ParentOperator = operatorNode;
         return container;
     }
 

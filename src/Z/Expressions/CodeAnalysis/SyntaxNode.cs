@@ -15,8 +15,8 @@ namespace Z.Expressions.CodeAnalysis
         internal bool IsComplete;
         internal SyntaxKind Kind;
         internal SyntaxNode Expression;
-        internal SyntaxNode Alternative;
-        internal int Position;
+        internal SyntaxNode ParentOperator;
+        internal int Precedence;
         internal SyntaxNode Body;
         internal SyntaxNode Operand;
         internal Z.Expressions.CodeAnalysis.CSharp.TokenInfo Token;
@@ -55,7 +55,7 @@ namespace Z.Expressions.CodeAnalysis
         {
             return new SyntaxNode(this.Kind)
             {
-                Arguments = this.Arguments, Target = this.Target, Left = this.Left, Right = this.Right, Condition = this.Condition, IsConsumed = this.IsConsumed, IsComplete = this.IsComplete, Kind = this.Kind, Expression = this.Expression, Alternative = this.Alternative, Position = this.Position, Body = this.Body, Operand = this.Operand, Token = this.Token, Parent = this.Parent, CompiledExpression = this.CompiledExpression, Rewriter = this.Rewriter, IsNullable = this.IsNullable
+                Arguments = this.Arguments, Target = this.Target, Left = this.Left, Right = this.Right, Condition = this.Condition, IsConsumed = this.IsConsumed, IsComplete = this.IsComplete, Kind = this.Kind, Expression = this.Expression, ParentOperator = this.ParentOperator, Precedence = this.Precedence, Body = this.Body, Operand = this.Operand, Token = this.Token, Parent = this.Parent, CompiledExpression = this.CompiledExpression, Rewriter = this.Rewriter, IsNullable = this.IsNullable
             };
         }
         /// <summary>
@@ -67,7 +67,7 @@ namespace Z.Expressions.CodeAnalysis
         {
             return new SyntaxNode(this.Kind)
             {
-                Arguments = this.Arguments == null ? null : new System.Collections.Generic.List<SyntaxNode>(this.Arguments), Target = this.Target, Left = this.Left, Right = this.Right, Condition = this.Condition, IsConsumed = this.IsConsumed, IsComplete = this.IsComplete, Kind = this.Kind, Expression = this.Expression == null ? null : this.Expression.CloneWithArguments(), Alternative = this.Alternative, Position = this.Position, Body = this.Body == null ? null : this.Body.CloneWithArguments(), Operand = this.Operand, Token = this.Token, Parent = this.Parent, CompiledExpression = this.CompiledExpression, Rewriter = this.Rewriter, IsNullable = this.IsNullable
+                Arguments = this.Arguments == null ? null : new System.Collections.Generic.List<SyntaxNode>(this.Arguments), Target = this.Target, Left = this.Left, Right = this.Right, Condition = this.Condition, IsConsumed = this.IsConsumed, IsComplete = this.IsComplete, Kind = this.Kind, Expression = this.Expression == null ? null : this.Expression.CloneWithArguments(), ParentOperator = this.ParentOperator, Precedence = this.Precedence, Body = this.Body == null ? null : this.Body.CloneWithArguments(), Operand = this.Operand, Token = this.Token, Parent = this.Parent, CompiledExpression = this.CompiledExpression, Rewriter = this.Rewriter, IsNullable = this.IsNullable
             };
         }
         /// <summary>
