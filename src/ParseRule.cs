@@ -9,35 +9,35 @@ using System.Linq;
 /// </summary>
 internal class ParseRule
 {
-    internal Action<ValueHolder<SyntaxParser, SyntaxNode>> validators;
-    internal bool isLeading;
-    internal bool isTrailing;
-    internal bool isEnabled;
+    internal Action<ValueHolder<SyntaxParser, SyntaxNode>> stopChecks;
+    internal bool inParameterList;
+    internal bool inGenericArguments;
+    internal bool inInitializer;
 
     internal static ParseRule ForKinds(params SyntaxKind[] kinds)
     {
-        ParseRule mode = new ParseRule();
+        ParseRule rule = new ParseRule();
         // Lists of one to three kinds are checked with direct comparisons, and longer lists fall
         // back to Any. The result is the same for every length.
         if (kinds.Length == 1)
         {
             // Each validator is added with +=, so a rule could hold several. All of them would
             // run, and a later match would overwrite Tag.
-            mode.validators += w =>
+            rule.stopChecks += holder =>
                     {
-                        if (w.Value.IsCurrentKind(kinds[0]))
+                        if (holder.Value.IsCurrentKind(kinds[0]))
                         {
-                            w.Tag = SyntaxNodeParser.ParseNoOperand(w.Value);
-                            w.HasValue = true;
+                            holder.Tag = SyntaxNodeParser.ParseNoOperand(holder.Value);
+                            holder.HasValue = true;
                         }
                     };
         }
         else if (kinds.Length == 2)
         {
-            mode.validators += w => {
-                if ((w.Value.IsCurrentKind(kinds[0]) || w.Value.IsCurrentKind(kinds[1]))) {
-                    w.Tag = SyntaxNodeParser.ParseNoOperand(w.Value);
-                    w.HasValue = true;
+            rule.stopChecks += holder => {
+                if (holder.Value.IsCurrentKind(kinds[0]) || holder.Value.IsCurrentKind(kinds[1])) {
+                    holder.Tag = SyntaxNodeParser.ParseNoOperand(holder.Value);
+                    holder.HasValue = true;
                     return;
                 }
                 return;
@@ -45,10 +45,10 @@ internal class ParseRule
         }
         else if (kinds.Length == 3)
         {
-            mode.validators += w => {
-                if (w.Value.IsCurrentKind(kinds[0]) || w.Value.IsCurrentKind(kinds[1]) || w.Value.IsCurrentKind(kinds[2])) {
-                    w.Tag = SyntaxNodeParser.ParseNoOperand(w.Value);
-                    w.HasValue = true;
+            rule.stopChecks += holder => {
+                if (holder.Value.IsCurrentKind(kinds[0]) || holder.Value.IsCurrentKind(kinds[1]) || holder.Value.IsCurrentKind(kinds[2])) {
+                    holder.Tag = SyntaxNodeParser.ParseNoOperand(holder.Value);
+                    holder.HasValue = true;
                     return;
                 }
                 return;
@@ -56,16 +56,16 @@ internal class ParseRule
         }
         else
         {
-            mode.validators += w => {
-                if (kinds.Any(new Func<SyntaxKind, bool>(w.Value.IsCurrentKind))) {
-                    w.Tag = SyntaxNodeParser.ParseNoOperand(w.Value);
-                    w.HasValue = true;
+            rule.stopChecks += holder => {
+                if (kinds.Any(holder.Value.IsCurrentKind)) {
+                    holder.Tag = SyntaxNodeParser.ParseNoOperand(holder.Value);
+                    holder.HasValue = true;
                     return;
                 }
                 return;
             };
         }
-        return mode;
+        return rule;
     }
 
     /// <summary>
@@ -74,15 +74,15 @@ internal class ParseRule
     /// </summary>
     internal static ParseRule When(Func<SyntaxParser, bool> func)
     {
-        ParseRule mode = new ParseRule();
-        mode.validators += w => {
-            if (func(w.Value)) {
-                w.Tag = SyntaxNodeParser.ParseNoOperand(w.Value);
-                w.HasValue = true;
+        ParseRule rule = new ParseRule();
+        rule.stopChecks += holder => {
+            if (func(holder.Value)) {
+                holder.Tag = SyntaxNodeParser.ParseNoOperand(holder.Value);
+                holder.HasValue = true;
                 return;
             }
             return;
         };
-        return mode;
+        return rule;
     }
 }

@@ -172,10 +172,10 @@ internal static class SyntaxNodeParser
 
         // Custom validators on the rule may claim the current token. If they set a value, their
         // node (Tag) is returned without normal parsing.
-        if (rule != null && rule.validators != null)
+        if (rule != null && rule.stopChecks != null)
         {
             ValueHolder<SyntaxParser, SyntaxNode> holder = new ValueHolder<SyntaxParser, SyntaxNode> { Value = parser };
-            rule.validators.Invoke(holder);
+            rule.stopChecks.Invoke(holder);
             if (holder.HasValue)
             {
                 return holder.Tag;
@@ -496,10 +496,10 @@ internal static class SyntaxNodeParser
 
                 if (parser.IsCurrentKind(SyntaxKind.OpenBraceToken))
                 {
-                    // isEnabled marks this block as an object or collection initializer. Its
+                    // inInitializer marks this block as an object or collection initializer. Its
                     // braces then parse as anonymous bodies, not statement blocks.
                     ParseRule initializerRule = new ParseRule();
-                    initializerRule.isEnabled = true;
+                    initializerRule.inInitializer = true;
                     ParseBlockBody(parser, initializerRule, result);
                 }
 
@@ -678,9 +678,9 @@ internal static class SyntaxNodeParser
                 break;
 
             case SyntaxKind.ColonToken:
-                if (rule != null && rule.isLeading)
+                if (rule != null && rule.inParameterList)
                 {
-                    // With isLeading (set for parameter lists), ':' is a right-associative binary
+                    // With inParameterList (set for parameter lists), ':' is a right-associative binary
                     // operator, as in named arguments "f(name: value)". Elsewhere it is a leaf
                     // taken after an operand, ending a label.
                     result = ParseRightAssociativeBinary(parser, null, left, 2);
@@ -754,9 +754,9 @@ internal static class SyntaxNodeParser
                     dotToken.Kind = SyntaxKind.SimpleMemberAccessExpression;
                 }
 
-                // Inside a generic argument list (isTrailing) a dotted name cannot be a generic
+                // Inside a generic argument list (inGenericArguments) a dotted name cannot be a generic
                 // method call, so it stays member access.
-                if (rule != null && rule.isTrailing && parser.Current.Kind == SyntaxKind.MethodGenericAccessExpression)
+                if (rule != null && rule.inGenericArguments && parser.Current.Kind == SyntaxKind.MethodGenericAccessExpression)
                 {
                     parser.Current.Kind = SyntaxKind.SimpleMemberAccessExpression;
                 }
@@ -853,7 +853,7 @@ internal static class SyntaxNodeParser
                 break;
 
             case SyntaxKind.OpenBraceToken:
-                if (rule != null && rule.isEnabled)
+                if (rule != null && rule.inInitializer)
                 {
                     // In an initializer, "{n}" with a single number inside is a placeholder
                     // parameter; any other brace group is an anonymous body.
@@ -1682,7 +1682,7 @@ internal static class SyntaxNodeParser
         {
             parser.Expect(SyntaxKind.OpenBraceToken, false);
             ParseRule innerRule = null;
-            if (rule != null && rule.isEnabled && node.Kind == SyntaxKind.NewKeyword)
+            if (rule != null && rule.inInitializer && node.Kind == SyntaxKind.NewKeyword)
             {
                 innerRule = rule;
             }
@@ -1755,7 +1755,7 @@ internal static class SyntaxNodeParser
     {
         parser.Expect(SyntaxKind.LessThanToken, false);
         ParseRule argumentRule = ParseRule.ForKinds(new SyntaxKind[] { SyntaxKind.GreaterThanToken });
-        argumentRule.isTrailing = true;
+        argumentRule.inGenericArguments = true;
         List<SyntaxNode> arguments = ParseExpressionList(parser, argumentRule);
         if (arguments.Count > 1)
         {
@@ -1807,12 +1807,12 @@ internal static class SyntaxNodeParser
     }
 
     /// <summary>
-    /// Parameters are parsed with isLeading, so "name: value" forms are allowed inside.
+    /// Parameters are parsed with inParameterList, so "name: value" forms are allowed inside.
     /// </summary>
     internal static void ParseParameterList(SyntaxParser parser, ParseRule rule, SyntaxNode node)
     {
         parser.Expect(SyntaxKind.OpenParenToken, false);
-        List<SyntaxNode> arguments = ParseExpressionList(parser, new ParseRule { isLeading = true });
+        List<SyntaxNode> arguments = ParseExpressionList(parser, new ParseRule { inParameterList = true });
         if (arguments.Count > 1)
         {
             throw SyntaxErrors.CreateUnexpectedTokenError("Unsupported parameter list at position {1} near \"{2}\".", node.Token);

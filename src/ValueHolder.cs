@@ -1,5 +1,5 @@
 /// <summary>
-/// Plain mutable holder; HasValue separates an unset Value from one set to default.
+/// Plain mutable holder; HasValue tells whether Tag has been set.
 /// </summary>
 internal class ValueHolder<T0, T1>
 {
