@@ -81,10 +81,10 @@ internal static class ErrorFactory
         // startIndex 30, length is 10. A startIndex past sb.Length makes length negative and
         // ToString throws.
         int length = Math.Min(25, sb.Length - startIndex);
-        string s = sb.ToString(startIndex, length);
+        string nearText = sb.ToString(startIndex, length);
         // Every template fills {0} token, {1} position, {2} excerpt and {3} inner message;
         // templates that skip an index just ignore it. Quotes are escaped because the excerpt
         // appears inside quoted text.
-        return new EvalException(string.Format(message, token, startIndex, s.Replace("\"", "\\\""), innerException == null ? "" : innerException.Message)) { NearText = s.Replace("\"", "\\\""), StartPosition = startIndex, Token = token };
+        return new EvalException(string.Format(message, token, startIndex, nearText.Replace("\"", "\\\""), innerException == null ? "" : innerException.Message)) { NearText = nearText.Replace("\"", "\\\""), StartPosition = startIndex, Token = token };
     }
 }

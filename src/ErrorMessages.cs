@@ -121,14 +121,14 @@ internal class ErrorMessages
         };
     }
 
-    internal static EvalException CreateFormattedError(string message, string param1, Type type, SyntaxNode syntaxNode)
+    internal static EvalException CreateFormattedError(string message, string operatorText, Type type, SyntaxNode syntaxNode)
     {
-        return CreateEvalException(string.Format(message, param1, TypeReflectionExtensions.GetCSharpTypeName(type)), syntaxNode);
+        return CreateEvalException(string.Format(message, operatorText, TypeReflectionExtensions.GetCSharpTypeName(type)), syntaxNode);
     }
 
-    internal static EvalException CreateFormattedErrorWithTypes(string message, string param1, Type param2, Type param3, SyntaxNode syntaxNode)
+    internal static EvalException CreateFormattedErrorWithTypes(string message, string operatorText, Type leftType, Type rightType, SyntaxNode syntaxNode)
     {
-        return CreateEvalException(string.Format(message, param1, TypeReflectionExtensions.GetCSharpTypeName(param2), TypeReflectionExtensions.GetCSharpTypeName(param3)), syntaxNode);
+        return CreateEvalException(string.Format(message, operatorText, TypeReflectionExtensions.GetCSharpTypeName(leftType), TypeReflectionExtensions.GetCSharpTypeName(rightType)), syntaxNode);
     }
 
     internal static bool RequireExpression(Expression expression, SyntaxNode syntaxNode)

@@ -69,16 +69,16 @@ internal static class SyntaxErrors
         return BuildError(message, text, "", startPosition, null);
     }
 
-    internal static EvalException BuildError(string message, StringBuilder text, string _token, int startPosition, Exception inner = null)
+    internal static EvalException BuildError(string message, StringBuilder text, string token, int startPosition, Exception inner = null)
     {
         // At most 25 characters after startPosition are shown. For example, a 30-character text
         // with startPosition 20 gives 10. If startPosition is greater than the text length, the
         // length is negative and ToString throws.
         int length = Math.Min(25, text.Length - startPosition);
-        string temp = text.ToString(startPosition, length);
+        string nearText = text.ToString(startPosition, length);
         // NearText and Token hold the same values that went into the message, so callers can read
         // them without parsing the string. Token is kept as given, so quotes are escaped only when
         // the caller escaped them.
-        return new EvalException(string.Format(message, _token, startPosition, temp.Replace("\"", "\\\""), inner != null ? inner.Message : "")) { NearText = temp.Replace("\"", "\\\""), StartPosition = startPosition, Token = _token };
+        return new EvalException(string.Format(message, token, startPosition, nearText.Replace("\"", "\\\""), inner != null ? inner.Message : "")) { NearText = nearText.Replace("\"", "\\\""), StartPosition = startPosition, Token = token };
     }
 }

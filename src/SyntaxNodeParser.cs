@@ -1688,8 +1688,8 @@ internal static class SyntaxNodeParser
             }
 
             node.Target = new SyntaxNode(SyntaxKind.BodyContainer, ParseExpressionList(parser, innerRule));
-            // The 'true' passed to Expect differs from the opening call. Since Expect's code is
-            // not shown, only the difference is stated.
+            // Unlike the opening brace, which was checked above, a missing closing brace
+            // throws.
             parser.Expect(SyntaxKind.CloseBraceToken, true);
             return;
         }

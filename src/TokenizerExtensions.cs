@@ -1320,9 +1320,9 @@ internal static class TokenizerExtensions
             // stays Literal, because the lookup included the '@'.
             if (currentIndex + 1 < source.Length && (source[currentIndex + 1] == '_' || source[currentIndex + 1] >= 'a' && source[currentIndex + 1] <= 'z' || source[currentIndex + 1] >= 'A' && source[currentIndex + 1] <= 'Z'))
             {
-                var tmp2 = source.ReadIdentifier(currentIndex);
-                if (tmp2 != null) tmp2.Value = tmp2.Value.Substring(1);
-                token = tmp2 ?? source.ReadOperatorOrPunctuation(currentIndex);
+                var identifier = source.ReadIdentifier(currentIndex);
+                if (identifier != null) identifier.Value = identifier.Value.Substring(1);
+                token = identifier ?? source.ReadOperatorOrPunctuation(currentIndex);
             }
             else
             {

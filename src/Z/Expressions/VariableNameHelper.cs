@@ -66,14 +66,14 @@ namespace Z.Expressions {
 
             // Invalid names are collected first because the dictionary cannot be changed while its
             // keys are enumerated.
-            var initiaLparameterNames = new List<string>();
+            var invalidNames = new List<string>();
             foreach (var parameterName in parameterTypes.Keys) {
                 if (!IsValidIdentifier(parameterName)) {
-                    initiaLparameterNames.Add(parameterName);
+                    invalidNames.Add(parameterName);
                 }
             }
 
-            foreach (var invalidName in initiaLparameterNames) {
+            foreach (var invalidName in invalidNames) {
                 // Matching uses the trimmed name, but the dictionary entries and the alias map use
                 // the untrimmed key.
                 var name = invalidName.Trim();
