@@ -63,23 +63,23 @@ internal class ErrorMessages
     {
         var result = new EvalException(message);
 
-        var tempSyntaxNode = syntaxNode;
-        if (tempSyntaxNode != null)
+        var tokenNode = syntaxNode;
+        if (tokenNode != null)
         {
             var found = false;
-            while (tempSyntaxNode.Token == null && !found)
+            while (tokenNode.Token == null && !found)
             {
-                if (tempSyntaxNode.Expression != null) tempSyntaxNode = tempSyntaxNode.Expression;
-                else if (tempSyntaxNode.Body != null) tempSyntaxNode = tempSyntaxNode.Body;
-                else if (tempSyntaxNode.Arguments != null && tempSyntaxNode.Arguments.Count > 0) tempSyntaxNode = tempSyntaxNode.Arguments[0];
-                else if (tempSyntaxNode.Right != null && !ReferenceEquals(tempSyntaxNode.Right, tempSyntaxNode)) tempSyntaxNode = tempSyntaxNode.Right;
+                if (tokenNode.Expression != null) tokenNode = tokenNode.Expression;
+                else if (tokenNode.Body != null) tokenNode = tokenNode.Body;
+                else if (tokenNode.Arguments != null && tokenNode.Arguments.Count > 0) tokenNode = tokenNode.Arguments[0];
+                else if (tokenNode.Right != null && !ReferenceEquals(tokenNode.Right, tokenNode)) tokenNode = tokenNode.Right;
                 else found = true;
             }
         }
 
-        if (tempSyntaxNode?.Token != null)
+        if (tokenNode?.Token != null)
         {
-            result = CreateErrorWithContext(message + ". The error occurred for expression \"{0}\" at position {1} near \"{2}\".", tempSyntaxNode);
+            result = CreateErrorWithContext(message + ". The error occurred for expression \"{0}\" at position {1} near \"{2}\".", tokenNode);
         }
 
         return result;

@@ -1,9 +1,9 @@
 /// <summary>
 /// Plain mutable holder; HasValue tells whether Tag has been set.
 /// </summary>
-internal class ValueHolder<T0, T1>
+internal class ValueHolder<TValue, TTag>
 {
-    internal T0 Value;
+    internal TValue Value;
     internal bool HasValue;
-    internal T1 Tag;
+    internal TTag Tag;
 }

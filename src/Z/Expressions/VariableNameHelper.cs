@@ -91,7 +91,7 @@ namespace Z.Expressions {
                 var i = 0;
                 List<TokenInfo> tokens = null;
                 var tokenizeFailed = false;
-                bool? isStringExist = null;
+                bool? hasQuotes = null;
 
                 while (i != -1) {
                     i = code.IndexOf(name, i, StringComparison.Ordinal);
@@ -103,13 +103,13 @@ namespace Z.Expressions {
                                             || (!char.IsLetterOrDigit(code[i + name.Length]) && code[i + name.Length] != '_');
 
                         if (isStartBoundary && isEndBoundary) {
-                            if (!isStringExist.HasValue) {
+                            if (!hasQuotes.HasValue) {
                                 // This is computed once per name, and tokenizing happens only when
                                 // a quote exists.
-                                isStringExist = code.Contains('\'') || code.Contains('"');
+                                hasQuotes = code.Contains('\'') || code.Contains('"');
                             }
 
-                            if (isStringExist.Value && tokens == null && !tokenizeFailed) {
+                            if (hasQuotes.Value && tokens == null && !tokenizeFailed) {
                                 try {
                                     // Each replacement clears this list, so the code is tokenized
                                     // again and the offsets match its current text.
@@ -123,7 +123,7 @@ namespace Z.Expressions {
                             }
 
                             TokenInfo tokenFound = null;
-                            if (isStringExist.Value && !tokenizeFailed) {
+                            if (hasQuotes.Value && !tokenizeFailed) {
                                 // This finds the last token that starts at or before the match,
                                 // which is the token containing it.
                                 tokenFound = tokens.Where(p => p.Offset <= i).OrderBy(p => p.Offset).LastOrDefault();
