@@ -4,8 +4,8 @@ using System;
 using System.Linq;
 
 /// <summary>
-/// A rule holds a delegate that parses a single operand when the current token matches. On a match
-/// it stores the node in Tag and sets HasValue, and on no match it leaves the holder unchanged.
+/// A rule holds stop checks. When one matches the current token, it stores ParseNoOperand's null in
+/// Tag and sets HasValue, so the expression ends there; on no match it leaves the holder unchanged.
 /// </summary>
 internal class ParseRule
 {

@@ -725,7 +725,7 @@ internal static class SyntaxNodeParser
                         if (!result.IsNumberList && followsNumber && parser.Current != null && parser.Current.Kind == SyntaxKind.Number)
                         {
                             result.IsNumberList = true;
-                            result.OriginalToken = parser.Current;
+                            result.NumberListToken = parser.Current;
                         }
 
                         SyntaxNode item = ParseExpressionNode(parser, rule, false, null);
@@ -1428,9 +1428,9 @@ internal static class SyntaxNodeParser
                 value += parser.Current.Value;
                 parser.Advance();
                 value += parser.Current.Value;
-                int index = parser.Current.EndIndex;
+                int endIndex = parser.Current.EndIndex;
                 parser.Advance();
-                result = new SyntaxNode(new TokenInfo(SyntaxKind.ParameterExpression, value, text, offset, index));
+                result = new SyntaxNode(new TokenInfo(SyntaxKind.ParameterExpression, value, text, offset, endIndex));
                 break;
             }
 
@@ -1953,7 +1953,7 @@ internal static class SyntaxNodeParser
         // rejected. The error uses the token recorded for it.
         if (expressions.Any(IsCompleteComma))
         {
-            TokenInfo token = expressions.First(IsMarkedComma).OriginalToken;
+            TokenInfo token = expressions.First(IsMarkedComma).NumberListToken;
             throw SyntaxErrors.CreateTokenError("Unexpected general error occured with token \"{0}\" at position {1} near \"{2}\". See inner exception: {3}", ",", token);
         }
 

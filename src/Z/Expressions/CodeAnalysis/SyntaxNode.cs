@@ -25,7 +25,7 @@ namespace Z.Expressions.CodeAnalysis
         internal System.Func<SyntaxNode, SyntaxNode> Rewriter;
         internal bool IsNullable;
         internal bool IsNumberList;
-        internal Z.Expressions.CodeAnalysis.CSharp.TokenInfo OriginalToken;
+        internal Z.Expressions.CodeAnalysis.CSharp.TokenInfo NumberListToken;
         internal SyntaxNode(SyntaxKind kind)
         {
             this.Kind = kind;
@@ -49,7 +49,7 @@ namespace Z.Expressions.CodeAnalysis
         }
         /// <summary>
         /// Shallow copy: children, Arguments and Parent are shared with the source. IsNumberList and
-        /// OriginalToken are not copied and start at their defaults.
+        /// NumberListToken are not copied and start at their defaults.
         /// </summary>
         public SyntaxNode Clone()
         {
