@@ -152,7 +152,7 @@ namespace Z.Expressions.CodeAnalysis.CSharp
                 throw SyntaxErrors.CreateUnexpectedTokenError("Unexpected parser end  with unresolved token left \"{0}\" at position {1} near \"{2}\".", Current);
             }
             // The root token spans the whole text, from offset 0 to Text.Length.
-            return new SyntaxNode(SyntaxKind.Root, statements) { Token = new TokenInfo(SyntaxKind.Root, (string)null, Text, 0, Text.Length) };
+            return new SyntaxNode(SyntaxKind.Root, statements) { Token = new TokenInfo(SyntaxKind.Root, null, Text, 0, Text.Length) };
         }
 
         internal TokenInfo PeekNext()
