@@ -16,7 +16,7 @@ namespace Z.Expressions.CodeAnalysis.CSharp
             SyntaxParser clone = new SyntaxParser(Options, Text.ToString()) { Position = Position };
             // Tokens are rebuilt one by one because ParseNodes and Tokenize change Kind in place;
             // sharing instances would let one parser's relabelling show up in the other.
-            clone.Tokens = Tokens.Select(t => new TokenInfo(t.Kind, t.Value, t.ParserText, t.Offset, t.Index) { Lexeme = t.Lexeme, TriviaKind = t.TriviaKind }).ToArray();
+            clone.Tokens = Tokens.Select(t => new TokenInfo(t.Kind, t.Value, t.ParserText, t.Offset, t.EndIndex) { Prefix = t.Prefix, SuffixKind = t.SuffixKind }).ToArray();
             // Position is -1 before the first Advance, and this index would throw there, so clones
             // are only valid after parsing has begun.
             clone.Current = clone.Tokens[clone.Position];
@@ -144,7 +144,7 @@ namespace Z.Expressions.CodeAnalysis.CSharp
             if (Options.ForceCharAsString)
                 Tokens.Where(t => t.Kind == SyntaxKind.Char).ToList().ForEach(t => t.Kind = SyntaxKind.String);
             Advance();
-            List<SyntaxNode> statements = ExpressionParser2.ParseExpressionList(this, null);
+            List<SyntaxNode> statements = SyntaxNodeParser.ParseExpressionList(this, null);
             // A token still current after the expression list means input remained that no rule
             // consumed.
             if (Current != null)
@@ -152,7 +152,7 @@ namespace Z.Expressions.CodeAnalysis.CSharp
                 throw SyntaxErrors.CreateUnexpectedTokenError("Unexpected parser end  with unresolved token left \"{0}\" at position {1} near \"{2}\".", Current);
             }
             // The root token spans the whole text, from offset 0 to Text.Length.
-            return new SyntaxNode(SyntaxKind.Root, statements) { Token = new TokenInfo(SyntaxKind.Root, (string)null, Text, 0, Text.Length) };
+            return new SyntaxNode(SyntaxKind.Root, statements) { Token = new TokenInfo(SyntaxKind.Root, null, Text, 0, Text.Length) };
         }
 
         internal TokenInfo PeekNext()

@@ -12,7 +12,7 @@ using Z.Expressions.CodeAnalysis.CSharp;
 /// operator once its right side is known. ParseExpressionNode loops over those calls and applies
 /// the pending rewriters at the end.
 /// </summary>
-internal static class ExpressionParser2
+internal static class SyntaxNodeParser
 {
     internal static SyntaxNode GetFirstChainNode(SyntaxNode root)
     {
@@ -172,10 +172,10 @@ internal static class ExpressionParser2
 
         // Custom validators on the rule may claim the current token. If they set a value, their
         // node (Tag) is returned without normal parsing.
-        if (rule != null && rule.validators != null)
+        if (rule != null && rule.stopChecks != null)
         {
             ValueHolder<SyntaxParser, SyntaxNode> holder = new ValueHolder<SyntaxParser, SyntaxNode> { Value = parser };
-            rule.validators.Invoke(holder);
+            rule.stopChecks.Invoke(holder);
             if (holder.HasValue)
             {
                 return holder.Tag;
@@ -417,7 +417,7 @@ internal static class ExpressionParser2
                 }
 
                 // An if that appears as a statement ends the surrounding expression without a ';'.
-                result.IsConstant = isStatement;
+                result.IsComplete = isStatement;
                 break;
 
             case SyntaxKind.InKeyword:
@@ -496,10 +496,10 @@ internal static class ExpressionParser2
 
                 if (parser.IsCurrentKind(SyntaxKind.OpenBraceToken))
                 {
-                    // isEnabled marks this block as an object or collection initializer. Its
+                    // inInitializer marks this block as an object or collection initializer. Its
                     // braces then parse as anonymous bodies, not statement blocks.
                     ParseRule initializerRule = new ParseRule();
-                    initializerRule.isEnabled = true;
+                    initializerRule.inInitializer = true;
                     ParseBlockBody(parser, initializerRule, result);
                 }
 
@@ -678,9 +678,9 @@ internal static class ExpressionParser2
                 break;
 
             case SyntaxKind.ColonToken:
-                if (rule != null && rule.isLeading)
+                if (rule != null && rule.inParameterList)
                 {
-                    // With isLeading (set for parameter lists), ':' is a right-associative binary
+                    // With inParameterList (set for parameter lists), ':' is a right-associative binary
                     // operator, as in named arguments "f(name: value)". Elsewhere it is a leaf
                     // taken after an operand, ending a label.
                     result = ParseRightAssociativeBinary(parser, null, left, 2);
@@ -705,27 +705,27 @@ internal static class ExpressionParser2
                     result = new SyntaxNode(SyntaxKind.CommaContainer, new List<SyntaxNode> { left });
                     if (left != null)
                     {
-                        left.IsNegated = true;
+                        left.IsConsumed = true;
                     }
 
                     bool followsNumber = false;
                     while (parser.IsCurrentKind(SyntaxKind.CommaToken))
                     {
                         // Records whether the comma directly follows a number. "1, 2" then marks
-                        // the container IsCached and keeps the second number's token.
+                        // the container IsNumberList and keeps the second number's token.
                         // ParseExpressionList uses that to reject such a list, reporting that
                         // token's position.
-                        if (!result.IsCached && parser.Position > 0)
+                        if (!result.IsNumberList && parser.Position > 0)
                         {
                             TokenInfo previousToken = parser.PeekAt(-2);
                             followsNumber = previousToken != null && previousToken.Kind == SyntaxKind.Number;
                         }
 
                         parser.Advance();
-                        if (!result.IsCached && followsNumber && parser.Current != null && parser.Current.Kind == SyntaxKind.Number)
+                        if (!result.IsNumberList && followsNumber && parser.Current != null && parser.Current.Kind == SyntaxKind.Number)
                         {
-                            result.IsCached = true;
-                            result.OriginalToken = parser.Current;
+                            result.IsNumberList = true;
+                            result.NumberListToken = parser.Current;
                         }
 
                         SyntaxNode item = ParseExpressionNode(parser, rule, false, null);
@@ -754,9 +754,9 @@ internal static class ExpressionParser2
                     dotToken.Kind = SyntaxKind.SimpleMemberAccessExpression;
                 }
 
-                // Inside a generic argument list (isTrailing) a dotted name cannot be a generic
+                // Inside a generic argument list (inGenericArguments) a dotted name cannot be a generic
                 // method call, so it stays member access.
-                if (rule != null && rule.isTrailing && parser.Current.Kind == SyntaxKind.MethodGenericAccessExpression)
+                if (rule != null && rule.inGenericArguments && parser.Current.Kind == SyntaxKind.MethodGenericAccessExpression)
                 {
                     parser.Current.Kind = SyntaxKind.SimpleMemberAccessExpression;
                 }
@@ -853,7 +853,7 @@ internal static class ExpressionParser2
                 break;
 
             case SyntaxKind.OpenBraceToken:
-                if (rule != null && rule.isEnabled)
+                if (rule != null && rule.inInitializer)
                 {
                     // In an initializer, "{n}" with a single number inside is a placeholder
                     // parameter; any other brace group is an anonymous body.
@@ -1172,12 +1172,12 @@ internal static class ExpressionParser2
                 result = ParseRightAssociativeBinary(parser, rule, left, 2);
                 break;
 
-            // Position 2 gives the ternary the precedence of assignment-like right-associative
+            // Precedence 2 gives the ternary the precedence of assignment-like right-associative
             // operators. The true branch is parsed up to ':'; the false branch is parsed as the
             // right operand, so nested ternaries group to the right.
             case SyntaxKind.ConditionalExpression:
             {
-                SyntaxNode questionNode = new SyntaxNode(parser.Current) { Position = 2 };
+                SyntaxNode questionNode = new SyntaxNode(parser.Current) { Precedence = 2 };
                 parser.MoveNext();
                 SyntaxNode whenTrue = ParseExpressionNode(parser, ParseRule.ForKinds(new SyntaxKind[] { SyntaxKind.ColonToken }), false, null);
                 parser.RequireCurrentKind(SyntaxKind.ColonToken, () => SyntaxErrors.CreateUnexpectedTokenError("Missing colon operator ':' for ternary expression at position {1} near \"{2}\".", parser.Current));
@@ -1185,7 +1185,7 @@ internal static class ExpressionParser2
                 result = AttachRightAssociativeOperand(questionNode, left, branches);
                 // Marks the condition as consumed so ParseExpressionNode does not report it as a
                 // stray operand.
-                left.IsNegated = true;
+                left.IsConsumed = true;
                 break;
             }
 
@@ -1356,7 +1356,7 @@ internal static class ExpressionParser2
 
                 method.Kind = parser.Current.Kind;
                 parser.Current.Kind = SyntaxKind.OpenParenToken;
-                left.IsNegated = true;
+                left.IsConsumed = true;
                 ParseArgumentList(parser, rule, method);
                 break;
             }
@@ -1428,9 +1428,9 @@ internal static class ExpressionParser2
                 value += parser.Current.Value;
                 parser.Advance();
                 value += parser.Current.Value;
-                int index = parser.Current.Index;
+                int endIndex = parser.Current.EndIndex;
                 parser.Advance();
-                result = new SyntaxNode(new TokenInfo(SyntaxKind.ParameterExpression, value, text, offset, index));
+                result = new SyntaxNode(new TokenInfo(SyntaxKind.ParameterExpression, value, text, offset, endIndex));
                 break;
             }
 
@@ -1444,21 +1444,21 @@ internal static class ExpressionParser2
     /// <summary>
     /// Binary operators cannot bind yet because the right operand is not parsed. The operator is
     /// returned as a PendingExpression, and ParseExpressionNode calls the rewriter with the right
-    /// operand later. precedence is stored in Position; a higher value binds tighter (3 for ||, 12
+    /// operand later. precedence is stored in Precedence; a higher value binds tighter (3 for ||, 12
     /// for *).
     /// </summary>
     internal static SyntaxNode ParseBinaryExpression(SyntaxParser parser, ParseRule rule, SyntaxNode left, int precedence)
     {
-        SyntaxNode operatorNode = new SyntaxNode(parser.Current) { Position = precedence };
+        SyntaxNode operatorNode = new SyntaxNode(parser.Current) { Precedence = precedence };
         parser.MoveNext();
         return new SyntaxNode(SyntaxKind.PendingExpression) { Rewriter = right => BindBinaryOperator(operatorNode, left, right) };
     }
 
     /// <summary>
     /// Builds or extends a BinaryContainer. In the container, Operand holds the root operator and Right
-    /// holds the most recently added operator. Each operator's Alternative points to its parent
+    /// holds the most recently added operator. Each operator's ParentOperator points to its parent
     /// operator, or, on an operand, to the operator that owns it. Because rewriters run right to
-    /// left, the new operator is inserted into an existing chain by walking up Alternative links
+    /// left, the new operator is inserted into an existing chain by walking up ParentOperator links
     /// while its precedence is lower.
     /// </summary>
     internal static SyntaxNode BindBinaryOperator(SyntaxNode operatorNode, SyntaxNode left, SyntaxNode right)
@@ -1474,7 +1474,7 @@ internal static class ExpressionParser2
         }
 
         operatorNode.Expression = left;
-        left.IsNegated = true;
+        left.IsConsumed = true;
         SyntaxNode container;
         // The right operand is a plain node, so this starts a new chain whose root and latest
         // operator are both this operator.
@@ -1483,7 +1483,7 @@ internal static class ExpressionParser2
             container = new SyntaxNode(SyntaxKind.BinaryContainer) { Operand = operatorNode, Right = operatorNode };
             operatorNode.Left = container;
             operatorNode.Body = right;
-            right.Alternative = operatorNode;
+            right.ParentOperator = operatorNode;
             return container;
         }
 
@@ -1494,9 +1494,9 @@ internal static class ExpressionParser2
         // A strictly-lower comparison keeps operators of equal precedence left-associative. For "a
         // - b - c", the second '-' is added first; the first '-' then stops at it and takes over
         // its left operand, giving (a - b) - c.
-        while (current != null && operatorNode.Position < current.Position)
+        while (current != null && operatorNode.Precedence < current.Precedence)
         {
-            current = current.Alternative;
+            current = current.ParentOperator;
         }
 
         // The new operator binds looser than everything in the chain, so it becomes the new root
@@ -1505,16 +1505,16 @@ internal static class ExpressionParser2
         {
             operatorNode.Body = container.Operand;
             container.Operand = operatorNode;
-            operatorNode.Body.Alternative = operatorNode;
+            operatorNode.Body.ParentOperator = operatorNode;
         }
         else
         {
             // Splices the new operator under current. It takes current's left operand as its right
             // side and becomes current's left operand.
-            operatorNode.Alternative = current;
+            operatorNode.ParentOperator = current;
             operatorNode.Body = current.Expression;
             current.Expression = operatorNode;
-            operatorNode.Body.Alternative = operatorNode;
+            operatorNode.Body.ParentOperator = operatorNode;
         }
 
         return container;
@@ -1527,7 +1527,7 @@ internal static class ExpressionParser2
     internal static SyntaxNode ParseRightAssociativeBinary(SyntaxParser parser, ParseRule rule, SyntaxNode left, int precedence)
     {
         SyntaxNode operatorNode = new SyntaxNode(parser.Current);
-        operatorNode.Position = precedence;
+        operatorNode.Precedence = precedence;
         parser.MoveNext();
         SyntaxNode right = ParseExpressionNode(parser, rule, false, null);
         return AttachRightAssociativeOperand(operatorNode, left, right);
@@ -1550,7 +1550,7 @@ internal static class ExpressionParser2
         }
 
         operatorNode.Expression = left;
-        left.IsNegated = true;
+        left.IsConsumed = true;
         SyntaxNode container;
         if (right.Kind != SyntaxKind.BinaryContainer)
         {
@@ -1566,16 +1566,16 @@ internal static class ExpressionParser2
         container.Right = operatorNode;
         // The operator binds no tighter than the latest one, so it walks up to the first ancestor
         // with higher precedence. Running out of ancestors makes it the new root.
-        if (operatorNode.Position <= current.Position)
+        if (operatorNode.Precedence <= current.Precedence)
         {
-            while (current.Alternative != null && operatorNode.Position <= current.Position)
+            while (current.ParentOperator != null && operatorNode.Precedence <= current.Precedence)
             {
-                current = current.Alternative;
+                current = current.ParentOperator;
             }
 
             // After the loop, current is the last operator the new one may not sit under; its
-            // Alternative is where the splice happens.
-            current = current.Alternative;
+            // ParentOperator is where the splice happens.
+            current = current.ParentOperator;
             if (current == null)
             {
                 operatorNode.Body = container.Operand;
@@ -1584,10 +1584,10 @@ internal static class ExpressionParser2
             }
         }
 
-        operatorNode.Alternative = current;
+        operatorNode.ParentOperator = current;
         operatorNode.Body = current.Expression;
         current.Expression = operatorNode;
-        operatorNode.Body.Alternative = operatorNode;
+        operatorNode.Body.ParentOperator = operatorNode;
         return container;
     }
 
@@ -1682,14 +1682,14 @@ internal static class ExpressionParser2
         {
             parser.Expect(SyntaxKind.OpenBraceToken, false);
             ParseRule innerRule = null;
-            if (rule != null && rule.isEnabled && node.Kind == SyntaxKind.NewKeyword)
+            if (rule != null && rule.inInitializer && node.Kind == SyntaxKind.NewKeyword)
             {
                 innerRule = rule;
             }
 
             node.Target = new SyntaxNode(SyntaxKind.BodyContainer, ParseExpressionList(parser, innerRule));
-            // The 'true' passed to Expect differs from the opening call. Since Expect's code is
-            // not shown, only the difference is stated.
+            // Unlike the opening brace, which was checked above, a missing closing brace
+            // throws.
             parser.Expect(SyntaxKind.CloseBraceToken, true);
             return;
         }
@@ -1755,7 +1755,7 @@ internal static class ExpressionParser2
     {
         parser.Expect(SyntaxKind.LessThanToken, false);
         ParseRule argumentRule = ParseRule.ForKinds(new SyntaxKind[] { SyntaxKind.GreaterThanToken });
-        argumentRule.isTrailing = true;
+        argumentRule.inGenericArguments = true;
         List<SyntaxNode> arguments = ParseExpressionList(parser, argumentRule);
         if (arguments.Count > 1)
         {
@@ -1807,12 +1807,12 @@ internal static class ExpressionParser2
     }
 
     /// <summary>
-    /// Parameters are parsed with isLeading, so "name: value" forms are allowed inside.
+    /// Parameters are parsed with inParameterList, so "name: value" forms are allowed inside.
     /// </summary>
     internal static void ParseParameterList(SyntaxParser parser, ParseRule rule, SyntaxNode node)
     {
         parser.Expect(SyntaxKind.OpenParenToken, false);
-        List<SyntaxNode> arguments = ParseExpressionList(parser, new ParseRule { isLeading = true });
+        List<SyntaxNode> arguments = ParseExpressionList(parser, new ParseRule { inParameterList = true });
         if (arguments.Count > 1)
         {
             throw SyntaxErrors.CreateUnexpectedTokenError("Unsupported parameter list at position {1} near \"{2}\".", node.Token);
@@ -1843,7 +1843,7 @@ internal static class ExpressionParser2
 
     /// <summary>
     /// Parses a possibly dotted, possibly generic type or name. Any '?' after a segment is consumed
-    /// and marks the node IsRewritten, meaning nullable.
+    /// and sets IsNullable on the node.
     /// </summary>
     internal static SyntaxNode ParseDottedName(SyntaxParser parser, ParseRule rule)
     {
@@ -1851,7 +1851,7 @@ internal static class ExpressionParser2
         if (parser.Current.Kind == SyntaxKind.QuestionToken)
         {
             parser.MoveNext();
-            node.IsRewritten = true;
+            node.IsNullable = true;
         }
 
         while (parser.IsCurrentKind(SyntaxKind.DotToken))
@@ -1861,7 +1861,7 @@ internal static class ExpressionParser2
             if (parser.Current.Kind == SyntaxKind.QuestionToken)
             {
                 parser.MoveNext();
-                node.IsRewritten = true;
+                node.IsNullable = true;
             }
         }
 
@@ -1888,7 +1888,7 @@ internal static class ExpressionParser2
     internal static SyntaxNode ConsumeSemicolon(SyntaxParser parser, SyntaxNode node)
     {
         parser.Expect(SyntaxKind.SemicolonToken, false);
-        node.IsConstant = true;
+        node.IsComplete = true;
         return node;
     }
 
@@ -1897,8 +1897,8 @@ internal static class ExpressionParser2
     /// </summary>
     internal static SyntaxNode MarkStatementComplete(SyntaxParser parser, SyntaxNode node)
     {
-        node.IsNegated = true;
-        node.IsConstant = true;
+        node.IsConsumed = true;
+        node.IsComplete = true;
         return node;
     }
 
@@ -1910,7 +1910,7 @@ internal static class ExpressionParser2
     {
         if (node != null)
         {
-            node.IsNegated = true;
+            node.IsConsumed = true;
         }
         else
         {
@@ -1918,7 +1918,7 @@ internal static class ExpressionParser2
         }
 
         parser.MoveNext();
-        node.IsConstant = true;
+        node.IsComplete = true;
         return node;
     }
 
@@ -1953,7 +1953,7 @@ internal static class ExpressionParser2
         // rejected. The error uses the token recorded for it.
         if (expressions.Any(IsCompleteComma))
         {
-            TokenInfo token = expressions.First(IsMarkedComma).OriginalToken;
+            TokenInfo token = expressions.First(IsMarkedComma).NumberListToken;
             throw SyntaxErrors.CreateTokenError("Unexpected general error occured with token \"{0}\" at position {1} near \"{2}\". See inner exception: {3}", ",", token);
         }
 
@@ -1961,7 +1961,7 @@ internal static class ExpressionParser2
     }
 
     /// <summary>
-    /// Drives ParseExpression until no token remains, the result is marked complete (IsConstant),
+    /// Drives ParseExpression until no token remains, the result is marked complete (IsComplete),
     /// or ParseExpression returns null. A null result after a non-null one means the operand before
     /// it is finished. Binary operators leave a pending node and reset current to null, so the next
     /// call parses the right operand with no left side.
@@ -2009,7 +2009,7 @@ internal static class ExpressionParser2
                 pendingRewriters.Clear();
                 allowStatement = true;
             }
-            else if (previous != null && !previous.IsNegated)
+            else if (previous != null && !previous.IsConsumed)
             {
                 throw SyntaxErrors.CreateUnexpectedTokenError("Unexpected unhandled expression \"{0}\" at position {1} near \"{2}\".", previous.Token ?? current.Token);
             }
@@ -2021,7 +2021,7 @@ internal static class ExpressionParser2
                     break;
                 }
 
-                if (current.IsConstant)
+                if (current.IsComplete)
                 {
                     break;
                 }
@@ -2035,9 +2035,9 @@ internal static class ExpressionParser2
 
         // At end of input a top-level statement counts as terminated even without ';'. Callers
         // such as ParseExpressionList rely on that to stop.
-        if (!parser.HasCurrent && isStatement && current != null && !current.IsConstant)
+        if (!parser.HasCurrent && isStatement && current != null && !current.IsComplete)
         {
-            current.IsConstant = true;
+            current.IsComplete = true;
         }
 
         // Rewriters still pending when the loop exits (e.g. at end of input) must run here, or the
@@ -2068,7 +2068,7 @@ internal static class ExpressionParser2
         if (operand != null)
         {
             node.Expression = operand;
-            operand.IsNegated = true;
+            operand.IsConsumed = true;
         }
 
         return node;
@@ -2110,7 +2110,7 @@ internal static class ExpressionParser2
         }
 
         operatorNode.Left = container;
-        operand.IsNegated = true;
+        operand.IsConsumed = true;
         return container;
     }
 
@@ -2160,7 +2160,7 @@ internal static class ExpressionParser2
         {
             container = new SyntaxNode(SyntaxKind.UnaryContainer) { Target = operand, Expression = new SyntaxNode(SyntaxKind.ExpressionContainer, new List<SyntaxNode> { operatorNode }) };
             operatorNode.Left = container;
-            operatorNode.IsNegated = true;
+            operatorNode.IsConsumed = true;
         }
 
         return container;
@@ -2197,9 +2197,9 @@ internal static class ExpressionParser2
 
     private static bool IsCompleteComma(SyntaxNode node)
     {
-        if (node.Kind == SyntaxKind.CommaContainer && node.IsConstant)
+        if (node.Kind == SyntaxKind.CommaContainer && node.IsComplete)
         {
-            return node.IsCached;
+            return node.IsNumberList;
         }
 
         return false;
@@ -2207,9 +2207,9 @@ internal static class ExpressionParser2
 
     private static bool IsMarkedComma(SyntaxNode node)
     {
-        if (node.Kind == SyntaxKind.CommaContainer && node.IsConstant)
+        if (node.Kind == SyntaxKind.CommaContainer && node.IsComplete)
         {
-            return node.IsCached;
+            return node.IsNumberList;
         }
 
         return false;
