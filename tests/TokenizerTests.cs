@@ -33,7 +33,7 @@ namespace Z.Expressions.Tests
             Assert.Equal(SyntaxKind.NumberUL, tokens[6].SuffixKind);
             Assert.Equal("0xFF", tokens[6].ToString());
 
-            // Offset and Index are the first and last characters of the token in the text.
+            // Offset and EndIndex are the first and last characters of the token in the text.
             Assert.Equal(2, tokens[1].Offset);
             Assert.Equal(3, tokens[1].EndIndex);
             Assert.Equal(code.IndexOf("0xFFUL"), tokens[6].Offset);
