@@ -151,7 +151,7 @@ static internal class ExpressionCompiler
                 if (assemblies.Count == 0)
                     assemblies = AppDomain.CurrentDomain.GetAssemblies();
 
-                List<Type> allUsableTypes = AssemblyTypeLoader2.LoadTypes(assemblies);
+                List<Type> allUsableTypes = LoadableTypeCollector.LoadTypes(assemblies);
 
                 // These types are left out because their short names would shadow common names in
                 // the alias table; for example, a type whose Name is "List" would replace the list
@@ -738,13 +738,13 @@ static internal class ExpressionCompiler
                 foreach (KeyValuePair<string, Type> item in parameterTypes)
                 {
                     Type type = item.Value;
-                    if (TypeExtensions2.GetImplementedInterfaces(type).Contains(typeof(IDynamicMetaObjectProvider)) == false)
+                    if (InterfaceAndTypeCodeExtensions.GetImplementedInterfaces(type).Contains(typeof(IDynamicMetaObjectProvider)) == false)
                     {
                         if ((!types.Contains(type)))
                         {
                             types.Add(type);
 
-                            if (TypeExtensions2.GetTypeCodeOf(type) == TypeCode.Object)
+                            if (InterfaceAndTypeCodeExtensions.GetTypeCodeOf(type) == TypeCode.Object)
                             {
                                 InternalResolveTypeMember(scope, parameterTypes, item.Key, item.Value, hashIgnorePropertyNames);
                             }
@@ -818,7 +818,7 @@ static internal class ExpressionCompiler
         if (parameterTypes.Count > 0 && hasBlock)
         {
             KeyValuePair<string, Type> item = parameterTypes.First();
-            if (TypeExtensions2.GetTypeCodeOf(item.Value) == TypeCode.Object)
+            if (InterfaceAndTypeCodeExtensions.GetTypeCodeOf(item.Value) == TypeCode.Object)
             {
                 InternalResolveTypeMember(scope, parameterTypes, item.Key, item.Value);
             }
@@ -874,7 +874,7 @@ static internal class ExpressionCompiler
         if (parameterTypes.Count > 0)
         {
             KeyValuePair<string, Type> item = parameterTypes.First();
-            if (TypeExtensions2.GetTypeCodeOf(item.Value) == TypeCode.Object)
+            if (InterfaceAndTypeCodeExtensions.GetTypeCodeOf(item.Value) == TypeCode.Object)
             {
                 InternalResolveTypeMember(scope, parameterTypes, item.Key, item.Value);
             }
@@ -909,10 +909,10 @@ static internal class ExpressionCompiler
 
         if (scope.IncludeMemberFromAllParameters == false)
         {
-            if (parameterTypes.Count == 1 && TypeExtensions2.GetImplementedInterfaces(parameterTypes.First().Value).Contains(typeof(IDynamicMetaObjectProvider)) == false)
+            if (parameterTypes.Count == 1 && InterfaceAndTypeCodeExtensions.GetImplementedInterfaces(parameterTypes.First().Value).Contains(typeof(IDynamicMetaObjectProvider)) == false)
             {
                 KeyValuePair<string, Type> item = parameterTypes.First();
-                if (TypeExtensions2.GetTypeCodeOf(item.Value) == TypeCode.Object)
+                if (InterfaceAndTypeCodeExtensions.GetTypeCodeOf(item.Value) == TypeCode.Object)
                 {
                     InternalResolveTypeMember(scope, parameterTypes, item.Key, item.Value);
                 }
@@ -929,13 +929,13 @@ static internal class ExpressionCompiler
                 foreach (KeyValuePair<string, Type> item in parameterTypes)
                 {
                     Type type = item.Value;
-                    if (TypeExtensions2.GetImplementedInterfaces(type).Contains(typeof(IDynamicMetaObjectProvider)) == false)
+                    if (InterfaceAndTypeCodeExtensions.GetImplementedInterfaces(type).Contains(typeof(IDynamicMetaObjectProvider)) == false)
                     {
                         if ((!types.Contains(type)))
                         {
                             types.Add(type);
 
-                            if (TypeExtensions2.GetTypeCodeOf(type) == TypeCode.Object)
+                            if (InterfaceAndTypeCodeExtensions.GetTypeCodeOf(type) == TypeCode.Object)
                             {
                                 InternalResolveTypeMember(scope, parameterTypes, item.Key, item.Value, hashIgnorePropertyNames);
                             }
@@ -972,20 +972,20 @@ static internal class ExpressionCompiler
         // Members of the first parameter are reachable by name when it is the only non-dynamic
         // parameter, or in block mode. With several parameters, each object parameter exposes only
         // the names that no other parameter shares.
-        if ((parameterTypes.Count == 1 && TypeExtensions2.GetImplementedInterfaces(parameterTypes.First().Value).Contains(typeof(IDynamicMetaObjectProvider)) == false)
+        if ((parameterTypes.Count == 1 && InterfaceAndTypeCodeExtensions.GetImplementedInterfaces(parameterTypes.First().Value).Contains(typeof(IDynamicMetaObjectProvider)) == false)
             || (parameterTypes.Count > 0 && hasBlock))
         {
             KeyValuePair<string, Type> item = parameterTypes.First();
-            if (TypeExtensions2.GetTypeCodeOf(item.Value) == TypeCode.Object)
+            if (InterfaceAndTypeCodeExtensions.GetTypeCodeOf(item.Value) == TypeCode.Object)
             {
                 InternalResolveTypeMember(scope, parameterTypes, item.Key, item.Value);
             }
         }
         else if (parameterTypes.Count > 1)
         {
-            if (parameterTypes.Where(o => TypeExtensions2.GetImplementedInterfaces(o.Value).Contains(typeof(IDynamicMetaObjectProvider)) == false && TypeExtensions2.GetTypeCodeOf(o.Value) == TypeCode.Object).Count() > 0)
+            if (parameterTypes.Where(o => InterfaceAndTypeCodeExtensions.GetImplementedInterfaces(o.Value).Contains(typeof(IDynamicMetaObjectProvider)) == false && InterfaceAndTypeCodeExtensions.GetTypeCodeOf(o.Value) == TypeCode.Object).Count() > 0)
             {
-                List<KeyValuePair<string, Type>> complexParameters = parameterTypes.Where(o => TypeExtensions2.GetImplementedInterfaces(o.Value).Contains(typeof(IDynamicMetaObjectProvider)) == false && TypeExtensions2.GetTypeCodeOf(o.Value) == TypeCode.Object).ToList();
+                List<KeyValuePair<string, Type>> complexParameters = parameterTypes.Where(o => InterfaceAndTypeCodeExtensions.GetImplementedInterfaces(o.Value).Contains(typeof(IDynamicMetaObjectProvider)) == false && InterfaceAndTypeCodeExtensions.GetTypeCodeOf(o.Value) == TypeCode.Object).ToList();
                 List<Tuple<Type, HashSet<string>, HashSet<string>>> staticRegisteredTypes = InternalGetMemberFromTypes(complexParameters.Select(o => o.Value).ToList());
 
                 // Nothing is exposed when the same type appears twice, because

@@ -204,7 +204,7 @@ namespace Z.Expressions
         {
             var result = true;
 
-            foreach (var type in AssemblyTypeLoader2
+            foreach (var type in LoadableTypeCollector
                 .LoadTypes(AppDomain.CurrentDomain.GetAssemblies())
                 .Where(q => q.Namespace == name)
                 .ToList())

@@ -93,7 +93,7 @@ namespace Z.Expressions
         {
             // Matches the namespace exactly, so types in nested namespaces are not included. This
             // differs from RegisterNamespace, which matches by prefix.
-            var types = AssemblyTypeLoader2.LoadTypes(AppDomain.CurrentDomain.GetAssemblies()).Where(x => x.Namespace == name).ToList();
+            var types = LoadableTypeCollector.LoadTypes(AppDomain.CurrentDomain.GetAssemblies()).Where(x => x.Namespace == name).ToList();
 
             if (types.Count > 0)
             {
@@ -362,7 +362,7 @@ namespace Z.Expressions
         {
             var assemblies = AppDomain.CurrentDomain.GetAssemblies();
             // Skips mscorlib and dynamic assemblies, and keeps only public top-level types.
-            var types = AssemblyTypeLoader2.LoadTypes(assemblies).Where(x => x.Assembly.GetName().Name != "mscorlib" && x.Assembly.IsDynamic == false && x.IsPublic).ToArray();
+            var types = LoadableTypeCollector.LoadTypes(assemblies).Where(x => x.Assembly.GetName().Name != "mscorlib" && x.Assembly.IsDynamic == false && x.IsPublic).ToArray();
             RegisterType(types);
 
             return this;

@@ -228,7 +228,7 @@ namespace Z.Expressions
         {
             // Every type in the loaded assemblies whose namespace matches exactly is unregistered;
             // nested namespaces are not included, and with no match nothing changes.
-            var types = AssemblyTypeLoader2.LoadTypes(System.AppDomain.CurrentDomain.GetAssemblies()).Where(x => x.Namespace == name).ToList();
+            var types = LoadableTypeCollector.LoadTypes(System.AppDomain.CurrentDomain.GetAssemblies()).Where(x => x.Namespace == name).ToList();
 
             if (types.Count > 0)
             {

@@ -4,9 +4,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 
-#region TypeExtensions2
+#region InterfaceAndTypeCodeExtensions
 
-internal static class TypeExtensions2 {
+internal static class InterfaceAndTypeCodeExtensions {
     public static Type[] GetImplementedInterfaces(this Type @this) {
         return @this.GetInterfaces();
     }

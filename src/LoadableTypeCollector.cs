@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 
-#region AssemblyTypeLoader2
+#region LoadableTypeCollector
 
-internal static class AssemblyTypeLoader2 {
+internal static class LoadableTypeCollector {
     public static List<Type> LoadTypes(IEnumerable<Assembly> assemblies) {
         var types = new List<Type>();
 
