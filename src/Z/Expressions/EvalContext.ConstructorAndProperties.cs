@@ -26,7 +26,7 @@ namespace Z.Expressions
         /// </summary>
         internal ConcurrentDictionary<string, object> localCache = new ConcurrentDictionary<string, object>();
 
-        private bool isActive = true;
+        private bool useSmartTypeResolution = true;
 
         /// <summary>
         /// Initializes a new instance of the <see cref="EvalContext" /> class.
@@ -186,8 +186,8 @@ namespace Z.Expressions
         /// </summary>
         public bool UseLocalCache
         {
-            get { return disposed; }
-            set { disposed = value; }
+            get { return useLocalCache; }
+            set { useLocalCache = value; }
         }
 
         /// <summary>
@@ -204,8 +204,8 @@ namespace Z.Expressions
         /// <value>true if the parameter member can be access directly without defining the proxy object first, false otherwise.</value>
         public bool IncludeMemberFromAllParameters
         {
-            get { return allowStatic; }
-            set { allowStatic = value; }
+            get { return includeMemberFromAllParameters; }
+            set { includeMemberFromAllParameters = value; }
         }
 
         /// <summary>
@@ -217,13 +217,13 @@ namespace Z.Expressions
         /// </summary>
         public bool UseSmartExecuteParameterResolution
         {
-            get { return allowInstance; }
-            set { allowInstance = value; }
+            get { return useSmartExecuteParameterResolution; }
+            set { useSmartExecuteParameterResolution = value; }
         }
         public bool UseShortCacheKey
         {
-            get { return allowVirtual; }
-            set { allowVirtual = value; }
+            get { return useShortCacheKey; }
+            set { useShortCacheKey = value; }
         }
 
         public List<string> DynamicMemberNames

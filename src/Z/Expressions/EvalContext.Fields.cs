@@ -14,13 +14,13 @@ namespace Z.Expressions
         /// </summary>
         internal static EvalContext DefaultInstance;
 
-        // Each field backs the property of EvalContext.6.cs or EvalContext.7.cs that reads it;
-        // several names differ from their property's, so go by the property.
-        private bool disposed;
+        // Each field backs the property that reads it, in EvalContext.Properties.cs or
+        // EvalContext.ConstructorAndProperties.cs.
+        private bool useLocalCache;
         private ConcurrentDictionary<string, ConcurrentDictionary<MethodInfo, byte>> aliasExtensionMethods;
-        private bool allowStatic;
-        private bool allowInstance;
-        private bool allowVirtual;
+        private bool includeMemberFromAllParameters;
+        private bool useSmartExecuteParameterResolution;
+        private bool useShortCacheKey;
         private List<string> dynamicMemberNames;
         private ConcurrentDictionary<string, ConstantExpression> aliasGlobalConstants;
         private ConcurrentDictionary<string, object> aliasGlobalVariables;
@@ -28,10 +28,10 @@ namespace Z.Expressions
         private ConcurrentDictionary<Guid, Dictionary<string, object>> aliasDictionaryGlobalVariables;
         private ConcurrentDictionary<string, object> aliasLocalVariables;
         private ConcurrentDictionary<string, Expression> aliasGlobalExpressionVariables;
-        private ConcurrentDictionary<string, Tuple<List<MethodInfo>, Expression>> extensionMethodCache;
+        private ConcurrentDictionary<string, Tuple<List<MethodInfo>, Expression>> aliasGlobalMethodVariables;
         private ConcurrentDictionary<string, string> aliasNameMap;
-        private ConcurrentDictionary<string, ConcurrentDictionary<MemberInfo, byte>> memberCache;
         private ConcurrentDictionary<string, ConcurrentDictionary<MemberInfo, byte>> aliasStaticMembers;
+        private ConcurrentDictionary<string, ConcurrentDictionary<MemberInfo, byte>> aliasMembers;
         private ConcurrentDictionary<string, Tuple<Type, string, bool, List<ZedParameterInfo>>> addMethodOverloads;
         private ConcurrentDictionary<string, Type> typeAliasMap;
         private ConcurrentDictionary<Assembly, Assembly> autoAddAssemblyMap;
@@ -41,21 +41,21 @@ namespace Z.Expressions
         private List<ParameterExpression> lastCompiledParams;
         private bool constantFoldingDisabled;
         private BindingFlags bindingFlags;
-        private int? maxDepth;
-        private bool allowDynamic;
+        private int? maxLoopIteration;
+        private bool forceIncludeInstanceMethodFromParameter;
         private string cacheKeyPrefixValue;
-        private bool allowNonPublic;
-        private bool allowNulls;
+        private bool useCache;
+        private bool useCaretForExponent;
         private bool retryOnMissingTypes;
         private bool autoAddMissing;
         private bool safeModeEnabled;
-        private bool allowCoercion;
-        private bool allowGenerics;
-        private bool allowNumericCoercion;
-        private bool allowImplicitConversion;
+        private bool disableAutoReplaceDictionaryKey;
+        private bool useTypeBeforeDynamic;
+        private bool disableDynamicResolution;
+        private bool forceObjectAsDynamic;
         private bool allowAddSubtractCollection;
         private bool forceCharAsStringFlag;
-        private bool allowCompilerServices;
+        private bool useEqualsAssignmentAsEqualsOperator;
         private Func<object, string, object> dynamicMissingValueFactory;
         private Action<VariableFactoryArgument> variableFactory;
         private DefaultNumberType defaultNumberKind;

@@ -15,10 +15,8 @@ namespace Z.Expressions
         /// <value>The alias global method variables.</value>
         public ConcurrentDictionary<string, Tuple<List<MethodInfo>, Expression>> AliasGlobalMethodVariables
         {
-            // The property and its backing field carry different names; assigning null here is
-            // done by Dispose, so callers must not rely on a non-null table after disposal.
-            get { return extensionMethodCache; }
-            set { extensionMethodCache = value; }
+            get { return aliasGlobalMethodVariables; }
+            set { aliasGlobalMethodVariables = value; }
         }
 
         /// <summary>Gets or sets the alias names.</summary>
@@ -35,11 +33,8 @@ namespace Z.Expressions
         /// <value>The alias static members.</value>
         public ConcurrentDictionary<string, ConcurrentDictionary<MemberInfo, byte>> AliasStaticMembers
         {
-            // AliasStaticMembers is backed by memberCache while AliasMembers is backed by
-            // aliasStaticMembers; the names are crossed, so go by the property when changing
-            // either one.
-            get { return memberCache; }
-            set { memberCache = value; }
+            get { return aliasStaticMembers; }
+            set { aliasStaticMembers = value; }
         }
 
         /// <summary>
@@ -50,8 +45,8 @@ namespace Z.Expressions
         {
             // The byte value in the inner dictionary is unused payload; the inner
             // ConcurrentDictionary serves as a thread-safe set of MemberInfo.
-            get { return aliasStaticMembers; }
-            set { aliasStaticMembers = value; }
+            get { return aliasMembers; }
+            set { aliasMembers = value; }
         }
 
         /// <summary>
@@ -148,10 +143,9 @@ namespace Z.Expressions
         /// <value>Number of maximum loop.</value>
         public int? MaxLoopIteration
         {
-            // Null means no limit is stored here; a value counts loop iterations, not nesting
-            // depth, despite the field it is kept in.
-            get { return maxDepth; }
-            set { maxDepth = value; }
+            // Null means no limit; a value counts loop iterations, not nesting depth.
+            get { return maxLoopIteration; }
+            set { maxLoopIteration = value; }
         }
 
         /// <summary>
@@ -183,10 +177,8 @@ namespace Z.Expressions
         /// <value>True if force include instance method with parameter, false if not.</value>
         public bool ForceIncludeInstanceMethodFromParameter
         {
-            // The backing field name differs from the property meaning; rely on the property name
-            // and its summary.
-            get { return allowDynamic; }
-            set { allowDynamic = value; }
+            get { return forceIncludeInstanceMethodFromParameter; }
+            set { forceIncludeInstanceMethodFromParameter = value; }
         }
 
         /// <summary>
@@ -204,10 +196,8 @@ namespace Z.Expressions
         /// <value>True if use cache, false if not.</value>
         public bool UseCache
         {
-            // UseCache is stored in a field whose name does not match the property; read and write
-            // it only through this property.
-            get { return allowNonPublic; }
-            set { allowNonPublic = value; }
+            get { return useCache; }
+            set { useCache = value; }
         }
 
         /// <summary>
@@ -218,8 +208,8 @@ namespace Z.Expressions
         {
             // True maps the ^ operator to Math.Pow; false keeps it as a binary XOR, so flipping
             // this changes the meaning of already written expressions.
-            get { return allowNulls; }
-            set { allowNulls = value; }
+            get { return useCaretForExponent; }
+            set { useCaretForExponent = value; }
         }
 
         /// <summary>
@@ -236,8 +226,8 @@ namespace Z.Expressions
         /// <value>True if use smart type resolution, false if not.</value>
         public bool UseSmartTypeResolution
         {
-            get { return isActive; }
-            set { isActive = value; }
+            get { return useSmartTypeResolution; }
+            set { useSmartTypeResolution = value; }
         }
 
         /// <summary>Gets or sets a value indicating whether the automatic add missing type.</summary>
@@ -260,8 +250,8 @@ namespace Z.Expressions
         /// <value>True if disable automatic replace dictionary key, false if not.</value>
         public bool DisableAutoReplaceDictionaryKey
         {
-            get { return allowCoercion; }
-            set { allowCoercion = value; }
+            get { return disableAutoReplaceDictionaryKey; }
+            set { disableAutoReplaceDictionaryKey = value; }
         }
 
         /// <summary>
@@ -270,24 +260,24 @@ namespace Z.Expressions
         /// <value>True if use smart dynamic resolution, false if not.</value>
         public bool UseTypeBeforeDynamic
         {
-            get { return allowGenerics; }
-            set { allowGenerics = value; }
+            get { return useTypeBeforeDynamic; }
+            set { useTypeBeforeDynamic = value; }
         }
 
         /// <summary>Gets or sets a value indicating whether the disable dynamic resolution.</summary>
         /// <value>True if disable dynamic resolution, false if not.</value>
         public bool DisableDynamicResolution
         {
-            get { return allowNumericCoercion; }
-            set { allowNumericCoercion = value; }
+            get { return disableDynamicResolution; }
+            set { disableDynamicResolution = value; }
         }
 
         /// <summary>Gets or sets a value indicating whether the force object as dynamic.</summary>
         /// <value>True if force object as dynamic, false if not.</value>
         public bool ForceObjectAsDynamic
         {
-            get { return allowImplicitConversion; }
-            set { allowImplicitConversion = value; }
+            get { return forceObjectAsDynamic; }
+            set { forceObjectAsDynamic = value; }
         }
 
         /// <summary>Gets or sets a value indicating whether the allow add subtract operator to collection.</summary>
@@ -310,8 +300,8 @@ namespace Z.Expressions
         /// <value>True if use equals assignment as equals operator, false if not.</value>
         public bool UseEqualsAssignmentAsEqualsOperator
         {
-            get { return allowCompilerServices; }
-            set { allowCompilerServices = value; }
+            get { return useEqualsAssignmentAsEqualsOperator; }
+            set { useEqualsAssignmentAsEqualsOperator = value; }
         }
 
         /// <summary>Gets or sets the factory used to get a value when a dynamic member is missing.</summary>
