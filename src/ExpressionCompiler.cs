@@ -16,20 +16,20 @@ using System.Reflection;
 /// </summary>
 static internal class ExpressionCompiler
 {
-    internal const string ExpandoPrefix = "zzzexpando;";
+    internal const string ExpandoPrefix = CompilerManager.ZzzExpandoPrefix;
 
-    private static readonly PropertyInfo InternalPropertyGetter = typeof(IDictionary).GetProperty("Item", new Type[] { typeof(string) });
+    private static readonly PropertyInfo DictionaryIndexer = typeof(IDictionary).GetProperty("Item", new Type[] { typeof(string) });
 
     /// <summary>
     /// Compile dynamic L-ambda
     /// ex: x => x + 10
     /// </summary>
-    /// <typeparam name="T0"></typeparam>
+    /// <typeparam name="TDelegate"></typeparam>
     /// <param name="parameterKind">The parameter type</param>
     /// <param name="isLinq">Specified if we compile code extra LINQ method (AsQueyrable, ToList, etc...)</param>
     /// <param name="disableDynamicResolution">Disable on the fly dynamic resolution</param>
     /// <returns>The compiled delegate</returns>
-    internal static T0 CompileWithCache<T0>(EvalContext context, string code, System.Collections.Generic.IDictionary<string, Type> parameterTypes, System.Type returnType, EvalCompilerParameterKind parameterKind, bool isBlock = false, bool isLinq = false, bool disableDynamicResolution = false)
+    internal static TDelegate CompileWithCache<TDelegate>(EvalContext context, string code, System.Collections.Generic.IDictionary<string, Type> parameterTypes, System.Type returnType, EvalCompilerParameterKind parameterKind, bool isBlock = false, bool isLinq = false, bool disableDynamicResolution = false)
     {
         if (isLinq)
         {
@@ -47,7 +47,7 @@ static internal class ExpressionCompiler
         context.MissingTypes = null;
 
         // The key is built only when caching is on; otherwise it stays empty and is never read.
-        var cacheKey = context.UseCache ? BuildCacheKey(context, typeof(T0), code, parameterTypes, parameterKind, isLinq) : "";
+        var cacheKey = context.UseCache ? BuildCacheKey(context, typeof(TDelegate), code, parameterTypes, parameterKind, isLinq) : "";
 
         if (context.UseCache)
         {
@@ -55,7 +55,7 @@ static internal class ExpressionCompiler
 
             if (cacheDelegate != null)
             {
-                return (T0)cacheDelegate;
+                return (TDelegate)cacheDelegate;
             }
         }
 
@@ -97,7 +97,7 @@ static internal class ExpressionCompiler
         {
             try
             {
-                var compiled = CompileExpression<T0>(context, code, parameterTypes, returnType, parameterKind, scope, cacheKey, isBlock, isLinq);
+                var compiled = CompileExpression<TDelegate>(context, code, parameterTypes, returnType, parameterKind, scope, cacheKey, isBlock, isLinq);
 
                 context.UsedTypes = scope.UsedTypes.ToList();
 
@@ -174,7 +174,7 @@ static internal class ExpressionCompiler
 
                 // The retry passes an empty cache key, because a delegate compiled against every
                 // loaded type must not be cached under the key of the normal settings.
-                var compiled = CompileExpression<T0>(context, code, parameterTypes, returnType, parameterKind, scope, "", isBlock, isLinq);
+                var compiled = CompileExpression<TDelegate>(context, code, parameterTypes, returnType, parameterKind, scope, "", isBlock, isLinq);
 
                 context.UsedTypes = scope.UsedTypes.ToList();
 
@@ -211,7 +211,7 @@ static internal class ExpressionCompiler
         }
 
         // Without the retry options, a compile error propagates to the caller unchanged.
-        var compiled2 = CompileExpression<T0>(context, code, parameterTypes, returnType, parameterKind, scope, cacheKey, isBlock, isLinq);
+        var compiled2 = CompileExpression<TDelegate>(context, code, parameterTypes, returnType, parameterKind, scope, cacheKey, isBlock, isLinq);
 
         context.UsedTypes = scope.UsedTypes.ToList();
 
@@ -223,7 +223,7 @@ static internal class ExpressionCompiler
     /// stores the delegate in the cache when caching is on; an empty cache key is used by the retry
     /// path.
     /// </summary>
-    internal static T0 CompileExpression<T0>(EvalContext context, string code, System.Collections.Generic.IDictionary<string, Type> parameterTypes, System.Type returnType, EvalCompilerParameterKind parameterKind, ExpressionScope scope, string cacheKey, bool isBlock = false, bool isLinq = false)
+    internal static TDelegate CompileExpression<TDelegate>(EvalContext context, string code, System.Collections.Generic.IDictionary<string, Type> parameterTypes, System.Type returnType, EvalCompilerParameterKind parameterKind, ExpressionScope scope, string cacheKey, bool isBlock = false, bool isLinq = false)
     {
         Dictionary<string, string> aliasNames = new Dictionary<string, string>();
 
@@ -259,7 +259,7 @@ static internal class ExpressionCompiler
 
         // This must run after the expando entries are removed, so those pseudo entries are never
         // registered as compile types.
-        ValidateParameterTypes(scope, typeof(T0), parameterTypes);
+        RegisterParameterTypes(scope, typeof(TDelegate), parameterTypes);
 
         List<ParameterExpression> parameterExpressions = GetParameterExpressions(scope, parameterKind, parameterTypes, aliasNames, isBlock);
 
@@ -280,7 +280,7 @@ static internal class ExpressionCompiler
                 Type variableType = variable.Value != null ? variable.Value.GetType() : typeof(object);
                 scope.CreateLazyVariable(variable.Key, new Lazy<Expression>(() =>
                 {
-                    Expression result = Expression.Property(localVariable, InternalPropertyGetter, Expression.Constant(variable.Key));
+                    Expression result = Expression.Property(localVariable, DictionaryIndexer, Expression.Constant(variable.Key));
                     return result.Type != variableType ? Expression.Convert(result, variableType) : result;
                 }));
             }
@@ -298,7 +298,7 @@ static internal class ExpressionCompiler
                 scope.CreateLazyVariable(variable.Key, new Lazy<Expression>(() =>
                 {
                     ParameterExpression variableResult = scope.CreateVariable(variableType, variable.Key);
-                    Expression result = Expression.Property(localVariable, InternalPropertyGetter, Expression.Constant(variable.Key));
+                    Expression result = Expression.Property(localVariable, DictionaryIndexer, Expression.Constant(variable.Key));
                     result = result.Type != variableType ? Expression.Assign(variableResult, Expression.Convert(result, variableType)) : Expression.Assign(variableResult, result);
                     scope.Expressions.Add(Expression.Assign(variableResult, result));
                     return variableResult;
@@ -333,7 +333,7 @@ static internal class ExpressionCompiler
                             }
 
                             string key = aliasNames.TryGetValue(dictionary.Key, out string realKey) ? realKey : dictionary.Key;
-                            Expression result = Expression.Property(localVariable, InternalPropertyGetter, Expression.Constant(key));
+                            Expression result = Expression.Property(localVariable, DictionaryIndexer, Expression.Constant(key));
                             Type expressionTypeGlobalDic = dictionary.Value != null ? dictionary.Value.GetType() : returnTypeFromDictionary;
                             return result.Type != expressionTypeGlobalDic ? Expression.Convert(result, expressionTypeGlobalDic) : result;
                         }));
@@ -342,7 +342,7 @@ static internal class ExpressionCompiler
             }
         }
 
-        T0 compiledDelegate;
+        TDelegate compiledDelegate;
 
         try
         {
@@ -352,7 +352,7 @@ static internal class ExpressionCompiler
             // Compile throws.
             context.LastCompiledExpression = expression;
             context.LastCompiledParameterExpressions = parameterExpressions;
-            compiledDelegate = Expression.Lambda<T0>(expression, parameterExpressions).Compile();
+            compiledDelegate = Expression.Lambda<TDelegate>(expression, parameterExpressions).Compile();
         }
         catch (EvalException evalException)
         {
@@ -378,14 +378,14 @@ static internal class ExpressionCompiler
     /// compile types, unless they are already aliased by full name; in SafeMode nothing is
     /// registered.
     /// </summary>
-    private static void ValidateParameterTypes(ExpressionScope scope, Type returnType, IDictionary<string, Type> parameterTypes)
+    private static void RegisterParameterTypes(ExpressionScope scope, Type returnType, IDictionary<string, Type> parameterTypes)
     {
         if (scope.SafeMode == false)
         {
             if (scope.AliasTypes.ContainsKey(returnType.FullName) == false)
             {
                 scope.RegisterCompileType(returnType);
-                ValidateGenericType(scope, returnType, 0);
+                RegisterGenericArguments(scope, returnType, 0);
             }
 
             if (parameterTypes != null)
@@ -396,7 +396,7 @@ static internal class ExpressionCompiler
                         if (scope.AliasTypes.ContainsKey(item.Value.FullName) == false)
                         {
                             scope.RegisterCompileType(item.Value);
-                            ValidateGenericType(scope, item.Value, 0);
+                            RegisterGenericArguments(scope, item.Value, 0);
                         }
                     }
                 }
@@ -407,7 +407,7 @@ static internal class ExpressionCompiler
     /// Walks generic arguments recursively, so Dictionary&lt;string, List&lt;int&gt;&gt; registers
     /// string, List&lt;int&gt; and int. The walk stops after depth 10 to bound deeply nested types.
     /// </summary>
-    private static void ValidateGenericType(ExpressionScope scope, Type type, int depth)
+    private static void RegisterGenericArguments(ExpressionScope scope, Type type, int depth)
     {
         const int maxDepth = 10;
 
@@ -424,7 +424,7 @@ static internal class ExpressionCompiler
                 if (scope.AliasTypes.ContainsKey(genericArgument.FullName) == false)
                 {
                     scope.RegisterCompileType(genericArgument);
-                    ValidateGenericType(scope, genericArgument, depth + 1);
+                    RegisterGenericArguments(scope, genericArgument, depth + 1);
                 }
             }
         }
@@ -702,7 +702,7 @@ static internal class ExpressionCompiler
                 {
                     string key = aliasNames.TryGetValue(parameterType.Key, out string realKey) ? realKey : parameterType.Key;
                     ParameterExpression localVariable = scope.CreateVariable(parameterType.Value, key);
-                    Expression valueExpression = Expression.Property(parameter, InternalPropertyGetter, Expression.Constant(key));
+                    Expression valueExpression = Expression.Property(parameter, DictionaryIndexer, Expression.Constant(key));
                     valueExpression = valueExpression.Type != parameterType.Value ? Expression.Assign(localVariable, Expression.Convert(valueExpression, parameterType.Value)) : Expression.Assign(localVariable, valueExpression);
                     scope.Expressions.Add(Expression.Assign(localVariable, valueExpression));
                     return localVariable;
@@ -720,7 +720,7 @@ static internal class ExpressionCompiler
                 scope.CreateLazyVariable(parameterType.Key, new Lazy<Expression>(() =>
                 {
                     string key = aliasNames.TryGetValue(parameterType.Key, out string realKey) ? realKey : parameterType.Key;
-                    Expression valueExpression = Expression.Property(parameter, InternalPropertyGetter, Expression.Constant(key));
+                    Expression valueExpression = Expression.Property(parameter, DictionaryIndexer, Expression.Constant(key));
                     return valueExpression.Type != parameterType.Value ? Expression.Convert(valueExpression, parameterType.Value) : valueExpression;
                 }));
             }
@@ -767,15 +767,13 @@ static internal class ExpressionCompiler
         ParameterExpression parameter = scope.CreateParameter(typeof(IEnumerable));
         ParameterExpression localVariable = null;
         MethodCallExpression valueExpression = null;
-        BinaryExpression valueExpression2 = null;
 
         parameterExpressions.Add(parameter);
         localVariable = scope.CreateVariable(typeof(Dictionary<string, object>));
         // ResolveToParameterDictionary is found by name through reflection, so renaming it or
         // changing it from private static breaks every compile with this kind.
         valueExpression = Expression.Call(typeof(ExpressionCompiler).GetMethod("ResolveToParameterDictionary", BindingFlags.NonPublic | BindingFlags.Static), parameter);
-        valueExpression2 = Expression.Assign(localVariable, valueExpression);
-        scope.Expressions.Add(valueExpression2);
+        scope.Expressions.Add(Expression.Assign(localVariable, valueExpression));
 
         foreach (KeyValuePair<string, Type> parameterType in parameterTypes)
         {
@@ -783,7 +781,7 @@ static internal class ExpressionCompiler
             {
                 string key = aliasNames.TryGetValue(parameterType.Key, out string realKey) ? realKey : parameterType.Key;
                 ParameterExpression localVariableResult = scope.CreateVariable(parameterType.Value, key);
-                Expression valueExpressionResult = Expression.Property(localVariable, InternalPropertyGetter, Expression.Constant(key));
+                Expression valueExpressionResult = Expression.Property(localVariable, DictionaryIndexer, Expression.Constant(key));
                 valueExpressionResult = valueExpressionResult.Type != parameterType.Value ? Expression.Assign(localVariableResult, Expression.Convert(valueExpressionResult, parameterType.Value)) : Expression.Assign(localVariableResult, valueExpressionResult);
                 scope.Expressions.Add(Expression.Assign(localVariableResult, valueExpressionResult));
                 return localVariableResult;
@@ -808,7 +806,7 @@ static internal class ExpressionCompiler
 
                 // The name "{0}" is bound to the dictionary itself rather than to one of its
                 // entries.
-                Expression valueExpression = parameterType.Key == "{0}" ? parameter : Expression.Property(parameter, InternalPropertyGetter, Expression.Constant(key));
+                Expression valueExpression = parameterType.Key == "{0}" ? parameter : Expression.Property(parameter, DictionaryIndexer, Expression.Constant(key));
                 return valueExpression.Type != parameterType.Value ? Expression.Convert(valueExpression, parameterType.Value) : valueExpression;
             }));
         }
@@ -840,18 +838,18 @@ static internal class ExpressionCompiler
             // The "zzzlinqdictzzz_" entry supplies the inner dictionary, and "zzzlinqdictkeyzzz_"
             // entries read from it. Those lazy variables use linqDictionary when they are
             // resolved, so the dictionary entry has to be present among the parameters.
-            if (parameterType.Key == "zzzlinqdictzzz_")
+            if (parameterType.Key == CompilerManager.ZzzLinqDictionaryPrefix)
             {
-                linqDictionary = Expression.Convert(Expression.Property(parameter, InternalPropertyGetter, Expression.Constant(parameterType.Key)), parameterType.Value);
+                linqDictionary = Expression.Convert(Expression.Property(parameter, DictionaryIndexer, Expression.Constant(parameterType.Key)), parameterType.Value);
             }
-            else if (parameterType.Key.StartsWith("zzzlinqdictkeyzzz_"))
+            else if (parameterType.Key.StartsWith(CompilerManager.ZzzLinqDictionaryKeyPrefix))
             {
-                string entryKey = parameterType.Key.Replace("zzzlinqdictkeyzzz_", "");
+                string entryKey = parameterType.Key.Replace(CompilerManager.ZzzLinqDictionaryKeyPrefix, "");
 
                 scope.CreateLazyVariable(entryKey, new Lazy<Expression>(() =>
                 {
                     string key = aliasNames.TryGetValue(entryKey, out string realKey) ? realKey : entryKey;
-                    Expression valueExpression = Expression.Property(linqDictionary, InternalPropertyGetter, Expression.Constant(key));
+                    Expression valueExpression = Expression.Property(linqDictionary, DictionaryIndexer, Expression.Constant(key));
                     return valueExpression.Type != parameterType.Value ? Expression.Convert(valueExpression, parameterType.Value) : valueExpression;
                 }));
             }
@@ -863,7 +861,7 @@ static internal class ExpressionCompiler
                 {
                     string key = aliasNames.TryGetValue(parameterType.Key, out string realKey) ? realKey : parameterType.Key;
                     ParameterExpression localVariable = scope.CreateVariable(parameterType.Value, key);
-                    Expression valueExpression = Expression.Property(parameter, InternalPropertyGetter, Expression.Constant(key));
+                    Expression valueExpression = Expression.Property(parameter, DictionaryIndexer, Expression.Constant(key));
                     valueExpression = valueExpression.Type != parameterType.Value ? Expression.Assign(localVariable, Expression.Convert(valueExpression, parameterType.Value)) : Expression.Assign(localVariable, valueExpression);
                     scope.Expressions.Add(Expression.Assign(localVariable, valueExpression));
                     return localVariable;
