@@ -21,10 +21,7 @@ namespace Z.Expressions
         public TResult Execute<TResult>(string code)
         {
             var delegateExpression = ExpressionCompiler.CompileWithCache<Func<TResult>>(this, code, null, typeof(TResult), EvalCompilerParameterKind.None, false, false, false);
-            {
-                var @delegate = delegateExpression;
-                return @delegate();
-            }
+            return delegateExpression();
         }
 
         public TResult Execute<TResult>(string code, object parameters)
@@ -38,7 +35,7 @@ namespace Z.Expressions
 
             if (parameters is IDictionary)
             {
-                var genericArguments = ((IDictionary) parameters).GetType().GetGenericArguments();
+                var genericArguments = parameters.GetType().GetGenericArguments();
                 // A null entry value takes the dictionary's declared value type when it has two
                 // generic arguments, otherwise object. For example, a null in a Dictionary<string,
                 // string> is registered as string.
@@ -58,10 +55,7 @@ namespace Z.Expressions
                 // Dictionaries return from this branch, so the untyped single-object compile below
                 // only runs for other arguments.
                 var delegateExpressionDic = ExpressionCompiler.CompileWithCache<Func<IDictionary, TResult>>(this, code, eval, typeof (TResult), EvalCompilerParameterKind.SingleDictionary, false, false, false);
-                {
-                    var @delegate = delegateExpressionDic;
-                    return @delegate((IDictionary) parameters);
-                }
+                return delegateExpressionDic((IDictionary) parameters);
             }
 
             // An ExpandoObject keeps its "{0}" entry and also gets one typed entry per member, so
@@ -73,10 +67,7 @@ namespace Z.Expressions
             }
 
             var delegateExpression = ExpressionCompiler.CompileWithCache<Func<object, TResult>>(this, code, eval, typeof (TResult), EvalCompilerParameterKind.Untyped, false, false, false);
-            {
-                var @delegate = delegateExpression;
-                return @delegate(parameters);
-            }
+            return delegateExpression(parameters);
         }
 
         /// <summary>
@@ -90,8 +81,8 @@ namespace Z.Expressions
                 // The key is "zzzexpando;", then the parent key, then the find prefix, then the
                 // member name. A nested expando uses its own member name as the parent key, not
                 // the full path.
-                var key1 = "zzzexpando;" + key + ExpressionScope.PreferedTypePrefixForFind + tuple.Key;
-                if (!eval.ContainsKey(key1)) eval.Add(key1, tuple.Value != null ? tuple.Value.GetType() : typeof (object));
+                var expandoKey = ExpressionCompiler.ExpandoPrefix + key + ExpressionScope.PreferedTypePrefixForFind + tuple.Key;
+                if (!eval.ContainsKey(expandoKey)) eval.Add(expandoKey, tuple.Value != null ? tuple.Value.GetType() : typeof (object));
                 if (tuple.Value != null && tuple.Value is ExpandoObject)
                 {
                     var value = tuple.Value as ExpandoObject;
@@ -128,17 +119,17 @@ namespace Z.Expressions
             {
                 // Every argument must supply name/value pairs. All pairs go into one flat
                 // dictionary, so names must be unique across every argument.
-                object result = null;
+                object argument = null;
                 int i = 0;
                 var eval = new Dictionary<string, object>();
-                var nameAlreadyExist = new List<string>();
-                Action<Dictionary<string, object>, KeyValuePair<string, object>> propertyAdd
+                var duplicateNames = new List<string>();
+                Action<Dictionary<string, object>, KeyValuePair<string, object>> addPair
                     = delegate (Dictionary<string, object> dictionary, KeyValuePair<string, object> pair)
                     {
                         // A repeated name is recorded instead of overwriting the first value. All
                         // duplicates are then reported together after the scan.
                         if (dictionary.ContainsKey(pair.Key))
-                            nameAlreadyExist.Add(pair.Key);
+                            duplicateNames.Add(pair.Key);
                         else dictionary.Add(pair.Key, pair.Value);
                     };
 
@@ -148,36 +139,36 @@ namespace Z.Expressions
                     // rejection check at the end.
                     do
                     {
-                        result = parameters[i];
+                        argument = parameters[i];
 
-                        var enumerable = result as IEnumerable<KeyValuePair<string, object>>;
+                        var enumerable = argument as IEnumerable<KeyValuePair<string, object>>;
                         if (enumerable != null)
                         {
                             foreach (var pair in enumerable)
-                                propertyAdd(eval, pair);
+                                addPair(eval, pair);
 
                             break;
                         }
 
-                        var expando = result as ExpandoObject;
+                        var expando = argument as ExpandoObject;
                         if (expando != null)
                         {
                             foreach (var pair in (IDictionary<string, object>)expando)
-                                propertyAdd(eval, pair);
+                                addPair(eval, pair);
 
                             break;
                         }
 
                         // An anonymous type is recognized by its compiler-generated type name. A
                         // null argument, or any other type, throws.
-                        if (result == null || !result.GetType().Name.StartsWith("<>f__AnonymousType"))
+                        if (argument == null || !argument.GetType().Name.StartsWith("<>f__AnonymousType"))
                         {
-                            var resultType = result != null ? result.GetType().FullName : "null";
-                            throw new Exception("Oops! The following type '" + resultType + "' is not yet supported for the UseSmartExecuteParameterResolution option.");
+                            var argumentTypeName = argument != null ? argument.GetType().FullName : "null";
+                            throw new Exception("Oops! The following type '" + argumentTypeName + "' is not yet supported for the UseSmartExecuteParameterResolution option.");
                         }
 
-                        foreach (var property in result.GetType().GetProperties())
-                            propertyAdd(eval, new KeyValuePair<string, object>(property.Name, property.GetValue(result)));
+                        foreach (var property in argument.GetType().GetProperties())
+                            addPair(eval, new KeyValuePair<string, object>(property.Name, property.GetValue(argument)));
 
                     } while (false);
 
@@ -187,8 +178,8 @@ namespace Z.Expressions
 
                 // The throw happens only after every argument has been scanned, so the message
                 // lists every repeated name.
-                if (nameAlreadyExist.Count > 0)
-                    throw new Exception("Oops! Some variable names have been found more than once with the option 'UseSmartExecuteParameterResolution': '" + string.Join("; ", nameAlreadyExist) + "'");
+                if (duplicateNames.Count > 0)
+                    throw new Exception("Oops! Some variable names have been found more than once with the option 'UseSmartExecuteParameterResolution': '" + string.Join("; ", duplicateNames) + "'");
 
                 // The cast to object selects the single-object overload, which sends the merged
                 // Dictionary down its dictionary path.

@@ -191,11 +191,8 @@ namespace Z.Expressions
         /// <returns>EvalContenxt.</returns>
         public EvalContext RegisterStaticMethod(params MethodInfo[] methods)
         {
-            foreach (var t in methods)
+            foreach (var method in methods)
             {
-                // Copies the loop variable into a local so each lambda captures its own method.
-                var method = t;
-
                 // Members that share a name are collected in one set. The add factory seeds the
                 // set, and the update factory adds to the existing set without replacing it. The
                 // byte value is unused and only turns the dictionary into a set.
@@ -233,10 +230,8 @@ namespace Z.Expressions
         /// <returns>EvalContenxt.</returns>
         public EvalContext RegisterStaticProperty(params PropertyInfo[] properties)
         {
-            foreach (var t in properties)
+            foreach (var property in properties)
             {
-                var property = t;
-
                 // Same name-keyed set as for static methods, so a property and a method with the
                 // same name end up in one set.
                 AliasStaticMembers.AddOrUpdate(property.Name, x =>
@@ -272,10 +267,8 @@ namespace Z.Expressions
         /// <returns>EvalContenxt.</returns>
         public EvalContext RegisterStaticField(params FieldInfo[] fields)
         {
-            foreach (var t in fields)
+            foreach (var field in fields)
             {
-                var field = t;
-
                 // Fields share the name-keyed set with static methods and properties.
                 AliasStaticMembers.AddOrUpdate(field.Name, x =>
                 {
@@ -391,10 +384,8 @@ namespace Z.Expressions
         /// <returns>EvalContenxt.</returns>
         public EvalContext RegisterExtensionMethod(params MethodInfo[] extensionMethods)
         {
-            foreach (var t in extensionMethods)
+            foreach (var method in extensionMethods)
             {
-                var method = t;
-
                 AliasExtensionMethods.AddOrUpdate(method.Name, x =>
                 {
                     var dic = new ConcurrentDictionary<MethodInfo, byte>();

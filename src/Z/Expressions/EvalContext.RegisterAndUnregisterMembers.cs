@@ -23,7 +23,7 @@ namespace Z.Expressions
             // stays bound to its first value until it is removed.
             if (!AliasGlobalVariables.TryAdd(name, value))
             {
-                throw new System.Exception(string.Format("The alias: '{0}' is already registered.", name));
+                throw new System.Exception(string.Format(ExceptionMessage.UnexpectedAliasRegistered, name));
             }
 
             if (includeMembers)
