@@ -93,15 +93,15 @@ namespace Z.Expressions
                     // ex: new { dico = new Dictionary<string, object>() })
                     if (parameters.Length == 2 && parameters[i] != null)
                     {
-                        if (parameters[i] is IDictionary obj)
+                        if (parameters[i] is IDictionary dictionary)
                         {
                             // The dictionary is registered under a fixed key, with one type entry
                             // per key. A null value is typed as object. Two keys whose ToString
                             // values are the same would throw on Add.
-                            entityListType.Add("zzzlinqdictzzz_", parameters[i].GetType());
-                            entityList.Add("zzzlinqdictzzz_", obj);
-                            foreach (DictionaryEntry value in obj)
-                                entityListType.Add("zzzlinqdictkeyzzz_" + value.Key.ToString(), value.Value?.GetType() ?? typeof(object));
+                            entityListType.Add(CompilerManager.ZzzLinqDictionaryPrefix, parameters[i].GetType());
+                            entityList.Add(CompilerManager.ZzzLinqDictionaryPrefix, dictionary);
+                            foreach (DictionaryEntry value in dictionary)
+                                entityListType.Add(CompilerManager.ZzzLinqDictionaryKeyPrefix + value.Key.ToString(), value.Value?.GetType() ?? typeof(object));
                         }
                         // ex: new { dico = new ExpandoObject() })
                         else if (parameters[i] is ExpandoObject)
@@ -138,17 +138,17 @@ namespace Z.Expressions
                         var value = new object[properties.Length];
                         foreach (var property in properties)
                         {
-                            var valueGroup = property.GetValue(item.Value, null);
-                            var typeOfObj = valueGroup != null
-                                                ? valueGroup.GetType()
+                            var propertyValue = property.GetValue(item.Value, null);
+                            var valueType = propertyValue != null
+                                                ? propertyValue.GetType()
                                                 : property.PropertyType;
 
-                            value[sizeOfAnonymousType] = valueGroup;
-                            type[sizeOfAnonymousType] = typeOfObj;
+                            value[sizeOfAnonymousType] = propertyValue;
+                            type[sizeOfAnonymousType] = valueType;
 
                             // The anonymous type needs rebuilding when any value's runtime type
                             // differs from its declared property type.
-                            isMultiLevelAnonymousType = isMultiLevelAnonymousType || (typeOfObj != property.PropertyType);
+                            isMultiLevelAnonymousType = isMultiLevelAnonymousType || (valueType != property.PropertyType);
                             sizeOfAnonymousType++;
                         }
 
@@ -156,28 +156,28 @@ namespace Z.Expressions
                         {
                             // Closes the anonymous generic definition over the runtime types, then
                             // passes the values in property order to its single constructor.
-                            var objAno = item.Value.GetType().GetGenericTypeDefinition().MakeGenericType(type.ToArray())
+                            var rebuiltValue = item.Value.GetType().GetGenericTypeDefinition().MakeGenericType(type.ToArray())
                                 .GetConstructors()[0].Invoke(value.ToArray());
-                            entityList[item.Key] = objAno;
-                            entityListType[item.Key] = objAno.GetType();
+                            entityList[item.Key] = rebuiltValue;
+                            entityListType[item.Key] = rebuiltValue.GetType();
                         }
                     }
                 }
             }
 
-            var isContextTracking = false;
+            var isEfCoreQuery = false;
             if (entityListType.Count > 0)
             {
                 // Only a queryable under "{1}" triggers Entity Framework registration.
-                if (entityList["{1}"] is IQueryable ooo)
+                if (entityList["{1}"] is IQueryable query)
                 {
                     // EF Core is tried first. Entity Framework 6 is tried only when EF Core
-                    // reports no context tracking.
-                    isContextTracking = EntityFrameworkSupport.AutoRegisterEfCore(ooo, EvalManager.DefaultContext);
+                    // does not recognize the query.
+                    isEfCoreQuery = EntityFrameworkSupport.AutoRegisterEfCore(query, EvalManager.DefaultContext);
 
-                    if (!isContextTracking)
+                    if (!isEfCoreQuery)
                     {
-                        EntityFrameworkSupport.AutoRegisterEntityFramework6(ooo, EvalManager.DefaultContext);
+                        EntityFrameworkSupport.AutoRegisterEntityFramework6(query, EvalManager.DefaultContext);
                     }
                 }
             }
@@ -186,7 +186,7 @@ namespace Z.Expressions
             // the query result as an object.
             return ExpressionCompiler.CompileWithCache<Func<IDictionary, object>>(EvalManager.DefaultContext, code,
                 entityListType, typeof(object),
-                EvalCompilerParameterKind.Linq, true, true, isContextTracking)
+                EvalCompilerParameterKind.Linq, true, true, isEfCoreQuery)
                 .Invoke((IDictionary)entityList);
         }
     }
