@@ -58,7 +58,7 @@ internal class EntityFrameworkSupport
 		{
 			// The provider assembly is found from the concrete IDatabaseCreator service resolved
 			// through the query's DbContext, since that type lives in the provider package.
-			providerAssembly = GetDatabaseCreatorAssembly(GetStateManager(query, efAssembly), efAssembly);
+			providerAssembly = GetDatabaseCreatorAssembly(GetDbContext(query, efAssembly), efAssembly);
 			providerName = providerAssembly.GetName().Name;
 			// Providers other than the three names below get only the core EF types registered
 			// above.
@@ -92,20 +92,19 @@ internal class EntityFrameworkSupport
 		object factory = factoryField.GetValue(queryCompiler);
 		Assembly providerAssembly = factory.GetType().Assembly;
 		// The relational factory type is looked up in the factory's own assembly under two
-		// namespaces; if neither exists, relationalType stays null and only the name test decides.
+		// namespaces; if neither exists, relationalFactoryType stays null and only the name test decides.
 		Type relationalFactoryType = providerAssembly.GetType(("Microsoft.EntityFrameworkCore.Query.Internal.RelationalQueryContextFactory"));
 		if (relationalFactoryType == null)
 		{
 			relationalFactoryType = providerAssembly.GetType(("Microsoft.EntityFrameworkCore.Query.RelationalQueryContextFactory"));	
 		}
 		
-		Type relationalType = relationalFactoryType;
 		// Returns true only for a factory whose type name is InMemoryQueryContextFactory and that
 		// does not derive from the relational factory, so any relational provider is never treated
 		// as in-memory.
-		return !(relationalType != null && relationalType.IsAssignableFrom(factory.GetType())) && factory.GetType().Name == ("InMemoryQueryContextFactory");
+		return !(relationalFactoryType != null && relationalFactoryType.IsAssignableFrom(factory.GetType())) && factory.GetType().Name == ("InMemoryQueryContextFactory");
 	}
-	internal static object GetStateManager(System.Linq.IQueryable query, System.Reflection.Assembly assembly)
+	internal static object GetDbContext(System.Linq.IQueryable query, System.Reflection.Assembly assembly)
 	{
 		Type queryProviderType = assembly.GetType(("Microsoft.EntityFrameworkCore.Query.Internal.EntityQueryProvider"));
 		Type stateManagerType = assembly.GetType(("Microsoft.EntityFrameworkCore.ChangeTracking.Internal.IStateManager"));
@@ -203,7 +202,7 @@ internal class EntityFrameworkSupport
 		}
 		
 		// The resolved state manager exposes the DbContext that owns the query, which is what this
-		// method returns despite its name.
+		// method returns.
 		return ((dynamic)resolvedStateManager).Context;
 	}
 	
