@@ -211,11 +211,11 @@ static internal class ExpressionCompiler
         }
 
         // Without the retry options, a compile error propagates to the caller unchanged.
-        var compiled2 = CompileExpression<TDelegate>(context, code, parameterTypes, returnType, parameterKind, scope, cacheKey, isBlock, isLinq);
+        var compiledDelegate = CompileExpression<TDelegate>(context, code, parameterTypes, returnType, parameterKind, scope, cacheKey, isBlock, isLinq);
 
         context.UsedTypes = scope.UsedTypes.ToList();
 
-        return compiled2;
+        return compiledDelegate;
     }
 
     /// <summary>
@@ -523,10 +523,10 @@ static internal class ExpressionCompiler
     /// </summary>
     private static List<Tuple<Type, HashSet<string>, HashSet<string>>> InternalGetMemberFromTypes(List<Type> allTypes)
     {
-        int typeListCount = allTypes.Distinct().Count();
-        int listOfTypesCount = allTypes.Count;
+        int distinctTypeCount = allTypes.Distinct().Count();
+        int typeCount = allTypes.Count;
 
-        if (typeListCount != listOfTypesCount)
+        if (distinctTypeCount != typeCount)
         {
             return null;
         }

@@ -164,9 +164,9 @@ namespace Z.Expressions
                 // missing from either place is skipped without error.
                 UnregisterMember(extensionMethod);
 
-                if (AliasExtensionMethods.TryGetValue(extensionMethod.Name, out ConcurrentDictionary<MethodInfo, byte> oAliases))
+                if (AliasExtensionMethods.TryGetValue(extensionMethod.Name, out ConcurrentDictionary<MethodInfo, byte> aliases))
                 {
-                    oAliases.TryRemove(extensionMethod, out _);
+                    aliases.TryRemove(extensionMethod, out _);
                 }
             }
 
@@ -184,11 +184,11 @@ namespace Z.Expressions
                     // Keys on a ConcurrentDictionary is a snapshot, so removing entries inside
                     // this loop is allowed. Each method also leaves the member registrations, as
                     // in the MethodInfo overload.
-                    foreach (MethodInfo keyValuePair in aliases.Keys)
+                    foreach (MethodInfo method in aliases.Keys)
                     {
-                        UnregisterMember(keyValuePair);
+                        UnregisterMember(method);
 
-                        aliases.TryRemove(keyValuePair, out _);
+                        aliases.TryRemove(method, out _);
                     }
                 }
             }

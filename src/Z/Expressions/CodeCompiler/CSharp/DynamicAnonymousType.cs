@@ -85,7 +85,7 @@ namespace Z.Expressions.CodeCompiler.CSharp {
                 // "<>f__AnonymousType3`2".
                 var name = "<>f__AnonymousType" + DynamicAnonymousType.DynamicTypes.Count + "`" + fields.Count;
 
-                TypeBuilder typeBuilder = DynamicAnonymousType.ModuleBuilder.DefineType(name, TypeAttributes.Serializable | TypeAttributes.Public, ((Type)null), Type.EmptyTypes);
+                TypeBuilder typeBuilder = DynamicAnonymousType.ModuleBuilder.DefineType(name, TypeAttributes.Serializable | TypeAttributes.Public, null, Type.EmptyTypes);
 
                 string[] fieldNames = hasNoValue ? null : fields.Select(p => p.Item1).ToArray();
                 // One generic parameter per field, named "T_" plus the field name.
