@@ -28,7 +28,7 @@ namespace Z.Expressions
         {
             // The "{0}" entry records the runtime type of the whole argument; a null argument is
             // typed as object.
-            var eval = new Dictionary<string, Type>
+            var parameterTypes = new Dictionary<string, Type>
             {
                 {"{0}", parameters != null ? parameters.GetType() : typeof (object)}
             };
@@ -43,18 +43,18 @@ namespace Z.Expressions
                 foreach (DictionaryEntry item in (IDictionary) parameters)
                 {
                     // Each key is exposed under its ToString() form, so two keys with the same
-                    // text would collide in eval.
-                    eval.Add(item.Key.ToString(), item.Value != null ? item.Value.GetType() : type);
+                    // text would collide in parameterTypes.
+                    parameterTypes.Add(item.Key.ToString(), item.Value != null ? item.Value.GetType() : type);
                     if (item.Value != null && item.Value is ExpandoObject)
                     {
                         var value = item.Value as ExpandoObject;
-                        if (value != null) AddExpandoEntries(item.Key.ToString(), value, eval);
+                        if (value != null) AddExpandoEntries(item.Key.ToString(), value, parameterTypes);
                     }
                 }
 
                 // Dictionaries return from this branch, so the untyped single-object compile below
                 // only runs for other arguments.
-                var delegateExpressionDic = ExpressionCompiler.CompileWithCache<Func<IDictionary, TResult>>(this, code, eval, typeof (TResult), EvalCompilerParameterKind.SingleDictionary, false, false, false);
+                var delegateExpressionDic = ExpressionCompiler.CompileWithCache<Func<IDictionary, TResult>>(this, code, parameterTypes, typeof (TResult), EvalCompilerParameterKind.SingleDictionary, false, false, false);
                 return delegateExpressionDic((IDictionary) parameters);
             }
 
@@ -63,10 +63,10 @@ namespace Z.Expressions
             if (parameters is ExpandoObject)
             {
                 var item = (IDictionary<string, object>) parameters;
-                AddExpandoEntries("{0}", item, eval);
+                AddExpandoEntries("{0}", item, parameterTypes);
             }
 
-            var delegateExpression = ExpressionCompiler.CompileWithCache<Func<object, TResult>>(this, code, eval, typeof (TResult), EvalCompilerParameterKind.Untyped, false, false, false);
+            var delegateExpression = ExpressionCompiler.CompileWithCache<Func<object, TResult>>(this, code, parameterTypes, typeof (TResult), EvalCompilerParameterKind.Untyped, false, false, false);
             return delegateExpression(parameters);
         }
 
@@ -74,19 +74,19 @@ namespace Z.Expressions
         /// Registers a type for each member of an expando, recursing into nested expandos. The
         /// first type registered for a key is kept and later duplicates are skipped.
         /// </summary>
-        internal static void AddExpandoEntries(string key, IDictionary<string, object> item, Dictionary<string, Type> eval)
+        internal static void AddExpandoEntries(string key, IDictionary<string, object> expando, Dictionary<string, Type> parameterTypes)
         {
-            foreach (var tuple in item)
+            foreach (var member in expando)
             {
                 // The key is "zzzexpando;", then the parent key, then the find prefix, then the
                 // member name. A nested expando uses its own member name as the parent key, not
                 // the full path.
-                var expandoKey = ExpressionCompiler.ExpandoPrefix + key + ExpressionScope.PreferedTypePrefixForFind + tuple.Key;
-                if (!eval.ContainsKey(expandoKey)) eval.Add(expandoKey, tuple.Value != null ? tuple.Value.GetType() : typeof (object));
-                if (tuple.Value != null && tuple.Value is ExpandoObject)
+                var expandoKey = ExpressionCompiler.ExpandoPrefix + key + ExpressionScope.PreferedTypePrefixForFind + member.Key;
+                if (!parameterTypes.ContainsKey(expandoKey)) parameterTypes.Add(expandoKey, member.Value != null ? member.Value.GetType() : typeof (object));
+                if (member.Value != null && member.Value is ExpandoObject)
                 {
-                    var value = tuple.Value as ExpandoObject;
-                    if (value != null) AddExpandoEntries(tuple.Key, value, eval);
+                    var value = member.Value as ExpandoObject;
+                    if (value != null) AddExpandoEntries(member.Key, value, parameterTypes);
                 }
             }
         }
@@ -99,21 +99,21 @@ namespace Z.Expressions
         {
             if (UseSmartExecuteParameterResolution == false)
             {
-                var eval = new Dictionary<string, object>();
-                var evalTypes = new Dictionary<string, Type>();
+                var values = new Dictionary<string, object>();
+                var parameterTypes = new Dictionary<string, Type>();
                 for (var i = 0; i < parameters.Length; i++)
                 {
                     var parameter = parameters[i];
                     // Positional names follow argument order, so three arguments become "{0}",
                     // "{1}" and "{2}". The compiled code refers to them by these names.
                     var parameterName = "{" + i + "}";
-                    eval.Add(parameterName, parameter);
+                    values.Add(parameterName, parameter);
                     // A null argument is typed as object because it has no runtime type.
-                    evalTypes.Add(parameterName, parameter != null ? parameter.GetType() : typeof(object));
+                    parameterTypes.Add(parameterName, parameter != null ? parameter.GetType() : typeof(object));
                 }
 
-                var delegateExpression = ExpressionCompiler.CompileWithCache<Func<IDictionary, TResult>>(this, code, evalTypes, typeof(TResult), EvalCompilerParameterKind.Dictionary, false, false, false);
-                return delegateExpression(eval);
+                var delegateExpression = ExpressionCompiler.CompileWithCache<Func<IDictionary, TResult>>(this, code, parameterTypes, typeof(TResult), EvalCompilerParameterKind.Dictionary, false, false, false);
+                return delegateExpression(values);
             }
             else
             {
@@ -121,7 +121,7 @@ namespace Z.Expressions
                 // dictionary, so names must be unique across every argument.
                 object argument = null;
                 int i = 0;
-                var eval = new Dictionary<string, object>();
+                var values = new Dictionary<string, object>();
                 var duplicateNames = new List<string>();
                 Action<Dictionary<string, object>, KeyValuePair<string, object>> addPair
                     = delegate (Dictionary<string, object> dictionary, KeyValuePair<string, object> pair)
@@ -145,7 +145,7 @@ namespace Z.Expressions
                         if (enumerable != null)
                         {
                             foreach (var pair in enumerable)
-                                addPair(eval, pair);
+                                addPair(values, pair);
 
                             break;
                         }
@@ -154,7 +154,7 @@ namespace Z.Expressions
                         if (expando != null)
                         {
                             foreach (var pair in (IDictionary<string, object>)expando)
-                                addPair(eval, pair);
+                                addPair(values, pair);
 
                             break;
                         }
@@ -168,7 +168,7 @@ namespace Z.Expressions
                         }
 
                         foreach (var property in argument.GetType().GetProperties())
-                            addPair(eval, new KeyValuePair<string, object>(property.Name, property.GetValue(argument)));
+                            addPair(values, new KeyValuePair<string, object>(property.Name, property.GetValue(argument)));
 
                     } while (false);
 
@@ -183,7 +183,7 @@ namespace Z.Expressions
 
                 // The cast to object selects the single-object overload, which sends the merged
                 // Dictionary down its dictionary path.
-                return Execute<TResult>(code, (object)eval);
+                return Execute<TResult>(code, (object)values);
             }
         }
 
