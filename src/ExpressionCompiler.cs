@@ -157,11 +157,11 @@ static internal class ExpressionCompiler
                 // the alias table; for example, a type whose Name is "List" would replace the list
                 // type users expect, and a non-System type named "Func`2" would replace
                 // System.Func`2.
-                var allUsableTypesToArray = allUsableTypes.Where(t => t.FullName != "System.Deployment.Application.Manifest.File" && t.FullName != "System.Net.WebRequestMethods+File" && t.Name != "List" && t.FullName.StartsWith("System.Dynamic.Utils.CollectionExtensions") == false && (t.Name.StartsWith("Func`") == false || t.FullName.StartsWith("System.Func`"))).ToArray();
+                var usableTypes = allUsableTypes.Where(t => t.FullName != "System.Deployment.Application.Manifest.File" && t.FullName != "System.Net.WebRequestMethods+File" && t.Name != "List" && t.FullName.StartsWith("System.Dynamic.Utils.CollectionExtensions") == false && (t.Name.StartsWith("Func`") == false || t.FullName.StartsWith("System.Func`"))).ToArray();
 
-                for (int i = 0; i < allUsableTypesToArray.Length; i++)
+                for (int i = 0; i < usableTypes.Length; i++)
                 {
-                    var type = allUsableTypesToArray[i];
+                    var type = usableTypes[i];
                     if (type != null)
                     {
                         // Registration is by short name and by full name, and the last type with a
@@ -334,8 +334,8 @@ static internal class ExpressionCompiler
 
                             string key = aliasNames.TryGetValue(dictionary.Key, out string realKey) ? realKey : dictionary.Key;
                             Expression result = Expression.Property(localVariable, DictionaryIndexer, Expression.Constant(key));
-                            Type expressionTypeGlobalDic = dictionary.Value != null ? dictionary.Value.GetType() : returnTypeFromDictionary;
-                            return result.Type != expressionTypeGlobalDic ? Expression.Convert(result, expressionTypeGlobalDic) : result;
+                            Type valueType = dictionary.Value != null ? dictionary.Value.GetType() : returnTypeFromDictionary;
+                            return result.Type != valueType ? Expression.Convert(result, valueType) : result;
                         }));
                     }
                 }

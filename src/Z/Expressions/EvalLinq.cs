@@ -132,10 +132,10 @@ namespace Z.Expressions
                     if (item.Value.GetType().Name.StartsWith("<>f__AnonymousType"))
                     {
                         PropertyInfo[] properties = item.Value.GetType().GetProperties();
-                        var sizeOfAnonymousType = 0;
+                        var propertyIndex = 0;
                         var isMultiLevelAnonymousType = false;
-                        var type = new Type[properties.Length];
-                        var value = new object[properties.Length];
+                        var types = new Type[properties.Length];
+                        var values = new object[properties.Length];
                         foreach (var property in properties)
                         {
                             var propertyValue = property.GetValue(item.Value, null);
@@ -143,21 +143,21 @@ namespace Z.Expressions
                                                 ? propertyValue.GetType()
                                                 : property.PropertyType;
 
-                            value[sizeOfAnonymousType] = propertyValue;
-                            type[sizeOfAnonymousType] = valueType;
+                            values[propertyIndex] = propertyValue;
+                            types[propertyIndex] = valueType;
 
                             // The anonymous type needs rebuilding when any value's runtime type
                             // differs from its declared property type.
                             isMultiLevelAnonymousType = isMultiLevelAnonymousType || (valueType != property.PropertyType);
-                            sizeOfAnonymousType++;
+                            propertyIndex++;
                         }
 
                         if (isMultiLevelAnonymousType)
                         {
                             // Closes the anonymous generic definition over the runtime types, then
                             // passes the values in property order to its single constructor.
-                            var rebuiltValue = item.Value.GetType().GetGenericTypeDefinition().MakeGenericType(type.ToArray())
-                                .GetConstructors()[0].Invoke(value.ToArray());
+                            var rebuiltValue = item.Value.GetType().GetGenericTypeDefinition().MakeGenericType(types.ToArray())
+                                .GetConstructors()[0].Invoke(values.ToArray());
                             entityList[item.Key] = rebuiltValue;
                             entityListType[item.Key] = rebuiltValue.GetType();
                         }
