@@ -1698,7 +1698,7 @@ internal static partial class ConstantFolder
                                 var typeIndex = 0;
                                 var resolvedType = ResolveTypeOrThrow(scope, node, out typeIndex);
 
-                                if (TypeReflectionExtensions.HasNestedTypeOfSameName(resolvedType, scope.outermostScope.BindingFlags))
+                                if (TypeReflectionExtensions.IsVisibleAsNestedType(resolvedType, scope.outermostScope.BindingFlags))
                                 {
                                     startIndex = typeIndex;
                                     result = Expression.Constant(resolvedType);

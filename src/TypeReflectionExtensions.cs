@@ -11,28 +11,28 @@ internal static class TypeReflectionExtensions {
     /// by name among its parent's nested types under the given flags; a type that is not nested
     /// returns true.
     /// </summary>
-    public static bool HasNestedTypeOfSameName(this Type @this, BindingFlags flags) {
-        bool full = true;
+    public static bool IsVisibleAsNestedType(this Type @this, BindingFlags flags) {
+        bool visible = true;
 
-        var test = @this;
-        while(full && test.ReflectedType != null) {
-            var nestedTypes = test.ReflectedType.GetNestedTypes(flags);
+        var current = @this;
+        while(visible && current.ReflectedType != null) {
+            var nestedTypes = current.ReflectedType.GetNestedTypes(flags);
             // A parent with no visible nested types ends the walk with false.
             if(nestedTypes == null || nestedTypes.Length == 0) {
-                full = false;
+                visible = false;
                 continue;
             }
 
-            var list = nestedTypes.Where(it => it.Name == test.Name).ToList();
-            if(list.Count > 0) {
-                test = test.ReflectedType;
+            var matches = nestedTypes.Where(it => it.Name == current.Name).ToList();
+            if(matches.Count > 0) {
+                current = current.ReflectedType;
                 continue;
             }
 
-            full = false;
+            visible = false;
         }
 
-        return full;
+        return visible;
     }
 
     /// <summary>

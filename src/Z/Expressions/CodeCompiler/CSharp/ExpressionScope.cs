@@ -740,7 +740,7 @@ namespace Z.Expressions.CodeCompiler.CSharp
                 // A declared alias type wins over dynamic access only when UseTypeBeforeDynamic is
                 // set and the type has a nested type of the same name.
                 bool isAliasType = this.outermostScope.UseTypeBeforeDynamic && this.outermostScope.AliasTypes.TryGetValue(name, out aliasType);
-                isAliasType = isAliasType ? TypeReflectionExtensions.HasNestedTypeOfSameName(aliasType, scope.outermostScope.BindingFlags) : isAliasType;
+                isAliasType = isAliasType ? TypeReflectionExtensions.IsVisibleAsNestedType(aliasType, scope.outermostScope.BindingFlags) : isAliasType;
 
                 if (!isAliasType)
                 {
@@ -787,7 +787,7 @@ namespace Z.Expressions.CodeCompiler.CSharp
             {
                 Type aliasType = null;
                 bool isAliasType = this.outermostScope.UseTypeBeforeDynamic && this.outermostScope.AliasTypes.TryGetValue(name, out aliasType);
-                isAliasType = isAliasType ? TypeReflectionExtensions.HasNestedTypeOfSameName(aliasType, scope.outermostScope.BindingFlags) : isAliasType;
+                isAliasType = isAliasType ? TypeReflectionExtensions.IsVisibleAsNestedType(aliasType, scope.outermostScope.BindingFlags) : isAliasType;
 
                 if (!isAliasType)
                 {
