@@ -245,12 +245,12 @@ namespace Z.Expressions
             var result = true;
             // Assembly.GetTypes throws ReflectionTypeLoadException when some of its types cannot
             // be loaded.
-            var registeredTypes = assembly.GetTypes().Where(s=> s.IsPublic).ToArray();
-            for (var i = 0; i < registeredTypes.Length; i++)
+            var types = assembly.GetTypes().Where(s=> s.IsPublic).ToArray();
+            for (var i = 0; i < types.Length; i++)
             {
                 if (!result == true) break;
-                var registeredType = registeredTypes[i];
-                result = IsRegisteredType(registeredType);
+                var type = types[i];
+                result = IsRegisteredType(type);
             }
             return result;
         }
@@ -262,12 +262,12 @@ namespace Z.Expressions
         {
             var result = true;
             // NonPublic is requested, but the Where filter keeps only public methods.
-            var registeredMethods = type.GetMethods(BindingFlags.Static | BindingFlags.Public| BindingFlags.NonPublic).Where(s => s.IsPublic).ToArray();
-            for (var i = 0; i < registeredMethods.Length; i++)
+            var methods = type.GetMethods(BindingFlags.Static | BindingFlags.Public| BindingFlags.NonPublic).Where(s => s.IsPublic).ToArray();
+            for (var i = 0; i < methods.Length; i++)
             {
                 if (!result) break;
-                var registeredMethod = registeredMethods[i];
-                result = IsRegisteredExtensionMethod(registeredMethod);
+                var method = methods[i];
+                result = IsRegisteredExtensionMethod(method);
             }
             return result;
         }
@@ -339,14 +339,14 @@ namespace Z.Expressions
         public bool IsRegisteredMember(Type type)
         {
             var result = true;
-            var registeredMembers = new List<MemberInfo>();
-            registeredMembers.AddRange(type.GetConstructors(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public));
-            registeredMembers.AddRange(type.GetFields(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public));
-            registeredMembers.AddRange(type.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public));
-            registeredMembers.AddRange(type.GetProperties(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public));
-            foreach (var registeredMember in registeredMembers)
+            var members = new List<MemberInfo>();
+            members.AddRange(type.GetConstructors(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public));
+            members.AddRange(type.GetFields(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public));
+            members.AddRange(type.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public));
+            members.AddRange(type.GetProperties(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public));
+            foreach (var member in members)
             {
-                result = IsRegisteredMember(registeredMember);
+                result = IsRegisteredMember(member);
                 if (!result) break;
             }
 
@@ -372,12 +372,12 @@ namespace Z.Expressions
         public bool IsRegisteredNamespace(Assembly assembly, string name)
         {
             var result = true;
-            var registeredTypes = assembly.GetTypes().Where(q => q.Namespace == name).ToArray();
-            for (var i = 0; i < registeredTypes.Length; i++)
+            var types = assembly.GetTypes().Where(q => q.Namespace == name).ToArray();
+            for (var i = 0; i < types.Length; i++)
             {
                 if (!result == true) break;
-                var registeredType = registeredTypes[i];
-                result = IsRegisteredType(registeredType);
+                var type = types[i];
+                result = IsRegisteredType(type);
             }
             return result;
         }
@@ -389,12 +389,12 @@ namespace Z.Expressions
         public bool IsRegisteredStaticField(Type type)
         {
             var result = true;
-            var registeredFields = type.GetFields(BindingFlags.Static | BindingFlags.Public);
-            for (var i = 0; i < registeredFields.Length; i++)
+            var fields = type.GetFields(BindingFlags.Static | BindingFlags.Public);
+            for (var i = 0; i < fields.Length; i++)
             {
                 if (!result) break;
-                var registeredField = registeredFields[i];
-                result = IsRegisteredStaticField(registeredField);
+                var field = fields[i];
+                result = IsRegisteredStaticField(field);
             }
 
             return result;
@@ -436,12 +436,12 @@ namespace Z.Expressions
         public bool IsRegisteredStaticMethod(Type type)
         {
             var result = true;
-            var registeredMethods = type.GetMethods(BindingFlags.Static | BindingFlags.Public);
-            for (var i = 0; i < registeredMethods.Length; i++)
+            var methods = type.GetMethods(BindingFlags.Static | BindingFlags.Public);
+            for (var i = 0; i < methods.Length; i++)
             {
                 if (!result) break;
-                var registeredMethod = registeredMethods[i];
-                result = IsRegisteredStaticMethod(registeredMethod);
+                var method = methods[i];
+                result = IsRegisteredStaticMethod(method);
             }
 
             return result;
