@@ -16,20 +16,20 @@ using System.Reflection;
 /// </summary>
 static internal class ExpressionCompiler
 {
-    internal const string ExpandoPrefix = "zzzexpando;";
+    internal const string ExpandoPrefix = CompilerManager.ZzzExpandoPrefix;
 
-    private static readonly PropertyInfo InternalPropertyGetter = typeof(IDictionary).GetProperty("Item", new Type[] { typeof(string) });
+    private static readonly PropertyInfo DictionaryIndexer = typeof(IDictionary).GetProperty("Item", new Type[] { typeof(string) });
 
     /// <summary>
     /// Compile dynamic L-ambda
     /// ex: x => x + 10
     /// </summary>
-    /// <typeparam name="T0"></typeparam>
+    /// <typeparam name="TDelegate"></typeparam>
     /// <param name="parameterKind">The parameter type</param>
     /// <param name="isLinq">Specified if we compile code extra LINQ method (AsQueyrable, ToList, etc...)</param>
     /// <param name="disableDynamicResolution">Disable on the fly dynamic resolution</param>
     /// <returns>The compiled delegate</returns>
-    internal static T0 CompileWithCache<T0>(EvalContext context, string code, System.Collections.Generic.IDictionary<string, Type> parameterTypes, System.Type returnType, EvalCompilerParameterKind parameterKind, bool isBlock = false, bool isLinq = false, bool disableDynamicResolution = false)
+    internal static TDelegate CompileWithCache<TDelegate>(EvalContext context, string code, System.Collections.Generic.IDictionary<string, Type> parameterTypes, System.Type returnType, EvalCompilerParameterKind parameterKind, bool isBlock = false, bool isLinq = false, bool disableDynamicResolution = false)
     {
         if (isLinq)
         {
@@ -47,7 +47,7 @@ static internal class ExpressionCompiler
         context.MissingTypes = null;
 
         // The key is built only when caching is on; otherwise it stays empty and is never read.
-        var cacheKey = context.UseCache ? BuildCacheKey(context, typeof(T0), code, parameterTypes, parameterKind, isLinq) : "";
+        var cacheKey = context.UseCache ? BuildCacheKey(context, typeof(TDelegate), code, parameterTypes, parameterKind, isLinq) : "";
 
         if (context.UseCache)
         {
@@ -55,7 +55,7 @@ static internal class ExpressionCompiler
 
             if (cacheDelegate != null)
             {
-                return (T0)cacheDelegate;
+                return (TDelegate)cacheDelegate;
             }
         }
 
@@ -97,7 +97,7 @@ static internal class ExpressionCompiler
         {
             try
             {
-                var compiled = CompileExpression<T0>(context, code, parameterTypes, returnType, parameterKind, scope, cacheKey, isBlock, isLinq);
+                var compiled = CompileExpression<TDelegate>(context, code, parameterTypes, returnType, parameterKind, scope, cacheKey, isBlock, isLinq);
 
                 context.UsedTypes = scope.UsedTypes.ToList();
 
@@ -151,17 +151,17 @@ static internal class ExpressionCompiler
                 if (assemblies.Count == 0)
                     assemblies = AppDomain.CurrentDomain.GetAssemblies();
 
-                List<Type> allUsableTypes = AssemblyTypeLoader2.LoadTypes(assemblies);
+                List<Type> allUsableTypes = LoadableTypeCollector.LoadTypes(assemblies);
 
                 // These types are left out because their short names would shadow common names in
                 // the alias table; for example, a type whose Name is "List" would replace the list
                 // type users expect, and a non-System type named "Func`2" would replace
                 // System.Func`2.
-                var allUsableTypesToArray = allUsableTypes.Where(t => t.FullName != "System.Deployment.Application.Manifest.File" && t.FullName != "System.Net.WebRequestMethods+File" && t.Name != "List" && t.FullName.StartsWith("System.Dynamic.Utils.CollectionExtensions") == false && (t.Name.StartsWith("Func`") == false || t.FullName.StartsWith("System.Func`"))).ToArray();
+                var usableTypes = allUsableTypes.Where(t => t.FullName != "System.Deployment.Application.Manifest.File" && t.FullName != "System.Net.WebRequestMethods+File" && t.Name != "List" && t.FullName.StartsWith("System.Dynamic.Utils.CollectionExtensions") == false && (t.Name.StartsWith("Func`") == false || t.FullName.StartsWith("System.Func`"))).ToArray();
 
-                for (int i = 0; i < allUsableTypesToArray.Length; i++)
+                for (int i = 0; i < usableTypes.Length; i++)
                 {
-                    var type = allUsableTypesToArray[i];
+                    var type = usableTypes[i];
                     if (type != null)
                     {
                         // Registration is by short name and by full name, and the last type with a
@@ -174,7 +174,7 @@ static internal class ExpressionCompiler
 
                 // The retry passes an empty cache key, because a delegate compiled against every
                 // loaded type must not be cached under the key of the normal settings.
-                var compiled = CompileExpression<T0>(context, code, parameterTypes, returnType, parameterKind, scope, "", isBlock, isLinq);
+                var compiled = CompileExpression<TDelegate>(context, code, parameterTypes, returnType, parameterKind, scope, "", isBlock, isLinq);
 
                 context.UsedTypes = scope.UsedTypes.ToList();
 
@@ -211,11 +211,11 @@ static internal class ExpressionCompiler
         }
 
         // Without the retry options, a compile error propagates to the caller unchanged.
-        var compiled2 = CompileExpression<T0>(context, code, parameterTypes, returnType, parameterKind, scope, cacheKey, isBlock, isLinq);
+        var compiledDelegate = CompileExpression<TDelegate>(context, code, parameterTypes, returnType, parameterKind, scope, cacheKey, isBlock, isLinq);
 
         context.UsedTypes = scope.UsedTypes.ToList();
 
-        return compiled2;
+        return compiledDelegate;
     }
 
     /// <summary>
@@ -223,7 +223,7 @@ static internal class ExpressionCompiler
     /// stores the delegate in the cache when caching is on; an empty cache key is used by the retry
     /// path.
     /// </summary>
-    internal static T0 CompileExpression<T0>(EvalContext context, string code, System.Collections.Generic.IDictionary<string, Type> parameterTypes, System.Type returnType, EvalCompilerParameterKind parameterKind, ExpressionScope scope, string cacheKey, bool isBlock = false, bool isLinq = false)
+    internal static TDelegate CompileExpression<TDelegate>(EvalContext context, string code, System.Collections.Generic.IDictionary<string, Type> parameterTypes, System.Type returnType, EvalCompilerParameterKind parameterKind, ExpressionScope scope, string cacheKey, bool isBlock = false, bool isLinq = false)
     {
         Dictionary<string, string> aliasNames = new Dictionary<string, string>();
 
@@ -259,7 +259,7 @@ static internal class ExpressionCompiler
 
         // This must run after the expando entries are removed, so those pseudo entries are never
         // registered as compile types.
-        ValidateParameterTypes(scope, typeof(T0), parameterTypes);
+        RegisterParameterTypes(scope, typeof(TDelegate), parameterTypes);
 
         List<ParameterExpression> parameterExpressions = GetParameterExpressions(scope, parameterKind, parameterTypes, aliasNames, isBlock);
 
@@ -280,7 +280,7 @@ static internal class ExpressionCompiler
                 Type variableType = variable.Value != null ? variable.Value.GetType() : typeof(object);
                 scope.CreateLazyVariable(variable.Key, new Lazy<Expression>(() =>
                 {
-                    Expression result = Expression.Property(localVariable, InternalPropertyGetter, Expression.Constant(variable.Key));
+                    Expression result = Expression.Property(localVariable, DictionaryIndexer, Expression.Constant(variable.Key));
                     return result.Type != variableType ? Expression.Convert(result, variableType) : result;
                 }));
             }
@@ -298,7 +298,7 @@ static internal class ExpressionCompiler
                 scope.CreateLazyVariable(variable.Key, new Lazy<Expression>(() =>
                 {
                     ParameterExpression variableResult = scope.CreateVariable(variableType, variable.Key);
-                    Expression result = Expression.Property(localVariable, InternalPropertyGetter, Expression.Constant(variable.Key));
+                    Expression result = Expression.Property(localVariable, DictionaryIndexer, Expression.Constant(variable.Key));
                     result = result.Type != variableType ? Expression.Assign(variableResult, Expression.Convert(result, variableType)) : Expression.Assign(variableResult, result);
                     scope.Expressions.Add(Expression.Assign(variableResult, result));
                     return variableResult;
@@ -333,16 +333,16 @@ static internal class ExpressionCompiler
                             }
 
                             string key = aliasNames.TryGetValue(dictionary.Key, out string realKey) ? realKey : dictionary.Key;
-                            Expression result = Expression.Property(localVariable, InternalPropertyGetter, Expression.Constant(key));
-                            Type expressionTypeGlobalDic = dictionary.Value != null ? dictionary.Value.GetType() : returnTypeFromDictionary;
-                            return result.Type != expressionTypeGlobalDic ? Expression.Convert(result, expressionTypeGlobalDic) : result;
+                            Expression result = Expression.Property(localVariable, DictionaryIndexer, Expression.Constant(key));
+                            Type valueType = dictionary.Value != null ? dictionary.Value.GetType() : returnTypeFromDictionary;
+                            return result.Type != valueType ? Expression.Convert(result, valueType) : result;
                         }));
                     }
                 }
             }
         }
 
-        T0 compiledDelegate;
+        TDelegate compiledDelegate;
 
         try
         {
@@ -352,7 +352,7 @@ static internal class ExpressionCompiler
             // Compile throws.
             context.LastCompiledExpression = expression;
             context.LastCompiledParameterExpressions = parameterExpressions;
-            compiledDelegate = Expression.Lambda<T0>(expression, parameterExpressions).Compile();
+            compiledDelegate = Expression.Lambda<TDelegate>(expression, parameterExpressions).Compile();
         }
         catch (EvalException evalException)
         {
@@ -378,14 +378,14 @@ static internal class ExpressionCompiler
     /// compile types, unless they are already aliased by full name; in SafeMode nothing is
     /// registered.
     /// </summary>
-    private static void ValidateParameterTypes(ExpressionScope scope, Type returnType, IDictionary<string, Type> parameterTypes)
+    private static void RegisterParameterTypes(ExpressionScope scope, Type returnType, IDictionary<string, Type> parameterTypes)
     {
         if (scope.SafeMode == false)
         {
             if (scope.AliasTypes.ContainsKey(returnType.FullName) == false)
             {
                 scope.RegisterCompileType(returnType);
-                ValidateGenericType(scope, returnType, 0);
+                RegisterGenericArguments(scope, returnType, 0);
             }
 
             if (parameterTypes != null)
@@ -396,7 +396,7 @@ static internal class ExpressionCompiler
                         if (scope.AliasTypes.ContainsKey(item.Value.FullName) == false)
                         {
                             scope.RegisterCompileType(item.Value);
-                            ValidateGenericType(scope, item.Value, 0);
+                            RegisterGenericArguments(scope, item.Value, 0);
                         }
                     }
                 }
@@ -407,7 +407,7 @@ static internal class ExpressionCompiler
     /// Walks generic arguments recursively, so Dictionary&lt;string, List&lt;int&gt;&gt; registers
     /// string, List&lt;int&gt; and int. The walk stops after depth 10 to bound deeply nested types.
     /// </summary>
-    private static void ValidateGenericType(ExpressionScope scope, Type type, int depth)
+    private static void RegisterGenericArguments(ExpressionScope scope, Type type, int depth)
     {
         const int maxDepth = 10;
 
@@ -424,7 +424,7 @@ static internal class ExpressionCompiler
                 if (scope.AliasTypes.ContainsKey(genericArgument.FullName) == false)
                 {
                     scope.RegisterCompileType(genericArgument);
-                    ValidateGenericType(scope, genericArgument, depth + 1);
+                    RegisterGenericArguments(scope, genericArgument, depth + 1);
                 }
             }
         }
@@ -523,10 +523,10 @@ static internal class ExpressionCompiler
     /// </summary>
     private static List<Tuple<Type, HashSet<string>, HashSet<string>>> InternalGetMemberFromTypes(List<Type> allTypes)
     {
-        int typeListCount = allTypes.Distinct().Count();
-        int listOfTypesCount = allTypes.Count;
+        int distinctTypeCount = allTypes.Distinct().Count();
+        int typeCount = allTypes.Count;
 
-        if (typeListCount != listOfTypesCount)
+        if (distinctTypeCount != typeCount)
         {
             return null;
         }
@@ -702,7 +702,7 @@ static internal class ExpressionCompiler
                 {
                     string key = aliasNames.TryGetValue(parameterType.Key, out string realKey) ? realKey : parameterType.Key;
                     ParameterExpression localVariable = scope.CreateVariable(parameterType.Value, key);
-                    Expression valueExpression = Expression.Property(parameter, InternalPropertyGetter, Expression.Constant(key));
+                    Expression valueExpression = Expression.Property(parameter, DictionaryIndexer, Expression.Constant(key));
                     valueExpression = valueExpression.Type != parameterType.Value ? Expression.Assign(localVariable, Expression.Convert(valueExpression, parameterType.Value)) : Expression.Assign(localVariable, valueExpression);
                     scope.Expressions.Add(Expression.Assign(localVariable, valueExpression));
                     return localVariable;
@@ -720,7 +720,7 @@ static internal class ExpressionCompiler
                 scope.CreateLazyVariable(parameterType.Key, new Lazy<Expression>(() =>
                 {
                     string key = aliasNames.TryGetValue(parameterType.Key, out string realKey) ? realKey : parameterType.Key;
-                    Expression valueExpression = Expression.Property(parameter, InternalPropertyGetter, Expression.Constant(key));
+                    Expression valueExpression = Expression.Property(parameter, DictionaryIndexer, Expression.Constant(key));
                     return valueExpression.Type != parameterType.Value ? Expression.Convert(valueExpression, parameterType.Value) : valueExpression;
                 }));
             }
@@ -738,13 +738,13 @@ static internal class ExpressionCompiler
                 foreach (KeyValuePair<string, Type> item in parameterTypes)
                 {
                     Type type = item.Value;
-                    if (TypeExtensions2.GetImplementedInterfaces(type).Contains(typeof(IDynamicMetaObjectProvider)) == false)
+                    if (InterfaceAndTypeCodeExtensions.GetImplementedInterfaces(type).Contains(typeof(IDynamicMetaObjectProvider)) == false)
                     {
                         if ((!types.Contains(type)))
                         {
                             types.Add(type);
 
-                            if (TypeExtensions2.GetTypeCodeOf(type) == TypeCode.Object)
+                            if (InterfaceAndTypeCodeExtensions.GetTypeCodeOf(type) == TypeCode.Object)
                             {
                                 InternalResolveTypeMember(scope, parameterTypes, item.Key, item.Value, hashIgnorePropertyNames);
                             }
@@ -767,15 +767,13 @@ static internal class ExpressionCompiler
         ParameterExpression parameter = scope.CreateParameter(typeof(IEnumerable));
         ParameterExpression localVariable = null;
         MethodCallExpression valueExpression = null;
-        BinaryExpression valueExpression2 = null;
 
         parameterExpressions.Add(parameter);
         localVariable = scope.CreateVariable(typeof(Dictionary<string, object>));
         // ResolveToParameterDictionary is found by name through reflection, so renaming it or
         // changing it from private static breaks every compile with this kind.
         valueExpression = Expression.Call(typeof(ExpressionCompiler).GetMethod("ResolveToParameterDictionary", BindingFlags.NonPublic | BindingFlags.Static), parameter);
-        valueExpression2 = Expression.Assign(localVariable, valueExpression);
-        scope.Expressions.Add(valueExpression2);
+        scope.Expressions.Add(Expression.Assign(localVariable, valueExpression));
 
         foreach (KeyValuePair<string, Type> parameterType in parameterTypes)
         {
@@ -783,7 +781,7 @@ static internal class ExpressionCompiler
             {
                 string key = aliasNames.TryGetValue(parameterType.Key, out string realKey) ? realKey : parameterType.Key;
                 ParameterExpression localVariableResult = scope.CreateVariable(parameterType.Value, key);
-                Expression valueExpressionResult = Expression.Property(localVariable, InternalPropertyGetter, Expression.Constant(key));
+                Expression valueExpressionResult = Expression.Property(localVariable, DictionaryIndexer, Expression.Constant(key));
                 valueExpressionResult = valueExpressionResult.Type != parameterType.Value ? Expression.Assign(localVariableResult, Expression.Convert(valueExpressionResult, parameterType.Value)) : Expression.Assign(localVariableResult, valueExpressionResult);
                 scope.Expressions.Add(Expression.Assign(localVariableResult, valueExpressionResult));
                 return localVariableResult;
@@ -808,7 +806,7 @@ static internal class ExpressionCompiler
 
                 // The name "{0}" is bound to the dictionary itself rather than to one of its
                 // entries.
-                Expression valueExpression = parameterType.Key == "{0}" ? parameter : Expression.Property(parameter, InternalPropertyGetter, Expression.Constant(key));
+                Expression valueExpression = parameterType.Key == "{0}" ? parameter : Expression.Property(parameter, DictionaryIndexer, Expression.Constant(key));
                 return valueExpression.Type != parameterType.Value ? Expression.Convert(valueExpression, parameterType.Value) : valueExpression;
             }));
         }
@@ -818,7 +816,7 @@ static internal class ExpressionCompiler
         if (parameterTypes.Count > 0 && hasBlock)
         {
             KeyValuePair<string, Type> item = parameterTypes.First();
-            if (TypeExtensions2.GetTypeCodeOf(item.Value) == TypeCode.Object)
+            if (InterfaceAndTypeCodeExtensions.GetTypeCodeOf(item.Value) == TypeCode.Object)
             {
                 InternalResolveTypeMember(scope, parameterTypes, item.Key, item.Value);
             }
@@ -840,18 +838,18 @@ static internal class ExpressionCompiler
             // The "zzzlinqdictzzz_" entry supplies the inner dictionary, and "zzzlinqdictkeyzzz_"
             // entries read from it. Those lazy variables use linqDictionary when they are
             // resolved, so the dictionary entry has to be present among the parameters.
-            if (parameterType.Key == "zzzlinqdictzzz_")
+            if (parameterType.Key == CompilerManager.ZzzLinqDictionaryPrefix)
             {
-                linqDictionary = Expression.Convert(Expression.Property(parameter, InternalPropertyGetter, Expression.Constant(parameterType.Key)), parameterType.Value);
+                linqDictionary = Expression.Convert(Expression.Property(parameter, DictionaryIndexer, Expression.Constant(parameterType.Key)), parameterType.Value);
             }
-            else if (parameterType.Key.StartsWith("zzzlinqdictkeyzzz_"))
+            else if (parameterType.Key.StartsWith(CompilerManager.ZzzLinqDictionaryKeyPrefix))
             {
-                string entryKey = parameterType.Key.Replace("zzzlinqdictkeyzzz_", "");
+                string entryKey = parameterType.Key.Replace(CompilerManager.ZzzLinqDictionaryKeyPrefix, "");
 
                 scope.CreateLazyVariable(entryKey, new Lazy<Expression>(() =>
                 {
                     string key = aliasNames.TryGetValue(entryKey, out string realKey) ? realKey : entryKey;
-                    Expression valueExpression = Expression.Property(linqDictionary, InternalPropertyGetter, Expression.Constant(key));
+                    Expression valueExpression = Expression.Property(linqDictionary, DictionaryIndexer, Expression.Constant(key));
                     return valueExpression.Type != parameterType.Value ? Expression.Convert(valueExpression, parameterType.Value) : valueExpression;
                 }));
             }
@@ -863,7 +861,7 @@ static internal class ExpressionCompiler
                 {
                     string key = aliasNames.TryGetValue(parameterType.Key, out string realKey) ? realKey : parameterType.Key;
                     ParameterExpression localVariable = scope.CreateVariable(parameterType.Value, key);
-                    Expression valueExpression = Expression.Property(parameter, InternalPropertyGetter, Expression.Constant(key));
+                    Expression valueExpression = Expression.Property(parameter, DictionaryIndexer, Expression.Constant(key));
                     valueExpression = valueExpression.Type != parameterType.Value ? Expression.Assign(localVariable, Expression.Convert(valueExpression, parameterType.Value)) : Expression.Assign(localVariable, valueExpression);
                     scope.Expressions.Add(Expression.Assign(localVariable, valueExpression));
                     return localVariable;
@@ -874,7 +872,7 @@ static internal class ExpressionCompiler
         if (parameterTypes.Count > 0)
         {
             KeyValuePair<string, Type> item = parameterTypes.First();
-            if (TypeExtensions2.GetTypeCodeOf(item.Value) == TypeCode.Object)
+            if (InterfaceAndTypeCodeExtensions.GetTypeCodeOf(item.Value) == TypeCode.Object)
             {
                 InternalResolveTypeMember(scope, parameterTypes, item.Key, item.Value);
             }
@@ -909,10 +907,10 @@ static internal class ExpressionCompiler
 
         if (scope.IncludeMemberFromAllParameters == false)
         {
-            if (parameterTypes.Count == 1 && TypeExtensions2.GetImplementedInterfaces(parameterTypes.First().Value).Contains(typeof(IDynamicMetaObjectProvider)) == false)
+            if (parameterTypes.Count == 1 && InterfaceAndTypeCodeExtensions.GetImplementedInterfaces(parameterTypes.First().Value).Contains(typeof(IDynamicMetaObjectProvider)) == false)
             {
                 KeyValuePair<string, Type> item = parameterTypes.First();
-                if (TypeExtensions2.GetTypeCodeOf(item.Value) == TypeCode.Object)
+                if (InterfaceAndTypeCodeExtensions.GetTypeCodeOf(item.Value) == TypeCode.Object)
                 {
                     InternalResolveTypeMember(scope, parameterTypes, item.Key, item.Value);
                 }
@@ -929,13 +927,13 @@ static internal class ExpressionCompiler
                 foreach (KeyValuePair<string, Type> item in parameterTypes)
                 {
                     Type type = item.Value;
-                    if (TypeExtensions2.GetImplementedInterfaces(type).Contains(typeof(IDynamicMetaObjectProvider)) == false)
+                    if (InterfaceAndTypeCodeExtensions.GetImplementedInterfaces(type).Contains(typeof(IDynamicMetaObjectProvider)) == false)
                     {
                         if ((!types.Contains(type)))
                         {
                             types.Add(type);
 
-                            if (TypeExtensions2.GetTypeCodeOf(type) == TypeCode.Object)
+                            if (InterfaceAndTypeCodeExtensions.GetTypeCodeOf(type) == TypeCode.Object)
                             {
                                 InternalResolveTypeMember(scope, parameterTypes, item.Key, item.Value, hashIgnorePropertyNames);
                             }
@@ -972,20 +970,20 @@ static internal class ExpressionCompiler
         // Members of the first parameter are reachable by name when it is the only non-dynamic
         // parameter, or in block mode. With several parameters, each object parameter exposes only
         // the names that no other parameter shares.
-        if ((parameterTypes.Count == 1 && TypeExtensions2.GetImplementedInterfaces(parameterTypes.First().Value).Contains(typeof(IDynamicMetaObjectProvider)) == false)
+        if ((parameterTypes.Count == 1 && InterfaceAndTypeCodeExtensions.GetImplementedInterfaces(parameterTypes.First().Value).Contains(typeof(IDynamicMetaObjectProvider)) == false)
             || (parameterTypes.Count > 0 && hasBlock))
         {
             KeyValuePair<string, Type> item = parameterTypes.First();
-            if (TypeExtensions2.GetTypeCodeOf(item.Value) == TypeCode.Object)
+            if (InterfaceAndTypeCodeExtensions.GetTypeCodeOf(item.Value) == TypeCode.Object)
             {
                 InternalResolveTypeMember(scope, parameterTypes, item.Key, item.Value);
             }
         }
         else if (parameterTypes.Count > 1)
         {
-            if (parameterTypes.Where(o => TypeExtensions2.GetImplementedInterfaces(o.Value).Contains(typeof(IDynamicMetaObjectProvider)) == false && TypeExtensions2.GetTypeCodeOf(o.Value) == TypeCode.Object).Count() > 0)
+            if (parameterTypes.Where(o => InterfaceAndTypeCodeExtensions.GetImplementedInterfaces(o.Value).Contains(typeof(IDynamicMetaObjectProvider)) == false && InterfaceAndTypeCodeExtensions.GetTypeCodeOf(o.Value) == TypeCode.Object).Count() > 0)
             {
-                List<KeyValuePair<string, Type>> complexParameters = parameterTypes.Where(o => TypeExtensions2.GetImplementedInterfaces(o.Value).Contains(typeof(IDynamicMetaObjectProvider)) == false && TypeExtensions2.GetTypeCodeOf(o.Value) == TypeCode.Object).ToList();
+                List<KeyValuePair<string, Type>> complexParameters = parameterTypes.Where(o => InterfaceAndTypeCodeExtensions.GetImplementedInterfaces(o.Value).Contains(typeof(IDynamicMetaObjectProvider)) == false && InterfaceAndTypeCodeExtensions.GetTypeCodeOf(o.Value) == TypeCode.Object).ToList();
                 List<Tuple<Type, HashSet<string>, HashSet<string>>> staticRegisteredTypes = InternalGetMemberFromTypes(complexParameters.Select(o => o.Value).ToList());
 
                 // Nothing is exposed when the same type appears twice, because

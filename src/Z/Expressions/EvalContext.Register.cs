@@ -93,7 +93,7 @@ namespace Z.Expressions
         {
             // Matches the namespace exactly, so types in nested namespaces are not included. This
             // differs from RegisterNamespace, which matches by prefix.
-            var types = AssemblyTypeLoader2.LoadTypes(AppDomain.CurrentDomain.GetAssemblies()).Where(x => x.Namespace == name).ToList();
+            var types = LoadableTypeCollector.LoadTypes(AppDomain.CurrentDomain.GetAssemblies()).Where(x => x.Namespace == name).ToList();
 
             if (types.Count > 0)
             {
@@ -191,11 +191,8 @@ namespace Z.Expressions
         /// <returns>EvalContenxt.</returns>
         public EvalContext RegisterStaticMethod(params MethodInfo[] methods)
         {
-            foreach (var t in methods)
+            foreach (var method in methods)
             {
-                // Copies the loop variable into a local so each lambda captures its own method.
-                var method = t;
-
                 // Members that share a name are collected in one set. The add factory seeds the
                 // set, and the update factory adds to the existing set without replacing it. The
                 // byte value is unused and only turns the dictionary into a set.
@@ -233,10 +230,8 @@ namespace Z.Expressions
         /// <returns>EvalContenxt.</returns>
         public EvalContext RegisterStaticProperty(params PropertyInfo[] properties)
         {
-            foreach (var t in properties)
+            foreach (var property in properties)
             {
-                var property = t;
-
                 // Same name-keyed set as for static methods, so a property and a method with the
                 // same name end up in one set.
                 AliasStaticMembers.AddOrUpdate(property.Name, x =>
@@ -272,10 +267,8 @@ namespace Z.Expressions
         /// <returns>EvalContenxt.</returns>
         public EvalContext RegisterStaticField(params FieldInfo[] fields)
         {
-            foreach (var t in fields)
+            foreach (var field in fields)
             {
-                var field = t;
-
                 // Fields share the name-keyed set with static methods and properties.
                 AliasStaticMembers.AddOrUpdate(field.Name, x =>
                 {
@@ -362,7 +355,7 @@ namespace Z.Expressions
         {
             var assemblies = AppDomain.CurrentDomain.GetAssemblies();
             // Skips mscorlib and dynamic assemblies, and keeps only public top-level types.
-            var types = AssemblyTypeLoader2.LoadTypes(assemblies).Where(x => x.Assembly.GetName().Name != "mscorlib" && x.Assembly.IsDynamic == false && x.IsPublic).ToArray();
+            var types = LoadableTypeCollector.LoadTypes(assemblies).Where(x => x.Assembly.GetName().Name != "mscorlib" && x.Assembly.IsDynamic == false && x.IsPublic).ToArray();
             RegisterType(types);
 
             return this;
@@ -391,10 +384,8 @@ namespace Z.Expressions
         /// <returns>EvalContenxt.</returns>
         public EvalContext RegisterExtensionMethod(params MethodInfo[] extensionMethods)
         {
-            foreach (var t in extensionMethods)
+            foreach (var method in extensionMethods)
             {
-                var method = t;
-
                 AliasExtensionMethods.AddOrUpdate(method.Name, x =>
                 {
                     var dic = new ConcurrentDictionary<MethodInfo, byte>();

@@ -1,26 +1,11 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 
-#region TypeExtensions2
+#region LoadableTypeCollector
 
-internal static class TypeExtensions2 {
-    public static Type[] GetImplementedInterfaces(this Type @this) {
-        return @this.GetInterfaces();
-    }
-
-    public static TypeCode GetTypeCodeOf(this Type @this) {
-        return Type.GetTypeCode(@this);
-    }
-}
-
-#endregion
-
-#region AssemblyTypeLoader2
-
-internal static class AssemblyTypeLoader2 {
+internal static class LoadableTypeCollector {
     public static List<Type> LoadTypes(IEnumerable<Assembly> assemblies) {
         var types = new List<Type>();
 

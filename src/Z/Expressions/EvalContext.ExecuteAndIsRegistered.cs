@@ -21,24 +21,21 @@ namespace Z.Expressions
         public TResult Execute<TResult>(string code)
         {
             var delegateExpression = ExpressionCompiler.CompileWithCache<Func<TResult>>(this, code, null, typeof(TResult), EvalCompilerParameterKind.None, false, false, false);
-            {
-                var @delegate = delegateExpression;
-                return @delegate();
-            }
+            return delegateExpression();
         }
 
         public TResult Execute<TResult>(string code, object parameters)
         {
             // The "{0}" entry records the runtime type of the whole argument; a null argument is
             // typed as object.
-            var eval = new Dictionary<string, Type>
+            var parameterTypes = new Dictionary<string, Type>
             {
                 {"{0}", parameters != null ? parameters.GetType() : typeof (object)}
             };
 
             if (parameters is IDictionary)
             {
-                var genericArguments = ((IDictionary) parameters).GetType().GetGenericArguments();
+                var genericArguments = parameters.GetType().GetGenericArguments();
                 // A null entry value takes the dictionary's declared value type when it has two
                 // generic arguments, otherwise object. For example, a null in a Dictionary<string,
                 // string> is registered as string.
@@ -46,22 +43,19 @@ namespace Z.Expressions
                 foreach (DictionaryEntry item in (IDictionary) parameters)
                 {
                     // Each key is exposed under its ToString() form, so two keys with the same
-                    // text would collide in eval.
-                    eval.Add(item.Key.ToString(), item.Value != null ? item.Value.GetType() : type);
+                    // text would collide in parameterTypes.
+                    parameterTypes.Add(item.Key.ToString(), item.Value != null ? item.Value.GetType() : type);
                     if (item.Value != null && item.Value is ExpandoObject)
                     {
                         var value = item.Value as ExpandoObject;
-                        if (value != null) AddExpandoEntries(item.Key.ToString(), value, eval);
+                        if (value != null) AddExpandoEntries(item.Key.ToString(), value, parameterTypes);
                     }
                 }
 
                 // Dictionaries return from this branch, so the untyped single-object compile below
                 // only runs for other arguments.
-                var delegateExpressionDic = ExpressionCompiler.CompileWithCache<Func<IDictionary, TResult>>(this, code, eval, typeof (TResult), EvalCompilerParameterKind.SingleDictionary, false, false, false);
-                {
-                    var @delegate = delegateExpressionDic;
-                    return @delegate((IDictionary) parameters);
-                }
+                var delegateExpressionDic = ExpressionCompiler.CompileWithCache<Func<IDictionary, TResult>>(this, code, parameterTypes, typeof (TResult), EvalCompilerParameterKind.SingleDictionary, false, false, false);
+                return delegateExpressionDic((IDictionary) parameters);
             }
 
             // An ExpandoObject keeps its "{0}" entry and also gets one typed entry per member, so
@@ -69,33 +63,30 @@ namespace Z.Expressions
             if (parameters is ExpandoObject)
             {
                 var item = (IDictionary<string, object>) parameters;
-                AddExpandoEntries("{0}", item, eval);
+                AddExpandoEntries("{0}", item, parameterTypes);
             }
 
-            var delegateExpression = ExpressionCompiler.CompileWithCache<Func<object, TResult>>(this, code, eval, typeof (TResult), EvalCompilerParameterKind.Untyped, false, false, false);
-            {
-                var @delegate = delegateExpression;
-                return @delegate(parameters);
-            }
+            var delegateExpression = ExpressionCompiler.CompileWithCache<Func<object, TResult>>(this, code, parameterTypes, typeof (TResult), EvalCompilerParameterKind.Untyped, false, false, false);
+            return delegateExpression(parameters);
         }
 
         /// <summary>
         /// Registers a type for each member of an expando, recursing into nested expandos. The
         /// first type registered for a key is kept and later duplicates are skipped.
         /// </summary>
-        internal static void AddExpandoEntries(string key, IDictionary<string, object> item, Dictionary<string, Type> eval)
+        internal static void AddExpandoEntries(string key, IDictionary<string, object> expando, Dictionary<string, Type> parameterTypes)
         {
-            foreach (var tuple in item)
+            foreach (var member in expando)
             {
                 // The key is "zzzexpando;", then the parent key, then the find prefix, then the
                 // member name. A nested expando uses its own member name as the parent key, not
                 // the full path.
-                var key1 = "zzzexpando;" + key + ExpressionScope.PreferedTypePrefixForFind + tuple.Key;
-                if (!eval.ContainsKey(key1)) eval.Add(key1, tuple.Value != null ? tuple.Value.GetType() : typeof (object));
-                if (tuple.Value != null && tuple.Value is ExpandoObject)
+                var expandoKey = ExpressionCompiler.ExpandoPrefix + key + ExpressionScope.PreferedTypePrefixForFind + member.Key;
+                if (!parameterTypes.ContainsKey(expandoKey)) parameterTypes.Add(expandoKey, member.Value != null ? member.Value.GetType() : typeof (object));
+                if (member.Value != null && member.Value is ExpandoObject)
                 {
-                    var value = tuple.Value as ExpandoObject;
-                    if (value != null) AddExpandoEntries(tuple.Key, value, eval);
+                    var value = member.Value as ExpandoObject;
+                    if (value != null) AddExpandoEntries(member.Key, value, parameterTypes);
                 }
             }
         }
@@ -108,37 +99,37 @@ namespace Z.Expressions
         {
             if (UseSmartExecuteParameterResolution == false)
             {
-                var eval = new Dictionary<string, object>();
-                var evalTypes = new Dictionary<string, Type>();
+                var values = new Dictionary<string, object>();
+                var parameterTypes = new Dictionary<string, Type>();
                 for (var i = 0; i < parameters.Length; i++)
                 {
                     var parameter = parameters[i];
                     // Positional names follow argument order, so three arguments become "{0}",
                     // "{1}" and "{2}". The compiled code refers to them by these names.
                     var parameterName = "{" + i + "}";
-                    eval.Add(parameterName, parameter);
+                    values.Add(parameterName, parameter);
                     // A null argument is typed as object because it has no runtime type.
-                    evalTypes.Add(parameterName, parameter != null ? parameter.GetType() : typeof(object));
+                    parameterTypes.Add(parameterName, parameter != null ? parameter.GetType() : typeof(object));
                 }
 
-                var delegateExpression = ExpressionCompiler.CompileWithCache<Func<IDictionary, TResult>>(this, code, evalTypes, typeof(TResult), EvalCompilerParameterKind.Dictionary, false, false, false);
-                return delegateExpression(eval);
+                var delegateExpression = ExpressionCompiler.CompileWithCache<Func<IDictionary, TResult>>(this, code, parameterTypes, typeof(TResult), EvalCompilerParameterKind.Dictionary, false, false, false);
+                return delegateExpression(values);
             }
             else
             {
                 // Every argument must supply name/value pairs. All pairs go into one flat
                 // dictionary, so names must be unique across every argument.
-                object result = null;
+                object argument = null;
                 int i = 0;
-                var eval = new Dictionary<string, object>();
-                var nameAlreadyExist = new List<string>();
-                Action<Dictionary<string, object>, KeyValuePair<string, object>> propertyAdd
+                var values = new Dictionary<string, object>();
+                var duplicateNames = new List<string>();
+                Action<Dictionary<string, object>, KeyValuePair<string, object>> addPair
                     = delegate (Dictionary<string, object> dictionary, KeyValuePair<string, object> pair)
                     {
                         // A repeated name is recorded instead of overwriting the first value. All
                         // duplicates are then reported together after the scan.
                         if (dictionary.ContainsKey(pair.Key))
-                            nameAlreadyExist.Add(pair.Key);
+                            duplicateNames.Add(pair.Key);
                         else dictionary.Add(pair.Key, pair.Value);
                     };
 
@@ -148,36 +139,36 @@ namespace Z.Expressions
                     // rejection check at the end.
                     do
                     {
-                        result = parameters[i];
+                        argument = parameters[i];
 
-                        var enumerable = result as IEnumerable<KeyValuePair<string, object>>;
+                        var enumerable = argument as IEnumerable<KeyValuePair<string, object>>;
                         if (enumerable != null)
                         {
                             foreach (var pair in enumerable)
-                                propertyAdd(eval, pair);
+                                addPair(values, pair);
 
                             break;
                         }
 
-                        var expando = result as ExpandoObject;
+                        var expando = argument as ExpandoObject;
                         if (expando != null)
                         {
                             foreach (var pair in (IDictionary<string, object>)expando)
-                                propertyAdd(eval, pair);
+                                addPair(values, pair);
 
                             break;
                         }
 
                         // An anonymous type is recognized by its compiler-generated type name. A
                         // null argument, or any other type, throws.
-                        if (result == null || !result.GetType().Name.StartsWith("<>f__AnonymousType"))
+                        if (argument == null || !argument.GetType().Name.StartsWith("<>f__AnonymousType"))
                         {
-                            var resultType = result != null ? result.GetType().FullName : "null";
-                            throw new Exception("Oops! The following type '" + resultType + "' is not yet supported for the UseSmartExecuteParameterResolution option.");
+                            var argumentTypeName = argument != null ? argument.GetType().FullName : "null";
+                            throw new Exception("Oops! The following type '" + argumentTypeName + "' is not yet supported for the UseSmartExecuteParameterResolution option.");
                         }
 
-                        foreach (var property in result.GetType().GetProperties())
-                            propertyAdd(eval, new KeyValuePair<string, object>(property.Name, property.GetValue(result)));
+                        foreach (var property in argument.GetType().GetProperties())
+                            addPair(values, new KeyValuePair<string, object>(property.Name, property.GetValue(argument)));
 
                     } while (false);
 
@@ -187,12 +178,12 @@ namespace Z.Expressions
 
                 // The throw happens only after every argument has been scanned, so the message
                 // lists every repeated name.
-                if (nameAlreadyExist.Count > 0)
-                    throw new Exception("Oops! Some variable names have been found more than once with the option 'UseSmartExecuteParameterResolution': '" + string.Join("; ", nameAlreadyExist) + "'");
+                if (duplicateNames.Count > 0)
+                    throw new Exception("Oops! Some variable names have been found more than once with the option 'UseSmartExecuteParameterResolution': '" + string.Join("; ", duplicateNames) + "'");
 
                 // The cast to object selects the single-object overload, which sends the merged
                 // Dictionary down its dictionary path.
-                return Execute<TResult>(code, (object)eval);
+                return Execute<TResult>(code, (object)values);
             }
         }
 
@@ -204,7 +195,7 @@ namespace Z.Expressions
         {
             var result = true;
 
-            foreach (var type in AssemblyTypeLoader2
+            foreach (var type in LoadableTypeCollector
                 .LoadTypes(AppDomain.CurrentDomain.GetAssemblies())
                 .Where(q => q.Namespace == name)
                 .ToList())
@@ -254,12 +245,12 @@ namespace Z.Expressions
             var result = true;
             // Assembly.GetTypes throws ReflectionTypeLoadException when some of its types cannot
             // be loaded.
-            var registeredTypes = assembly.GetTypes().Where(s=> s.IsPublic).ToArray();
-            for (var i = 0; i < registeredTypes.Length; i++)
+            var types = assembly.GetTypes().Where(s=> s.IsPublic).ToArray();
+            for (var i = 0; i < types.Length; i++)
             {
                 if (!result == true) break;
-                var registeredType = registeredTypes[i];
-                result = IsRegisteredType(registeredType);
+                var type = types[i];
+                result = IsRegisteredType(type);
             }
             return result;
         }
@@ -271,12 +262,12 @@ namespace Z.Expressions
         {
             var result = true;
             // NonPublic is requested, but the Where filter keeps only public methods.
-            var registeredMethods = type.GetMethods(BindingFlags.Static | BindingFlags.Public| BindingFlags.NonPublic).Where(s => s.IsPublic).ToArray();
-            for (var i = 0; i < registeredMethods.Length; i++)
+            var methods = type.GetMethods(BindingFlags.Static | BindingFlags.Public| BindingFlags.NonPublic).Where(s => s.IsPublic).ToArray();
+            for (var i = 0; i < methods.Length; i++)
             {
                 if (!result) break;
-                var registeredMethod = registeredMethods[i];
-                result = IsRegisteredExtensionMethod(registeredMethod);
+                var method = methods[i];
+                result = IsRegisteredExtensionMethod(method);
             }
             return result;
         }
@@ -348,14 +339,14 @@ namespace Z.Expressions
         public bool IsRegisteredMember(Type type)
         {
             var result = true;
-            var registeredMembers = new List<MemberInfo>();
-            registeredMembers.AddRange(type.GetConstructors(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public));
-            registeredMembers.AddRange(type.GetFields(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public));
-            registeredMembers.AddRange(type.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public));
-            registeredMembers.AddRange(type.GetProperties(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public));
-            foreach (var registeredMember in registeredMembers)
+            var members = new List<MemberInfo>();
+            members.AddRange(type.GetConstructors(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public));
+            members.AddRange(type.GetFields(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public));
+            members.AddRange(type.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public));
+            members.AddRange(type.GetProperties(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public));
+            foreach (var member in members)
             {
-                result = IsRegisteredMember(registeredMember);
+                result = IsRegisteredMember(member);
                 if (!result) break;
             }
 
@@ -381,12 +372,12 @@ namespace Z.Expressions
         public bool IsRegisteredNamespace(Assembly assembly, string name)
         {
             var result = true;
-            var registeredTypes = assembly.GetTypes().Where(q => q.Namespace == name).ToArray();
-            for (var i = 0; i < registeredTypes.Length; i++)
+            var types = assembly.GetTypes().Where(q => q.Namespace == name).ToArray();
+            for (var i = 0; i < types.Length; i++)
             {
                 if (!result == true) break;
-                var registeredType = registeredTypes[i];
-                result = IsRegisteredType(registeredType);
+                var type = types[i];
+                result = IsRegisteredType(type);
             }
             return result;
         }
@@ -398,12 +389,12 @@ namespace Z.Expressions
         public bool IsRegisteredStaticField(Type type)
         {
             var result = true;
-            var registeredFields = type.GetFields(BindingFlags.Static | BindingFlags.Public);
-            for (var i = 0; i < registeredFields.Length; i++)
+            var fields = type.GetFields(BindingFlags.Static | BindingFlags.Public);
+            for (var i = 0; i < fields.Length; i++)
             {
                 if (!result) break;
-                var registeredField = registeredFields[i];
-                result = IsRegisteredStaticField(registeredField);
+                var field = fields[i];
+                result = IsRegisteredStaticField(field);
             }
 
             return result;
@@ -445,12 +436,12 @@ namespace Z.Expressions
         public bool IsRegisteredStaticMethod(Type type)
         {
             var result = true;
-            var registeredMethods = type.GetMethods(BindingFlags.Static | BindingFlags.Public);
-            for (var i = 0; i < registeredMethods.Length; i++)
+            var methods = type.GetMethods(BindingFlags.Static | BindingFlags.Public);
+            for (var i = 0; i < methods.Length; i++)
             {
                 if (!result) break;
-                var registeredMethod = registeredMethods[i];
-                result = IsRegisteredStaticMethod(registeredMethod);
+                var method = methods[i];
+                result = IsRegisteredStaticMethod(method);
             }
 
             return result;
